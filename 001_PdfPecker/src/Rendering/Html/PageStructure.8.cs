@@ -1,0 +1,5 @@
+namespace PdfPecker.Rendering.Html;
+
+internal static partial class PageStructure
+{
+}
