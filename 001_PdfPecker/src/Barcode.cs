@@ -8,7 +8,7 @@ namespace PdfPecker;
 public static class Barcode
 {
     /// <summary>Genera un código QR (versiones 1–40, bytes UTF-8) como SVG.</summary>
-    /// <exception cref="PdfException">El texto no cabe en un QR.</exception>
+    /// <exception cref="PdfPeckerException">El texto no cabe en un QR.</exception>
     public static string QrCode(string text, BarcodeOptions? options = null)
     {
         ArgumentNullException.ThrowIfNull(text);
@@ -22,7 +22,7 @@ public static class Barcode
     /// estándar de la transferencia bancaria en la zona euro, que las apps de pago leen rellenando el
     /// beneficiario, el importe y el concepto.
     /// </summary>
-    /// <exception cref="PdfException">Los datos del pago no caben en un QR de versión 13.</exception>
+    /// <exception cref="PdfPeckerException">Los datos del pago no caben en un QR de versión 13.</exception>
     public static string EpcQrCode(EpcPayment payment, BarcodeOptions? options = null)
     {
         ArgumentNullException.ThrowIfNull(payment);
@@ -32,7 +32,7 @@ public static class Barcode
     }
 
     /// <summary>Genera un Code 128 como SVG.</summary>
-    /// <exception cref="PdfException">El texto tiene caracteres fuera de ASCII.</exception>
+    /// <exception cref="PdfPeckerException">El texto tiene caracteres fuera de ASCII.</exception>
     public static string Code128(string text, BarcodeOptions? options = null)
     {
         ArgumentNullException.ThrowIfNull(text);

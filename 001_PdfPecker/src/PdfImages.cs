@@ -108,7 +108,7 @@ public static class PdfImages
         List<Found> found = new();
         Dictionary<PdfStream, Found> byXObject = new(ReferenceEqualityComparer.Instance);
         // Only the page's own resources are read, unlike Extract, which goes through Collect.
-        foreach (ImageDraw image in doc.CollectImages(index, annotations, cancellationToken, ownResourcesOnly: true))
+        foreach (ImageDraw image in doc.CollectImages(index, annotations, cancellationToken, clips: true))
         {
             if (!Bounds(image.Ctm, out PdfImagePlacement placement, index + 1))
             {
@@ -255,7 +255,7 @@ public static class PdfImages
             // Inline data comes first; a missing stream falls back to an empty array so the
             // decoder, not this code, handles the absent data.
             byte[] data = source.InlineData ?? (source.Dict as PdfStream)?.RawData ?? Array.Empty<byte>();
-            DecodedImage? decoded = PdfImageDecoder.Decode(file, source.Dict, data, false, source.Resources, source.XObject == null);
+            Rendering.Images.DecodedImage? decoded = PdfImageDecoder.Decode(file, source.Dict, data, false, source.Resources, source.XObject == null);
             if (decoded == null)
             {
                 return null;
@@ -294,9 +294,9 @@ public static class PdfImages
         string filter;
         if (draw.XObject != null)
         {
-            // leaveJpegCoded keeps the DCT layer unapplied so the bytes returned are the JPEG file
+            // Stopping at the image filter keeps the DCT layer unapplied so the bytes returned are the JPEG file
             // itself.
-            data = file.DecodeStream(draw.XObject, leaveJpegCoded: true, out filter, out _);
+            data = file.DecodeStream(draw.XObject, stopAtImageFilter: true, out filter, out _);
         }
         else if (draw.InlineData != null && file.Resolve(draw.Dict["Filter"] ?? draw.Dict["F"]) is PdfName name)
         {

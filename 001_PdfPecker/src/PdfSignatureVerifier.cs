@@ -100,6 +100,139 @@ public static partial class PdfSignatureVerifier
     }
 
     /// <summary>
+    /// Verifies one signature: its byte range, the CMS digest and signature, an embedded or
+    /// document timestamp, the signer's chain, and for a certified document the changes made
+    /// after the certification.
+    /// </summary>
+    private static PdfSignatureVerification VerifyOne(
+        PdfFile file, FoundSignature signature, PdfSignatureVerificationOptions options,
+        List<X509Certificate2> dss, RangeHashes hashes, string? password)
+    {
+        var result = new PdfSignatureVerification
+        {
+            FieldName = signature.FieldName,
+            ByteRange = signature.ByteRange,
+            SubFilter = signature.SubFilter,
+            IsDocumentTimestamp = signature.IsDocumentTimestamp,
+            ByteRangeValid = signature.ByteRangeValid,
+            Reason = (file.Resolve(signature.Dict["Reason"]) as PdfString)?.Text,
+            Location = (file.Resolve(signature.Dict["Location"]) as PdfString)?.Text,
+        };
+        var problems = new List<string>();
+        if (!signature.ByteRangeValid)
+            problems.Add("The byte range does not span the file around the signature's contents.");
+        long signedEnd = signature.ByteRange.Length == 4 ? signature.ByteRange[2] + signature.ByteRange[3] : 0;
+        if (signature.ByteRange.Length == 4)
+        {
+            // Trailing whitespace after the signed revision changes nothing a reader sees.
+            result.CoversWholeDocument = signature.ByteRangeValid && OnlyWhiteSpaceAfter(file.Data, signedEnd);
+            result.UpdatesAfterSigning = SignatureScanner.UpdatesAfter(file.Data, signedEnd);
+        }
+        if (signature.Contents == null)
+        {
+            problems.Add("The signature's contents cannot be read.");
+            result.Problems = problems;
+            return result;
+        }
+
+        try
+        {
+            CmsSignedData cms = CmsReader.Parse(signature.Contents);
+            List<X509Certificate2> certs = cms.Certificates.Select(CmsReader.LoadCertificate).OfType<X509Certificate2>().ToList();
+            result.Certificates = certs;
+            X509Certificate2? signer = CmsReader.FindSigner(cms.Signer, certs);
+            result.SignerCertificate = signer;
+            result.SignerName = signer?.GetNameInfo(X509NameType.SimpleName, false);
+            if (signer == null)
+                problems.Add("The signing certificate is not among the certificates the signature carries.");
+            HashAlgorithmName digest = CmsReader.HashFromOid(cms.Signer.DigestOid)
+                ?? throw new CryptographicException("Unsupported digest algorithm " + cms.Signer.DigestOid + ".");
+            result.HashAlgorithm = digest.Name;
+
+            if (signature.IsDocumentTimestamp)
+            {
+                // A document timestamp signs a TSTInfo whose imprint is the hash of the signed bytes.
+                if (cms.ContentType != CmsReader.IdTstInfo || cms.Content == null)
+                    throw new CryptographicException("The document timestamp holds no TSTInfo.");
+                (HashAlgorithmName imprintAlgorithm, byte[] imprint, DateTimeOffset genTime) = CmsReader.ReadTstInfo(cms.Content);
+                (bool tokenDigest, bool tokenSignature) = CmsReader.Verify(cms.Signer, CmsReader.Hash(digest, cms.Content), signer);
+                result.DigestMatches = tokenDigest && signature.ByteRangeValid
+                    && ((ReadOnlySpan<byte>)imprint).SequenceEqual(hashes.Hash(signature.ByteRange, imprintAlgorithm));
+                result.SignatureValid = tokenSignature;
+                result.SigningTime = result.TimestampTime = genTime;
+                result.HasTimestamp = true;
+                result.TimestampValid = result.DigestMatches && tokenSignature;
+            }
+            else
+            {
+                (bool digestOk, bool signatureOk) = signature.ByteRangeValid
+                    ? CmsReader.Verify(cms.Signer, hashes.Hash(signature.ByteRange, digest), signer)
+                    : (false, false);
+                result.DigestMatches = digestOk;
+                result.SignatureValid = signatureOk;
+                result.SigningTime = CmsReader.ReadTime(cms.Signer.SignedAttribute(CmsReader.IdSigningTime))
+                    ?? ParsePdfDate((file.Resolve(signature.Dict["M"]) as PdfString)?.Text);
+
+                byte[]? token = cms.Signer.UnsignedAttributes.FirstOrDefault(a => a.Oid == CmsReader.IdTimestampToken).Der;
+                if (token != null)
+                {
+                    result.HasTimestamp = true;
+                    bool tokenOk = CheckTimestamp(token, cms.Signer.Signature, out DateTimeOffset? time,
+                        out X509Certificate2? tsa, out List<X509Certificate2> tsCerts, out string? tokenProblem);
+                    result.TimestampValid = tokenOk;
+                    result.TimestampTime = time;
+                    if (tokenProblem != null)
+                        problems.Add(tokenProblem);
+                    bool tsaTrusted = false;
+                    if (tokenOk && tsa != null && time != null)
+                    {
+                        List<string> tsaProblems = BuildChain(tsa, tsCerts, dss, options, time.Value, out tsaTrusted);
+                        if (!HasTimestampingUsage(tsa))
+                        {
+                            tsaTrusted = false;
+                            tsaProblems.Add("The timestamp authority's certificate is not for timestamping.");
+                        }
+                        problems.AddRange(tsaProblems.Select(p => "Timestamp: " + p));
+                    }
+                    result.TimestampTrusted = tsaTrusted;
+                    foreach (X509Certificate2 cert in tsCerts)
+                        cert.Dispose();
+                }
+            }
+            if (!result.DigestMatches)
+                problems.Add("The signed bytes do not match the digest the signature carries: the document was changed after signing.");
+            if (!result.SignatureValid && signer != null)
+                problems.Add("The signature does not verify with the signing certificate.");
+
+            if (signer != null)
+            {
+                // A valid timestamp proves the signature existed then, so the chain is judged at that time.
+                DateTimeOffset at = options.VerificationTime
+                    ?? (result.TimestampValid == true ? result.TimestampTime : null)
+                    ?? DateTimeOffset.UtcNow;
+                List<string> chainErrors = BuildChain(signer, certs, dss, options, at, out bool trusted);
+                result.ChainErrors = chainErrors;
+                result.ChainTrusted = trusted;
+                if (signature.IsDocumentTimestamp)
+                    result.TimestampTrusted = trusted && HasTimestampingUsage(signer);
+            }
+        }
+        catch (Exception e) when (e is CryptographicException or AsnContentException or ArgumentException
+            or NotSupportedException or OverflowException)
+        {
+            problems.Add("The signature could not be read: " + e.Message);
+        }
+
+        int level = DocMdp.Level(file, signature.Dict);
+        result.CertificationLevel = (PdfCertificationLevel)level;
+        // Changes made after a certification are checked against what its level allows.
+        if (level > 0 && signature.ByteRangeValid && result.UpdatesAfterSigning > 0)
+            result.DisallowedChanges = DocMdpChanges.Find(file, signedEnd, level, password);
+        result.Problems = problems;
+        return result;
+    }
+
+    /// <summary>
     /// Checks that a timestamp token is for <paramref name="signatureValue"/> and that the
     /// token's own signature verifies.
     /// </summary>

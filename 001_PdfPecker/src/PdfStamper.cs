@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Threading;
 using PdfPecker.Pdf;
-using PdfPecker.Rendering.Layout;
 using PdfPecker.Rendering.Parsing;
 
 namespace PdfPecker;

@@ -1,5 +1,6 @@
 using System;
 using PdfPecker.Fonts;
+using PdfPecker.Svg;
 
 namespace PdfPecker.Css;
 

@@ -1,4 +1,5 @@
 using System.Globalization;
+using PdfPecker.Svg;
 
 namespace PdfPecker.Css;
 

@@ -537,7 +537,7 @@ internal sealed partial class StyleResolver
             _decorationLineSet = false;
             // A decoration line with no color of its own takes the element's color as computed
             // here.
-            if (style.DecorationColor == null && style.TextDecoration != TextDecorationLine.None)
+            if (style.DecorationColor == null && style.TextDecoration != TextDecoration.None)
             {
                 style.DecorationColor = style.Color;
             }

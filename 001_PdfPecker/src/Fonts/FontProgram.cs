@@ -587,6 +587,38 @@ internal sealed class FontProgram
         return style;
     }
 
+    /// <summary>Every usable face in font data: the one face of a TrueType, OpenType or WOFF
+    /// file, or each face of a collection. Damaged faces, and data in no format read here
+    /// (WOFF2 among them), give no face.</summary>
+    public static List<FontProgram> Load(byte[] data)
+    {
+        var fonts = new List<FontProgram>();
+        if (data.Length < MinimumFileLength) return fonts;
+        uint signature = BinaryPrimitives.ReadUInt32BigEndian(data);
+        switch (signature)
+        {
+            case TrueTypeVersion or OpenTypeVersion or AppleTrueTypeVersion:
+                TryAdd(fonts, data, 0);
+                break;
+            case CollectionVersion:
+                // Faces share the collection's buffer; each offset table is checked to lie inside it.
+                long count = Math.Min(BinaryPrimitives.ReadUInt32BigEndian(data.AsSpan(CollectionCountField)), MaxCollectionFonts);
+                for (int i = 0; i < count && CollectionOffsetsField + (i + 1) * 4 <= data.Length; i++)
+                {
+                    long offset = BinaryPrimitives.ReadUInt32BigEndian(data.AsSpan(CollectionOffsetsField + i * 4));
+                    if (offset + OffsetTableLength <= data.Length) TryAdd(fonts, data, (int)offset);
+                }
+                break;
+            case WoffSignature:
+                byte[] sfnt;
+                try { sfnt = DecodeWoff(data); }
+                catch (Exception ex) when (IsFormatError(ex)) { break; }
+                TryAdd(fonts, sfnt, 0);
+                break;
+        }
+        return fonts;
+    }
+
     static void TryAdd(List<FontProgram> fonts, byte[] data, int offsetTable)
     {
         // Only format errors are swallowed. Any other exception still escapes from the face being

@@ -835,6 +835,30 @@ internal sealed partial class OpenTypeLayout {
         return true;
     }
 
+    /// A context rule (formats 1 and 2): the input without its first glyph, then the lookup
+    /// records.
+    private bool Rule(LookupState c, int rule, SequenceValues inputValues, ref int i) {
+        CountedArray input = new(_reader.U16(rule + RuleInputCountField), rule + RuleInputField);
+        if (input.Count == 0) return false;
+        CountedArray records = new(_reader.U16(rule + RuleLookupCountField), input.Start + (input.Count - 1) * 2);
+        Span<int> positions = stackalloc int[Math.Min(input.Count, MaxInputGlyphs)];
+        if (!MatchInput(c, i, input, inputValues, positions, out _)) return false;
+        ApplyRecords(c, positions, records, ref i);
+        return true;
+    }
+
+    /// Context format 3: one coverage per input glyph, then the lookup records.
+    private bool CoverageRules(LookupState c, int sub, ref int i) {
+        int count = _reader.U16(sub + CoverageInputCountField);
+        if (count == 0 || CoverageIndex(sub + _reader.U16(sub + CoverageInputField), c.Buf[i].Gid) < 0) return false;
+        CountedArray records = new(_reader.U16(sub + CoverageLookupCountField), sub + CoverageInputField + count * 2);
+        Span<int> positions = stackalloc int[Math.Min(count, MaxInputGlyphs)];
+        // The first coverage was tested above, so the input starts at the second.
+        if (!MatchInput(c, i, new CountedArray(count, sub + CoverageInputField + 2), SequenceValues.Coverages(sub), positions, out _)) return false;
+        ApplyRecords(c, positions, records, ref i);
+        return true;
+    }
+
     private bool ChainCoverageRules(LookupState c, int sub, ref int i) {
         CountedArrays arrays = new(_reader, sub + ChainArraysField);
         CountedArray backtrack = arrays.Next();

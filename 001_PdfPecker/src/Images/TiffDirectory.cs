@@ -81,7 +81,7 @@ internal sealed class TiffDirectory
 
     public bool Contains(int tag) => entries.ContainsKey(tag);
 
-    public long Single(int tag, long fallback)
+    public long Single(int tag, long fallback = 0)
     {
         return entries.TryGetValue(tag, out var entry)
                && ReadValues(entry, 1) is [var value]

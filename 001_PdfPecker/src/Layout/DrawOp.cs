@@ -2,7 +2,6 @@ using PdfPecker.Css;
 using PdfPecker.Fonts;
 using PdfPecker.Html;
 using PdfPecker.Pdf;
-using PdfPecker.Rendering.Colors;
 using PdfPecker.Rendering.Graphics;
 using PdfPecker.Svg;
 

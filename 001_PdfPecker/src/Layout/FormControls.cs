@@ -4,6 +4,24 @@ using PdfPecker.Html;
 
 namespace PdfPecker.Layout;
 
+/// <summary>The kind of a form widget. Several names stand for one kind.</summary>
+internal enum ControlKind : byte
+{
+    Text,
+    Check,
+    Radio,
+    Combo,
+    ListBox,
+    Button,
+    Submit,
+    TextField = Text,
+    Field = Text,
+    CheckBox = Check,
+    Checkbox = Check,
+    ComboBox = Combo,
+    List = ListBox,
+}
+
 /// <summary>What a laid-out form widget carries: the live field on the pages backend, or the kind
 /// alone on the HTML backend for the print preview's fallback drawing.</summary>
 internal sealed class FormControl

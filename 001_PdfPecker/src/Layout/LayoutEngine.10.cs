@@ -72,7 +72,7 @@ internal sealed partial class LayoutEngine
                 i++;
             // East Asian runs need break opportunities inside the word; only breakable white-space
             // modes look for them.
-            if (ws.Breakable && LineBreaker.HasEastAsian(text.AsSpan(start, i - start)))
+            if (ws.Breakable && PdfPecker.Text.LineBreaker.HasEastAsian(text.AsSpan(start, i - start)))
                 AddEastAsianWord(st, text, start, i - start, style, href, deco);
             else
                 AddBreakableWord(st, text, start, i - start, style, href, deco, ws.Breakable);
@@ -127,13 +127,13 @@ internal sealed partial class LayoutEngine
         // breaking.
         if (!st.LastWasSpace && st.Last is { Kind: ItemKind.Text, BreakAfter: BreakAfter.None, Length: > 0 } prev
             && IsBreakable(prev.Style)
-            && LineBreaker.BreakBetween(LastCodePoint(prev.Source!, prev.Start + prev.Length),
+            && PdfPecker.Text.LineBreaker.BreakBetween(LastCodePoint(prev.Source!, prev.Start + prev.Length),
                 FirstCodePoint(text, start), keepAll, strictness))
             prev.BreakAfter = BreakAfter.Break;
         var span = text.AsSpan(start, length);
         for (var offset = 0; offset < length;)
         {
-            var end = LineBreaker.NextBreak(span, offset, keepAll, strictness);
+            var end = PdfPecker.Text.LineBreaker.NextBreak(span, offset, keepAll, strictness);
             var count = st.Items.Count;
             AddBreakableWord(st, text, start + offset, end - offset, style, href, deco, breakable: true);
             // Mark a break only between pieces, never after the last one; the count check skips
@@ -501,7 +501,6 @@ internal sealed partial class LayoutEngine
     public List<DrawOp> FixedOps { get; } = [];
     public float FixedAreaHeight { get; init; } = float.NaN;
 
-    private readonly HashSet<Element> _scaling = [];
     private readonly Dictionary<Element, TableModel> _tables = [];
     private readonly HashSet<Element> _turning = [];
 

@@ -290,7 +290,7 @@ internal sealed partial class LayoutEngine
     /// </summary>
     private Captured CaptureRun(List<Node> run, Element container, float w)
     {
-        var c = Capture(() => FlushInline(run, container, 0f, 0f, w, final: true, out _));
+        var c = Capture(() => FlushInline(run, container, 0f, 0f, w, firstInBlock: true, out _));
         c.Width = w;
         return c;
     }

@@ -1,6 +1,5 @@
 using PdfPecker.Css;
 using PdfPecker.Html;
-using PdfPecker.Png;
 using PdfPecker.Pdf;
 using PdfPecker.Svg;
 

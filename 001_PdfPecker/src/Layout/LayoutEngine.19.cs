@@ -1,7 +1,6 @@
 using PdfPecker.Css;
 using PdfPecker.Html;
 using PdfPecker.Fonts;
-using HtmlText = PdfPecker.Html.Text;
 using PdfPecker.Pdf;
 using PdfPecker.Svg;
 
@@ -27,6 +26,40 @@ internal sealed partial class LayoutEngine
         }
 
         return ((a.nw ?? a.w), (a.nh ?? a.h));
+    }
+
+    /// <summary>
+    /// The ratio alone decides the shape within the used size: the largest box of that ratio
+    /// inside it, or with <paramref name="circle"/> the smallest box around it.
+    /// </summary>
+    private static (float, float) RatioSize(bool circle, ref SizeScope a)
+    {
+        var wider = a.w / a.h >= a.ratio;
+        return circle
+            ? (wider ? a.w : a.h * a.ratio, wider ? a.w / a.ratio : a.h)
+            : (wider ? a.h * a.ratio : a.w, wider ? a.h : a.w / a.ratio);
+    }
+
+    /// <summary>The natural size of a replaced object and the used size it falls back to.</summary>
+    private struct SizeScope
+    {
+        public float? nw, nh;
+        public float ratio;
+        public float w, h;
+    }
+
+    /// <summary>The horizontal range texts are gathered from, and the copies gathered so far.</summary>
+    private struct TextScope
+    {
+        public float left, right;
+        public List<TextOp>? texts;
+    }
+
+    /// <summary>The inline run waiting to be measured and the intrinsic widths found so far.</summary>
+    private struct RunScope
+    {
+        public List<Node>? run;
+        public float min, max;
     }
 
     private static void CollectTexts(DrawOp op, float flipY, ref TextScope a)

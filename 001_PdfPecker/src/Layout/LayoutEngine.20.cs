@@ -2,7 +2,6 @@ using System.Buffers;
 using System.Runtime.CompilerServices;
 using PdfPecker.Css;
 using PdfPecker.Fonts;
-using PdfPecker.Fonts.Standard;
 using PdfPecker.Html;
 using PdfPecker.Images;
 using PdfPecker.Pdf;
@@ -12,9 +11,6 @@ namespace PdfPecker.Layout;
 
 internal sealed partial class LayoutEngine
 {
-    /// <summary>One deferred part of a split footnote body.</summary>
-    private readonly record struct FootnotePart(int Index, int Page, float From, float To, bool Carried, int Basis);
-
     private sealed record FootnoteMeasure(float Height, float[] Cuts);
 
     private sealed class GridTrack

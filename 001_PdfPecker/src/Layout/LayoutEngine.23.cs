@@ -1,13 +1,7 @@
 using PdfPecker.Fonts;
-using PdfPecker.Geometry;
 using PdfPecker.Html;
-using PdfPecker.Imaging;
-using PdfPecker.Paging;
-using PdfPecker.Parsing;
 using PdfPecker.Text;
 using PdfPecker.Svg;
-using PdfPecker.Style;
-using PdfPecker.Syntax;
 using System.Collections.Generic;
 
 namespace PdfPecker.Layout;

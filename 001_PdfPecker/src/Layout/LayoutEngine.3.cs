@@ -111,7 +111,7 @@ internal sealed partial class LayoutEngine
         var s = it.Style;
         if (!CssColor.IsVisible(s.BackgroundColor) && s.BackgroundImages == null && !s.HasBorder
             && s.BorderImageSource == null && !s.IsFlex && !s.IsGrid && !s.Positioned && s.Transform == null && !s.HasEffects && s.BoxShadows == null
-            && (s.OutlineStyle == CssOutlineStyle.None || s.OutlineWidth <= 0)) return HasPercentHeightChild(it.El);
+            && (s.OutlineStyle == BorderStyle.None || s.OutlineWidth <= 0)) return HasPercentHeightChild(it.El);
         return true;
     }
 

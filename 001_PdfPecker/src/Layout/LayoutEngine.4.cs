@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using PdfPecker.Css;
-using PdfPecker.Css.Values;
 using PdfPecker.Html;
 
 namespace PdfPecker.Layout;

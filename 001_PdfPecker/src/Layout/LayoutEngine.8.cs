@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using PdfPecker.Css;
-using PdfPecker.Eps;
 using PdfPecker.Fonts;
 using PdfPecker.Html;
 using PdfPecker.Images;

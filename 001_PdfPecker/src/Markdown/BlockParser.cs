@@ -1,4 +1,3 @@
-using PdfPecker.PDFReader.Core;
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -1143,7 +1142,7 @@ internal sealed class BlockParser
 
         // The run is counted to one past the maximum so that seven hashes are rejected instead of
         // read as level 6.
-        int hashes = _cursor.CountRun(_cursor.NextNonspace, '#', max: MaxHeadingLevel + 1);
+        int hashes = _cursor.CountRun(_cursor.NextNonspace, '#', limit: MaxHeadingLevel + 1);
         if (hashes > MaxHeadingLevel || hashes == 0)
             return BlockStart.None;
 

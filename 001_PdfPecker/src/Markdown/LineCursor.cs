@@ -115,8 +115,8 @@ internal struct LineCursor
         Column = column;
     }
 
-    // Move forward count characters if columns is false, or count columns if true.
-    public void Advance(int count, bool columns)
+    // Move forward count characters if partial is false, or count columns if true (a tab may then be partly used).
+    public void Advance(int count, bool partial)
     {
         while (count > 0 && Offset < Line.Length)
         {
@@ -125,7 +125,7 @@ internal struct LineCursor
                 // The tab's width depends on the column it starts at: at column 2 it covers only
                 // two columns.
                 int tabCols = TabStop - (Column % TabStop);
-                if (columns)
+                if (partial)
                 {
                     // When fewer columns are asked for than the tab covers, the offset stays on
                     // the tab and only the column moves, so later reads still see its leftover

@@ -151,7 +151,7 @@ internal static class EmbeddedFiles
             return file.DecodeStream(stream);
         // 512L << 20 is 512 MiB, which caps the stored bytes of a stream decoded outside an
         // existing render scope.
-        using (PdfFile.BeginRender(maxStoredStreamBytes: 512L << 20))
+        using (PdfFile.BeginRender(default, 512L << 20))
             return file.DecodeStream(stream);
     }
 
@@ -300,7 +300,7 @@ internal static class EmbeddedFiles
         // Object numbers come from whichever is larger, the trailer's Size or the highest number
         // actually present, so new objects never reuse a number the file already has even when
         // Size understates it.
-        var size = Math.Max(file.GetInt(trailer, "Size"), file.MaxObjectNumber + 1);
+        var size = Math.Max(file.GetInt(trailer, "Size", 0), file.MaxObjectNumber + 1);
         // The buffer is sized as the raw payload total plus 4096 for object overhead; this is a
         // starting capacity only.
         var writer = new PdfUpdateWriter(file, pdf, attachments.Sum(a => a.Data.Length) + 4096);

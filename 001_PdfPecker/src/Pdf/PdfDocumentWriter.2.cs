@@ -5,8 +5,6 @@ using System.Text.RegularExpressions;
 using PdfPecker.Fonts;
 using PdfPecker.Images;
 using PdfPecker.Layout;
-using PdfPecker.Messages;
-using PdfPecker.Shaping;
 using PdfPecker.Svg;
 using PdfPecker.Text;
 
@@ -158,9 +156,9 @@ internal sealed partial class PdfDocumentWriter(PageSetup page, bool compress, C
     }
 
     public byte[] Write(List<DrawOp> ops, float contentHeight,
-        IReadOnlyDictionary<string, float> anchors, uint pageBackground,
-        string? title, string? author, string? subject,
-        string? footerTemplate, string? headerTemplate,
+        IReadOnlyDictionary<string, float> anchors, uint pageBackground = 0,
+        string? title = null, string? author = null, string? subject = null,
+        string? footerTemplate = null, string? headerTemplate = null,
         Func<int, int, List<DrawOp>>? pageBands = null,
         IReadOnlyList<Layout.OutlineHeading>? outline = null,
         List<DrawOp>? fixedOps = null, Func<int, List<DrawOp>>? pageCanvas = null)
@@ -534,7 +532,7 @@ internal sealed partial class PdfDocumentWriter(PageSetup page, bool compress, C
     private readonly List<bool> _formIsolated = new();
     private readonly SortedSet<(int Fill, string Blend)> _blendStates = new();
     private readonly SortedSet<string> _layerBlends = new(StringComparer.Ordinal);
-    private readonly List<(byte[] Content, string Resources, bool Image)> _masks = new();
+    private readonly List<(byte[] Mask, string Transfer, bool Alpha)> _masks = new();
 
     private readonly List<PdfImage> _rasters = new();
     private readonly Dictionary<PdfImage, int> _rasterNumbers = new();
@@ -563,10 +561,10 @@ internal sealed partial class PdfDocumentWriter(PageSetup page, bool compress, C
     private float _flowBottom = float.NaN;
     private readonly Dictionary<LayerOp, (int, float, float, float, float, float, float)> _layerRasters = new(ReferenceEqualityComparer.Instance);
     private readonly Dictionary<FieldBlock, int> _fieldIds = new();
-    private readonly Dictionary<RadioGroup, (int, List<int>)> _radioGroups = new();
+    private readonly Dictionary<RadioGroup, (int Id, List<int> Kids)> _radioGroups = new();
     private readonly List<int> _topFields = new();
     private readonly int[] _daFontIds = new int[DaFonts.Length];
-    private Dictionary<LayerOp, (PdfImage, float, float, float, float)> _backdrops = new(ReferenceEqualityComparer.Instance);
+    private Dictionary<LayerOp, (PdfImage? Image, float Dx, float Dy, float W, float H)> _backdrops = new(ReferenceEqualityComparer.Instance);
     private float _svgFilterDensity = 2f;
     private SvgFilterBudget _filterBudget = new();
     private GradientTilingBudget _gradientBudget = new();

@@ -4,7 +4,6 @@ using System.Text;
 using PdfPecker.Fonts;
 using PdfPecker.Images;
 using PdfPecker.Layout;
-using PdfPecker.Metadata;
 using PdfPecker.Svg;
 
 namespace PdfPecker.Pdf;
@@ -174,8 +173,8 @@ internal sealed partial class PdfDocumentWriter
         }
         if (doc.MetadataId != 0)
         {
-            (int pdfaPart, string pdfaConformance, int uaPart) = PdfA.Identification(Conformance);
-            byte[] xmp = PdfA.Xmp(pdfaPart, pdfaConformance, props, doc.Now, EInvoice, PdfUAPart, uaPart);
+            (int pdfaPart, string pdfaConformance, int pdfaRevision) = PdfA.Identification(Conformance);
+            byte[] xmp = PdfA.Xmp(pdfaPart, pdfaConformance, props, doc.Now, EInvoice, PdfUAPart, pdfaRevision);
             WriteStream(doc.MetadataId, xmp, false, "/Type /Metadata /Subtype /XML");
         }
     }
@@ -312,7 +311,7 @@ internal sealed partial class PdfDocumentWriter
             // the filter region's; the band clipping test uses them.
             return (_rasters.Count, sx, sy, sw, sh, y0, y1);
         }
-        uint[]? premul = RenderPremultiplied(pdf, w, h);
+        float[]? premul = RenderPremultiplied(pdf, w, h);
         if (premul is null) return default;
         var filtered = FilterImage(f.Apply(premul, w, h, w / sw, h / sh, Cancellation), w, h);
         if (filtered is null) return default;
@@ -454,5 +453,14 @@ internal sealed partial class PdfDocumentWriter
                 break;
             case GroupOp g: foreach (DrawOp o in g.Ops) Bounds(o, ref x0, ref y0, ref x1, ref y1); break;
         }
+    }
+
+    /// <summary>Widens the box x0..x1, y0..y1 to take in the rectangle at x, y of size w by h; an empty or inverted
+    /// rectangle, such as a clip that misses its ops, adds nothing.</summary>
+    private static void Acc(float x, float y, float w, float h, ref float x0, ref float y0, ref float x1, ref float y1)
+    {
+        if (!(w >= 0) || !(h >= 0)) return;
+        x0 = Math.Min(x0, x); y0 = Math.Min(y0, y);
+        x1 = Math.Max(x1, x + w); y1 = Math.Max(y1, y + h);
     }
 }

@@ -527,13 +527,13 @@ internal sealed partial class PdfDocumentWriter
         {
             switch (shape.Kind)
             {
-                case SvgShape.ClipBegin:
+                case SvgShape.KindClip:
                     anchored.Push(SaveState());
                     b.Ascii("q\n");
                     WritePath(b, shape);
                     b.Ascii(shape.EvenOdd ? "W* n\n" : "W n\n");
                     break;
-                case SvgShape.MaskBegin: // The mask is set in page space, then the user space is restored.
+                case SvgShape.KindMask: // The mask is set in page space, then the user space is restored.
                 {
                     var mask = AddSvgMask(shape, toPage);
                     anchored.Push(SaveState());
@@ -546,19 +546,19 @@ internal sealed partial class PdfDocumentWriter
                     WriteMatrix(b, toPage).Ascii(" cm\n");
                     break;
                 }
-                case SvgShape.ClipEnd or SvgShape.MaskEnd:
+                case SvgShape.KindEndClip or SvgShape.KindEndMask:
                     b.Ascii("Q\n");
                     // An end marker without a matching begin still writes Q but has no state to
                     // restore.
                     if (anchored.Count > 0) RestoreState(anchored.Pop());
                     break;
-                case SvgShape.Filter:
+                case SvgShape.KindFilter:
                     WriteSvgFilter(b, shape, toPage);
                     break;
-                case SvgShape.Image:
+                case SvgShape.KindImage:
                     WriteSvgImage(b, shape, toPage);
                     break;
-                case SvgShape.Text:
+                case SvgShape.KindText:
                     if (TranslucentGradient(shape)) WriteSoftMaskedSvgShape(b, shape, toPage);
                     else
                     {

@@ -325,7 +325,7 @@ internal sealed partial class PdfDocumentWriter
             int j = i;
             while (j + 1 < used.Count && used[j + 1].Cid == used[j].Cid + 1) j++;
             _out.Int(used[i].Cid).Ascii(" [");
-            for (int k = i; k <= j; k++) _out.Int(program.Advance1000(used[k].Gid)).Sp();
+            for (int k = i; k <= j; k++) _out.Int(program.Advance1000(used[k].GlyphId)).Sp();
             _out.Ascii("] ");
             i = j + 1;
         }
@@ -354,7 +354,7 @@ internal sealed partial class PdfDocumentWriter
         WriteStreamObject(id + 3, file.Body, file.Deflated, program.IsCff
             ? "/Subtype /OpenType"
             : "/Length1 " + file.Length.ToString(CultureInfo.InvariantCulture));
-        WriteToUnicode(id + 4, used.Select(u => (u.Cid, u.Code, u.Text)).ToList(), false);
+        WriteToUnicode(id + 4, used.Select(u => (u.Cid, u.CodePoint, u.Text)).ToList(), false);
     }
 
     void WriteToUnicode(int id, List<(int Cid, int Code, string? Text)> used, bool oneByte)
@@ -531,7 +531,7 @@ internal sealed partial class PdfDocumentWriter
         public IReadOnlyDictionary<string, float> Anchors = null!;
         public TextFont? MarginFont;
         public PdfWatermark Watermark;
-        public (List<TextOp> Lines, float Width, float Height)? WatermarkText;
+        public (List<TextOp> Ops, float Cos, float Sin)? WatermarkText;
         public PdfImage? WatermarkImage;
         public SvgImage? WatermarkSvg;
         public int CatalogId, PagesId, ResourcesId, GlyphResourcesId, InfoId, OutlinesId, WatermarkId, WatermarkSvgId, MetadataId, OutputIntentId, IccId, EncryptId, StructRootId;

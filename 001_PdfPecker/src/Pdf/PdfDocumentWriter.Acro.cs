@@ -3,7 +3,6 @@ using System.IO.Compression;
 using PdfPecker.Css;
 using PdfPecker.Fonts;
 using PdfPecker.Images;
-using PdfPecker.Internal;
 using PdfPecker.Layout;
 using PdfPecker.Svg;
 
@@ -307,7 +306,7 @@ internal sealed partial class PdfDocumentWriter
         }
     }
 
-    private void WriteStream(int id, ReadOnlySpan<byte> data, bool compress, string extraDict)
+    private void WriteStream(int id, ReadOnlySpan<byte> data, bool compress, string? extraDict = null)
     {
         ReadOnlySpan<byte> body = data;
         bool filtered = false;
@@ -328,7 +327,7 @@ internal sealed partial class PdfDocumentWriter
         WriteStreamObject(id, body, filtered, extraDict);
     }
 
-    private void WriteStreamObject(int id, ReadOnlySpan<byte> body, bool filtered, string extraDict)
+    private void WriteStreamObject(int id, ReadOnlySpan<byte> body, bool filtered, string? extraDict)
     {
         // Encryption runs after compression, because the filter is applied to the plaintext when
         // the file is read.

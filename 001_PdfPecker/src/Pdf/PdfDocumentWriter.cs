@@ -191,7 +191,7 @@ internal sealed partial class PdfDocumentWriter
 
             var toUni = new List<(int Code, int Unicode, string Text)>(last - first + 1);
             // Codes are page-relative, matching the Differences array above.
-            for (int k = first; k <= last; k++) toUni.Add((k - first, used[k].Unicode, used[k].Text));
+            for (int k = first; k <= last; k++) toUni.Add((k - first, used[k].CodePoint, used[k].Text));
             WriteToUnicode(fontId + 2, toUni, true);
         }
     }

@@ -28,8 +28,8 @@ internal sealed class PdfEncryptor : IPdfObjectEncryption, IDisposable
         var salts = RandomNumberGenerator.GetBytes(32); // validation salt + key salt, per entry
         byte[]? uHash = null, ueKey = null, oHash = null, oeKey = null;
         System.Threading.Tasks.Parallel.Invoke(
-            () => uHash = Decryptor.Hash(6, user, salts.AsSpan(0, 8)),
-            () => ueKey = Decryptor.Hash(6, user, salts.AsSpan(8, 8)));
+            () => uHash = Decryptor.Hash(6, user, salts.AsSpan(0, 8), []),
+            () => ueKey = Decryptor.Hash(6, user, salts.AsSpan(8, 8), []));
         U = new byte[48];
         uHash!.CopyTo(U, 0);
         // U holds the 32-byte hash followed by both 8-byte salts, 48 bytes in all.

@@ -60,7 +60,7 @@ internal sealed partial class PdfFormEditor
         // New objects are numbered from past both the trailer's /Size and the highest object
         // number actually found, so an added object never takes a number the file already uses,
         // even when /Size is too small.
-        _next = Math.Max(file.GetInt(file.Trailer, "Size"), file.MaxObjectNumber + 1);
+        _next = Math.Max(file.GetInt(file.Trailer, "Size", 0), file.MaxObjectNumber + 1);
         CollectPages();
         CollectFields();
     }
@@ -1332,6 +1332,25 @@ internal sealed partial class PdfFormEditor
         private readonly Dictionary<int, byte> _codes = new();
         private SimpleFont(PdfFont metrics) => _metrics = metrics;
 
+        /// <summary>The /DA font of a field as its resource names it, when its codes are single bytes: each
+        /// character it can show mapped to the lowest code that shows it. Null for a composite font.</summary>
+        public static SimpleFont? Create(PdfFormEditor editor, string resourceName, PdfObject fontRef, PdfDict dict)
+        {
+            var metrics = PdfFont.Load(editor._file, dict);
+            if (metrics.Kind == FontKind.Cid) return null;
+            var font = new SimpleFont(metrics) { ResourceName = resourceName, Ref = fontRef };
+            for (var code = 255; code >= 0; code--)
+                if (metrics.Unicode(code) is { Length: 1 } text)
+                    font._codes[text[0]] = (byte)code;
+            // The descriptor's Ascent and Descent are in thousandths of the text size.
+            if (editor._file.GetDict(dict, "FontDescriptor") is { } descriptor)
+            {
+                font.Ascent = editor._file.GetNumber(descriptor, "Ascent", font.Ascent * 1000) / 1000;
+                font.Descent = -Math.Abs(editor._file.GetNumber(descriptor, "Descent", font.Descent * 1000)) / 1000;
+            }
+            return font;
+        }
+
         public bool CanEncode(string s)
         {
             foreach (var ch in s)
@@ -1417,7 +1436,7 @@ internal sealed partial class PdfFormEditor
             var cmap = new StringBuilder("/CIDInit /ProcSet findresource begin\n12 dict begin\n")
                 .Append("begincmap\n/CIDSystemInfo << /Registry (Adobe) /Ordering (UCS) /Supplement 0 >> def\n")
                 .Append("/CMapName /Adobe-Identity-UCS def\n/CMapType 2 def\n1 begincodespacerange\n<0000> <FFFF>\nendcodespacerange\n");
-            var map = used.Where(u => u.Unicode > 0).ToList();
+            var map = used.Where(u => u.CodePoint > 0).ToList();
             // bfchar blocks hold at most 100 entries each. Glyphs with Unicode 0 get no mapping.
             for (var i = 0; i < map.Count; i += 100)
             {
@@ -1426,7 +1445,7 @@ internal sealed partial class PdfFormEditor
                 for (var j = i; j < i + n; j++)
                 {
                     cmap.Append('<').Append(map[j].Cid.ToString("X4", CultureInfo.InvariantCulture)).Append("> <");
-                    foreach (var ch in char.ConvertFromUtf32(map[j].Unicode))
+                    foreach (var ch in char.ConvertFromUtf32(map[j].CodePoint))
                         cmap.Append(((int)ch).ToString("X4", CultureInfo.InvariantCulture));
                     cmap.Append(">\n");
                 }

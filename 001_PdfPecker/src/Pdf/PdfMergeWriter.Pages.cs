@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using System.Text;
 using PdfPecker.Rendering.Graphics;
 using PdfPecker.Rendering.Parsing;

@@ -93,7 +93,7 @@ internal sealed partial class PdfMergeWriter : PdfObjectWriter
     /// <summary>
     /// Wraps parse errors with the input's label so the caller can tell which document failed.
     /// </summary>
-    public static PdfFile Open(byte[] data, string? password, string? label)
+    public static PdfFile Open(byte[] data, string? password, string? label = null)
     {
         try
         {

@@ -1,12 +1,6 @@
 using System.Buffers.Binary;
 using System.Globalization;
 using PdfPecker.Rendering.Parsing;
-using PdfPecker.Document;
-using PdfPecker.Tables;
-using RenderingPdfImages = PdfPecker.Rendering.Parsing.PdfImages;
-using PdfPecker.Structure;
-using PdfPecker.Tables.Model;
-using StructuralTable = PdfPecker.Tables.Model.Table;
 
 namespace PdfPecker.Pdf;
 
@@ -125,7 +119,7 @@ internal static class ReproducibleDate
     public const string EnvironmentVariable = "SOURCE_DATE_EPOCH";
 
     /// <summary>Explicit date wins, then SOURCE_DATE_EPOCH, otherwise null (use the wall clock).</summary>
-    public static DateTime? Resolve(DateTimeOffset? explicitDate)
+    public static DateTime? Resolve(DateTimeOffset? explicitDate = null)
     {
         if (explicitDate.HasValue)
             return TruncateToSeconds(explicitDate.Value.UtcDateTime);

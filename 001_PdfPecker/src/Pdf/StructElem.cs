@@ -1,10 +1,4 @@
 using PdfPecker.Rendering.Parsing;
-using PdfPecker.Document;
-using PdfPecker.Tables;
-using RenderingPdfImages = PdfPecker.Rendering.Parsing.PdfImages;
-using PdfPecker.Structure;
-using PdfPecker.Tables.Model;
-using StructuralTable = PdfPecker.Tables.Model.Table;
 
 namespace PdfPecker.Pdf;
 
@@ -22,7 +16,7 @@ internal sealed class StructElem
     public int Id;
     public bool HasContent;
 
-    public StructElem(string type, StructElem parent)
+    public StructElem(string type, StructElem parent = null)
     {
         Type = type;
         Parent = parent;

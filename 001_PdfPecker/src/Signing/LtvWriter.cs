@@ -420,7 +420,7 @@ internal static class LtvWriter
         // use, so no existing object is overwritten when /Size is too small.
         var next = Math.Max(file.GetInt(trailer, "Size"), file.MaxObjectNumber + 1);
         var crypt = file.Decryptor; // newly added streams are encrypted like everything else
-        var update = new PdfUpdateWriter(file, pdf);
+        var update = new PdfUpdateWriter(file, pdf, new[] { certs, ocsps, crls }.Sum(p => p.Items.Sum(i => i.Length)) + 4096);
 
         int Write(byte[] data)
         {
@@ -432,7 +432,7 @@ internal static class LtvWriter
                 // happen after the number is allocated.
                 content = crypt.EncryptStream(content, num, 0);
             }
-            update.Begin(num).Ascii(
+            update.Begin(num, 0).Ascii(
                 $"<< /Length {content.Length} /Filter /FlateDecode >>\nstream\n")
                 .Bytes(content)
                 .Ascii("\nendstream\nendobj\n");
@@ -637,7 +637,7 @@ internal static class LtvWriter
             newCatalog.Entries["AcroForm"] = acroForm;
             update.WriteObject(rootRef.Num, rootRef.Gen, newCatalog);
         }
-        var (pageRef, pageDict) = page.Value;
+        var (pageRef, pageDict) = page;
         var annots = pageDict["Annots"];
         var annotsList = new List<PdfObject>();
         if (file.Resolve(annots) is PdfArray existingAnnots)
@@ -672,9 +672,9 @@ internal static class LtvWriter
         annot.Entries["AP"] = ap;
         update.WriteObject(annotNum, 0, annot);
 
-        update.Begin(appNum).Ascii("<< /Type /XObject /Subtype /Form /BBox [0 0 0 0] /Resources << >> /Length 0 >>\nstream\n\nendstream\nendobj\n");
+        update.Begin(appNum, 0).Ascii("<< /Type /XObject /Subtype /Form /BBox [0 0 0 0] /Resources << >> /Length 0 >>\nstream\n\nendstream\nendobj\n");
 
-        update.Begin(sigNum).Ascii("<< /Type /DocTimeStamp /Filter /Adobe.PPKLite /SubFilter /ETSI.RFC3161 /ByteRange [");
+        update.Begin(sigNum, 0).Ascii("<< /Type /DocTimeStamp /Filter /Adobe.PPKLite /SubFilter /ETSI.RFC3161 /ByteRange [");
         var byteRangeAt = output.Length;
         output.Ascii(new string(' ', ByteRangeWidth)).Ascii("] /Contents ");
         var contentsStart = output.Length;

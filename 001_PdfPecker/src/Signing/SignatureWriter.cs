@@ -158,10 +158,10 @@ internal static class SignatureWriter
             var existingFields = file.GetArray(acroForm, "Fields");
             if (existingFields is not null) fields.AddRange(existingFields.Items);
             fields.Add(widgetRef);
-            acroForm["Fields"] = new PdfArray(fields);
+            acroForm.Entries["Fields"] = new PdfArray(fields);
         }
         // 3 sets both SignaturesExist and AppendOnly.
-        acroForm["SigFlags"] = PdfNumber.Int(3);       // signatures exist, and they are *append*-only.
+        acroForm.Entries["SigFlags"] = PdfNumber.Int(3);      // signatures exist, and they are *append*-only.
 
         string fieldName = o.FieldName ?? "";
         if (fieldName.Length == 0)
@@ -173,7 +173,7 @@ internal static class SignatureWriter
         // ----- the update itself ----------------------------------------------------------------------------
         var updates = new PdfUpdateWriter(file, pdf, reserve * 2 + 8192);
         var output = updates.Output;
-        bool certifying = o.Certification != PdfCertificationPermissions.None;
+        bool certifying = o.Certification != PdfCertificationLevel.None;
 
         // An indirect form is rewritten in place; otherwise the form goes into a new copy of the catalog, which
         // also takes /Perms when certifying.

@@ -153,7 +153,7 @@ internal static class TimestampClient
         var contentInfo = new AsnReader(token, AsnEncodingRules.BER).ReadSequence();
         // The reads below follow the SignedData and TSTInfo field order and skip fields without
         // checking them; only the imprint and nonce are compared.
-        if (contentInfo.ReadObjectIdentifier() != Oids.SignedData)
+        if (contentInfo.ReadObjectIdentifier() != Cms.IdSignedData)
         {
             throw new PdfSignatureException("The timestamp token is not CMS signed data.");
         }

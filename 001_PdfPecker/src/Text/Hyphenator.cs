@@ -197,6 +197,84 @@ internal sealed partial class Hyphenator
 
     static bool IsApostrophe(char c) => c is '\'' or '\u2019';
 
+    /// <summary>
+    /// The break offsets in <paramref name="word"/> (a piece ends before each), increasing, into
+    /// <paramref name="breaks"/>; returns their count. Punctuation around the word is left
+    /// alone; a word with anything but letters inside gets no breaks. Limits of 0 mean the
+    /// defaults (<see cref="MinWordLength"/> and the patterns' margins); given limits never go
+    /// below the margins.
+    /// </summary>
+    public int Hyphenate(ReadOnlySpan<char> word, List<int> breaks, bool skipCapitalized,
+        int minWord, int minBefore, int minAfter)
+    {
+        breaks.Clear();
+        var start = 0;
+        var end = word.Length;
+        while (start < end && !char.IsLetter(word[start])) start++;
+        while (end > start && !char.IsLetter(word[end - 1])
+            && char.GetUnicodeCategory(word[end - 1]) is not (UnicodeCategory.NonSpacingMark
+                or UnicodeCategory.SpacingCombiningMark)) end--;
+        if (start > 0 || end < word.Length)
+        {
+            var count = Hyphenate(word[start..end], breaks, skipCapitalized, minWord, minBefore, minAfter);
+            for (var i = 0; i < count; i++) breaks[i] += start;
+            return count;
+        }
+
+        if (word.Length < (minWord > 0 ? minWord : MinWordLength)) return 0;
+        // English leaves capitalized words (names) whole.
+        if (skipCapitalized && char.IsUpper(word[0])) return 0;
+        var before = Math.Max(_left, minBefore);
+        var after = Math.Max(_right, minAfter);
+
+        var letters = new StringBuilder(word.Length);
+        foreach (var c in word)
+        {
+            var category = char.GetUnicodeCategory(c);
+            if (category == UnicodeCategory.NonSpacingMark)
+                return HyphenateComposed(word, breaks, skipCapitalized, minWord, minBefore, minAfter);
+            if (IsApostrophe(c))
+            {
+                // Patterns that know apostrophes read them as the ASCII one; others cannot
+                // break a word that holds one.
+                if (!_apostrophes) return 0;
+                letters.Append('\'');
+            }
+            else if (char.IsLetter(c) || category == UnicodeCategory.SpacingCombiningMark) letters.Append(char.ToLowerInvariant(c));
+            else return 0;
+        }
+        var lower = letters.ToString();
+        var n = lower.Length;
+
+        if (_exceptions.TryGetValue(lower, out var given))
+        {
+            // given[k] is the break before letter k.
+            for (var k = before; k <= n - after; k++)
+                if (given[k] != 0) breaks.Add(k);
+            return breaks.Count;
+        }
+
+        // Gap g of ".word." lies before its character g; the break before letter k is gap k + 1.
+        var text = "." + lower + ".";
+        var gaps = new byte[text.Length + 1];
+        for (var i = 0; i < text.Length; i++)
+        {
+            var node = 0;
+            for (var j = i; j < text.Length; j++)
+            {
+                if (!_children.TryGetValue(((long)node << 16) | text[j], out node)) break;
+                var at = _valueStart[node];
+                if (at < 0) continue;
+                // A pattern of j - i + 1 letters carries one value more than its letters.
+                for (var v = 0; v <= j - i + 1; v++)
+                    if (_values[at + v] > gaps[i + v]) gaps[i + v] = _values[at + v];
+            }
+        }
+        for (var k = before; k <= n - after; k++)
+            if ((gaps[k + 1] & 1) != 0) breaks.Add(k);
+        return breaks.Count;
+    }
+
     /// <summary>Words with decomposed accents: each letter is composed with its marks, and
     /// the breaks found are mapped back into the original word. Gives up with no breaks
     /// when a letter does not compose to a single character.</summary>

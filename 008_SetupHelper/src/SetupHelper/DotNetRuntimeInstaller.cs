@@ -14,6 +14,7 @@ namespace SetupHelper;
 public static class DotNetRuntimeInstaller
 {
     private const string DotNetX86Path = @"C:\Program Files (x86)\dotnet\dotnet.exe";
+    // The environment variable SETUPHELPER_RELEASE_METADATA_URL, where set, is read in its place.
     private const string ReleaseMetadataUrl = "https://dotnetcli.blob.core.windows.net/dotnet/release-metadata/10.0/releases.json";
 
     /// <summary>
@@ -257,7 +258,7 @@ public static class DotNetRuntimeInstaller
 
         using var response =
             await httpClient.GetFromJsonAsync<JsonDocument>(
-                ReleaseMetadataUrl)
+                Environment.GetEnvironmentVariable("SETUPHELPER_RELEASE_METADATA_URL") ?? ReleaseMetadataUrl)
             ?? throw new InvalidOperationException(
                 "Die .NET 10 Release-Metadaten konnten nicht geladen werden.");
 
@@ -308,7 +309,7 @@ public static class DotNetRuntimeInstaller
         // runtime being installed.
         using var root =
             await httpClient.GetFromJsonAsync<JsonDocument>(
-                ReleaseMetadataUrl)
+                Environment.GetEnvironmentVariable("SETUPHELPER_RELEASE_METADATA_URL") ?? ReleaseMetadataUrl)
             ?? throw new InvalidOperationException(
                 "Die .NET 10 Release-Metadaten konnten nicht geladen werden.");
 

@@ -42,7 +42,7 @@ internal abstract class ColorSpace
     protected static int ToByte(double v) => v <= 0 ? 0 : v >= 1 ? 255 : (int)(v * 255 + 0.5);
 
     /// <summary>Parses a colour-space object (name or array). Returns null when unusable.</summary>
-    public static ColorSpace? Parse(PdfFile file, PdfObject? obj, PdfDict? resources, int depth = 0)
+    public static ColorSpace? Parse(PdfFile file, PdfObject? obj, PdfDict? resources = null, int depth = 0)
     {
         // Stops cycles through named resources, such as a ColorSpace entry naming itself, and deep
         // alternate chains.

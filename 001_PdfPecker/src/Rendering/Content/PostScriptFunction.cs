@@ -71,6 +71,19 @@ internal sealed class PostScriptFunction : PdfFunction
         }
     }
 
+    /// <summary>The operator a keyword names, spelt in lower case as PostScript spells it. Push and
+    /// the jumps are the compiler's own and have no keyword; any other word makes the program
+    /// unusable.</summary>
+    private static Op ParseOperator(PdfLexer lexer)
+    {
+        if (lexer.TokLen > MaxOperatorLength) throw new FormatException();
+        var name = lexer.KeywordString();
+        if (name is "push" or "jump" or "jumpiffalse" || name.Length == 0 || name != name.ToLowerInvariant()
+            || !char.IsAsciiLetterLower(name[0]) || !Enum.TryParse<Op>(name, ignoreCase: true, out var op))
+            throw new FormatException();
+        return op;
+    }
+
     private static void CompileConditional(PdfLexer lexer, List<Instruction> code, int depth)
     {
         var falseJump = code.Count;

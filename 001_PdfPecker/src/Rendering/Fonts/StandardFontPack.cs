@@ -160,4 +160,85 @@ internal sealed class PackFace : IGlyphSource
         return f;
     }
 
+    /// <summary>
+    /// The glyph's outline in font units, decoded on first use and then kept. Points are zigzag
+    /// deltas from the previous point, running on across contours; a set flag bit (lowest bit
+    /// first) marks an on-curve point, and two off-curve points in a row imply the on-curve
+    /// point halfway between them.
+    /// </summary>
+    public PathData? GetGlyph(int gid)
+    {
+        if (gid < 0 || gid >= _offsets.Length) return null;
+        var cached = _cache[gid];
+        if (cached != null) return cached;
+        var r = new StandardFontPack.Reader(_data) { Pos = _offsets[gid] };
+        var path = new PathData();
+        int n = r.VarInt();
+        int x = 0, y = 0;
+        for (int c = 0; c < n; c++)
+        {
+            int m = r.VarInt();
+            int flags = r.Pos;
+            r.Pos += (m + 7) / 8;
+            var xs = new double[m];
+            var ys = new double[m];
+            var on = new bool[m];
+            for (int k = 0; k < m; k++)
+            {
+                x += r.ZigZag();
+                y += r.ZigZag();
+                xs[k] = x;
+                ys[k] = y;
+                on[k] = ((_data[flags + (k >> 3)] >> (k & 7)) & 1) != 0;
+            }
+            AddContour(path, xs, ys, on);
+        }
+        return _cache[gid] = path;
+    }
+
+    /// <summary>One closed quadratic contour, written as cubics.</summary>
+    internal static void AddContour(PathData path, double[] xs, double[] ys, bool[] on)
+    {
+        int m = xs.Length;
+        if (m == 0) return;
+        // The contour starts on its first on-curve point; one with none starts halfway between
+        // its last and first points.
+        int start = Array.IndexOf(on, true);
+        double sx = start >= 0 ? xs[start] : (xs[m - 1] + xs[0]) / 2;
+        double sy = start >= 0 ? ys[start] : (ys[m - 1] + ys[0]) / 2;
+        double px = sx, py = sy, cx = 0, cy = 0;
+        bool pending = false;
+        path.Move(sx, sy);
+
+        void Quad(double qx, double qy, double ex, double ey)
+        {
+            path.Cubic(px + 2.0 / 3 * (qx - px), py + 2.0 / 3 * (qy - py),
+                ex + 2.0 / 3 * (qx - ex), ey + 2.0 / 3 * (qy - ey), ex, ey);
+            px = ex;
+            py = ey;
+        }
+
+        void Point(double x, double y, bool onCurve)
+        {
+            if (onCurve)
+            {
+                if (pending) Quad(cx, cy, x, y);
+                else { path.Line(x, y); px = x; py = y; }
+                pending = false;
+                return;
+            }
+            if (pending) Quad(cx, cy, (cx + x) / 2, (cy + y) / 2);
+            cx = x;
+            cy = y;
+            pending = true;
+        }
+
+        for (int k = 1; k < m + (start >= 0 ? 0 : 1); k++)
+        {
+            int i = start >= 0 ? (start + k) % m : k - 1;
+            Point(xs[i], ys[i], on[i]);
+        }
+        Point(sx, sy, true);
+        path.ClosePath();
+    }
 }

@@ -134,6 +134,19 @@ internal sealed partial class Type1Font : IGlyphSource
         return _widths[gid];
     }
 
+    /// <summary>
+    /// The glyph's outline in glyph space, run once and kept; running it also fills in the
+    /// glyph's width.
+    /// </summary>
+    public PathData? GetGlyph(int gid)
+    {
+        if (gid < 0 || gid >= _cache.Length) return null;
+        if (_cache[gid] is { } cached) return cached;
+        var glyph = Build(gid, true);
+        _widths[gid] = glyph.Width;
+        return _cache[gid] = glyph.Finish();
+    }
+
     private PathData? SeacComponent(int gid)
         => gid >= 0 && gid < _cache.Length ? Build(gid, false).Finish() : null;
 

@@ -15,7 +15,7 @@ namespace PdfPecker.Rendering.Graphics
 
     public uint[] Pixels { get; }
 
-    public Canvas(int width, int height, uint background)
+    public Canvas(int width, int height, uint background = 0)
     {
       Width = width;
       Height = height;

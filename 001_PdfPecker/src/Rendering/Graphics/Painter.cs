@@ -190,7 +190,7 @@ internal sealed class Painter : ICoverageSink
             shaded = _colors.AsSpan(0, width);
             // The shader fills one colour per pixel of the row into _colors; those colours are
             // used in place of Color.
-            Shader.Shade(y, x0, shaded);
+            Shader.Shade(y, x0, _colors.AsSpan(0, width));
         }
 
         // Any non-Normal blend takes the general float path, which applies every mask itself, so

@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Text;
-using PdfPecker.Extraction;
 using PdfPecker.Text;
 
 namespace PdfPecker.Rendering.Html;
@@ -549,7 +548,7 @@ internal static class FlowHtmlWriter
                 if (run is not null && words[i].Word.ColorRuns is not null)
                     WriteColored(sb, words[i].Word, run!.Value, styles!);
                 else
-                    HtmlPageWriter.AppendEscaped(sb, words[i].Word.Text, withinAttribute: false);
+                    HtmlPageWriter.AppendEscaped(sb, words[i].Word.Text, attribute: false);
             }
             if (words[w].Word.Italic) sb.Append("</i>");
             if (bolded) sb.Append("</b>");

@@ -1,7 +1,7 @@
 namespace PdfPecker.Rendering.Html;
 
 /// <summary>Table boundaries: for each, its position and the range in which a rule may lie.</summary>
-internal sealed record TableGrid((double,double,double)[] X,(double,double,double)[] Y);
+internal sealed record TableGrid((double Left,double From,double To)[] X,(double Left,double From,double To)[] Y);
 
 /// <summary>Font properties that distinguish runs.</summary>
 internal readonly record struct TextStyle(string Family,double Size,uint Color)

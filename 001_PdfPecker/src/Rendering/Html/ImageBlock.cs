@@ -8,7 +8,7 @@ internal sealed class ImageBlock : FlowBlock
     /// blocks.
     /// </summary>
     public double X0,X1,Y0,Y1;
-    public (double,double,double,double) Drawn;
+    public (double Left,double Top,double Right,double Bottom) Drawn;
     public required string MediaType;public required byte[] Data;
     /// <summary>Placed inside a group part or a table cell rather than among the page's blocks.</summary>
     public bool Nested;

@@ -1,5 +1,4 @@
 using System.Globalization;
-using PdfPecker.Content;
 
 namespace PdfPecker.Rendering.Html;
 

@@ -1,4 +1,3 @@
-using PdfPecker.Extraction;
 
 namespace PdfPecker.Rendering.Html;
 

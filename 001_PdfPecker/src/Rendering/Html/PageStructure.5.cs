@@ -1,4 +1,3 @@
-using PdfPecker.Core;
 
 namespace PdfPecker.Rendering.Html;
 

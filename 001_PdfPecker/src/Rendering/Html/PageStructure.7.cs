@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using PdfPecker.Logging;
-using PdfPecker.Storage;
 
 namespace PdfPecker.Rendering.Html;
 

@@ -11,7 +11,7 @@ internal static partial class PageStructure
     private const int MaxLines = 1500, MaxWords = 20000;
     private const double HeadingRatio = 1.2, SameLine = 1, Join = 2, Reach = 2, Close = 4, Gutter = 15;
     private const long MaxCrossings = 4000000;
-    private const double TaggedCoverage = 0.9, CopyCell = 2;
+    private const double CopyCell = 2;
     private const int MaxTaggedCells = 100000, MaxPlacedColumns = 100;
 
     private static List<List<FlowWord>> Chunks(List<FlowWord> row)

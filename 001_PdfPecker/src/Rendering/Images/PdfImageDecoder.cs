@@ -59,7 +59,7 @@ internal static class PdfImageDecoder
         }
         else if (dict is PdfStream stream)
         {
-            samples.Data = file.DecodeStream(stream, decodeImages: true, out lastFilter, out lastParms);
+            samples.Data = file.DecodeStream(stream, stopAtImageFilter: true, out lastFilter, out lastParms);
         }
         else
         {

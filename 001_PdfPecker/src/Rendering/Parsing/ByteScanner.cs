@@ -42,6 +42,15 @@ internal ref struct ByteScanner(ReadOnlySpan<byte> data, int position)
         this.Position += count;
     }
 
+    /// <summary>Moves past every byte the predicate matches and returns how many there were.</summary>
+    [MethodImpl(MethodImplOptions.AggressiveInlining)]
+    public int SkipWhile<T>() where T : IBytePredicate
+    {
+        int start = this.Position;
+        while (!this.AtEnd && T.Matches(this.Current)) this.Position++;
+        return this.Position - start;
+    }
+
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public bool TryConsume(byte expected)
     {

@@ -55,14 +55,14 @@ internal sealed partial class PdfFile
     public PdfStream GetStream(PdfDict d, string key) => d != null ? Resolve(d[key]) as PdfStream : null;
     public string GetName(PdfDict d, string key) => d != null ? (Resolve(d[key]) as PdfName)?.Value : null;
 
-    public int GetInt(PdfDict d, string key, int fallback)
+    public int GetInt(PdfDict d, string key, int fallback = 0)
     {
         if (d == null)
             return fallback;
         return Resolve(d[key]) is PdfNumber n ? n.IntValue : fallback;
     }
 
-    public double GetNumber(PdfDict d, string key, double fallback)
+    public double GetNumber(PdfDict d, string key, double fallback = 0)
     {
         if (d == null)
             return fallback;
@@ -555,6 +555,14 @@ internal sealed partial class PdfFile
         public int Position { get; private set; }
         public readonly bool AtStart => Position < 0;
         public readonly byte Current => data[Position];
+
+        /// <summary>Moves back over every byte the predicate matches and returns how many there were.</summary>
+        public int SkipWhile<T>() where T : IBytePredicate
+        {
+            int start = Position;
+            while (!AtStart && T.Matches(Current)) Position--;
+            return start - Position;
+        }
     }
 
     /// <summary>

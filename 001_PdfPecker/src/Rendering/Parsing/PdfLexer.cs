@@ -647,7 +647,7 @@ internal sealed class PdfLexer
         return ObjectFromToken(kind, depth);
     }
 
-    public PdfObject? ObjectFromToken(TokenKind kind, int depth)
+    public PdfObject? ObjectFromToken(TokenKind kind, int depth = 0)
     {
         if (depth > MaxNestingDepth)
             throw new PdfFormatException("Objects nested too deeply.");

@@ -1,0 +1,423 @@
+using PdfPecker.Css;
+using PdfPecker.Fonts;
+using PdfPecker.Html;
+
+namespace PdfPecker.Layout;
+
+internal sealed partial class LayoutEngine
+{
+    /// <summary>Box and inline layouts run so far, the measure of layout work.</summary>
+    public long BoxLayouts => _boxLayouts;
+
+    /// <summary>Whether the relayout budget still allows a box to be laid out again.</summary>
+    private bool MayLayOutAgain => _boxLayouts < _relayoutBudget;
+
+    /// <summary>Drops the ops from <paramref name="start"/> on. Discarded content takes its floats
+    /// and footnote calls with it; <paramref name="wrapped"/> content moves into a group, so its
+    /// floats are folded by the caller and its footnote calls stay.</summary>
+    private void Truncate(int start, bool wrapped = false)
+    {
+        if (start < _ops.Count) _ops.RemoveRange(start, _ops.Count - start);
+        if (!wrapped) _floats.Truncate(start);
+        TruncateFootnotes(start, wrapped);
+    }
+
+    /// <summary>The flow start of the page (or column) after the one holding <paramref name="y"/>.</summary>
+    private float NextPage(float y)
+    {
+        if (!_paginate) return y;
+        return FlowStart(PageOf(y) + 1);
+    }
+
+    /// <summary>Whether content from <paramref name="top"/> to <paramref name="bottom"/> runs past the
+    /// flow end of the page it starts on.</summary>
+    private bool CrossesPage(float top, float bottom)
+        => _paginate && bottom > FlowEnd(PageOf(top)) + 0.01f;
+
+    /// <summary>Notes which page kind (first, odd, even) the box at <paramref name="y"/> is laid on,
+    /// so heights that differ per page kind resolve against the right one.</summary>
+    private void NoteCbKind(float y)
+    {
+        _cbKind = _paginate ? PageBox.Kind(PageOf(y)) : 0;
+    }
+
+    /// <summary>The containing block height percentages of <paramref name="e"/> resolve against, on
+    /// page kind <paramref name="kind"/> (the current one when not given); null when indefinite.</summary>
+    private float? HeightBasis(Element e, int? kind = null)
+        => _cbHeight is { } cb ? cb.On(kind ?? _cbKind) : null;
+
+    /// <summary>Width of <paramref name="length"/> code units of <paramref name="s"/> from
+    /// <paramref name="start"/>, with letter spacing after each.</summary>
+    private static float TextWidth(TextFont font, string s, int start, int length, float size, float letterSpacing)
+        => length <= 0 ? 0f : font.MeasureUnits(s, start, length) * size / 1000f + letterSpacing * length;
+
+    /// <summary>Advance of one character with its letter spacing.</summary>
+    private static float CharAdvance(TextFont font, char c, float size, float letterSpacing)
+        => font.CharWidth(c, size) + letterSpacing;
+
+    /// <summary>Spaces a tab at <paramref name="column"/> widens to: up to the next tab stop.</summary>
+    private static int TabWidth(int column, int tabSize)
+    {
+        if (tabSize <= 0) return 0;
+        return tabSize - column % tabSize;
+    }
+
+    /// <summary>White space as the inline collector splits words at it.</summary>
+    private static bool IsSpace(char c) => c is ' ' or '\t' or '\f';
+
+    /// <summary>Whether white space of this style collapses.</summary>
+    private static bool IsCollapsible(ComputedStyle s) => WhiteSpaceRules.For(s.WhiteSpace).Collapse;
+
+    /// <summary>Whether lines of this style may wrap.</summary>
+    private static bool IsBreakable(ComputedStyle s) => WhiteSpaceRules.For(s.WhiteSpace).Breakable;
+
+    /// <summary>Whether the element flows inside lines rather than as a block.</summary>
+    private static bool IsInlineLevel(Element e) => !e.Style.IsBlockLevel;
+
+    private static bool HasSizeContainment(ComputedStyle s) => s.ContainerType != ContainerType.Normal;
+
+    /// <summary>Whether a child's height is a percentage of this element's height.</summary>
+    private static bool HasPercentHeightChild(Element e)
+    {
+        foreach (var child in e.Children)
+            if (child is Element { Style: { } cs, Detached: false } && cs.Display != Display.None
+                && (cs.Height.IsPercent || cs.MinHeight.IsPercent || cs.MaxHeight.IsPercent))
+                return true;
+        return false;
+    }
+
+    /// <summary>Elements in the tree under <paramref name="root"/>, itself included.</summary>
+    private static int CountElements(Element root)
+    {
+        var count = 1;
+        foreach (var child in root.Children)
+            if (child is Element c) count += CountElements(c);
+        return count;
+    }
+
+    /// <summary>Whether the box's top margin collapses with its first child's: a plain block with no
+    /// top border or padding that starts no formatting context of its own.</summary>
+    private static bool CollapsesTop(Element e)
+    {
+        var s = e.Style;
+        return s.Display is Display.Block or Display.ListItem && s.BorderTop == 0 && s.PaddingTop.Value == 0
+            && !s.FormattingRoot && !s.IsFlex && !s.IsGrid && !s.IsMultiColumn && !s.Floated && !s.OutOfFlow
+            && !e.IsReplaced && e.Control == null && e.Name is not ("hr" or "fieldset");
+    }
+
+    /// <summary>Whether the box's bottom margin collapses with its last child's: as at the top, and
+    /// with an auto height.</summary>
+    private static bool CollapsesBottom(Element e)
+    {
+        var s = e.Style;
+        return s.Display is Display.Block or Display.ListItem && s.BorderBottom == 0 && s.PaddingBottom.Value == 0
+            && s.Height.IsAuto && (s.MinHeight.IsAuto || s.MinHeight.Value == 0)
+            && !s.FormattingRoot && !s.IsFlex && !s.IsGrid && !s.IsMultiColumn && !s.Floated && !s.OutOfFlow
+            && !e.IsReplaced && e.Control == null && e.Name is not ("hr" or "fieldset");
+    }
+
+    /// <summary>The first in-flow child when it is a block with nothing drawn before it; null when
+    /// the content starts with text or an inline box.</summary>
+    private static Element? FirstBlockChild(Element e)
+    {
+        foreach (var child in e.Children)
+        {
+            if (child is TextNode t)
+            {
+                if (string.IsNullOrWhiteSpace(t.Text)) continue;
+                return null;
+            }
+            var c = (Element)child;
+            if (c.Style == null || c.Style.Display == Display.None || c.Detached) continue;
+            if (c.Style.Floated || c.Style.OutOfFlow) continue;
+            return IsInlineLevel(c) ? null : c;
+        }
+        return null;
+    }
+
+    /// <summary>The margins of the first-child chain that collapse through the top of
+    /// <paramref name="e"/>, laid at width <paramref name="w"/>.</summary>
+    private Collapsed LeadingMargin(Element e, float w)
+    {
+        if (!CollapsesTop(e) || FirstBlockChild(e) is not { } c) return default;
+        var s = c.Style;
+        return LeadingMargin(c, w).With(s.MarginTop.IsAuto ? 0 : s.MarginTop.Resolve(w, 0));
+    }
+
+    /// <summary>Whether nothing in <paramref name="ops"/> draws: only empty groups.</summary>
+    private static bool NothingDrawn(List<DrawOp> ops)
+    {
+        foreach (var op in ops)
+            if (op is not GroupOp g || !NothingDrawn(g.Ops))
+                return false;
+        return true;
+    }
+
+    /// <summary>The top of the first drawn content in <paramref name="op"/>, null when it draws nothing
+    /// placed.</summary>
+    private static float? FirstContentY(DrawOp op)
+    {
+        switch (op)
+        {
+            case GroupOp g:
+                foreach (var o in g.Ops)
+                    if (FirstContentY(o) is { } y) return y;
+                return null;
+            case TextOp t: return t.LineTop;
+            case ImageOp image: return image.Y;
+            case SvgOp svg: return svg.Y;
+            case RectOp rect: return rect.Y;
+            case BorderRectOp border: return border.Y;
+            case RoundRectOp round: return round.Y;
+            case PathOp path: return path.Y0;
+            case BackgroundOp background: return background.ClipY;
+            case LineOp line: return Math.Min(line.Y1, line.Y2);
+            case CircleOp circle: return circle.Cy - circle.R;
+            default: return null;
+        }
+    }
+
+    /// <summary>The page of the first content drawn from <paramref name="start"/> on; the page of
+    /// <paramref name="y"/> when nothing is drawn.</summary>
+    private int FirstContentPage(int start, float y)
+    {
+        for (var i = start; i < _ops.Count; i++)
+            if (FirstContentY(_ops[i]) is { } top)
+                return PageOf(top);
+        return PageOf(y);
+    }
+
+    /// <summary>The first content a probe has not yet scanned: its op index and top; null when none
+    /// was drawn yet.</summary>
+    private (int, float)? FirstContent(KeepProbe probe)
+    {
+        for (var i = Math.Max(probe.ScanFrom, probe.OpsStart); i < _ops.Count; i++)
+        {
+            if (probe.Chained != null && probe.Chained.Contains(_ops[i])) continue;
+            if (FirstContentY(_ops[i]) is { } y) return (i, y);
+        }
+        probe.ScanFrom = Math.Max(probe.ScanFrom, _ops.Count);
+        return null;
+    }
+
+    /// <summary>Whether a box's trial layout can be cut short by a keep probe: block flow, whose
+    /// content arrives in order.</summary>
+    private static bool CanProbe(Element e)
+    {
+        var s = e.Style;
+        return !e.IsReplaced && !s.IsFlex && !s.IsGrid && !s.IsMultiColumn && s.Display != Display.Table;
+    }
+    /// <summary>
+    /// Lays the children of <paramref name="e"/> out in block flow from <paramref name="y"/>: runs of
+    /// text, inline boxes, floats and positioned boxes go through line layout; blocks stack with
+    /// their vertical margins collapsed, cleared past floats and moved by forced breaks. Returns the
+    /// bottom including the trailing margin, which is left in <see cref="_flowTrailing"/>.
+    /// </summary>
+    private float LayoutFlow(Element e, float x, float y, float w)
+    {
+        Cancellation.ThrowIfCancellationRequested();
+        // Range, resume point and marks belong to this flow alone, not to the flows nested in it.
+        var range = _flowRange;
+        _flowRange = null;
+        var resume = _flowResume;
+        _flowResume = null;
+        var marks = _flowMarks;
+        _flowMarks = null;
+        var probe = _flowProbe;
+        _flowProbe = null;
+        var pages = _pageBox;
+        var absorbFirst = _absorbTop;
+        _absorbTop = false;
+
+        var s = e.Style;
+        var kids = Flatten(e.Children, range);
+        var st = new FlowState
+        {
+            Parent = e, Children = kids, X = x, Y = y, W = w, Pages = pages, Probe = probe, Marks = marks,
+            InColumns = _grid is ColumnGrid, AbsorbFirst = absorbFirst && CollapsesTop(e), FirstBlock = true,
+            ListReversed = e.Name == "ol" && e.HasAttribute("reversed"),
+        };
+        st.ListIndex = FirstListIndex(e, kids, st.ListReversed);
+
+        if (resume is { } r)
+        {
+            var m = r.Mark;
+            st.Index = m.Index;
+            st.Y = m.Y;
+            st.PendingMargin = m.PendingMargin;
+            st.AnyContent = m.AnyContent;
+            st.ListIndex = m.ListIndex;
+            st.FirstBlock = false;
+            _currentListIndex = m.CurrentListIndex;
+            _marker = m.Marker;
+        }
+
+        try
+        {
+            for (; st.Index < kids.Count; st.Index++)
+            {
+                var step = FlowChild(ref st, kids[st.Index]);
+                if (step == FlowStep.Stop) break;
+            }
+            FlushFlowRun(ref st);
+        }
+        finally
+        {
+            if (st.Run != null) ReturnRun(st.Run);
+        }
+
+        _flowTrailing = st.PendingMargin;
+        return st.Y + st.PendingMargin.Value;
+    }
+
+    /// <summary>The children in <paramref name="range"/> with <c>display: contents</c> elements
+    /// replaced by their own children.</summary>
+    private static List<Node> Flatten(List<Node> children, (int First, int Last)? range)
+    {
+        var from = range is { } r ? Math.Max(0, r.First) : 0;
+        var to = range is { } q ? Math.Min(children.Count, q.Last) : children.Count;
+        var list = new List<Node>(Math.Max(0, to - from));
+        for (var i = from; i < to; i++) Add(children[i]);
+        return list;
+
+        void Add(Node n)
+        {
+            if (n is Element { Style: { Contents: true }, Detached: false } c)
+                foreach (var k in c.Children) Add(k);
+            else list.Add(n);
+        }
+    }
+
+    /// <summary>The number of the first list item among <paramref name="kids"/>: the list's start,
+    /// or for a reversed list without one, the count of its items.</summary>
+    private static int FirstListIndex(Element e, List<Node> kids, bool reversed)
+    {
+        if (e.GetAttribute("start") is { } start && int.TryParse(start, out var n)) return n;
+        if (!reversed) return 1;
+        var items = 0;
+        foreach (var k in kids)
+            if (k is Element { Style.Display: Display.ListItem, Detached: false }) items++;
+        return items;
+    }
+
+    /// <summary>One child of a flow: inline-level content joins the pending run, a block is laid
+    /// after the run is flushed.</summary>
+    private FlowStep FlowChild(ref FlowState st, Node node)
+    {
+        if (node is TextNode)
+        {
+            (st.Run ??= RentRun()).Add(node);
+            return FlowStep.Next;
+        }
+        var c = (Element)node;
+        var cs = c.Style;
+        if (cs == null || cs.Display == Display.None || c.Detached) return FlowStep.Next;
+        if (IsInlineLevel(c) || cs.Floated || cs.OutOfFlow)
+        {
+            (st.Run ??= RentRun()).Add(node);
+            return FlowStep.Next;
+        }
+
+        if (FlushFlowRun(ref st) == FlowStep.Stop) return FlowStep.Stop;
+        Cancellation.ThrowIfCancellationRequested();
+
+        if (st.Marks != null && _paginate)
+        {
+            st.Marks.Add(new FlowResume(new FlowMark
+            {
+                Index = st.Index, OpsCount = _ops.Count, ListIndex = st.ListIndex,
+                CurrentListIndex = _currentListIndex, Y = st.Y, Top = st.Y,
+                PendingMargin = st.PendingMargin, AnyContent = st.AnyContent, Marker = _marker,
+                FirstPage = PageOf(st.Y), BoxOps = _ops.Count, BoxEnd = -1,
+            }, _captureAnchors?.Count ?? 0));
+        }
+
+        var w = st.W;
+        var x = st.X;
+        if (st.Pages != null) (x, w) = OnPage(st.Pages, st.Y);
+
+        // The margins before the box: its own top margin, those of the first children that collapse
+        // through its top, and the trailing margin of the box before it.
+        var before = LeadingMargin(c, w).With(cs.MarginTop.IsAuto ? 0 : cs.MarginTop.Resolve(w, 0));
+        var margin = st.FirstBlock && st.AbsorbFirst ? default : st.PendingMargin.With(before);
+        st.PendingMargin = default;
+        var top = st.Y + margin.Value;
+        if (_paginate && margin.Value > 0) top = TruncatedMargin(st.Y, top);
+
+        var forced = cs.PageBreakBefore || cs.ColumnBreakBefore && st.InColumns || st.AfterForcedBreak;
+        st.AfterForcedBreak = false;
+        if (forced && _paginate && (st.AnyContent || !AtPageTop(top)))
+        {
+            top = ForcedBreak(top);
+            _forcedBreaks++;
+        }
+        top = Cleared(cs, top);
+
+        if (cs.Display == Display.ListItem)
+        {
+            if (c.GetAttribute("value") is { } value && int.TryParse(value, out var v)) st.ListIndex = v;
+            _currentListIndex = st.ListIndex;
+            st.ListIndex += st.ListReversed ? -1 : 1;
+        }
+
+        _childPageBox = st.Pages;
+        _childProbe = st.Probe;
+        var bottom = AvoidsFloats(c) && _floats.Any
+            ? LayoutBesideFloats(c, x, ref top, w)
+            : LayoutBlockBox(c, x, top, w, false);
+        _childProbe = null;
+        _childPageBox = null;
+
+        var trailing = _boxTrailing;
+        _boxTrailing = default;
+        st.Y = bottom;
+        st.PendingMargin = trailing.With(cs.MarginBottom.IsAuto ? 0 : cs.MarginBottom.Resolve(w, 0));
+        st.AnyContent = true;
+        st.FirstBlock = false;
+        if (cs.PageBreakAfter || cs.ColumnBreakAfter && st.InColumns) st.AfterForcedBreak = true;
+
+        return ProbeAnswered(st.Probe) ? FlowStep.Stop : FlowStep.Proceed;
+    }
+
+    /// <summary>Lays the pending inline run out as lines.</summary>
+    private FlowStep FlushFlowRun(ref FlowState st)
+    {
+        if (st.Run == null || st.Run.Count == 0) return FlowStep.Proceed;
+        var x = st.X;
+        var w = st.W;
+        if (st.Pages != null) (x, w) = OnPage(st.Pages, st.Y);
+        var top = st.Y + st.PendingMargin.Value;
+        if (_paginate && st.PendingMargin.Value > 0) top = TruncatedMargin(st.Y, top);
+        if (st.AfterForcedBreak && _paginate)
+        {
+            top = ForcedBreak(top);
+            _forcedBreaks++;
+        }
+        _inlinePageBox = st.Pages;
+        var bottom = FlushInline(st.Run, st.Parent, x, top, w, !st.AnyContent, out var produced);
+        _inlinePageBox = null;
+        st.Run.Clear();
+        if (produced)
+        {
+            st.Y = bottom;
+            st.PendingMargin = default;
+            st.AnyContent = true;
+            st.FirstBlock = false;
+            st.AfterForcedBreak = false;
+        }
+        return ProbeAnswered(st.Probe) ? FlowStep.Stop : FlowStep.Proceed;
+    }
+
+    /// <summary>Answers a keep probe once content is drawn: it stops when the content landed past the
+    /// page it keeps to. True when the flow can stop.</summary>
+    private bool ProbeAnswered(KeepProbe? probe)
+    {
+        if (probe == null) return false;
+        if (!probe.Done && FirstContent(probe) is { } first)
+        {
+            probe.Stopped = PageOf(first.Item2) > probe.KeepPage;
+            probe.Answered = !probe.Stopped && probe.StopsOnceAnswered;
+        }
+        return probe.Done;
+    }
+}

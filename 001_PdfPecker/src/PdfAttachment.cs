@@ -1,0 +1,72 @@
+using PdfPecker.Pdf;
+using PdfPecker.Rendering.Parsing;
+
+namespace PdfPecker;
+
+/// <summary>
+/// A file embedded in a PDF: listed in the document's attachments and, for PDF/A-3 and PDF/A-4f, an
+/// associated file of the document.
+/// </summary>
+public sealed class PdfAttachment
+{
+    /// <summary>Initializes a new instance of the <see cref="PdfAttachment"/> class.</summary>
+    /// <param name="fileName">The file name shown in the viewer's attachments panel.</param>
+    /// <param name="data">The file's contents.</param>
+    /// <exception cref="ArgumentNullException"><paramref name="fileName"/> or <paramref name="data"/> is <see langword="null"/>.</exception>
+    public PdfAttachment(string fileName, byte[] data)
+    {
+        ArgumentNullException.ThrowIfNull(fileName);
+        ArgumentNullException.ThrowIfNull(data);
+        FileName = fileName;
+        Data = data;
+    }
+
+    /// <summary>The file name shown in the viewer's attachments panel.</summary>
+    public string FileName { get; }
+
+    /// <summary>The file's contents.</summary>
+    public byte[] Data { get; }
+
+    /// <summary>The MIME type (<c>/Subtype</c>); <see langword="null"/> to guess it from <see cref="FileName"/>.</summary>
+    public string? MimeType { get; set; }
+
+    /// <summary>The description shown in the viewer; the file name when <see langword="null"/> or empty.</summary>
+    public string? Description { get; set; }
+
+    /// <summary>How the file relates to the document (<c>/AFRelationship</c>).</summary>
+    public PdfAttachmentRelationship Relationship { get; set; }
+
+    /// <summary>When the file was created; <see langword="null"/> writes no date.</summary>
+    public DateTimeOffset? CreationDate { get; set; }
+
+    /// <summary>When the file was last changed; <see langword="null"/> writes the time the PDF is written.</summary>
+    public DateTimeOffset? ModDate { get; set; }
+
+    /// <summary>Leaves the MD5 <c>/CheckSum</c> of the contents out.</summary>
+    internal bool OmitChecksum { get; set; }
+
+    /// <summary><see cref="MimeType"/>, or the type guessed from <see cref="FileName"/>.</summary>
+    internal string MimeTypeOrGuess => string.IsNullOrEmpty(MimeType) ? EmbeddedFiles.GuessMimeType(FileName) : MimeType;
+}
+
+/// <summary>Reads the files embedded in a PDF.</summary>
+public static class PdfAttachments
+{
+    /// <summary>Opens a document to read its attachments.</summary>
+    /// <exception cref="InvalidDataException"><paramref name="pdf"/> is not a readable PDF.</exception>
+    internal static PdfFile Open(byte[] pdf, string? password)
+    {
+        ArgumentNullException.ThrowIfNull(pdf);
+        try
+        {
+            var file = PdfFile.Open(pdf, password);
+            if (file.Catalog == null)
+                throw new InvalidDataException("The PDF is not readable: it has no catalog.");
+            return file;
+        }
+        catch (PdfFormatException ex)
+        {
+            throw new InvalidDataException("The PDF is not readable: " + ex.Message, ex);
+        }
+    }
+}

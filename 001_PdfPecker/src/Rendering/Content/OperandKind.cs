@@ -1,0 +1,15 @@
+namespace PdfPecker.Rendering.Content;
+
+/// <summary>What a content-stream <see cref="Operand"/> holds.</summary>
+internal enum OperandKind
+{
+    Number,
+    Integer,
+    Name,
+    String,
+    Array,
+    Dict,
+    Bool,
+    Null,
+    Other,
+}
