@@ -55,6 +55,42 @@ public sealed partial class FontCollection
         return Add(File.ReadAllBytes(path), familyName);
     }
 
+    /// <summary>
+    /// Adds all usable faces of the font files (.ttf, .otf, .ttc, .otc, .woff) in a directory,
+    /// and in its subdirectories when <paramref name="recursive"/> is set. Files that cannot be
+    /// read or hold no usable face are skipped. A face's program is read again from its file
+    /// when it is first used.
+    /// </summary>
+    public FontCollection AddDirectory(string path, bool recursive = false)
+    {
+        ArgumentNullException.ThrowIfNull(path);
+        var files = Directory.EnumerateFiles(path, "*", new EnumerationOptions
+        {
+            RecurseSubdirectories = recursive,
+            IgnoreInaccessible = true,
+        });
+        foreach (var file in files)
+        {
+            if (Path.GetExtension(file).ToLowerInvariant() is not (".ttf" or ".otf" or ".ttc" or ".otc" or ".woff"))
+                continue;
+            List<FontProgram> programs;
+            try { programs = FontProgram.Load(File.ReadAllBytes(file)); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException
+                                          || FontProgram.IsFormatError(ex))
+            { continue; }
+            lock (_lock)
+            {
+                for (var k = 0; k < programs.Count; k++)
+                {
+                    var index = k;
+                    AddFaces(programs[k], () => FontProgram.Load(File.ReadAllBytes(file))[index], null);
+                }
+                _snapshot = null;
+            }
+        }
+        return this;
+    }
+
     internal static FontCollection Installed => SystemFonts.Value;
 
     private static FontCollection LoadSystemFonts()

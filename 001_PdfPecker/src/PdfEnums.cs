@@ -38,7 +38,8 @@ public enum PdfConformance
     PdfA4,
     /// <summary>PDF/A-4f (ISO 19005-4), on PDF 2.0, for files with attachments.</summary>
     PdfA4f,
-    /// <summary>A plain PDF with no PDF/A claim whose images keep their own colour spaces.</summary>
+    /// <summary>Written like PDF/A, with embedded fonts, an sRGB output intent and XMP metadata, but claiming no
+    /// PDF/A part, so images keep their own colour spaces.</summary>
     Flexible,
 }
 

@@ -143,7 +143,7 @@ public static class PdfForm
     /// </param>
     /// <returns>Every field with a widget, by fully qualified name; empty when the document has no form.</returns>
     /// <exception cref="ArgumentNullException"><paramref name="pdf"/> is <see langword="null"/>.</exception>
-    /// <exception cref="PdfException"><paramref name="pdf"/> is not a readable PDF.</exception>
+    /// <exception cref="System.IO.InvalidDataException"><paramref name="pdf"/> is not a readable PDF.</exception>
     public static IReadOnlyList<PdfFormField> GetFields(byte[] pdf, string? password = null)
     {
         // Validation happens here so the editor is always handed a non-null array.
@@ -155,7 +155,7 @@ public static class PdfForm
     /// Lists the form's interactive fields read from <paramref name="pdf"/>.
     /// </summary>
     /// <exception cref="ArgumentNullException"><paramref name="pdf"/> is <see langword="null"/>.</exception>
-    /// <exception cref="PdfException">See <see cref="GetFields(byte[], string)"/>.</exception>
+    /// <exception cref="System.IO.InvalidDataException">See <see cref="GetFields(byte[], string)"/>.</exception>
     /// <exception cref="System.IO.IOException">The stream could not be read.</exception>
     public static IReadOnlyList<PdfFormField> GetFields(Stream pdf, string? password = null)
     {
@@ -176,7 +176,7 @@ public static class PdfForm
     /// <returns><paramref name="pdf"/> with the updates appended.</returns>
     /// <exception cref="ArgumentNullException"><paramref name="pdf"/> or <paramref name="values"/> is <see langword="null"/>.</exception>
     /// <exception cref="ArgumentException">A key names no field and <see cref="PdfFormFillOptions.IgnoreUnknownFields"/> is off.</exception>
-    /// <exception cref="PdfException"><paramref name="pdf"/> is not a readable PDF, or a value does not fit its field.</exception>
+    /// <exception cref="System.IO.InvalidDataException"><paramref name="pdf"/> is not a readable PDF, or a value does not fit its field.</exception>
     public static byte[] Fill(
         byte[] pdf,
         IDictionary<string, string> values,
@@ -195,7 +195,7 @@ public static class PdfForm
     /// </summary>
     /// <exception cref="ArgumentNullException"><paramref name="input"/> or <paramref name="output"/> is <see langword="null"/>.</exception>
     /// <exception cref="ArgumentException"><paramref name="output"/> is not writable.</exception>
-    /// <exception cref="PdfException">See <see cref="Fill(byte[], IDictionary{string, string}, PdfFormFillOptions, CancellationToken)"/>.</exception>
+    /// <exception cref="System.IO.InvalidDataException">See <see cref="Fill(byte[], IDictionary{string, string}, PdfFormFillOptions, CancellationToken)"/>.</exception>
     /// <exception cref="System.IO.IOException">A stream could not be read or written.</exception>
     public static void Fill(
         Stream input,
@@ -216,7 +216,7 @@ public static class PdfForm
     /// updated file to <paramref name="outputPath"/> — which may be the same path.
     /// </summary>
     /// <exception cref="ArgumentNullException"><paramref name="inputPath"/> is <see langword="null"/>.</exception>
-    /// <exception cref="PdfException">See <see cref="Fill(byte[], IDictionary{string, string}, PdfFormFillOptions, CancellationToken)"/>.</exception>
+    /// <exception cref="System.IO.InvalidDataException">See <see cref="Fill(byte[], IDictionary{string, string}, PdfFormFillOptions, CancellationToken)"/>.</exception>
     /// <exception cref="System.IO.IOException">A file could not be read or written.</exception>
     /// <exception cref="UnauthorizedAccessException"><paramref name="outputPath"/> could not be written.</exception>
     /// <exception cref="ArgumentException">
@@ -246,7 +246,7 @@ public static class PdfForm
     /// <param name="password">The document password when <paramref name="pdf"/> is encrypted; <see langword="null"/> for the empty user password.</param>
     /// <param name="cancellationToken">Observed while flattening.</param>
     /// <exception cref="ArgumentNullException"><paramref name="pdf"/> is <see langword="null"/>.</exception>
-    /// <exception cref="PdfException"><paramref name="pdf"/> is not a readable PDF.</exception>
+    /// <exception cref="System.IO.InvalidDataException"><paramref name="pdf"/> is not a readable PDF.</exception>
     public static byte[] Flatten(byte[] pdf, string? password = null, CancellationToken cancellationToken = default) =>
         Fill(pdf, new Dictionary<string, string>(), new PdfFormFillOptions { Password = password, Flatten = true }, cancellationToken);
 }

@@ -105,7 +105,7 @@ public sealed class PdfOptions
 
     public string? UserStyleSheet { get; set; }
 
-    public PdfAccessibility? Accessibility { get; set; }
+    public PdfAccessibility Accessibility { get; set; }
 
     public string? Language { get; set; }
 

@@ -166,3 +166,62 @@ public sealed class PdfTextWord
     public override string ToString() => Text;
 }
 #endregion
+
+#region extractor
+
+/// <summary>
+/// Reads the text of a PDF's pages, in reading order: the glyphs the renderer draws are cut
+/// into lines and words by their positions, whatever order the content stream draws them in.
+/// </summary>
+public static class PdfTextExtractor
+{
+    /// <summary>The text of <paramref name="pdf"/>'s pages, one <see cref="PdfTextPage"/> per page read, in the order read.</summary>
+    /// <exception cref="ArgumentNullException"><paramref name="pdf"/> is <see langword="null"/>.</exception>
+    /// <exception cref="InvalidDataException"><paramref name="pdf"/> is not a readable PDF, or a page content stream is malformed.</exception>
+    /// <exception cref="PdfPasswordException">The PDF is encrypted and <see cref="PdfTextOptions.Password"/> does not open it.</exception>
+    public static IReadOnlyList<PdfTextPage> Extract(byte[] pdf, PdfTextOptions? options = null, CancellationToken cancellationToken = default) =>
+        Extract(PdfRenderer.Open(pdf, options?.Password), options, cancellationToken);
+
+    /// <summary>The text of a PDF read out of an input stream.</summary>
+    public static IReadOnlyList<PdfTextPage> Extract(Stream pdf, PdfTextOptions? options = null, CancellationToken cancellationToken = default) =>
+        Extract(PdfRenderer.Open(pdf, options?.Password), options, cancellationToken);
+
+    /// <summary>The text of the PDF file at <paramref name="path"/>.</summary>
+    public static IReadOnlyList<PdfTextPage> ExtractFile(string path, PdfTextOptions? options = null, CancellationToken cancellationToken = default) =>
+        Extract(PdfRenderer.OpenFile(path ?? throw new ArgumentNullException(nameof(path)), options?.Password), options, cancellationToken);
+
+    private static IReadOnlyList<PdfTextPage> Extract(PdfRenderer renderer, PdfTextOptions? options, CancellationToken cancellationToken)
+    {
+        options ??= new PdfTextOptions();
+        Rendering.RenderDocument doc = renderer.Document;
+        // Reading stops after MaxPages pages; a negative value reads none.
+        int limit = Math.Max(0, options.MaxPages);
+        List<int> indices = (options.Pages?.Resolve(doc.Pages.Count, "the PDF", limit)
+            ?? Enumerable.Range(0, doc.Pages.Count).ToList()).Take(limit).ToList();
+        PdfTextPage[] pages = new PdfTextPage[indices.Count];
+        try
+        {
+            // Each slot is written only by its own index, so the pages keep the order asked for.
+            Parallel.For(0, indices.Count, new ParallelOptions
+            {
+                MaxDegreeOfParallelism = Math.Max(1, options.MaxDegreeOfParallelism),
+                CancellationToken = cancellationToken,
+            }, i =>
+            {
+                var (width, height) = doc.PageSize(indices[i]);
+                pages[i] = Rendering.TextLayout.Build(doc.CollectText(indices[i], options.IncludeAnnotations, cancellationToken),
+                    indices[i] + 1, width, height, options.ExpandLigatures, cancellationToken);
+            });
+        }
+        catch (AggregateException ex) when (ex.InnerExceptions.Count > 0)
+        {
+            // The first worker's own exception is rethrown, with the parser's own type kept internal.
+            Exception inner = ex.InnerExceptions[0];
+            if (inner is Rendering.Parsing.PdfFormatException format)
+                throw new InvalidDataException(format.Message, format);
+            System.Runtime.ExceptionServices.ExceptionDispatchInfo.Throw(inner);
+        }
+        return pages;
+    }
+}
+#endregion

@@ -37,7 +37,7 @@ internal sealed class TrackList
     public Track[]? AutoRepeat;
     public Track[] After = Array.Empty<Track>();
     public bool AutoFit;
-    public List<(string Name, int Index, bool Explicit)>? LineNames;
+    public List<(string Name, int Index, bool AfterRepeat)>? LineNames;
     public bool Subgrid;
     // Line-name lists inherited from a parent grid (subgrid axis).
     public List<string[]> SubgridNames = new();
@@ -87,7 +87,7 @@ internal readonly struct GridLine
 /// row/column counts after empty-line removal.</summary>
 internal sealed class GridAreas
 {
-    public readonly Dictionary<string, (int X0, int X1, int Y0, int Y1)> Areas =
+    public readonly Dictionary<string, (int R1, int C1, int R2, int C2)> Areas =
         new(StringComparer.Ordinal);
     public int Rows, Columns;
 }

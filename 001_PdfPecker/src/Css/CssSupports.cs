@@ -86,9 +86,11 @@ internal static class CssSupports
         return true;
     }
 
-    /// <summary>The longhand properties the style resolver applies.</summary>
+    /// <summary>The longhand properties the style resolver applies (font-size and all are settled
+    /// before the others).</summary>
     private static readonly FrozenSet<string> Applied = new[]
     {
+        "all", "font-size",
         "-moz-tab-size", "-webkit-box-align", "-webkit-box-direction", "-webkit-box-flex",
         "-webkit-box-ordinal-group", "-webkit-box-orient", "-webkit-box-pack",
         "-webkit-hyphenate-character", "-webkit-hyphens", "-webkit-line-clamp", "-webkit-text-fill-color",

@@ -91,7 +91,7 @@ internal sealed partial class StyleResolver
         CounterStyles = Css.CounterStyles.From(authorSheet.CounterStyles);
         foreach (var p in authorSheet.RegisteredProperties)
             (p.Inherits ? _registeredRoot : _registeredEach).Add(
-                new(p.Name, p.InitialValue ?? "initial", Important: false));
+                new(p.Name, p.InitialValue ?? "initial", important: false));
         // Without registered properties or any "--" declaration, no synthetic html element is
         // needed.
         _hasCustomProperties = authorSheet.RegisteredProperties.Count > 0

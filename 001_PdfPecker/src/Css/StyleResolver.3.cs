@@ -379,8 +379,12 @@ internal sealed partial class StyleResolver
     }
 
     /// <summary>Unicode bidi rules P2-P3: the first strong character in element order, skipping subtrees of elements with a dir attribute and of bdi, script and style elements.</summary>
-    internal static bool FirstStrongDirection(Element e)
+    internal static bool FirstStrongDirection(Element e) => FirstStrongDirection(e, out bool rtl) && rtl;
+
+    /// <summary>Whether a strong character is found at all; rtl tells its direction.</summary>
+    private static bool FirstStrongDirection(Element e, out bool rtl)
     {
+        rtl = false;
         foreach (var child in e.Children)
         {
             switch (child)
@@ -392,16 +396,17 @@ internal sealed partial class StyleResolver
                         var bc = UnicodeTables.Bidi(ch);
                         if (bc == BidiClass.L)
                         {
-                            return false;
+                            return true;
                         }
                         if (bc is BidiClass.R or BidiClass.AL)
                         {
+                            rtl = true;
                             return true;
                         }
                     }
                     break;
-                case Element el when el.Name is not ("script" or "style" or "bdi") && !el.HasAttribute("dir") && FirstStrongDirection(el, out var rtl):
-                    return rtl;
+                case Element el when el.Name is not ("script" or "style" or "bdi") && !el.HasAttribute("dir") && FirstStrongDirection(el, out rtl):
+                    return true;
             }
         }
         // No strong character means ltr.

@@ -246,7 +246,7 @@ internal sealed partial class StyleResolver
         // `after`. The auto-repeat tracks themselves are kept apart in AutoRepeat.
         var current = before;
         var after = new List<Track>();
-        List<string[]>? names = null;
+        List<(string Name, int Index, bool AfterRepeat)>? names = null;
 
         // `subgrid [<line-names>]+` on either axis.
         var subTokens = CssParser.Tokens(lower);
@@ -255,13 +255,12 @@ internal sealed partial class StyleResolver
             return ParseSubgrid(subTokens);
 
         // Names attach to the line before the track at index `at`; index current.Count is the line
-        // after the last track. Groups landing on the same line are concatenated, and gaps are
-        // padded with empty arrays.
+        // after the last track. Past an auto repeat the index counts from the start of `after`.
         void AddLines(string names_tok, int at)
         {
-            names ??= new List<string[]>();
-            while (names.Count <= at) names.Add(Array.Empty<string>());
-            names[at] = names[at].Concat(names_tok.Trim('[', ']').Split(' ', StringSplitOptions.RemoveEmptyEntries)).ToArray();
+            names ??= new List<(string Name, int Index, bool AfterRepeat)>();
+            foreach (string name in names_tok.Trim('[', ']').Split(' ', StringSplitOptions.RemoveEmptyEntries))
+                names.Add((name, at, current == after));
         }
 
         foreach (string tok in CssParser.Tokens(lower))
@@ -502,7 +501,7 @@ internal sealed partial class StyleResolver
 
     // Keyword-or-length target: `inherited` is taken as is; unparseable input leaves
     // `target` alone.
-    private void SetLength(ref Length target, string lower, float em, Length? inherited, bool noAuto = false)
+    private void SetLength(ref Length target, string lower, float em, Length? inherited = null, bool noAuto = false)
     {
         if (inherited.HasValue) { target = inherited.Value; return; }
         // With noAuto, auto is ignored like unparseable input.

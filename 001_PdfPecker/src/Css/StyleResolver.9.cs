@@ -312,7 +312,7 @@ internal sealed partial class StyleResolver
             ::footnote-marker { content: counter(footnote) ". "; }
 
             """,
-            ua, vars: null);
+            ua, href: null);
         // The index keeps the UA rules in the order they appear in the text above.
         return new RuleIndex(ua);
     });

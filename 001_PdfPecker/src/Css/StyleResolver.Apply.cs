@@ -295,7 +295,7 @@ namespace PdfPecker.Css;
             return;
         }
 
-        if (ClipShape.Parse(d.Value, d.Em, _rootFontSize, _vw, _vh, basicShapesOnly: true) is { } shape)
+        if (ClipShape.Parse(d.Value, d.Em, _rootFontSize, _vw, _vh, shapeOutside: true) is { } shape)
         {
             s.ShapeOutside = new ShapeOutside { Shape = shape };
         }

@@ -386,7 +386,7 @@ internal sealed partial class StyleResolver
         }
 
         var allDecl = FindAll();
-        var style = StartingStyle(parent, allDecl.Kind);
+        var style = StartingStyle(parent, allDecl.Keyword);
 
         // Build the variable map once, then pin font-size (em-based lengths in the rest
         // resolve against it).
@@ -602,7 +602,7 @@ internal sealed partial class StyleResolver
             {
                 style.Footnote = false;
             }
-            else if (style.FootnoteDisplay != Display.Inline)
+            else if (style.FootnoteDisplay == FootnoteDisplay.Inline)
             {
                 style.Display = Display.Inline;
             }

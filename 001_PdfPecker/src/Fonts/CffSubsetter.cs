@@ -586,7 +586,7 @@ internal static class CffSubsetter
         {
             List<DictEntry> entries = [];
             List<double> operands = [];
-            CffDictReader reader = new(data, range.Start, range.End, translateOperators: false);
+            CffDictReader reader = new(data, range.Start, range.End, cff2: false);
             int entryStart = range.Start;
             while (reader.Next())
             {

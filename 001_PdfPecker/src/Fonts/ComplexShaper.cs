@@ -2693,6 +2693,24 @@ internal static partial class ComplexShaper
                 // A malformed lookup ends the pass; the run keeps what was applied.
             }
         }
+
+        /// <summary>One GSUB stage of the Indic plan, each lookup limited to its syllable and
+        /// told whether joiners are handled by hand, as its feature says.</summary>
+        public void Apply(StageLookup[] stage)
+        {
+            if (_layout is null)
+                return;
+
+            try
+            {
+                foreach (var lookup in stage)
+                    _layout.ApplyLookup(_run, false, lookup.Lookup, lookup.Mask, _rtl, ref _nextLigatureId, ref _operations, _maxLength, lookup.PerSyllable, lookup.ManualJoiners);
+            }
+            catch (Exception e) when (e is IndexOutOfRangeException or ArgumentOutOfRangeException or OverflowException)
+            {
+                // A malformed lookup ends the pass; the run keeps what was applied.
+            }
+        }
     }
 
     private static void Compose(FontProgram font, OpenTypeLayout? layout, GlyphRun run)

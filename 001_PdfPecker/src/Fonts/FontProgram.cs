@@ -587,9 +587,9 @@ internal sealed class FontProgram
         return style;
     }
 
-    /// <summary>Every usable face in font data: the one face of a TrueType, OpenType or WOFF
-    /// file, or each face of a collection. Damaged faces, and data in no format read here
-    /// (WOFF2 among them), give no face.</summary>
+    /// <summary>Every usable face in font data: the one face of a TrueType, OpenType, WOFF or
+    /// WOFF2 file, or each face of a collection. Damaged faces, and data in no format read
+    /// here, give no face.</summary>
     public static List<FontProgram> Load(byte[] data)
     {
         var fonts = new List<FontProgram>();
@@ -609,9 +609,9 @@ internal sealed class FontProgram
                     if (offset + OffsetTableLength <= data.Length) TryAdd(fonts, data, (int)offset);
                 }
                 break;
-            case WoffSignature:
+            case WoffSignature or Woff2Signature:
                 byte[] sfnt;
-                try { sfnt = DecodeWoff(data); }
+                try { sfnt = signature == WoffSignature ? DecodeWoff(data) : Woff2.Decode(data); }
                 catch (Exception ex) when (IsFormatError(ex)) { break; }
                 TryAdd(fonts, sfnt, 0);
                 break;
@@ -628,6 +628,9 @@ internal sealed class FontProgram
     }
 
     internal static bool IsFormatError(Exception ex) => ex is FormatException or IndexOutOfRangeException or ArgumentException or OverflowException or InvalidDataException or NotSupportedException or EndOfStreamException;
+
+    /// <summary>The tags of the font's tables.</summary>
+    internal IEnumerable<uint> TableTags() => _tables.Keys;
 
     public (int Offset, int Length)? Table(string tag) => _tables.TryGetValue(Tag(tag), out var t) ? t : null;
 

@@ -145,6 +145,11 @@ internal sealed class GlyphRun
         return _items.AsSpan(0, _gapStart);
     }
 
+    /// <summary>
+    /// Enumerates the glyphs in order, over <see cref="AsSpan"/>; the run must not change meanwhile.
+    /// </summary>
+    public Span<GlyphInfo>.Enumerator GetEnumerator() => AsSpan().GetEnumerator();
+
     public int RemoveAll(Predicate<GlyphInfo> match)
     {
         int total = Count;

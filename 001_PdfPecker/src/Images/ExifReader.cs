@@ -54,8 +54,8 @@ internal static class ExifReader
 
         // An offset of 0 would point back at the TIFF header, so only positive offsets are
         // followed to the EXIF and GPS directories.
-        TiffDirectory? exif = root.Single(ExifDirectory, 0) is > 0 and int exifOffset ? TiffDirectory.ReadAt(tiff!, exifOffset) : null;
-        TiffDirectory? gps = root.Single(GpsDirectory, 0) is > 0 and int gpsOffset ? TiffDirectory.ReadAt(tiff!, gpsOffset) : null;
+        TiffDirectory? exif = root.Single(ExifDirectory, 0) is > 0 and long exifOffset ? TiffDirectory.ReadAt(tiff!, exifOffset) : null;
+        TiffDirectory? gps = root.Single(GpsDirectory, 0) is > 0 and long gpsOffset ? TiffDirectory.ReadAt(tiff!, gpsOffset) : null;
 
         double? altitude = gps?.Rationals(GpsAltitude) is [var value] && double.IsFinite(value) ? value : null;
         // A GPS altitude reference of 1 means below sea level.

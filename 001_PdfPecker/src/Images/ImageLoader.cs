@@ -67,7 +67,7 @@ internal sealed class ImageLoader
             var data = Fetch(src);
             if (data is not null)
                 // A raster format is tried first; anything it does not decode is parsed as SVG.
-                loaded = DecodedImageCache.Decode(data)
+                loaded = (object?)DecodedImageCache.Decode(data)
                        ?? SvgImage.FromFile(data, Fonts, SvgBudget, LoadEmbedded);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or FormatException

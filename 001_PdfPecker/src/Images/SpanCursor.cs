@@ -6,6 +6,8 @@ namespace PdfPecker.Images;
 /// </summary>
 internal ref struct SpanCursor(ReadOnlySpan<byte> data, int position = 0)
 {
+    private readonly ReadOnlySpan<byte> data = data;
+
     public int Position { get; private set; } = position;
 
     public readonly int Remaining => data.Length - Position;

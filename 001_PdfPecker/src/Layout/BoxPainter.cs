@@ -322,12 +322,12 @@ internal static class BoxPainter
         // Slices are cut only when a loader exists. If a cut comes back null, that part is not
         // painted at all.
         if (image is not null && images is not null)
-            cuts = images.Slices(image,
+            cuts = images.Slices(image, [
                 PixelRect(0f, 0f, l, t), PixelRect(imageWidth - r, 0f, r, t),
                 PixelRect(imageWidth - r, imageHeight - b, r, b), PixelRect(0f, imageHeight - b, l, b),
                 PixelRect(l, 0f, sliceMiddleW, t), PixelRect(l, imageHeight - b, sliceMiddleW, b),
                 PixelRect(0f, t, l, sliceMiddleH), PixelRect(imageWidth - r, t, r, sliceMiddleH),
-                s.BorderImageFill ? PixelRect(l, t, sliceMiddleW, sliceMiddleH) : (0, 0, 0, 0));
+                s.BorderImageFill ? PixelRect(l, t, sliceMiddleW, sliceMiddleH) : (0, 0, 0, 0)]);
 
         var parts = new BorderImageParts(group, layer, image, svg, cuts, imageWidth, imageHeight, Backdrop(s));
         parts.Paint(TopLeftPart, 0, 0, l, t, ax, ay, left, top, left, top,

@@ -93,7 +93,7 @@ internal sealed class ClipOp : GroupOp
    /// <summary>A rectangle <c>(x, y, w, h)</c> cut out of the clip area; it moves with the clip.</summary>
    public (float X, float Y, float W, float H)? Hole;
 
-   public ClipOp(float x, float y, float w, float h, CornerRadii? radii) =>
+   public ClipOp(float x, float y, float w, float h, CornerRadii? radii = null) =>
       (X, Y, W, H, Radii) = (x, y, w, h, radii);
 
    protected override void OffsetOwn(float dx, float dy)

@@ -27,7 +27,7 @@ internal static class GlyphInk
 
       public Outlines(FontProgram program)
       {
-         var tags = program.Tables.Select(t => (TagName(t.tag), t.offset, t.length));
+         var tags = program.Tables.Select(t => (TagName(t.Tag), t.Offset, t.Length));
          var ttf = TrueTypeFont.Parse(program.Data, tags);
 
          // A program that carries a CFF table takes its outlines from there instead.

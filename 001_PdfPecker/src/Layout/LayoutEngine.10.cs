@@ -355,6 +355,13 @@ internal sealed partial class LayoutEngine
         return false;
     }
 
+    /// <summary>Values of <see cref="ComputedStyle.SmallCaps"/>.</summary>
+    private static class SmallCaps
+    {
+        /// <summary>all-small-caps: capitals shrink as well.</summary>
+        public const byte AllSmallCaps = 2;
+    }
+
     private void AddSmallCaps(CollectState st, string word, ComputedStyle style, string? href,
         InlineDeco deco, BreakAfter breakAfter)
     {
@@ -438,7 +445,7 @@ internal sealed partial class LayoutEngine
     private FloatContext _floats = new();
     private readonly Stack<FloatContext> _floatPool = [];
     private readonly Dictionary<(Element, float, float, float), ShapeRows> _shapeRows = new();
-    private readonly Dictionary<(Element, float), (float, float, bool)> _floatSizes = new();
+    private readonly Dictionary<(Element, float), (float W, float H, bool F)> _floatSizes = new();
 
     // --- Footnotes ---
     public List<DrawOp> FootnoteOps { get; } = [];
@@ -562,7 +569,7 @@ internal sealed partial class LayoutEngine
         return Math.Max(bottom, FootnotesBottom());
     }
 
-    public (float, float) MeasureIntrinsic(Element e) => Intrinsic(e);
+    public (float Min, float PreferredMax) MeasureIntrinsic(Element e) => Intrinsic(e);
 
     public float LayoutBand(Element band, float width)
     {

@@ -562,7 +562,7 @@ internal sealed partial class LayoutEngine
   }
 
   /// <summary>The used left margin, resolving auto margins and right-to-left placement.</summary>
-  private static float UsedMarginLeft(Element e, float availW, float used, float ml, float mr, bool sized)
+  private static float UsedMarginLeft(Element e, float availW, float used, float ml, float mr, bool sized = false)
   {
     ComputedStyle s = e.Style;
     ComputedStyle? parent = e.Parent?.Style;

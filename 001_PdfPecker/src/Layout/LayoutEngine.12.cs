@@ -175,10 +175,10 @@ internal sealed partial class LayoutEngine
         switch (m.Type)
         {
             case ListStyleType.Disc:
-                _ops.Add(new CircleOp(cx, cy, r, s.Color, fill: true));
+                _ops.Add(new CircleOp(cx, cy, r, s.Color, filled: true));
                 break;
             case ListStyleType.Circle:
-                _ops.Add(new CircleOp(cx, cy, r, s.Color, fill: false));
+                _ops.Add(new CircleOp(cx, cy, r, s.Color, filled: false));
                 break;
             case ListStyleType.Square: _ops.Add(new RectOp(cx - r, cy - r, 2 * r, 2 * r, s.Color)); break;
         }

@@ -118,9 +118,9 @@ internal sealed partial class LayoutEngine
 
     private static void ClipBackgroundToText(GroupOp background, List<DrawOp> ops, int from, int to, float left, float right)
     {
-        var st = new QcState { left = left, right = right };
-        for (var i = from; i < to; i++) ClipGlyphs(ops[i], float.NaN, ref st);
-        ClipGroup(background, ref st);
+        var st = new TextScope { left = left, right = right };
+        for (var i = from; i < to; i++) CollectTexts(ops[i], float.NaN, ref st);
+        FillTextClips(background, ref st);
     }
 
     /// <summary>
@@ -195,10 +195,10 @@ internal sealed partial class LayoutEngine
         if (known.TryGetValue(src, out var hit)) return hit;
         // Maps of 16 entries or fewer are scanned directly instead of building a per-element
         // index.
-        if (known.Count <= 16) return ScanKnown(known, src);
+        if (known.Count <= 16) return FindCaptured(known, src);
         if (!_knownByElement.TryGetValue(known, out var index) || index.Count != known.Count)
             _knownByElement[known] = index = new KnownByElement(known);
-        return index.Lists.TryGetValue(src.El, out var sames) ? ScanKnown(sames, src) : null;
+        return index.Lists.TryGetValue(src.El, out var sames) ? FindCaptured(sames, src) : null;
     }
 
     /// <summary>
@@ -501,7 +501,7 @@ internal sealed partial class LayoutEngine
             // The clip is one page tall and effectively unbounded horizontally, so each piece is
             // cut only at page edges.
             var clip = new ClipOp(-1e6f, py, 2e6f, _grid.Start(p + 1) - py);
-            BoxPainter.Paint(clip, s, box.BX[k], y, box.BW[k], bottom - y, _images, box.AW[k], sides, collapsedCell, gap: borderGap);
+            BoxPainter.Paint(clip, s, box.BX[k], y, box.BW[k], bottom - y, _images, box.AW[k], sides, collapsedCell, borderGap: borderGap);
             // Pages where nothing was painted add no clip.
             if (clip.Ops.Count > 0) group.Ops.Add(clip);
         }

@@ -111,8 +111,8 @@ internal sealed partial class LayoutEngine
         _cbHeight = new CbHeights(cbH);
         var box = CaptureBox(e,
             definiteW.HasValue ? definiteW.Value + ml + mr : Math.Max(0, available),
-            indefiniteMarginsAreAuto: !definiteW.HasValue,
-            width: definiteW, height: definiteH);
+            shrinkToFit: !definiteW.HasValue,
+            borderW: definiteW, borderH: definiteH);
         _cbHeight = saved;
         float boxW = box.BoxW, boxH = box.BoxH;
 
@@ -282,7 +282,7 @@ internal sealed partial class LayoutEngine
             float tw = _lastBoxW, th = _lastBoxH;
             float tox = s.TransformOriginX.Resolve(tw, 0);
             float toy = s.TransformOriginY.Resolve(th, 0);
-            layer.Transform = CssTransform.ToMatrix(tfs, tw, th, tox, toy)
+            layer.Transform = CssTransform.ToMatrix(tfs, tw, th, tox, toy, null)
                 ?? Matrix.Scale(0, 0);
             layer.OriginX = _lastBoxX + tox;
             layer.OriginY = _lastBoxTop + toy;
@@ -419,6 +419,15 @@ internal sealed partial class LayoutEngine
             float v = ContentReach.Of(s.Ops);
             return float.IsFinite(v) ? v : 0;
         }
+        // The content laid out at 1/scale of the width, so that once scaled it spans w again.
+        Captured Capture(float scale) => this.Capture(() =>
+        {
+            _cbHeight = definiteH is { } d ? new CbHeights(d / scale) : null;
+            return LayoutContent(e, 0, 0, w / scale, definiteH / scale, minH / scale);
+        });
+        // Once scaled, the content must fit the target height and the layout width.
+        bool Fits(Captured c, float scale, float span)
+            => c.Height * scale <= fitH + 0.01f && span * scale <= w + 0.01f;
         var outerCb = _cbHeight;
         _scaling.Add(e);
         try

@@ -23,7 +23,7 @@ internal sealed partial class LayoutEngine
     for (int c = cell.Col, end = Math.Min(m.ColCount, cell.Col + cell.ColSpan);
       c < end; c++)
     {
-      EdgeWinner w = ResolveEdge(m, cell, CellSidesFlags.Top, c);
+      EdgeWinner w = ResolveEdge(m, cell, BoxPainter.Top, c);
       if (w.Width > best.Width)
         best = w;
       // the junction stays with the upper rank only while each column above
@@ -31,7 +31,7 @@ internal sealed partial class LayoutEngine
       continues = continues
         && m.Grid[above, c] is { } prev
         && prev.Row + prev.RowSpan - 1 == above
-        && (prev.SelfSides & CellSidesFlags.Bottom) != 0;
+        && (prev.SelfSides & BoxPainter.Bottom) != 0;
     }
     // Only a heavier column-group edge that is not the cell's own is painted. PaintForeignEdges
     // skips that origin, so it is painted only here.
@@ -39,7 +39,7 @@ internal sealed partial class LayoutEngine
       || best.Origin != EdgeOrigin.ColGroup)
       return;
     float bw = best.Width;
-    BoxPainter.PaintCollapsedBand(cell.Group, s, best.Side, CellSidesFlags.Top,
+    BoxPainter.PaintCollapsedBand(cell.Group, s, best.Side, BoxPainter.Top,
       cell.X, cell.Top - bw / 2, cell.W, bw);
   }
 
@@ -72,22 +72,22 @@ internal sealed partial class LayoutEngine
     GroupOp target = into ?? cell.Group;
     ReadOnlySpan<int> sides =
     [
-      CellSidesFlags.Top, CellSidesFlags.Bottom,
-      CellSidesFlags.Left, CellSidesFlags.Right,
+      BoxPainter.Top, BoxPainter.Bottom,
+      BoxPainter.Left, BoxPainter.Right,
     ];
     for (int i = 0; i < sides.Length; i++)
     {
       int side = sides[i];
       bool outer = side switch
       {
-        CellSidesFlags.Top => firstRow,
-        CellSidesFlags.Bottom => lastRow,
-        CellSidesFlags.Left => offLeft,
+        BoxPainter.Top => firstRow,
+        BoxPainter.Bottom => lastRow,
+        BoxPainter.Left => offLeft,
         _ => offRight,
       };
       // Non-top interior edges are skipped here. Tops are always considered, since the cell above
       // may not paint them.
-      if (side != CellSidesFlags.Top && !outer)
+      if (side != BoxPainter.Top && !outer)
         // an interior edge with its own repair defers to it
         continue;
       if (outer && (m.WholeTableSides & side) != 0)
@@ -97,25 +97,25 @@ internal sealed partial class LayoutEngine
         continue;
 
       EdgeWinner w = ResolveEdge(m, cell, side,
-        side is CellSidesFlags.Top or CellSidesFlags.Bottom ? cell.Col : cell.Row);
+        side is BoxPainter.Top or BoxPainter.Bottom ? cell.Col : cell.Row);
       if (w.Style is not { } s || w.Origin == EdgeOrigin.ColGroup)
         continue;
 
       float bw = w.Width;
       switch (side)
       {
-        case CellSidesFlags.Top:
+        case BoxPainter.Top:
           // at the page top the band starts at the page line itself
-          BoxPainter.PaintCollapsedBand(target, s, w.Side, CellSidesFlags.Top, left,
+          BoxPainter.PaintCollapsedBand(target, s, w.Side, BoxPainter.Top, left,
             AtPageTop(cell.Top) ? cell.Top : cell.Top - bw / 2,
             right - left, bw);
           break;
-        case CellSidesFlags.Bottom:
-          BoxPainter.PaintCollapsedBand(target, s, w.Side, CellSidesFlags.Bottom,
+        case BoxPainter.Bottom:
+          BoxPainter.PaintCollapsedBand(target, s, w.Side, BoxPainter.Bottom,
             left, rowBottom - bw / 2, right - left, bw);
           break;
         default:
-          float vx = side == CellSidesFlags.Left
+          float vx = side == BoxPainter.Left
             ? cell.X - bw / 2 : cell.X + cell.W - bw / 2;
           BoxPainter.PaintCollapsedBand(target, s, w.Side, side, vx, top, bw,
             bottom - top);
@@ -151,7 +151,7 @@ internal sealed partial class LayoutEngine
       for (int c = right.Col, end = Math.Min(m.ColCount, right.Col + right.ColSpan);
         c < end; c++)
       {
-        EdgeWinner w = ResolveEdge(m, right, CellSidesFlags.Top, c);
+        EdgeWinner w = ResolveEdge(m, right, BoxPainter.Top, c);
         if (w.Style is not { } s)
           continue;
         float bw = w.Width;
@@ -162,7 +162,7 @@ internal sealed partial class LayoutEngine
         // Columns whose upper cell closes here with its own bottom edge are skipped, so the band
         // is not painted twice.
         if (above is not null && above.Row + above.RowSpan - 1 == between
-          && (above.SelfSides & CellSidesFlags.Bottom) != 0)
+          && (above.SelfSides & BoxPainter.Bottom) != 0)
           continue;
         // The group op is added only once a band is really painted, so a break with no painted
         // edge adds no empty op.
@@ -175,7 +175,7 @@ internal sealed partial class LayoutEngine
         float left = m.Rtl
           ? colX[0] + colX[^1] - colX[c] - widths[c]
           : colX[c];
-        BoxPainter.PaintCollapsedBand(target, s, w.Side, CellSidesFlags.Bottom,
+        BoxPainter.PaintCollapsedBand(target, s, w.Side, BoxPainter.Bottom,
           left, y - bw / 2, widths[c], bw);
       }
     }
@@ -190,7 +190,7 @@ internal sealed partial class LayoutEngine
     for (int b = 0; b <= m.Breaks.Count; b++)
     {
       // Only the first fragment keeps the top frame edge. Later fragments open at a page break.
-      int f = b == 0 ? sides : sides & ~CellSidesFlags.Top;
+      int f = b == 0 ? sides : sides & ~BoxPainter.Top;
       float segBottom = bottom;
       if (b < m.Breaks.Count)
       {
@@ -202,7 +202,7 @@ internal sealed partial class LayoutEngine
         }
         else
         {
-          f &= ~CellSidesFlags.Bottom;
+          f &= ~BoxPainter.Bottom;
           // A body break drops the bottom frame edge and extends to cover half the break edge
           // instead.
           segBottom = brk.End + brk.EdgeHalf;

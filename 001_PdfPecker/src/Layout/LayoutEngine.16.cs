@@ -564,7 +564,7 @@ internal sealed partial class LayoutEngine
                     // A header taller than half a page is not repeated.
                     if (rowTop - headTop > _grid.Height(PageOf(headTop)) / 2) { Truncate(start); rowTop = headTop; }
                 }
-                if (pending is TableBreak tb) { tb.Resume = rowTop; m.Breaks.Add(tb); }
+                if (pending is TableBreak tb) m.Breaks.Add(tb with { Resume = rowTop });
             }
             // A row that still spans the page after moving is split. If splitting fails, the loop
             // runs again with breaking inside turned off.

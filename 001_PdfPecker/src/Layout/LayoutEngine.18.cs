@@ -515,7 +515,7 @@ internal sealed partial class LayoutEngine
 
     // Sizes the columns from the given contributions and returns their total
     // width including the gaps between them.
-    private static float ColumnsWidth(List<(int A, int B, float B2, float Floor)> contrib, Track? colDefs, ComputedStyle s, int colCount, float gap)
+    private static float ColumnsWidth(List<(int A, int B, float B2, float Floor)> contrib, List<Track> colDefs, ComputedStyle s, int colCount, float gap)
     {
         var cols = MakeTracks(colDefs, s.GridAutoColumns, colCount);
         SizeTracks(cols, 0, false, gap, contrib, false);

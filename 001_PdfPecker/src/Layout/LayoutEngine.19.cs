@@ -687,6 +687,13 @@ internal sealed partial class LayoutEngine
         public int OpsIndex;
         public List<DrawOp>? Owner;
         public readonly List<FootnotePart> Parts = new(1);
+
+        /// <summary>Adds a place of the note's text and hands it back.</summary>
+        public FootnotePart Place(FootnotePart part)
+        {
+            Parts.Add(part);
+            return part;
+        }
     }
 
     /// <summary>One place of a note's text: a whole note, or the part that crossed a page and is carried at the top of the next.</summary>

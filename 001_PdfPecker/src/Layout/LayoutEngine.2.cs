@@ -65,12 +65,7 @@ internal sealed partial class LayoutEngine
         // between columns as a single piece.
         void FlushRun()
         {
-            if (run == null || run.Count == 0) return;
-            var line = new LineBox(colW);
-            var children = CollectLineInline(run, s, e);
-            BuildInline(line, children, s, e);
-            line.BreakLine(true);
-            pieces.Add(CaptureFragment(line.Width));
+            FlushPieces(run, pieces, e, colW);
             run = null;
         }
         foreach (var child in e.Children)
@@ -248,13 +243,7 @@ internal sealed partial class LayoutEngine
         List<Node>? run = null;
         void FlushRun()
         {
-            if (run == null) return;
-            var lb = new LineBox(float.MaxValue);
-            var children = CollectLineInline(run, s, e);
-            BuildInline(lb, children, s, e);
-            lb.BreakLine(true);
-            min = Math.Max(min, lb.MinIntrinsic);
-            max = Math.Max(max, lb.MaxIntrinsic);
+            FlushIntrinsic(run, ref min, ref max);
             run = null;
         }
         foreach (var child in e.Children)

@@ -68,8 +68,8 @@ internal sealed partial class LayoutEngine
         /// Shared empty list handed out by Pending so reading never allocates; it must never be
         /// added to.
         /// </summary>
-        private static readonly List<(Element, float, float)> None = [];
-        private List<(Element, float, float)>? _pending;
+        private static readonly List<(Element El, float X, float Y)> None = [];
+        private List<(Element El, float X, float Y)>? _pending;
         public List<(Element El, float X, float Y)> Pending => _pending ?? None;
         public bool Transformed;
         public bool Boundary;
@@ -136,6 +136,13 @@ internal sealed partial class LayoutEngine
     }
 
     // an edge's current winner, or `hidden`, which leaves nothing to paint
+    /// <summary>Origins of a collapsed edge's winning border beyond the ranks ResolveEdge offers
+    /// (table 0, row group 1, row 2, cell 3): a column group's edge, which ranks below them all.</summary>
+    private static class EdgeOrigin
+    {
+        public const int ColGroup = -1;
+    }
+
     private struct EdgeWinner
     {
         public ComputedStyle? Style;
@@ -192,7 +199,7 @@ internal sealed partial class LayoutEngine
         public readonly float Left = left;
         public readonly float Right = right;
         public readonly float Bottom = bottom;
-        public readonly List<(int Start, int End, float W)> Tops = [];
+        public readonly List<(int Col, int Span, float W)> Tops = [];
     }
 
     private sealed class CellModel

@@ -101,6 +101,7 @@ internal sealed partial class LayoutEngine
         Absolute,
         Leader,
         Bidi,
+        Word = Text,
     }
     /// <summary>
     /// A run of laid-out lines starting at Start, counting Lines, belonging to one inline fragment.

@@ -15,16 +15,9 @@ internal sealed partial class LayoutEngine
         void Flush()
         {
             if (run == null) return;
-            var anon = new Element("#anonymous");
-            anon.Style = ComputedStyle.New();
-            anon.Style.Display = Display.Block;
-            anon.Style.WhiteSpace = container.Style.WhiteSpace;
-            anon.Style.TextIndentValue = container.Style.TextIndentValue;
-            anon.Style.TextAlign = container.Style.TextAlign;
-            foreach (var child in run) anon.AppendChild(child);
-            // AnonymousSources holds the original run nodes alongside the wrapper. The items
-            // created here have no El, so their margins stay at zero below.
-            items.Add(new BoxItem { Run = anon, AnonymousSources = run, Style = anon.Style });
+            // The run becomes an anonymous block item in the container's anonymous style. The
+            // items created here have no El, so their margins stay at zero below.
+            FlushBoxRun(run, items, container);
             run = null;
         }
         foreach (var n in container.Children)

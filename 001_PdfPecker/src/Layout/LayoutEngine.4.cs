@@ -58,8 +58,8 @@ internal sealed partial class LayoutEngine
                        ?? (it.El != null && !ss.Width.IsAuto && !it.IsReplaced
                 ? ss.Width.Resolve(w) + (ss.BorderBox ? 0 : HorizontalFrame(ss, w))
                 : ss.WidthKeyword == SizeKeyword.MaxContent
-                ? ItemIntrinsic(it).W
-                : Math.Min(ItemIntrinsic(it).W, Math.Max(ItemIntrinsic(it).Min, w - it.Ml - it.Mr)));
+                ? ItemIntrinsic(it).Pref
+                : Math.Min(ItemIntrinsic(it).Pref, Math.Max(ItemIntrinsic(it).Min, w - it.Ml - it.Mr)));
             tw[i] = itemW + it.Ml + it.Mr;
             var free = w - tw[i];
             // Auto margins absorb the free cross space before align-self does; with both auto
@@ -303,7 +303,7 @@ internal sealed partial class LayoutEngine
     private (float Min, float W) FlexIntrinsic(Element e)
     {
         var s = e.Style;
-        var items = CollectBoxItems(e);
+        var items = CollectBoxItems(e, 0f);
         float w1 = 0, w2 = 0;
         if (s.IsRow)
         {
@@ -415,7 +415,7 @@ internal sealed partial class LayoutEngine
                 var mr = s.MarginRight.IsAuto ? 0 : s.MarginRight.Resolve(w);
                 // A replaced element needs its intrinsic width; otherwise the specified width plus
                 // padding and borders when box-sizing is content-box.
-                var need = ml + mr + (e.IsReplaced ? Intrinsic(e).W2
+                var need = ml + mr + (e.IsReplaced ? Intrinsic(e).Max
                     : s.Width.Resolve(w) + (s.BorderBox ? 0
                         : s.PaddingLeft.Resolve(w) + s.PaddingRight.Resolve(w)
                           + s.BorderLeft + s.BorderRight));
@@ -598,7 +598,7 @@ internal sealed partial class LayoutEngine
                     if (!ReferenceEquals(it.Style, style))
                     {
                         style = it.Style;
-                        InlineMetrics(style, out a, out d);
+                        LineMetrics(style, out a, out d);
                     }
                     ia = a;
                     id = d;
@@ -621,12 +621,12 @@ internal sealed partial class LayoutEngine
             foreach (var it in line.Items)
                 if (it.Kind is ItemKind.Image or ItemKind.Box
                     && it.Style.VerticalAlign is VerticalAlign.Top or VerticalAlign.Bottom)
-                    FitAligned(it.Height, it.Style.VerticalAlign == VerticalAlign.Top, ref maxA, ref maxD);
+                    FitLineHeight(it.Height, it.Style.VerticalAlign == VerticalAlign.Top, ref maxA, ref maxD);
             var subtrees = AlignedSubtrees(line.Items, block);
             if (subtrees != null)
             {
                 foreach (var (st, (asc, desc)) in subtrees)
-                    FitAligned(asc + desc, st.VerticalAlign == VerticalAlign.Top, ref maxA, ref maxD);
+                    FitLineHeight(asc + desc, st.VerticalAlign == VerticalAlign.Top, ref maxA, ref maxD);
             }
         }
         if (!any) maxA = float.NaN;

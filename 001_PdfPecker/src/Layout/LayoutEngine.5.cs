@@ -23,7 +23,7 @@ internal sealed partial class LayoutEngine
         // The containing block height is cleared while capturing so percentage heights in the
         // footnote do not resolve against the surrounding box, then restored.
         _cbHeight = null;
-        var cap = CaptureBox(Footnotes.Bodies[index], width, keepTogether: false, null, null, false, null);
+        var cap = CaptureBox(Footnotes.Bodies[index], width, shrinkToFit: false, null, null, false, null);
         _cbHeight = saved;
 
         var tops = new SortedSet<float>();
@@ -69,7 +69,7 @@ internal sealed partial class LayoutEngine
             _ops.Add(ops);
             // Auto margins count as zero, and width and height are floored at zero so oversized
             // margins never give a negative box.
-            BoxPainter.Paint(ops, s, marginLeft, height + marginTop, Math.Max(0, pageWidth - marginLeft - marginRight), Math.Max(0, reserve - marginTop - marginBottom), _images, pageWidth, BackgroundKind.AreaBox, false, null, null);
+            BoxPainter.Paint(ops, s, marginLeft, height + marginTop, Math.Max(0, pageWidth - marginLeft - marginRight), Math.Max(0, reserve - marginTop - marginBottom), _images, pageWidth, BoxPainter.AllSides, false, null, null);
             var x = cb;
             var top = height + marginTop + s.BorderTop + s.PaddingTop.Resolve(pageWidth);
             var parts = PartsOn(area);
@@ -90,7 +90,7 @@ internal sealed partial class LayoutEngine
                     continue;
                 }
                 var p = parts[k++];
-                var body = CaptureBox(Footnotes.Bodies[p.Index], AreaContentWidth(p.Basis), keepTogether: false, null, null, false, null);
+                var body = CaptureBox(Footnotes.Bodies[p.Index], AreaContentWidth(p.Basis), shrinkToFit: false, null, null, false, null);
                 // Only the first piece of a cut body (From 0) sets the body's anchor. Later pieces
                 // continue it on another column.
                 if (p.From == 0) SetAnchor(FootnoteSetup.BodyKey(p.Index), top);
@@ -228,7 +228,7 @@ internal sealed partial class LayoutEngine
         {
             // Layout runs against a fresh capture. The depth counter and the last content bottom
             // are restored in finally so a failing layout does not leave them changed.
-            cap = Capture(() => LayoutContent(fo.Element, 0, 0, fw, fh, 0), keepTogether: false, tag: null);
+            cap = Capture(() => LayoutContent(fo.Element, 0, 0, fw, fh, 0), logItems: false, known: null);
         }
         finally
         {
@@ -328,7 +328,7 @@ internal sealed partial class LayoutEngine
     private float? FirstBaseline(int start)
     {
         for (var i = start; i < _ops.Count; i++)
-            if (BaselineOf(_ops[i]) is { } b) return b; return null;
+            if (FirstBaseline(_ops[i]) is { } b) return b; return null;
     }
 
 
@@ -372,8 +372,8 @@ internal sealed partial class LayoutEngine
         var c = (x + w * 0.8f, y + h * 0.28f);
         // Each segment is widened by half the stroke on each side. The middle point uses the
         // average of both normals so the band bends without a gap.
-        var n1 = PerpendicularOffset(a, b, t / 2);
-        var n2 = PerpendicularOffset(b, c, t / 2);
+        var n1 = NormalOffset(a, b, t / 2);
+        var n2 = NormalOffset(b, c, t / 2);
         float[] shape = [
             a.Item1 - n1.Item1, a.Item2 - n1.Item2,
             b.Item1 - (n1.Item1 + n2.Item1) / 2 * WavyTopBelowBaseline, b.Item2 - (n1.Item2 + n2.Item2) / 2 * WavyTopBelowBaseline,
@@ -386,6 +386,20 @@ internal sealed partial class LayoutEngine
     }
 
 
+
+    /// <summary>Keeps an item inside a subgrid of <paramref name="limit"/> tracks: a start past the
+    /// last track moves onto it and the span ends at the last line.</summary>
+    private static void ClampToSubgrid(BoxItem it, bool columns, int limit)
+    {
+        if (columns)
+        {
+            if (it.Col >= limit) it.Col = limit - 1;
+            it.ColSpan = Math.Max(1, Math.Min(it.ColSpan, limit - Math.Max(0, it.Col)));
+            return;
+        }
+        if (it.Row >= limit) it.Row = limit - 1;
+        it.RowSpan = Math.Max(1, Math.Min(it.RowSpan, limit - Math.Max(0, it.Row)));
+    }
 
     private static List<Track> ExpandTracks(TrackList list, float avail, float gap,
         out int repeatStart, out int repeatCount)
@@ -616,12 +630,12 @@ internal sealed partial class LayoutEngine
             if (rowLimit > 0) ClampToSubgrid(it, false, rowLimit);
             // Column flow swaps axes so the row-major placer serves both directions, and they are
             // swapped back after placement.
-            if (flow) SwapAxes(it);
+            if (flow) TransposeItem(it);
         }
         var count = PlaceRowMajor(items, flow ? explicitRows : explicitCols, dense, out var extent);
         if (flow)
         {
-            foreach (var it in items) SwapAxes(it);
+            foreach (var it in items) TransposeItem(it);
             colCount = Math.Max(explicitCols, extent);
             rowCount = count;
         }

@@ -359,9 +359,9 @@ internal sealed partial class LayoutEngine
         var max = new List<(int, int, float, float)>(items.Count);
         var min = new List<(int, int, float, float)>(items.Count);
         ColumnContributions(items, 0f, gap, colNames, rowNames, max, min, 0);
-        float maxW = SizeIntrinsicColumns(max, s, gap, colDefs, colCount);
+        float maxW = ColumnsWidth(max, colDefs, s, colCount, gap);
         // The min-content width is clamped so it never exceeds the max-content width.
-        return (Math.Min(SizeIntrinsicColumns(min, s, gap, colDefs, colCount), maxW), maxW);
+        return (Math.Min(ColumnsWidth(min, colDefs, s, colCount, gap), maxW), maxW);
     }
 
     private static bool IsSubgrid(BoxItem it, bool columns)

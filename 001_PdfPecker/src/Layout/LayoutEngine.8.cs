@@ -461,7 +461,7 @@ internal sealed partial class LayoutEngine
                 break;
             case DecorationStyle.Dotted:
             case DecorationStyle.Dashed:
-                var rule = new LineOp(x, y + t / 2, x + w, y + t / 2, t, color, round: style == DecorationStyle.Dotted);
+                var rule = new LineOp(x, y + t / 2, x + w, y + t / 2, t, color, dotted: style == DecorationStyle.Dotted);
                 SetDashes(rule, style == DecorationStyle.Dotted, t, w);
                 _ops.Add(rule);
                 break;
@@ -518,7 +518,7 @@ internal sealed partial class LayoutEngine
         {
             var pt = x + w * k / segments;
             var py = Phase(pt);
-            _ops.Add(new LineOp(prevX, prevY, pt, py, t, color, round: false) { Solid = true });
+            _ops.Add(new LineOp(prevX, prevY, pt, py, t, color, dotted: false) { Solid = true });
             prevX = pt;
             prevY = py;
         }

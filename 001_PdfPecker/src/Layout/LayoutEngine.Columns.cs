@@ -94,7 +94,7 @@ internal sealed partial class LayoutEngine
         // The forced break is taken after the margin is added, so the margin is spent on the page
         // being left and the spanner starts at the next page's top.
         if (st.PageBreakBefore) y = NextPage(y);
-        y = LayoutBlockBox(e, x, y, w, scaled: false);
+        y = LayoutBlockBox(e, x, y, w, shrinkToFit: false);
         // _boxTrailing is read straight after LayoutBlockBox, which is where the spanner's own
         // trailing margin is left; any layout call in between would replace it.
         var after = _boxTrailing.With(st.MarginBottom.IsAuto ? 0 : st.MarginBottom.Resolve(w, 0));

@@ -158,7 +158,7 @@ internal sealed partial class LayoutEngine {
 			var room = MaxAreaContent(page) - used;
 			if (m is null || m.Height - from <= room + 0.01f) {
 				// вмещает остаток
-				call.Place(new FootnotePart(k, page, from, float.PositiveInfinity, true, at));
+				planned.Add(call.Place(new FootnotePart(k, page, from, float.PositiveInfinity, true, at)));
 				return;
 			}
 			// кусок режется по целым строкам раскладки, сколько вмещает страница
@@ -172,7 +172,7 @@ internal sealed partial class LayoutEngine {
 				to = m.Cuts.FirstOrDefault(c => c > from); // на пустой странице — хотя бы одна строка
 				if (to <= from) to = float.PositiveInfinity;
 			}
-			call.Place(new FootnotePart(k, page, from, to, true, at));
+			planned.Add(call.Place(new FootnotePart(k, page, from, to, true, at)));
 			if (float.IsPositiveInfinity(to)) return;
 			from = to;
 			basis = at;

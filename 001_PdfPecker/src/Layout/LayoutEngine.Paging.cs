@@ -1,6 +1,7 @@
 using PdfPecker.Css;
 using PdfPecker.Fonts;
 using PdfPecker.Html;
+using PdfPecker.Text;
 
 namespace PdfPecker.Layout;
 
@@ -22,10 +23,11 @@ internal sealed partial class LayoutEngine
         TruncateFootnotes(start, wrapped);
     }
 
-    /// <summary>The flow start of the page (or column) after the one holding <paramref name="y"/>.</summary>
+    /// <summary>The flow start of the page (or column) after the one holding <paramref name="y"/>; a
+    /// y already at a page top stays, so a break there adds no blank page.</summary>
     private float NextPage(float y)
     {
-        if (!_paginate) return y;
+        if (!_paginate || AtPageTop(y)) return y;
         return FlowStart(PageOf(y) + 1);
     }
 
@@ -419,5 +421,282 @@ internal sealed partial class LayoutEngine
             probe.Answered = !probe.Stopped && probe.StopsOnceAnswered;
         }
         return probe.Done;
+    }
+    /// <summary>Where glyph ink of <paramref name="text"/> crosses the decoration band from
+    /// <paramref name="start"/> to <paramref name="end"/> (page y), widened by the dilation and in
+    /// order of their start; null when ink is not skipped or nothing crosses.</summary>
+    private static List<(float start, float end)>? InkGaps(ComputedStyle s, TextOp? text, float start, float end, float thickness)
+    {
+        if (text == null || s.SkipInk == SkipInk.None || !(text.Size > 0)) return null;
+        // The band is taken a hair inside its edges, so ink that only grazes it leaves no gap.
+        var top = start + InkBandInset;
+        var bottom = end - InkBandInset;
+        if (bottom < top) (top, bottom) = ((start + end) / 2, (start + end) / 2);
+        var cutter = new GapCutter
+        {
+            Style = s,
+            Gaps = [],
+            Size = text.Size,
+            Dilation = Math.Min(Math.Max(thickness, Px), MaxInkDilation),
+            BandLow = (text.Baseline - bottom) / text.Size,
+            BandHigh = (text.Baseline - top) / text.Size,
+        };
+        VisitGlyphs(text, ref cutter);
+        if (cutter.Gaps.Count == 0) return null;
+        cutter.Gaps.Sort((a, b) => a.Item1.CompareTo(b.Item1));
+        return cutter.Gaps;
+    }
+
+    /// <summary>Whether decorations skip the ink of the character at <paramref name="start"/>:
+    /// always with <c>all</c>, never with <c>none</c>, and with <c>auto</c> except for ideographs.</summary>
+    private static bool SkipsInk(ComputedStyle s, string text, int start)
+    {
+        if (s.SkipInk == SkipInk.None) return false;
+        if (s.SkipInk == SkipInk.All || start < 0 || start >= text.Length) return true;
+        var cp = char.IsHighSurrogate(text[start]) && start + 1 < text.Length && char.IsLowSurrogate(text[start + 1])
+            ? char.ConvertToUtf32(text[start], text[start + 1])
+            : text[start];
+        return !IsIdeographic(cp);
+    }
+
+    private static bool IsIdeographic(int cp)
+        => cp is >= 0x2E80 and <= 0x2FDF or >= 0x3040 and <= 0x30FF or >= 0x3100 and <= 0x31FF
+            or >= 0x3400 and <= 0x4DBF or >= 0x4E00 and <= 0x9FFF or >= 0xAC00 and <= 0xD7AF
+            or >= 0xF900 and <= 0xFAFF or >= 0xFF00 and <= 0xFFEF or >= 0x20000 and <= 0x3FFFF;
+
+    /// <summary>Walks the glyphs <paramref name="t"/> draws, with their pen positions, as the PDF
+    /// writer places them: shaped glyphs of an embedded font, or the characters of a standard font.</summary>
+    private static void VisitGlyphs<T>(TextOp t, ref T visitor) where T : IGlyphVisitor
+    {
+        var text = t.Text;
+        if (string.IsNullOrEmpty(text)) return;
+        var size = t.Size;
+        var x = t.X;
+        if (t.Font is EmbeddedFont font)
+        {
+            var glyphs = new List<ShapedGlyph>(text.Length);
+            var shaped = font.Shape(text, 0, text.Length, glyphs, t.Rtl);
+            if (t.Rtl) glyphs.Reverse();
+            var skew = font.SyntheticItalic ? SyntheticItalicSkew : 0f;
+            var kern = !shaped && font.HasKerning;
+            var prev = -1;
+            foreach (var g in glyphs)
+            {
+                if (kern && prev >= 0)
+                    x += (t.Rtl ? font.Program.Kern1000(g.Gid, prev) : font.Program.Kern1000(prev, g.Gid)) * size / 1000f;
+                prev = g.Gid;
+                visitor.Glyph(font.Program, g.Gid, text, g.Start, x + g.Dx * size / 1000f, g.Dy * size / 1000f, skew);
+                x += (shaped ? g.Advance : font.Program.Advance1000(g.Gid)) * size / 1000f + t.CharSpacing;
+                if (g.Length > 0 && text[g.Start] == ' ') x += t.WordSpacing;
+            }
+        }
+        else if (t.Font is StandardFont standard)
+        {
+            for (var i = 0; i < text.Length; i++)
+            {
+                var c = text[i];
+                if (i > 0 && standard.HasKerning) x += standard.KernUnits(text[i - 1], c) * size / 1000f;
+                visitor.Glyph(standard, c, text, i, x);
+                x += standard.CharWidth(c, size) + t.CharSpacing;
+                if (c == ' ') x += t.WordSpacing;
+            }
+        }
+    }
+    /// <summary>
+    /// Breaks to force before lines of a paragraph starting at <paramref name="y"/> so that no page
+    /// keeps fewer than <paramref name="orphans"/> of its lines at its foot or
+    /// <paramref name="widows"/> at its head: each break that pages would take on their own is
+    /// moved up where that helps. Null when none is needed.
+    /// </summary>
+    private bool[]? PlanBreaks(int count, float[] ascents, float[] descents, float y, int orphans, int widows)
+    {
+        orphans = Math.Max(1, orphans);
+        widows = Math.Max(1, widows);
+        bool[]? plan = null;
+        var starts = new List<int>();
+        // Each round moves one break; a paragraph has at most count breaks to settle.
+        for (var round = 0; round <= count && round < MaxBreakPlans * 8; round++)
+        {
+            // The lines as pages would take them with the breaks planned so far: the index of the
+            // first line of each page.
+            starts.Clear();
+            starts.Add(0);
+            var cy = y;
+            for (var i = 0; i < count; i++)
+            {
+                if (float.IsNaN(ascents[i])) continue;
+                var h = ascents[i] + descents[i];
+                var page = PageOf(cy);
+                if (plan != null && plan[i] && !AtPageTop(cy))
+                {
+                    cy = FlowStart(page + 1);
+                    if (i > 0) starts.Add(i);
+                }
+                else if (cy + h > FlowEnd(page) + 0.01f && h <= _grid.Height(page + 1))
+                {
+                    cy = FlowStart(page + 1);
+                    if (i > 0) starts.Add(i);
+                }
+                cy += h;
+            }
+            var changed = false;
+            for (var k = 1; k < starts.Count && !changed; k++)
+            {
+                int from = starts[k - 1], at = starts[k], to = k + 1 < starts.Count ? starts[k + 1] : count;
+                if (to - at < widows)
+                {
+                    // Too few lines follow the break: it moves up to leave the widows, unless that
+                    // leaves too few before it.
+                    var moved = to - widows;
+                    if (moved > from && moved - from >= (k == 1 ? orphans : 1) && moved < at)
+                    {
+                        (plan ??= new bool[count])[moved] = true;
+                        changed = true;
+                    }
+                }
+                if (!changed && k == 1 && at - from < orphans && !AtPageTop(y) && (plan == null || !plan[0]))
+                {
+                    // Too few lines stay at the foot of the first page: the paragraph starts on
+                    // the next one.
+                    (plan ??= new bool[count])[0] = true;
+                    changed = true;
+                }
+            }
+            if (!changed) break;
+        }
+        return plan;
+    }
+
+    /// <summary>The breaks to force before lines so they keep their orphans and widows when laid from
+    /// <paramref name="y"/>; one flag per line.</summary>
+    private bool[] PlanLineBreaks(List<Line> lines, ComputedStyle block, float y)
+    {
+        var (ascents, descents) = LineExtents(lines, lines.Count, block);
+        return PlanBreaks(lines.Count, ascents, descents, y, block.Orphans, block.Widows) ?? new bool[lines.Count];
+    }
+
+    /// <summary>Whether two break plans force the same breaks; no plan forces none.</summary>
+    private static bool SamePlan(bool[] plan, bool[]? other)
+    {
+        for (var i = 0; i < plan.Length; i++)
+            if (plan[i] != (other != null && i < other.Length && other[i])) return false;
+        if (other != null)
+            for (var i = plan.Length; i < other.Length; i++)
+                if (other[i]) return false;
+        return true;
+    }
+    /// <summary>
+    /// <c>text-wrap: balance</c> and <c>pretty</c>: the paragraph is broken again at narrower widths.
+    /// Balance takes the narrowest width that keeps the number of lines, so the lines come out of
+    /// even length; pretty takes the widest narrower width that keeps the number of lines and gives
+    /// the last line at least a third of the measure. Paragraphs past the line limits keep their
+    /// greedy breaks.
+    /// </summary>
+    private List<Line> WrapLines(List<Item> items, List<Line> lines, ComputedStyle block, float availW, float firstIndent)
+    {
+        var n = lines.Count;
+        if (n < 2 || !(availW > 0) || float.IsInfinity(availW)) return lines;
+        var balance = block.TextWrap == TextWrapStyle.Balance;
+        if (n > (balance ? MaxBalancedLines : MaxPrettyLines)) return lines;
+
+        List<Line> BreakAt(float w)
+        {
+            var state = new LineBreaker(this, items, w, firstIndent, null, null);
+            state.Run();
+            return state.Lines;
+        }
+
+        if (balance)
+        {
+            // The content fills at least n - 1 lines, so the even width lies above that share.
+            float lo = availW * (n - 1) / n * BalanceSearchFloor, hi = availW;
+            List<Line>? best = null;
+            for (var i = 0; i < 12 && hi - lo > Px / 4; i++)
+            {
+                var mid = (lo + hi) / 2;
+                var trial = BreakAt(mid);
+                if (trial.Count <= n)
+                {
+                    hi = mid;
+                    best = trial;
+                }
+                else lo = mid;
+            }
+            return best ?? lines;
+        }
+
+        // Pretty: only a short last line asks for a retry.
+        var shortLine = availW / ShortLastLineDenominator;
+        if (lines[^1].Width >= shortLine) return lines;
+        for (var step = 1; step <= 8; step++)
+        {
+            var w = availW * (1 - (1 - BalanceSearchFloor) * step / 8);
+            var trial = BreakAt(w);
+            if (trial.Count > n) break;
+            if (trial.Count == n && trial[^1].Width >= shortLine) return trial;
+        }
+        return lines;
+    }
+
+    /// <summary>The advance the font's 'halt' feature takes off the character at
+    /// <paramref name="offset"/> of a text item, in points.</summary>
+    private static float TrimOf(Item it, int offset)
+    {
+        if (offset < 0 || offset >= it.Length) return 0;
+        var cp = FirstCodePoint(it.Source, it.Start + offset);
+        return HanKerning.TrimUnits(it.Style.Font, cp) * it.Style.TextSize / 1000f;
+    }
+
+    /// <summary><c>text-spacing-trim</c> at a line start: an opening bracket there sets half-width.
+    /// <c>normal</c> and <c>space-first</c> keep it full on a paragraph's first line;
+    /// <c>space-all</c> never trims.</summary>
+    private static Item TrimLineStart(Item it, bool wrapped)
+    {
+        var s = it.Style;
+        if (s.TextSpacingTrim == TextSpacingTrim.SpaceAll || it.TrimStart > 0) return it;
+        if (!wrapped && s.TextSpacingTrim != TextSpacingTrim.TrimStart) return it;
+        var cp = FirstCodePoint(it.Source, it.Start);
+        if (HanKerning.Classify(s.Font, cp) != TextSpacingClass.Open) return it;
+        var gap = TrimOf(it, 0);
+        return gap > 0 ? it.Trimmed(gap, it.TrimEnd) : it;
+    }
+
+    /// <summary>
+    /// <c>text-spacing-trim</c> between adjacent punctuation: an opening bracket after an opening or
+    /// closing one sets half-width, as does a closing bracket before a closing one or a comma or
+    /// full stop. Only pieces that meet with no space between them are trimmed.
+    /// </summary>
+    private static void TrimAdjacentPunctuation(List<Item> items)
+    {
+        for (var i = 1; i < items.Count; i++)
+        {
+            Item a = items[i - 1], b = items[i];
+            if (a.Kind != ItemKind.Text || b.Kind != ItemKind.Text || a.Length == 0 || b.Length == 0) continue;
+            if (a.Style.TextSpacingTrim == TextSpacingTrim.SpaceAll || b.Style.TextSpacingTrim == TextSpacingTrim.SpaceAll) continue;
+            var last = LastCodePoint(a.Source, a.Start + a.Length);
+            var first = FirstCodePoint(b.Source, b.Start);
+            var before = HanKerning.Classify(a.Style.Font, last);
+            var after = HanKerning.Classify(b.Style.Font, first);
+            if (after == TextSpacingClass.Open && before is TextSpacingClass.Open or TextSpacingClass.Close && b.TrimStart == 0)
+            {
+                var gap = TrimOf(b, 0);
+                if (gap > 0) items[i] = b.Trimmed(gap, b.TrimEnd);
+            }
+            else if (before == TextSpacingClass.Close && after is TextSpacingClass.Close or TextSpacingClass.Dot && a.TrimEnd == 0)
+            {
+                var gap = TrimOf(a, a.Length - (last > 0xFFFF ? 2 : 1));
+                if (gap > 0) items[i - 1] = a.Trimmed(a.TrimStart, gap);
+            }
+        }
+    }
+
+    /// <summary>Whether the box is laid out in plain block flow: not a table, flex, grid or
+    /// multi-column container, replaced element or form control, and not turned by its writing mode.</summary>
+    private static bool IsPlainFlow(Element e)
+    {
+        var s = e.Style;
+        return s.Display is Display.Block or Display.ListItem && !s.IsFlex && !s.IsGrid && !s.IsMultiColumn
+            && !e.IsReplaced && e.Control == null && !s.Floated && !s.OutOfFlow && !s.ScaleToFit
+            && s.WritingMode == WritingMode.HorizontalTb;
     }
 }

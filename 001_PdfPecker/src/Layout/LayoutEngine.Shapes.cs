@@ -18,7 +18,7 @@ internal sealed partial class LayoutEngine {
 		var mright = Margin(s.MarginRight, cbW);
 		var mtop = Margin(s.MarginTop, cbW);
 		var mbottom = Margin(s.MarginBottom, cbW);
-		var pl = s.PaddingLeft.Resolve(cbW), pr = s.PaddingRight.Resolve(cbW), pt = s.PaddingTop.Resolve(cbW), pb = s.PaddingBottom.Resolve(cbW);
+		float pl = s.PaddingLeft.Resolve(cbW), pr = s.PaddingRight.Resolve(cbW), pt = s.PaddingTop.Resolve(cbW), pb = s.PaddingBottom.Resolve(cbW);
 		var margin = Math.Max(0, s.ShapeMargin.Resolve(cbW));
 		// An image shape is always taken from the content box, whatever box the style names.
 		var box = so.Image is not null ? ShapeBox.ContentBox : so.Shape.Box; // форма по картинке строится от content-box
@@ -99,9 +99,9 @@ internal sealed partial class LayoutEngine {
 		var pts = builder.Points;
 		foreach (var v in builder.Verbs) {
 			switch (v) {
-				case PathBuilder.MoveTo: path.Move(pts[pi++], pts[pi++]); break;
-				case PathBuilder.LineTo: path.Line(pts[pi++], pts[pi++]); break;
-				case PathBuilder.CurveTo:
+				case SvgShape.MoveTo: path.Move(pts[pi++], pts[pi++]); break;
+				case SvgShape.LineTo: path.Line(pts[pi++], pts[pi++]); break;
+				case SvgShape.CurveTo:
 					path.Cubic(pts[pi++], pts[pi++], pts[pi++], pts[pi++], pts[pi++], pts[pi++]);
 					break;
 				default: path.ClosePath(); break;

@@ -351,16 +351,15 @@ sealed partial class LayoutEngine
     Dictionary<Element, int> _treeOrder;
     Element _treeRoot;
 
-    /// <summary>Where each static-position subtree's boxes landed, `[x, top, right, bottom]` (bottom = -1 while the
-    /// block layed has not returned yet): a statically placed absolute descendant finds it when its own layout
-    /// returns - which, for a sibling listed earlier, is this run's ordering lookahead's layout - so its auto
-    /// coordinates land where the flow-time move places its anchor's whole subtree.</summary>
-    Dictionary<Element, (float X0, float Top, float X1, float Bottom)> _staticAreas;
+    /// <summary>The static area of each out-of-flow child of a flex container, `[width, height, row, col]`: the
+    /// container's content size and the alignment fractions along each axis, so an absolute box without offsets
+    /// aligns its margin box within that area.</summary>
+    Dictionary<Element, (float W, float H, float Row, float Col)> _staticAreas;
 
-    /// <summary>Each grid container's items' content boxes, `[x, top, right, bottom]` (bottom -1 while the block
-    /// layed has not returned yet): its `static_position_rect` for a statically placed item, which stays in its
+    /// <summary>Each grid container's items' grid areas, `[x, right, top, bottom]` (NaN where an edge falls back to
+    /// the containing block's): its `static_position_rect` for a statically placed item, which stays in its
     /// track's span rather than the whole container's.</summary>
-    Dictionary<Element, (float X0, float Top, float X1, float Bottom)> _gridAreas;
+    Dictionary<Element, (float X, float W, float Y, float H)> _gridAreas;
 
     /// <summary>An inline block's padding-relative containing block, `[x, y, availW, innerH]` for `[left, bottom,
     /// right, top]`; the height is <see cref="float.NaN"/> while the block is still laying, and `NaN` for the left

@@ -42,7 +42,7 @@ internal sealed partial class LayoutEngine
         // Each shadow counts four units, and text clipping costs one unit per glyph index in the
         // fragment.
         long work = (s.BackgroundImages?.Length ?? 0) + 4 * (s.BoxShadows?.Length ?? 0)
-            + (s.OutlineStyle == LineStyle.None ? 0 : 1) + (s.HasBorder ? 1 : 0)
+            + (s.OutlineStyle == BorderStyle.None ? 0 : 1) + (s.HasBorder ? 1 : 0)
             + (clip ? f.TextTo - f.TextFrom : 0);
         // Once the per-layout paint budget is used up, only a flat background rectangle is drawn,
         // so cost stays bounded on pathological input.
@@ -70,7 +70,7 @@ internal sealed partial class LayoutEngine
         }
         // An outline that is merged across fragments is not painted here, so it is not drawn
         // twice.
-        if (s.OutlineStyle != LineStyle.None && !MergesOutline(s, p))
+        if (s.OutlineStyle != BorderStyle.None && !MergesOutline(s, p))
             BoxPainter.PaintOutline(target, s, f.X, f.Y, f.W, f.H, radii);
     }
 
@@ -240,7 +240,7 @@ internal sealed partial class LayoutEngine
         && (s.Layered || HasVerticalMargin(s)
         || (e.IsPicture
         && (s.BorderRadii != null || s.ObjectFit != ObjectFit.Fill
-        || s.OutlineStyle != LineStyle.None || PaintsInlineBox(s)
+        || s.OutlineStyle != BorderStyle.None || PaintsInlineBox(s)
         || HasPadding(s.PaddingTop) || HasPadding(s.PaddingRight)
         || HasPadding(s.PaddingBottom) || HasPadding(s.PaddingLeft))));
 
@@ -324,7 +324,7 @@ internal sealed partial class LayoutEngine
     /// a border, or an outline.</summary>
     private static bool PaintsInlineBox(ComputedStyle s) =>
         CssColor.IsVisible(s.BackgroundColor) || s.BackgroundImages != null
-        || s.BoxShadows != null || s.HasBorder || s.OutlineStyle != LineStyle.None;
+        || s.BoxShadows != null || s.HasBorder || s.OutlineStyle != BorderStyle.None;
 
     /// <summary>One inline edge: padding and border on the box's own deco, and
     /// the margin, outside them, on the enclosing deco. A single spacer serves
@@ -485,12 +485,12 @@ internal sealed partial class LayoutEngine
     {
         Captured cap;
         if (!_measuring)
-            cap = CaptureBox(e, availW, shrink: true);
+            cap = CaptureBox(e, availW, shrinkToFit: true);
         else if (_measuredInlineBlocks.TryGetValue((e, MeasuredWidthKey(e, availW)), out var cached))
             cap = cached;
         else
         {
-            var measured = CaptureBox(e, availW, shrink: true);
+            var measured = CaptureBox(e, availW, shrinkToFit: true);
             // The measuring cache keeps geometry but no ops, since measuring never draws.
             _measuredInlineBlocks[(e, MeasuredWidthKey(e, availW))] = new Captured
             {

@@ -215,13 +215,13 @@ internal static partial class CmsReader
     /// <summary>Whether the signature value checks against the hash with the signer's public key: RSA (PKCS#1 v1.5 or PSS, as the signature algorithm says) or ECDSA.</summary>
     private static bool VerifyHash(CmsSignerInfo s, X509Certificate2 signer, byte[] hashValue, HashAlgorithmName hash)
     {
-        using var rsa = PublicKey(signer.GetRSAPublicKey);
+        using var rsa = PublicKey(() => signer.GetRSAPublicKey()!);
         if (rsa is not null)
         {
             var padding = s.SignatureOid == "1.2.840.113549.1.1.10" ? RSASignaturePadding.Pss : RSASignaturePadding.Pkcs1;
             return rsa.VerifyHash(hashValue, s.Signature, hash, padding);
         }
-        using var ec = PublicKey(signer.GetECDsaPublicKey);
+        using var ec = PublicKey(() => signer.GetECDsaPublicKey()!);
         return ec is not null && ec.VerifyHash(hashValue, s.Signature, DSASignatureFormat.Rfc3279DerSequence);
     }
 

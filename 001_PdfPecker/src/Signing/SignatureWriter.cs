@@ -161,7 +161,7 @@ internal static class SignatureWriter
             acroForm.Entries["Fields"] = new PdfArray(fields);
         }
         // 3 sets both SignaturesExist and AppendOnly.
-        acroForm.Entries["SigFlags"] = PdfNumber.Int(3);      // signatures exist, and they are *append*-only.
+        acroForm.Entries["SigFlags"] = PdfNumber.Int(3);       // signatures exist, and they are *append*-only.
 
         string fieldName = o.FieldName ?? "";
         if (fieldName.Length == 0)

@@ -10,7 +10,7 @@ internal ref struct NumberLexer
 {
   readonly ReadOnlySpan<char> _text;
   int _position;
-  public NumberLexer(ReadOnlySpan<char> text, int position)
+  public NumberLexer(ReadOnlySpan<char> text, int position = 0)
   { _text = text; _position = position; }
 
   public bool TryPeek(out char next)

@@ -1,6 +1,9 @@
 namespace PdfPecker.Css.Properties;
 
-/// <summary>Keyword helpers of the CSS property enums, imported statically by the draw ops.</summary>
+/// <summary>
+/// Imported statically by the draw ops. The CSS property enums themselves (MaskComposite and the
+/// rest) live in <see cref="PdfPecker.Css"/>, where the style and layout code finds them.
+/// </summary>
 internal static class Enums
 {
 }

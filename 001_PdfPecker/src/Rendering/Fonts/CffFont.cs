@@ -293,7 +293,7 @@ internal sealed class CffFont : IGlyphSource
     {
         if (gid < 0 || gid >= _cache.Length) return null;
         if (_cache[gid] is { } cached) return cached;
-        var glyph = new Type2Glyph(this, gid);
+        var glyph = new Type2Glyph(this, gid, accents: true);
         try { glyph.Run(_charStrings.Item(_data, gid), 0); }
         catch (Exception ex) when (ex is IndexOutOfRangeException or ArgumentException or FormatException)
         {
@@ -316,6 +316,8 @@ internal sealed class CffFont : IGlyphSource
     {
         private readonly CffFont _font;
         private readonly Private _private;
+        /// <summary>False for a seac component, which cannot pull in further accents.</summary>
+        private readonly bool _accents;
         private readonly PathData _path = new();
         private readonly Type2Stack _stack = new(StackCapacity);
         private readonly double[] _transient = new double[TransientSize];
@@ -324,9 +326,10 @@ internal sealed class CffFont : IGlyphSource
         private int _stems;
         private bool _open, _ended, _haveWidth;
 
-        public Type2Glyph(CffFont font, int gid)
+        public Type2Glyph(CffFont font, int gid, bool accents)
         {
             _font = font;
+            _accents = accents;
             _private = font.PrivateOf(gid);
             Width = _private.DefaultWidth;
         }
@@ -454,7 +457,7 @@ internal sealed class CffFont : IGlyphSource
                         return;
                     case 14: // endchar, with the four seac arguments for an accented glyph
                         TakeWidth(s.Count is 1 or 5);
-                        if (s.Count >= 4) Seac(s[0], s[1], (int)s[2], (int)s[3]);
+                        if (s.Count >= 4 && _accents) Seac(s[0], s[1], (int)s[2], (int)s[3]);
                         if (_open) { _path.ClosePath(); _open = false; }
                         _ended = true;
                         return;
@@ -567,9 +570,8 @@ internal sealed class CffFont : IGlyphSource
 
         private PathData? Component(int gid)
         {
-            // A component runs on its own, so it cannot pull in further accents.
-            var component = new Type2Glyph(_font, gid) { _ended = false };
-            try { component.Run(_font._charStrings.Item(_font._data, gid), Type2.MaxSubrDepth - 1); }
+            var component = new Type2Glyph(_font, gid, accents: false);
+            try { component.Run(_font._charStrings.Item(_font._data, gid), 0); }
             catch (Exception ex) when (ex is IndexOutOfRangeException or ArgumentException or FormatException) { }
             return component.Finish();
         }

@@ -67,9 +67,7 @@ internal static partial class PageStructure
             // Lines before a cut first go through Aligned, so blocks keep the order of the page.
             if (cut > 0)
             {
-                // SideColumns may adjust body through the ref, and the new value is used for the
-                // rest of the run.
-                var side = SideColumns(lines.GetRange(i, cut - i), (cutAt.Item1 + cutAt.Item2) / 2, ref body);
+                var side = SplitSide(lines.GetRange(i, cut - i), (cutAt.Item1 + cutAt.Item2) / 2, body);
                 if (side != null)
                 {
                     Aligned(table, body, blocks, plain);

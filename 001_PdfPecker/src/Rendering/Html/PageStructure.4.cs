@@ -1,4 +1,3 @@
-
 namespace PdfPecker.Rendering.Html;
 
 /// <summary>Tables whose cell boundaries the page draws: ruled financial statements.</summary>
@@ -125,6 +124,8 @@ internal static partial class PageStructure
         // rules reaching the frame are ordinary row rules.
         var inBox = rules.FindAll(r => r.Horizontal
             && r.Start > box.left + 4 && r.Start < box.right - 4 && r.End > box.left + 4 && r.End < box.right - 4);
+        // A rule end comes free when no vertical rule passes within a unit of it.
+        bool Com(double x, double y) => !v.Exists(g => Math.Abs(g.Pos - x) <= 1 && y >= g.Start - 1 && y <= g.End + 1);
         var ds = new List<(double x, double y)>();
         foreach (var r in inBox)
         {

@@ -1,4 +1,3 @@
-
 namespace PdfPecker.Rendering.Html;
 
 internal static partial class PageStructure
@@ -249,6 +248,21 @@ internal static partial class PageStructure
     }
 
     /// <summary>
+    /// How far a word may reach past the ends of a stack's rules and still belong to its rows,
+    /// and how far above the first rule or below the last one a fitting line is looked for.
+    /// </summary>
+    private const double LineStart = 2, LineStep = 20;
+
+    /// <summary>
+    /// Whether the words of a gap stand apart from the rules around it: no word touches either
+    /// rule, so the rules divide rows rather than underline text, and the gap is no more than
+    /// three times the usual gap height, so it holds a row rather than running text.
+    /// </summary>
+    private static bool StandsApart(List<FlowWord> band, Segment above, Segment below, double height) =>
+        band.Min(w => w.Top) > above.Pos && band.Max(w => w.Bottom) < below.Pos
+        && below.Pos - above.Pos <= 3 * height;
+
+    /// <summary>
     /// The rows between the rules of one stack as tables, each with a fitting line just above its
     /// first rule or just below its last one, added to the blocks.
     /// </summary>
@@ -262,7 +276,7 @@ internal static partial class PageStructure
             // Both bounds are inclusive, so a word centred exactly on a rule falls into the bands
             // on either side of it.
             bands.Add(words.FindAll(w => w.CenterY >= stack[i].Pos && w.CenterY <= stack[i + 1].Pos
-                && w.Left >= x0 - LineStart && w.Right <= x1 + LineStart));
+                && w.X0 >= x0 - LineStart && w.X1 <= x1 + LineStart));
         }
 
         if (!bands.Exists(b => b.Count > 0))
@@ -337,7 +351,7 @@ internal static partial class PageStructure
             // The line just above the first rule joins as the first row when it sits the usual
             // space above the rule, is no larger than the rows and fills at least two columns.
             var head = BaselineRows(words.FindAll(w => w.CenterY > first - LineStep && w.CenterY < first
-                && w.Left >= x0 - LineStart && w.Right <= x1 + LineStart));
+                && w.X0 >= x0 - LineStart && w.X1 <= x1 + LineStart));
             if (head.Count > 0)
             {
                 var gap = first - head[^1].Max(w => w.Bottom);
@@ -378,7 +392,7 @@ internal static partial class PageStructure
 
             // And one line just below the last rule, by the same tests.
             var row = words.FindAll(w => w.CenterY > last && w.CenterY < last + LineStep
-                && w.Left >= x0 - LineStart && w.Right <= x1 + LineStart);
+                && w.X0 >= x0 - LineStart && w.X1 <= x1 + LineStart);
             if (row.Count > 0 && Math.Abs(Enumerable.Min(row, w => w.Top) - last - usualAbove) <= 3
                 && BaselineRows(row).Count == 1)
             {

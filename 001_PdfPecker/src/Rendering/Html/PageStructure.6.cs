@@ -374,7 +374,7 @@ internal static partial class PageStructure
         var shared = few.Count(l => many.Exists(o =>
             Math.Abs(BaseOf(o) - BaseOf(l)) <= 0.25 * Math.Max(l.Size, o.Size)
             && Math.Abs(o.Size - l.Size) <= 0.1 * Math.Max(l.Size, o.Size)));
-        bool Marked(FlowLine l) => Marker(l, out _) != LineMark.None;
+        bool Marked(FlowLine l) => Marker(l, out _) != TextKind.Paragraph;
         var marked = few.Count(Marked) >= 2 && many.Count(Marked) >= 2;
         // More than 30 % of the narrower side's lines continuing the wider one means one column,
         // not two; marked lines on both sides override this.
