@@ -52,6 +52,28 @@ public sealed class PdfAttachment
 /// <summary>Reads the files embedded in a PDF.</summary>
 public static class PdfAttachments
 {
+    /// <summary>The files embedded in a PDF: its <c>EmbeddedFiles</c> name tree, then its associated files.</summary>
+    /// <param name="pdf">The PDF document.</param>
+    /// <param name="password">Document password when the PDF is encrypted.</param>
+    /// <exception cref="InvalidDataException"><paramref name="pdf"/> is not a readable PDF.</exception>
+    public static IReadOnlyList<PdfAttachment> Extract(byte[] pdf, string? password = null)
+    {
+        var file = Open(pdf, password);
+        return EmbeddedFiles.Read(file).Select(f => f.ToAttachment(file)).ToList();
+    }
+
+    /// <summary>Adds files to a PDF in one incremental update; the existing bytes stay as they are.</summary>
+    /// <param name="pdf">The PDF document.</param>
+    /// <param name="attachments">The files to add.</param>
+    /// <param name="password">Document password when the PDF is encrypted.</param>
+    /// <exception cref="ArgumentException">A name is already taken, or the PDF is PDF/A-1, PDF/A-2 or PDF/A-4 (not 4f).</exception>
+    /// <exception cref="InvalidDataException"><paramref name="pdf"/> is not a readable PDF.</exception>
+    public static byte[] Add(byte[] pdf, IEnumerable<PdfAttachment> attachments, string? password = null)
+    {
+        ArgumentNullException.ThrowIfNull(attachments);
+        return EmbeddedFiles.Append(Open(pdf, password), pdf, attachments.ToList());
+    }
+
     /// <summary>Opens a document to read its attachments.</summary>
     /// <exception cref="InvalidDataException"><paramref name="pdf"/> is not a readable PDF.</exception>
     internal static PdfFile Open(byte[] pdf, string? password)

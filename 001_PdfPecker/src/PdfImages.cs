@@ -51,11 +51,14 @@ public static class PdfImages
         {
             // Placements carry 1-based page numbers while indices are 0-based.
             int page = indices[i] + 1;
+            // The draws are collected in the page's y-down display space; placements are in
+            // default user space.
+            doc.DisplayMatrix(indices[i]).TryInvert(out Matrix toUser);
             foreach (ImageDraw image in draws[i])
             {
                 // A draw whose matrix yields a non-finite box is dropped before it can start a new
                 // image or count against the cap.
-                if (!Bounds(image.Ctm, out PdfImagePlacement placement, page))
+                if (!Bounds(image.Ctm.Multiply(toUser), out PdfImagePlacement placement, page))
                 {
                     continue;
                 }

@@ -5,8 +5,6 @@ using PdfPecker.Pdf;
 using PdfPecker.Rendering.Graphics;
 using PdfPecker.Svg;
 
-using static PdfPecker.Css.Properties.Enums;
-
 namespace PdfPecker.Layout;
 
 // An ordered paint/clip/group: layout emits these and the renderer paints them.

@@ -237,7 +237,7 @@ internal sealed partial class LayoutEngine
         {
             Parent = e, Children = kids, X = x, Y = y, W = w, Pages = pages, Probe = probe, Marks = marks,
             InColumns = _grid is ColumnGrid, AbsorbFirst = absorbFirst && CollapsesTop(e), FirstBlock = true,
-            ListReversed = e.Name == "ol" && e.HasAttribute("reversed"),
+            ListReversed = e.Name == "ol" && e.HasAttribute("reversed"), ForcedAt = -1,
         };
         st.ListIndex = FirstListIndex(e, kids, st.ListReversed);
 
@@ -323,16 +323,14 @@ internal sealed partial class LayoutEngine
         if (FlushFlowRun(ref st) == FlowStep.Stop) return FlowStep.Stop;
         Cancellation.ThrowIfCancellationRequested();
 
-        if (st.Marks != null && _paginate)
+        var mark = new FlowMark
         {
-            st.Marks.Add(new FlowResume(new FlowMark
-            {
-                Index = st.Index, OpsCount = _ops.Count, ListIndex = st.ListIndex,
-                CurrentListIndex = _currentListIndex, Y = st.Y, Top = st.Y,
-                PendingMargin = st.PendingMargin, AnyContent = st.AnyContent, Marker = _marker,
-                FirstPage = PageOf(st.Y), BoxOps = _ops.Count, BoxEnd = -1,
-            }, _captureAnchors?.Count ?? 0));
-        }
+            Index = st.Index, OpsCount = _ops.Count, ListIndex = st.ListIndex,
+            CurrentListIndex = _currentListIndex, Y = st.Y, Top = st.Y,
+            PendingMargin = st.PendingMargin, AnyContent = st.AnyContent, Marker = _marker,
+            FirstPage = _paginate ? PageOf(st.Y) : 0, BoxOps = _ops.Count, BoxEnd = -1,
+        };
+        if (st.Marks != null && _paginate) st.Marks.Add(new FlowResume(mark, _captureAnchors?.Count ?? 0));
 
         var w = st.W;
         var x = st.X;
@@ -346,7 +344,7 @@ internal sealed partial class LayoutEngine
         var top = st.Y + margin.Value;
         if (_paginate && margin.Value > 0) top = TruncatedMargin(st.Y, top);
 
-        var forced = cs.PageBreakBefore || cs.ColumnBreakBefore && st.InColumns || st.AfterForcedBreak;
+        var forced = cs.PageBreakBefore || cs.ColumnBreakBefore && st.InColumns || st.AfterForcedBreak || st.ForcedAt == st.Index;
         st.AfterForcedBreak = false;
         if (forced && _paginate && (st.AnyContent || !AtPageTop(top)))
         {
@@ -354,6 +352,7 @@ internal sealed partial class LayoutEngine
             _forcedBreaks++;
         }
         top = Cleared(cs, top);
+        mark.Top = top;
 
         if (cs.Display == Display.ListItem)
         {
@@ -372,6 +371,46 @@ internal sealed partial class LayoutEngine
 
         var trailing = _boxTrailing;
         _boxTrailing = default;
+
+        // A break that fell between this box and one it must stay with (break-after: avoid before
+        // it, or break-before: avoid on it) is taken before the first box of that chain instead,
+        // when that box does not already start a page.
+        var avoid = st.HasPrev && (st.PrevAvoidAfter || cs.AvoidBreakBefore || st.InColumns && cs.AvoidColumnBreakBefore);
+        if (avoid && _paginate && MayLayOutAgain
+            && FirstContentPage(mark.OpsCount, top) > PageOf(mark.Y - 0.5f))
+        {
+            var target = st.HasChain ? st.Chain : st.Prev;
+            if (!AtPageTop(target.Top) && target.Index != st.ForcedAt)
+            {
+                Truncate(target.OpsCount);
+                st.Marks?.RemoveAll(m => m.Mark.Index >= target.Index);
+                st.Index = target.Index - 1;
+                st.Y = target.Y;
+                st.PendingMargin = target.PendingMargin;
+                st.AnyContent = target.AnyContent;
+                st.ListIndex = target.ListIndex;
+                st.FirstBlock = false;
+                st.AfterForcedBreak = false;
+                st.HasPrev = st.HasChain = false;
+                st.ForcedAt = target.Index;
+                _currentListIndex = target.CurrentListIndex;
+                _marker = target.Marker;
+                return FlowStep.Next;
+            }
+        }
+        if (avoid)
+        {
+            if (!st.HasChain)
+            {
+                st.Chain = st.Prev;
+                st.HasChain = true;
+            }
+        }
+        else st.HasChain = false;
+        st.Prev = mark;
+        st.HasPrev = true;
+        st.PrevAvoidAfter = cs.AvoidBreakAfter || st.InColumns && cs.AvoidColumnBreakAfter;
+
         st.Y = bottom;
         st.PendingMargin = trailing.With(cs.MarginBottom.IsAuto ? 0 : cs.MarginBottom.Resolve(w, 0));
         st.AnyContent = true;
@@ -401,6 +440,7 @@ internal sealed partial class LayoutEngine
         st.Run.Clear();
         if (produced)
         {
+            st.HasPrev = st.HasChain = false;
             st.Y = bottom;
             st.PendingMargin = default;
             st.AnyContent = true;

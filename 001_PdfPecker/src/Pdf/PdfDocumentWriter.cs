@@ -11,9 +11,9 @@ internal sealed partial class PdfDocumentWriter
 {
     private const int MaxDocumentPaints = 4_000_000;
     private Matrix? _streamSpace;
-    private PageSetup _page;
-    private readonly bool _compress;
-    private readonly CompressionLevel _level;
+    private PageSetup _page = page;
+    private readonly bool _compress = compress;
+    private readonly CompressionLevel _level = level;
     private uint _fill;
     private bool _inText;
     private TextFont? _textFont;

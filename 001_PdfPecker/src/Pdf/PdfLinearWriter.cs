@@ -23,6 +23,14 @@ internal sealed class PdfLinearWriter : PdfObjectWriter
     private readonly PdfEncryptor? _crypt;
     /// <summary>Old object number to new one; 0 writes the reference as null.</summary>
     private readonly Dictionary<int, int> _map = [];
+    /// <summary>The page tree's inner nodes.</summary>
+    private readonly HashSet<int> _treeNodes = [];
+    /// <summary>Per page, the attributes it inherits from the page tree; they are written into the page itself, so
+    /// each page section holds what its page needs.</summary>
+    private readonly Dictionary<int, Dictionary<string, PdfObject>> _inherited = [];
+
+    /// <summary>The page attributes a page inherits from its ancestors (ISO 32000-1 7.7.3.4).</summary>
+    private static readonly string[] Inheritable = ["Resources", "MediaBox", "CropBox", "Rotate"];
 
     private PdfLinearWriter(PdfFile file, PdfEncryptor? crypt) : base(PdfObjectSyntax.Linearize)
     {
@@ -51,9 +59,9 @@ internal sealed class PdfLinearWriter : PdfObjectWriter
             _map[encrypt.Num] = 0;
 
         // ---- the pages, and the objects each one reaches
-        var treeNodes = new HashSet<int>();
+        var treeNodes = _treeNodes;
         var pages = new List<int>();
-        CollectPages(_file.GetDict(_file.Catalog, "Pages") is not null ? _file.Catalog["Pages"] : null, treeNodes, pages, 0);
+        CollectPages(_file.GetDict(_file.Catalog, "Pages") is not null ? _file.Catalog["Pages"] : null, treeNodes, pages, 0, []);
         if (pages.Count == 0)
             return null;
         var pageSet = new HashSet<int>(pages);
@@ -102,14 +110,21 @@ internal sealed class PdfLinearWriter : PdfObjectWriter
                 PdfObject? o = _file.GetObject(num);
                 if (o is null || o.IsNull) continue;
                 other.Add(num);
-                Children(o, pending);
+                Children(WrittenForm(num, o), pending);
             }
         }
         // The outline items first, as one run the outline hint table points to; then everything else the catalog
         // and the Info dictionary reach: the page tree, names, forms.
         Children(_file.Catalog["Outlines"], pending);
         Collect();
-        int outlineCount = other.Count;
+        var outlines = other.ToList();
+        // A document that opens on its outline has it in the first page's section (Annex F.3.6).
+        bool outlinesFirst = _file.GetName(_file.Catalog, "PageMode") == "UseOutlines";
+        if (outlinesFirst)
+        {
+            firstPage.AddRange(outlines);
+            other.Clear();
+        }
         foreach (PdfObject? o in new[] { _file.Resolve(rootRef) as PdfObject, trailer["Info"] })
             Children(o, pending);
         Collect();
@@ -154,7 +169,7 @@ internal sealed class PdfLinearWriter : PdfObjectWriter
         var header = new ByteBuffer(32);
         header.Ascii("%PDF-").Int(major).Byte((byte)'.').Int(minor).Ascii("\n%").Bytes([0xE2, 0xE3, 0xCF, 0xD3]).Nl();
         int firstCount = size - linearId;
-        var layout = new Layout(this, pageObjects, ownObjects, shared, other.GetRange(0, outlineCount), body, hintId);
+        var layout = new Layout(this, pageObjects, ownObjects, shared, outlines, outlinesFirst, body, hintId);
 
         byte[] linear = LinearizationDict(linearId, 0, 0, 0, _map[pages[0]], 0, pages.Count, 0);
         byte[] firstXref = FirstXref(linearId, firstCount, new long[firstCount], size, 0, catalogId,
@@ -207,7 +222,8 @@ internal sealed class PdfLinearWriter : PdfObjectWriter
     }
 
     /// <summary>The leaves of the page tree in order, and the tree's inner nodes; a node seen twice is not followed again.</summary>
-    private void CollectPages(PdfObject? node, HashSet<int> treeNodes, List<int> pages, int depth)
+    private void CollectPages(PdfObject? node, HashSet<int> treeNodes, List<int> pages, int depth,
+        Dictionary<string, PdfObject> inherited)
     {
         if (node is not PdfRef r || depth > 64 || treeNodes.Contains(r.Num) || pages.Contains(r.Num))
             return;
@@ -216,11 +232,20 @@ internal sealed class PdfLinearWriter : PdfObjectWriter
         if (_file.GetArray(dict, "Kids") is { } kids && _file.GetName(dict, "Type") != "Page")
         {
             treeNodes.Add(r.Num);
+            var passed = new Dictionary<string, PdfObject>(inherited, StringComparer.Ordinal);
+            foreach (string key in Inheritable)
+                if (dict.Entries.TryGetValue(key, out var value))
+                    passed[key] = value;
             foreach (PdfObject? kid in kids.Items)
-                CollectPages(kid, treeNodes, pages, depth + 1);
+                CollectPages(kid, treeNodes, pages, depth + 1, passed);
         }
         else
+        {
             pages.Add(r.Num);
+            var missing = inherited.Where(kv => !dict.Entries.ContainsKey(kv.Key)).ToDictionary(StringComparer.Ordinal);
+            if (missing.Count > 0)
+                _inherited[r.Num] = missing;
+        }
     }
 
     /// <summary>The objects a page reaches, the page first, in the order they are met; the walk stops at the page
@@ -234,7 +259,8 @@ internal sealed class PdfLinearWriter : PdfObjectWriter
         var children = new Stack<int>();
         while (queue.Count > 0)
         {
-            PdfObject? o = _file.GetObject(queue.Dequeue());
+            int current = queue.Dequeue();
+            PdfObject? o = WrittenForm(current, _file.GetObject(current));
             if (o is PdfDict d && d.Entries.TryGetValue("Parent", out var parent) && parent is PdfRef pr && treeNodes.Contains(pr.Num))
             {
                 var rest = new Dictionary<string, PdfObject>(d.Entries, StringComparer.Ordinal);
@@ -273,7 +299,9 @@ internal sealed class PdfLinearWriter : PdfObjectWriter
                 foreach (PdfObject? item in a.Items) Children(item, into, depth + 1);
                 break;
             case PdfDict d:
-                foreach (PdfObject value in d.Entries.Values) Children(value, into, depth + 1);
+                // A stream's /Length is written directly, so an indirect length is not carried over.
+                foreach (var (key, value) in d.Entries)
+                    if (!(d is PdfStream && key == "Length")) Children(value, into, depth + 1);
                 break;
         }
     }
@@ -286,7 +314,7 @@ internal sealed class PdfLinearWriter : PdfObjectWriter
         ObjectNumber = id;
         Generation = 0;
         b.Int(id).Ascii(" 0 obj\n");
-        PdfObject obj = _file.GetObject(oldNum) ?? PdfNull.Instance;
+        PdfObject obj = WrittenForm(oldNum, _file.GetObject(oldNum)) ?? PdfNull.Instance;
         if (obj is PdfStream st)
             WriteStream(b, _file, st);
         else if (oldNum == (_file.Trailer["Root"] as PdfRef)?.Num && _crypt != null && obj is PdfDict dict)
@@ -295,6 +323,26 @@ internal sealed class PdfLinearWriter : PdfObjectWriter
             WriteObject(b, obj);
         PdfXref.End(b);
         return b.Span.ToArray();
+    }
+
+    /// <summary>An object as it is written: a page with the attributes it inherits, a page tree node without them.</summary>
+    private PdfObject? WrittenForm(int num, PdfObject? o)
+    {
+        if (o is not PdfDict d || o is PdfStream)
+            return o;
+        if (_inherited.TryGetValue(num, out var extra))
+        {
+            var entries = new Dictionary<string, PdfObject>(d.Entries, StringComparer.Ordinal);
+            foreach (var (key, value) in extra) entries[key] = value;
+            return new PdfDict(entries);
+        }
+        if (_treeNodes.Contains(num) && Inheritable.Any(d.Entries.ContainsKey))
+        {
+            var entries = new Dictionary<string, PdfObject>(d.Entries, StringComparer.Ordinal);
+            foreach (string key in Inheritable) entries.Remove(key);
+            return new PdfDict(entries);
+        }
+        return o;
     }
 
     protected override void WriteRef(ByteBuffer b, PdfRef r)
@@ -342,7 +390,7 @@ internal sealed class PdfLinearWriter : PdfObjectWriter
     /// <summary>Where the page sections and shared objects fall, and the primary hint stream that tells a viewer so
     /// (Annex F.4: the page offset hint table, then the shared object hint table).</summary>
     private sealed class Layout(PdfLinearWriter writer, List<List<int>> reached, List<List<int>> own, List<int> shared,
-        List<int> outlines, Dictionary<int, byte[]> body, int hintId)
+        List<int> outlines, bool outlinesFirst, Dictionary<int, byte[]> body, int hintId)
     {
         private long _firstPageAt;
 
@@ -438,13 +486,15 @@ internal sealed class PdfLinearWriter : PdfObjectWriter
             foreach (var _ in groups) bits.Write(0, 1);   // no MD5 signatures
             bits.Align();
 
-            // The outline hint table (F.4.4 generic hint table): the outline items as one group after the shared
-            // section.
+            // The outline hint table (F.4.4 generic hint table): the outline items as one group, at the end of the
+            // first page's section or after the shared section.
             int outlineTableAt = bits.Length;
             if (outlines.Count > 0)
             {
                 long outlinesAt = sharedAt;
                 foreach (int num in shared) outlinesAt += body[num].Length;
+                if (outlinesFirst)
+                    outlinesAt = Offsets.FirstOrDefault(o => o.Num == outlines[0]).At;
                 long outlinesLength = 0;
                 foreach (int num in outlines) outlinesLength += body[num].Length;
                 bits.Write(writer._map[outlines[0]], 32);

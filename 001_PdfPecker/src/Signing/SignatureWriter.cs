@@ -217,16 +217,16 @@ internal static class SignatureWriter
                 updates.WriteObject(pageRef!.Num, pageRef!.Gen, newPage);
             }
 
-            // ----- the appearance rectangle (PDF coordinates: the box is positioned from the page's upper-left
-            // corner, but the `Rect` array is always `[llx lly urx ury]`) -----
+            // ----- the appearance rectangle (PDF coordinates: the box is positioned from the page's lower-left
+            // corner, and the `Rect` array is always `[llx lly urx ury]`) -----
             if (ap is not null)
             {
                 w = ap.Width;
                 h = ap.Height;
-                // ap.Y is measured down from the top of the MediaBox. For example, with MediaBox
-                // [0 0 612 792], Y 50 and height 40, the lower-left y is 792 - 50 - 40 = 702.
+                // ap.Y is the bottom edge, measured up from the bottom of the MediaBox. For example, with
+                // MediaBox [0 0 612 792] and Y 50, the lower-left y is 0 + 50 = 50.
                 rx = (float)media[0] + ap.X;
-                ry = (float)media[3] - ap.Y - h;
+                ry = (float)media[1] + ap.Y;
             }
 
             // ----- the widget --------------------------------------------------------------------------

@@ -275,7 +275,7 @@ internal static partial class PageStructure
         {
             // Both bounds are inclusive, so a word centred exactly on a rule falls into the bands
             // on either side of it.
-            bands.Add(words.FindAll(w => w.CenterY >= stack[i].Pos && w.CenterY <= stack[i + 1].Pos
+            bands.Add(words.FindAll(w => !w.Used && w.CenterY >= stack[i].Pos && w.CenterY <= stack[i + 1].Pos
                 && w.X0 >= x0 - LineStart && w.X1 <= x1 + LineStart));
         }
 
