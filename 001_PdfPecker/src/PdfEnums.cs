@@ -19,6 +19,15 @@ public enum PdfCertificationLevel
 {
     /// <summary>An approval signature: the document is not certified.</summary>
     None = 0,
+
+    /// <summary>Certified: no changes are allowed.</summary>
+    NoChanges = 1,
+
+    /// <summary>Certified: filling in forms and signing are allowed.</summary>
+    FormFilling = 2,
+
+    /// <summary>Certified: filling in forms, signing and annotating are allowed.</summary>
+    FormFillingAndAnnotations = 3,
 }
 
 /// <summary>The PDF/A conformance a generated PDF is written for.</summary>

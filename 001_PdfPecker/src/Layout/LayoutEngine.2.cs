@@ -458,13 +458,13 @@ internal sealed partial class LayoutEngine
     {
         var f = new SvgFilter();
         // The chain starts from a transparent result.
-        f.Add(SvgFilter.Kind.Flood, null, "s", p => p.Color = 0);
+        AddPrimitive(f, SvgFilter.Kind.Flood, null, "s", p => p.Color = 0);
         float reachX = 0, reachY = 0;
         foreach (var fn in functions)
         {
             if (fn.IsColor)
             {
-                f.Add(SvgFilter.Kind.ColorMatrix, "s", "s", p => p.Matrix = fn.Matrix());
+                AddPrimitive(f, SvgFilter.Kind.ColorMatrix, "s", "s", p => p.Matrix = fn.Matrix());
                 continue;
             }
             if (fn.Kind != FilterFunction.FilterKind.DropShadow) continue;
@@ -473,18 +473,18 @@ internal sealed partial class LayoutEngine
             // Each shadow is cast from the source graphic merged with the shadows accumulated
             // before it. That shadow is then tinted by flooding its colour and compositing it "in"
             // the blurred, offset alpha.
-            f.Add(SvgFilter.Kind.Merge, null, "t", p => p.Inputs =
+            AddPrimitive(f, SvgFilter.Kind.Merge, null, "t", p => p.Inputs =
                 ["s", "SourceGraphic"]);
-            f.Add(SvgFilter.Kind.Blur, "t", "b", p => p.Sx = p.Sy = sigma);
-            f.Add(SvgFilter.Kind.Offset, "b", "b", p => { p.Dx = fn.X; p.Dy = fn.Y; });
-            f.Add(SvgFilter.Kind.Flood, null, "f", p => p.Color = color);
-            f.Add(SvgFilter.Kind.Composite, "f", "sh", p => { p.In2 = "b"; p.Operator = "in"; });
+            AddPrimitive(f, SvgFilter.Kind.Blur, "t", "b", p => p.Sx = p.Sy = sigma);
+            AddPrimitive(f, SvgFilter.Kind.Offset, "b", "b", p => { p.Dx = fn.X; p.Dy = fn.Y; });
+            AddPrimitive(f, SvgFilter.Kind.Flood, null, "f", p => p.Color = color);
+            AddPrimitive(f, SvgFilter.Kind.Composite, "f", "sh", p => { p.In2 = "b"; p.Operator = "in"; });
             // The new shadow goes under the earlier result, so earlier shadows stay on top.
-            f.Add(SvgFilter.Kind.Merge, null, "s", p => p.Inputs = ["sh", "s"]);
+            AddPrimitive(f, SvgFilter.Kind.Merge, null, "s", p => p.Inputs = ["sh", "s"]);
             reachX += Math.Abs(fn.X) + 3 * sigma; reachY += Math.Abs(fn.Y) + 3 * sigma;
         }
         // The final merge makes "s" the last primitive's result, so it becomes the filter output.
-        f.Add(SvgFilter.Kind.Merge, null, "s", p => p.Inputs = ["s"]);
+        AddPrimitive(f, SvgFilter.Kind.Merge, null, "s", p => p.Inputs = ["s"]);
         SetReach(f, reachX, reachY);
         return f;
     }

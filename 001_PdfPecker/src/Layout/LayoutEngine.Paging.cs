@@ -376,7 +376,7 @@ internal sealed partial class LayoutEngine
         // it, or break-before: avoid on it) is taken before the first box of that chain instead,
         // when that box does not already start a page.
         var avoid = st.HasPrev && (st.PrevAvoidAfter || cs.AvoidBreakBefore || st.InColumns && cs.AvoidColumnBreakBefore);
-        if (avoid && _paginate && MayLayOutAgain
+        if (avoid && !forced && _paginate && MayLayOutAgain
             && FirstContentPage(mark.OpsCount, top) > PageOf(mark.Y - 0.5f))
         {
             var target = st.HasChain ? st.Chain : st.Prev;
