@@ -79,16 +79,6 @@ public static class PdfAttachments
     internal static PdfFile Open(byte[] pdf, string? password)
     {
         ArgumentNullException.ThrowIfNull(pdf);
-        try
-        {
-            var file = PdfFile.Open(pdf, password);
-            if (file.Catalog == null)
-                throw new InvalidDataException("The PDF is not readable: it has no catalog.");
-            return file;
-        }
-        catch (PdfFormatException ex)
-        {
-            throw new InvalidDataException("The PDF is not readable: " + ex.Message, ex);
-        }
+        return Signing.LtvWriter.Open(pdf, password);
     }
 }

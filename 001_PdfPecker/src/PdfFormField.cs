@@ -175,8 +175,8 @@ public static class PdfForm
     /// <param name="cancellationToken">Observed while filling.</param>
     /// <returns><paramref name="pdf"/> with the updates appended.</returns>
     /// <exception cref="ArgumentNullException"><paramref name="pdf"/> or <paramref name="values"/> is <see langword="null"/>.</exception>
-    /// <exception cref="ArgumentException">A key names no field and <see cref="PdfFormFillOptions.IgnoreUnknownFields"/> is off.</exception>
-    /// <exception cref="System.IO.InvalidDataException"><paramref name="pdf"/> is not a readable PDF, or a value does not fit its field.</exception>
+    /// <exception cref="ArgumentException">A key names no field and <see cref="PdfFormFillOptions.IgnoreUnknownFields"/> is off, or a value does not fit its field.</exception>
+    /// <exception cref="System.IO.InvalidDataException"><paramref name="pdf"/> is not a readable PDF.</exception>
     public static byte[] Fill(
         byte[] pdf,
         IDictionary<string, string> values,

@@ -46,6 +46,15 @@ public class FormTests
     }
 
     [Fact]
+    public void FormFieldsOff_DrawsTheControlsWithoutAForm()
+    {
+        byte[] pdf = HtmlToPdf.Convert(FormHtml, new PdfOptions { FormFields = false });
+
+        Assert.Empty(PdfForm.GetFields(pdf));
+        Assert.Contains("Ann Smith", Text(pdf));
+    }
+
+    [Fact]
     public void Fill_SetsEachKindOfFieldAndDrawsTheNewValues()
     {
         byte[] filled = PdfForm.Fill(Form.Value, new Dictionary<string, string>

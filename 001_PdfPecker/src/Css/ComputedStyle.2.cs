@@ -675,9 +675,6 @@ internal sealed class ComputedStyle
         return child;
     }
 
-    /// <summary>A style with every property at its initial value, for a box no element styles.</summary>
-    public static ComputedStyle New() => new();
-
     /// <summary>
     /// This is a full shallow copy with no resets and the same ParentStyle, for making a variant of
     /// this same element. The cached font is copied as well.

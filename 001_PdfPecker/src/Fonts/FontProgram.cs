@@ -629,9 +629,6 @@ internal sealed class FontProgram
 
     internal static bool IsFormatError(Exception ex) => ex is FormatException or IndexOutOfRangeException or ArgumentException or OverflowException or InvalidDataException or NotSupportedException or EndOfStreamException;
 
-    /// <summary>The tags of the font's tables.</summary>
-    internal IEnumerable<uint> TableTags() => _tables.Keys;
-
     public (int Offset, int Length)? Table(string tag) => _tables.TryGetValue(Tag(tag), out var t) ? t : null;
 
     /// <summary>Every table the font declares: tag, offset and length.</summary>

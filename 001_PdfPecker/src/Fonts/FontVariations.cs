@@ -16,7 +16,7 @@ internal static class FontVariations
     // avar header: version, reserved, axis count, then one segment map per axis
     const int AvarAxisCountField = 6, AvarMapsField = 8;
     // gvar header
-    const int GvarAxisCountField = 4, GvarSharedCountField = 6, GvarSharedOffsetField = 8, GvarGlyphCountField = 12,
+    const int GvarAxisCountField = 4, GvarSharedOffsetField = 8, GvarGlyphCountField = 12,
         GvarFlagsField = 14, GvarDataOffsetField = 16, GvarOffsetsField = 20, GvarLongOffsets = 1;
     // GlyphVariationData and TupleVariationHeader flags
     const int SharedPointNumbers = 0x8000, TupleCountMask = 0x0FFF;
@@ -193,7 +193,7 @@ internal static class FontVariations
 
         // Every other table is carried over as it is.
         var done = new HashSet<uint>(tables.Select(t => t.Tag));
-        foreach (var tag in p.TableTags())
+        foreach (var (tag, _, _) in p.Tables)
         {
             string name = TagName(tag);
             if (done.Contains(tag) || VariationTables.Contains(name) || name is "CFF2" or "glyf" or "loca") continue;

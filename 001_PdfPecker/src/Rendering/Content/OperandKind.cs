@@ -4,12 +4,10 @@ namespace PdfPecker.Rendering.Content;
 internal enum OperandKind
 {
     Number,
-    Integer,
     Name,
     String,
     Array,
     Dict,
     Bool,
     Null,
-    Other,
 }
