@@ -645,7 +645,7 @@ internal sealed class ComputedStyle
         child.FlexShrink = 1f;
         child.FlexBasis = Length.Auto;
         child.Order = 0;
-        child.JustifyContent = child.AlignItems = child.AlignContent = child.JustifyItems = BoxAlign.Start;
+        child.JustifyContent = child.AlignItems = child.AlignContent = child.JustifyItems = BoxAlign.Normal;
         child.AlignSelf = child.JustifySelf = BoxAlign.Auto;
         child.RowGap = child.ColumnGap = null;
         child.GridTemplateColumns = child.GridTemplateRows = null;

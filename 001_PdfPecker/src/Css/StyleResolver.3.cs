@@ -379,12 +379,8 @@ internal sealed partial class StyleResolver
     }
 
     /// <summary>Unicode bidi rules P2-P3: the first strong character in element order, skipping subtrees of elements with a dir attribute and of bdi, script and style elements.</summary>
-    internal static bool FirstStrongDirection(Element e) => FirstStrongDirection(e, out bool rtl) && rtl;
-
-    /// <summary>Whether a strong character is found at all; rtl tells its direction.</summary>
-    private static bool FirstStrongDirection(Element e, out bool rtl)
+    internal static bool FirstStrongDirection(Element e)
     {
-        rtl = false;
         foreach (var child in e.Children)
         {
             switch (child)
@@ -396,17 +392,16 @@ internal sealed partial class StyleResolver
                         var bc = UnicodeTables.Bidi(ch);
                         if (bc == BidiClass.L)
                         {
-                            return true;
+                            return false;
                         }
                         if (bc is BidiClass.R or BidiClass.AL)
                         {
-                            rtl = true;
                             return true;
                         }
                     }
                     break;
-                case Element el when el.Name is not ("script" or "style" or "bdi") && !el.HasAttribute("dir") && FirstStrongDirection(el, out rtl):
-                    return true;
+                case Element el when el.Name is not ("script" or "style" or "bdi") && !el.HasAttribute("dir") && FirstStrongRtl(el, out var rtl):
+                    return rtl;
             }
         }
         // No strong character means ltr.

@@ -566,21 +566,9 @@ internal sealed class Vp8lDecoder
                     for (int x = 0; x < width; x++)
                     {
                         int i = y * width + x;
-                        uint predicted;
-                        if (y == 0)
-                        {
-                            predicted = x == 0 ? 0xff000000u : pixels[i - 1];
-                        }
-                        else if (x == 0)
-                        {
-                            predicted = pixels[i - width];
-                        }
-                        else
-                        {
-                            int mode = (int)((t.Data[(y >> t.Bits) * blocksWide + (x >> t.Bits)] >> 8) & 0xf);
-                            // The top-right of the last pixel in a row is the first pixel of the row.
-                            predicted = Predict(mode, pixels[i - 1], pixels[i - width], pixels[i - width - 1], pixels[i - width + 1]);
-                        }
+                        int mode = (int)((t.Data[(y >> t.Bits) * blocksWide + (x >> t.Bits)] >> 8) & 0xf);
+                        // The top-right of the last pixel in a row is the first pixel of the row.
+                        uint predicted = Rendering.WebPEncoder.PredictAt(pixels, i, x, y, width, (Rendering.WebPEncoder.PredictorMode)mode);
                         pixels[i] = AddPixels(pixels[i], predicted);
                     }
                 }
@@ -607,64 +595,5 @@ internal sealed class Vp8lDecoder
             }
         }
         return pixels;
-    }
-
-    private static uint Predict(int mode, uint left, uint top, uint topLeft, uint topRight) => mode switch
-    {
-        0 => 0xff000000u,
-        1 => left,
-        2 => top,
-        3 => topRight,
-        4 => topLeft,
-        5 => Average2(Average2(left, topRight), top),
-        6 => Average2(left, topLeft),
-        7 => Average2(left, top),
-        8 => Average2(topLeft, top),
-        9 => Average2(top, topRight),
-        10 => Average2(Average2(left, topLeft), Average2(top, topRight)),
-        11 => Select(left, top, topLeft),
-        12 => ClampAddSubtractFull(left, top, topLeft),
-        13 => ClampAddSubtractHalf(Average2(left, top), topLeft),
-        _ => 0xff000000u,
-    };
-
-    private static uint Average2(uint a, uint b)
-        => (((a ^ b) & 0xfefefefeu) >> 1) + (a & b);
-
-    private static int Channel(uint p, int shift) => (int)(p >> shift) & 0xff;
-
-    private static uint Select(uint left, uint top, uint topLeft)
-    {
-        // The Manhattan distances of the gradient estimate to the left and top pixels.
-        int toLeft = 0, toTop = 0;
-        for (int shift = 0; shift < 32; shift += 8)
-        {
-            toLeft += Math.Abs(Channel(top, shift) - Channel(topLeft, shift));
-            toTop += Math.Abs(Channel(left, shift) - Channel(topLeft, shift));
-        }
-        return toLeft < toTop ? left : top;
-    }
-
-    private static uint ClampAddSubtractFull(uint a, uint b, uint c)
-    {
-        uint result = 0;
-        for (int shift = 0; shift < 32; shift += 8)
-        {
-            int v = Math.Clamp(Channel(a, shift) + Channel(b, shift) - Channel(c, shift), 0, 255);
-            result |= (uint)v << shift;
-        }
-        return result;
-    }
-
-    private static uint ClampAddSubtractHalf(uint a, uint b)
-    {
-        uint result = 0;
-        for (int shift = 0; shift < 32; shift += 8)
-        {
-            int ca = Channel(a, shift);
-            int v = Math.Clamp(ca + (ca - Channel(b, shift)) / 2, 0, 255);
-            result |= (uint)v << shift;
-        }
-        return result;
     }
 }

@@ -395,7 +395,7 @@ internal sealed partial class LayoutEngine
     // height.
     float contentH = contained && s.ContainerType == ContainerType.Size ? 0f : contentBottom - cy;
     if (heightSet && !replaced) contentH = Math.Max(0f, overrideH - frameV);
-    else if (HeightOf(s.Height, cbH) is float height) contentH = Math.Max(0f, height - sizingV);
+    else if (!replaced && HeightOf(s.Height, cbH) is float height) contentH = Math.Max(0f, height - sizingV);
     else if (e.Control is { Multiline: true } multiline) contentH = multiline.Rows * s.LineHeight;
     if (!replaced && RatioHeight(s, contentW, frame, frameV, heightSet, cbH) is float ratioHeight && (contentH < ratioHeight || s.IsFlex))
       contentH = ratioHeight;

@@ -137,6 +137,12 @@ internal sealed partial class LayoutEngine
         return null;
     }
 
+    /// <summary>Whether the first-child chain whose margins collapse through the top of
+    /// <paramref name="e"/> holds a forced break before it.</summary>
+    private static bool ForcedFirst(Element e, bool columns)
+        => CollapsesTop(e) && FirstBlockChild(e) is { } c
+            && (c.Style.PageBreakBefore || columns && c.Style.ColumnBreakBefore || ForcedFirst(c, columns));
+
     /// <summary>The margins of the first-child chain that collapse through the top of
     /// <paramref name="e"/>, laid at width <paramref name="w"/>.</summary>
     private Collapsed LeadingMargin(Element e, float w)
@@ -332,6 +338,19 @@ internal sealed partial class LayoutEngine
         };
         if (st.Marks != null && _paginate) st.Marks.Add(new FlowResume(mark, _captureAnchors?.Count ?? 0));
 
+        // A forced break is taken before the margins, so the box's own top margin is kept on the
+        // new page (see TruncatedMargin). A break on a first child whose margins collapse through
+        // the box's top is taken here too, before the box; that child's flow takes it no more.
+        var forced = cs.PageBreakBefore || cs.ColumnBreakBefore && st.InColumns || st.AfterForcedBreak || st.ForcedAt == st.Index
+            || ForcedFirst(c, st.InColumns);
+        st.AfterForcedBreak = false;
+        if (forced && _paginate && !(st.FirstBlock && st.AbsorbFirst) && (st.AnyContent || !AtPageTop(st.Y)))
+        {
+            st.Y = ForcedBreak(st.Y);
+            st.PendingMargin = default;  // the margins before a forced break are truncated
+            _forcedBreaks++;
+        }
+
         var w = st.W;
         var x = st.X;
         if (st.Pages != null) (x, w) = OnPage(st.Pages, st.Y);
@@ -344,13 +363,6 @@ internal sealed partial class LayoutEngine
         var top = st.Y + margin.Value;
         if (_paginate && margin.Value > 0) top = TruncatedMargin(st.Y, top);
 
-        var forced = cs.PageBreakBefore || cs.ColumnBreakBefore && st.InColumns || st.AfterForcedBreak || st.ForcedAt == st.Index;
-        st.AfterForcedBreak = false;
-        if (forced && _paginate && (st.AnyContent || !AtPageTop(top)))
-        {
-            top = ForcedBreak(top);
-            _forcedBreaks++;
-        }
         top = Cleared(cs, top);
         mark.Top = top;
 
@@ -562,6 +574,7 @@ internal sealed partial class LayoutEngine
             starts.Clear();
             starts.Add(0);
             var cy = y;
+            var last = PageOf(y);
             for (var i = 0; i < count; i++)
             {
                 if (float.IsNaN(ascents[i])) continue;
@@ -577,6 +590,9 @@ internal sealed partial class LayoutEngine
                     cy = FlowStart(page + 1);
                     if (i > 0) starts.Add(i);
                 }
+                // A line the one before left at the very foot of its page opens the next page too.
+                else if (i > 0 && page > last) starts.Add(i);
+                last = PageOf(cy);
                 cy += h;
             }
             var changed = false;

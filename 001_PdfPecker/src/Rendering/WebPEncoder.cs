@@ -1396,7 +1396,7 @@ internal static partial class WebPEncoder
         };
 
     // The prediction at an image edge, where some neighbours are outside the image.
-    private static uint PredictAt(
+    internal static uint PredictAt(
         uint[] pixels,
         int i,
         int x,
@@ -1866,7 +1866,7 @@ internal static partial class WebPEncoder
     }
 
     // Predictor modes, numbered as the format defines them.
-    private enum PredictorMode
+    internal enum PredictorMode
     {
         /// <summary>
         /// The order is the format's numbering, and the numbers are what the mode image carries, so
