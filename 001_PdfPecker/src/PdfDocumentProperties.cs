@@ -326,6 +326,8 @@ public sealed class PdfDocumentProperties
         // written. A missing R is taken as 2.
         if (file.GetInt(encrypt, "R", 2) >= 3)
             return p;
+        // An R2 file sets bits 9 to 12 to 1 whatever it allows; only the four R2 bits count.
+        p &= PdfPermissions.Print | PdfPermissions.Modify | PdfPermissions.Copy | PdfPermissions.Annotate;
         if (p.HasFlag(PdfPermissions.Print)) p |= PdfPermissions.PrintHighQuality;
         if (p.HasFlag(PdfPermissions.Modify)) p |= PdfPermissions.Assemble;
         if (p.HasFlag(PdfPermissions.Copy)) p |= PdfPermissions.ExtractForAccessibility;

@@ -443,6 +443,12 @@ sealed class HtmlParser
         // to its parent.
         if (_stack.Count < MaxDepth)
             _stack.Add(el);
+        // A newline right after the start tag of pre or listing is not part of its content.
+        if (tag is "pre" or "listing")
+        {
+            if (_pos < src.Length && src[_pos] == '\r') _pos++;
+            if (_pos < src.Length && src[_pos] == '\n') _pos++;
+        }
     }
 
     static bool IsNameEnd(char c) => c == '>' || c == '/' || c <= ' ';

@@ -552,9 +552,11 @@ internal sealed partial class LayoutEngine
             h *= limit / w; w = limit;
         }
         // Capping at the smallest page area keeps the element on a single page whichever page it
-        // lands on.
-        if (_paginate && h > _grid.MinHeight)
-        { w *= _grid.MinHeight / h; h = _grid.MinHeight; }
+        // lands on. An inline one stands on the baseline of a line that keeps its strut's descent
+        // below it, so that descent is left free as well.
+        float pageH = _grid.MinHeight - (IsInlineLevel(e) && s.ParentStyle is { } line ? Math.Max(0f, StrutOf(line).Descent) : 0f);
+        if (_paginate && h > pageH)
+        { w *= pageH / h; h = pageH; }
         if (w < 0) w = 0;
         if (h < 0) h = 0;
     }

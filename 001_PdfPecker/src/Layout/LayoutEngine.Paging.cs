@@ -65,7 +65,7 @@ internal sealed partial class LayoutEngine
     }
 
     /// <summary>White space as the inline collector splits words at it.</summary>
-    private static bool IsSpace(char c) => c is ' ' or '\t' or '\f';
+    private static bool IsSpace(char c) => c is ' ' or '\t' or '\f' or '\n' or '\r';
 
     /// <summary>Whether white space of this style collapses.</summary>
     private static bool IsCollapsible(ComputedStyle s) => WhiteSpaceRules.For(s.WhiteSpace).Collapse;
@@ -423,8 +423,11 @@ internal sealed partial class LayoutEngine
         st.HasPrev = true;
         st.PrevAvoidAfter = cs.AvoidBreakAfter || st.InColumns && cs.AvoidColumnBreakAfter;
 
-        st.Y = bottom;
-        st.PendingMargin = trailing.With(cs.MarginBottom.IsAuto ? 0 : cs.MarginBottom.Resolve(w, 0));
+        // A box of no height whose top and bottom margins meet (an empty paragraph) collapses them
+        // with the margins around it, so the flow stays where it was before the box.
+        var empty = bottom <= top && top == st.Y + margin.Value && CollapsesTop(c) && CollapsesBottom(c);
+        if (!empty) st.Y = bottom;
+        st.PendingMargin = (empty ? margin.With(trailing) : trailing).With(cs.MarginBottom.IsAuto ? 0 : cs.MarginBottom.Resolve(w, 0));
         st.AnyContent = true;
         st.FirstBlock = false;
         if (cs.PageBreakAfter || cs.ColumnBreakAfter && st.InColumns) st.AfterForcedBreak = true;

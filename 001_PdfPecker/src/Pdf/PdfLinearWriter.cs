@@ -127,6 +127,8 @@ internal sealed class PdfLinearWriter : PdfObjectWriter
         }
         foreach (PdfObject? o in new[] { _file.Resolve(rootRef) as PdfObject, trailer["Info"] })
             Children(o, pending);
+        foreach (int page in pages)
+            Children((_file.GetObject(page) as PdfDict)?["Thumb"], pending);
         Collect();
         // Direct Info dictionaries and dangling references are not objects of their own.
         bool hasInfo = trailer["Info"] is PdfRef infoRef && _file.GetObject(infoRef.Num) is PdfDict;
@@ -265,6 +267,8 @@ internal sealed class PdfLinearWriter : PdfObjectWriter
             {
                 var rest = new Dictionary<string, PdfObject>(d.Entries, StringComparer.Ordinal);
                 rest.Remove("Parent");
+                // A page's thumbnail image is not needed to show it (Annex F): it goes with the other objects.
+                if (current == page) rest.Remove("Thumb");
                 o = new PdfDict(rest);
             }
             Children(o, children);
