@@ -352,7 +352,7 @@ internal sealed class BlockParser
                 int kind = container.HtmlBlockType;
                 if (kind is >= 1 and <= 5
                     && HtmlBlockCloses(container.HtmlBlockType,
-                        _cursor.Line.AsSpan(0, System.Math.Min(_cursor.Offset, _cursor.Line.Length))))
+                        _cursor.Line.AsSpan(System.Math.Min(_cursor.Offset, _cursor.Line.Length))))
                     Finalize(container, _lineNumber);
             }
         }
