@@ -118,52 +118,5 @@ public class ImageDecodeTests
     }
 
     // An 8-bit RGB or RGBA PNG as RGB rows (alpha is dropped: the page is rendered opaque).
-    private static (int Width, int Height, byte[] Rgb) DecodePng(byte[] png)
-    {
-        int pos = 8, width = 0, height = 0, channels = 0;
-        var idat = new MemoryStream();
-        while (pos < png.Length)
-        {
-            int length = BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(pos));
-            string type = System.Text.Encoding.ASCII.GetString(png, pos + 4, 4);
-            if (type == "IHDR")
-            {
-                width = BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(pos + 8));
-                height = BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(pos + 12));
-                Assert.Equal(8, png[pos + 16]);
-                channels = png[pos + 17] == 6 ? 4 : 3;
-            }
-            else if (type == "IDAT")
-                idat.Write(png, pos + 8, length);
-            pos += 12 + length;
-        }
-        var raw = new MemoryStream();
-        using (var z = new ZLibStream(new MemoryStream(idat.ToArray()), CompressionMode.Decompress))
-            z.CopyTo(raw);
-        byte[] data = raw.ToArray(), rgb = new byte[width * height * 3];
-        int stride = width * channels;
-        var prev = new byte[stride];
-        var row = new byte[stride];
-        for (int y = 0; y < height; y++)
-        {
-            int filter = data[y * (stride + 1)];
-            for (int i = 0; i < stride; i++)
-            {
-                int a = i >= channels ? row[i - channels] : 0, b = prev[i], c = i >= channels ? prev[i - channels] : 0;
-                int p = a + b - c, pa = Math.Abs(p - a), pb = Math.Abs(p - b), pc = Math.Abs(p - c);
-                int predictor = filter switch
-                {
-                    1 => a, 2 => b, 3 => (a + b) / 2,
-                    4 => pa <= pb && pa <= pc ? a : pb <= pc ? b : c,
-                    _ => 0,
-                };
-                row[i] = (byte)(data[y * (stride + 1) + 1 + i] + predictor);
-            }
-            for (int x = 0; x < width; x++)
-                for (int k = 0; k < 3; k++)
-                    rgb[(y * width + x) * 3 + k] = row[x * channels + k];
-            (prev, row) = (row, prev);
-        }
-        return (width, height, rgb);
-    }
+    private static (int Width, int Height, byte[] Rgb) DecodePng(byte[] png) => TestPng.Decode(png, 3);
 }
