@@ -1,7 +1,8 @@
 #!/bin/sh
 # Makes the bundled fonts and hyphenation patterns under resources/ from Debian packages:
-#   apt-get install -y brotli fonts-liberation2 hyphen-en-us hyphen-da hyphen-de hyphen-es \
-#     hyphen-fr hyphen-it hyphen-pt-pt hyphen-nl hyphen-pl hyphen-no hyphen-sv
+#   apt-get install -y brotli fonts-liberation2 fonts-dejavu-core python3-fonttools \
+#     hyphen-en-us hyphen-da hyphen-de hyphen-es hyphen-fr hyphen-it hyphen-pt-pt hyphen-nl \
+#     hyphen-pl hyphen-no hyphen-sv
 # Run from 001_PdfPecker: sh resources/make-resources.sh
 set -eu
 cd "$(dirname "$0")"
@@ -14,6 +15,14 @@ for family in Sans Serif Mono; do
       "/usr/share/fonts/truetype/liberation2/Liberation$family-$style.ttf"
   done
 done
+
+# Symbols: PdfPecker.Fonts.Bundled.PdfPeckerSymbols.ttf.br, DejaVu Sans cut to the spans of
+# BundledFonts.SymbolRanges.
+/usr/bin/python3 -m fontTools.subset /usr/share/fonts/truetype/dejavu/DejaVuSans.ttf \
+  --unicodes=2010-2027,2030-205E,2070-20CF,2100-23FF,2460-27BF,27F0-27FF,2900-297F,2B00-2BFF \
+  --no-hinting --output-file=Fonts/PdfPeckerSymbols.ttf
+brotli -q 11 -f -o Fonts/PdfPeckerSymbols.ttf.br Fonts/PdfPeckerSymbols.ttf
+rm Fonts/PdfPeckerSymbols.ttf
 
 # Hyphenation: PdfPecker.Text.Hyphenation.<key>.hyph.br, the first line "left right", then one
 # pattern a line. Taken from the libhyphen files: the last level only (after NEXTLEVEL), no

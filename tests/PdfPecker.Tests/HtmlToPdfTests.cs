@@ -126,6 +126,15 @@ public class HtmlToPdfTests
         Assert.Throws<PdfLimitException>(() => HtmlToPdf.Convert(html, new PdfOptions { MaxPages = 2 }));
     }
 
+    [Fact]
+    public void SymbolsThatLiberationLacksComeFromTheBundledSymbolsFont()
+    {
+        var pdf = HtmlToPdf.Convert("<p>check ✓ circled ① star ★</p>");
+
+        Assert.Equal("check ✓ circled ① star ★", PdfTextExtractor.Extract(pdf)[0].Lines[0].Text);
+        Assert.Contains("+DejaVuSans", Encoding.Latin1.GetString(pdf));
+    }
+
     public static TheoryData<PdfOptions> UnusableOptions() => new()
     {
         new PdfOptions { Scale = 0 },
