@@ -256,8 +256,9 @@ internal sealed class ContainerQuery
             // Empty parentheses are invalid.
             return null;
         }
-        // A nested condition: another parenthesized group or a negation.
-        if (inner[0] == '(' || StartsWithNot(inner))
+        // A nested condition: another parenthesized group, a negation or a style query.
+        if (inner[0] == '(' || StartsWithNot(inner)
+            || (!style && inner.StartsWith("style(", StringComparison.OrdinalIgnoreCase)))
         {
             return ParseCondition(inner, depth, style);
         }
