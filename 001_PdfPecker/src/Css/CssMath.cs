@@ -498,7 +498,7 @@ internal static class CssMath
 					return true;
 				// sign needs a constant, since its result is a number and cannot stay deferred.
 				case "sign" when args.Count == 1 && args[0].IsConstant:
-					t = new Term(TermKind.Number, MathF.Sign(args[0].Pt));
+					t = new Term(TermKind.Number, Single.IsNaN(args[0].Pt) ? Single.NaN : MathF.Sign(args[0].Pt));
 					return true;
 				case "sin" or "cos" or "tan" when args.Count == 1 && args[0].Kind is not TermKind.Length:
 					// A plain number is taken as radians, an angle is converted from degrees.
