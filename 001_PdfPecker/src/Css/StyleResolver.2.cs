@@ -118,6 +118,7 @@ internal sealed partial class StyleResolver
         Footnotes.Clear();
         _footnoteDepth = 0;
         _footnotePage = null;
+        _counters.Remove("footnote");
         _byId = null;
         _containers.Clear();
         _containersSeen.Clear();
