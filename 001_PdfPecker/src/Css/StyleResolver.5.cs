@@ -238,7 +238,7 @@ internal sealed partial class StyleResolver
         }
 
         // The lower-cased text is split, so keywords match in any case.
-        if (BackgroundList(d.Lower, v => v switch
+        if (BackgroundList(d.Lower, v => v.Trim() switch
         {
             "scroll" or "local" => false,
             "fixed" => true,
