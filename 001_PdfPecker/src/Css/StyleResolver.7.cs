@@ -335,7 +335,7 @@ internal sealed partial class StyleResolver
         for (var k = 0; k < _registeredEach!.Count; k++)
             Push(0, 0, 0, k, _registeredEach[k]);
         SortDeclarations();
-        var s = Compute(host.Name, host.Style);
+        var s = Compute(which == PseudoElement.Before ? "::before" : "::after", host.Style);
         // No box is created without content or with display none.
         if (s.Content == null || s.Display == Display.None)
             return;
