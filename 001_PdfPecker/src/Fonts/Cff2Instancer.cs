@@ -623,9 +623,9 @@ internal static class Cff2Instancer
                     int x = (int)Math.Round(_points[p]), y = (int)Math.Round(_points[p + 1]);
                     Number(o, x - px); Number(o, y - py);
                     px = x; py = y;
-                    // Move points are left out of the box, so a contour's starting move alone does
-                    // not widen it.
-                    if (op is not PathOp.MoveTo) { xmin = Math.Min(xmin, x); ymin = Math.Min(ymin, y); xmax = Math.Max(xmax, x); ymax = Math.Max(ymax, y); }
+                    // A move point counts only when a drawing segment follows it, so a move with
+                    // nothing drawn after it does not widen the box.
+                    if (op is not PathOp.MoveTo || (i + 1 < _ops.Count && _ops[i + 1] is not PathOp.MoveTo)) { xmin = Math.Min(xmin, x); ymin = Math.Min(ymin, y); xmax = Math.Max(xmax, x); ymax = Math.Max(ymax, y); }
                     p += 2;
                 }
                 o.Add((byte)(op == PathOp.MoveTo ? Rmoveto : op == PathOp.LineTo ? Rlineto : Rrcurveto));
