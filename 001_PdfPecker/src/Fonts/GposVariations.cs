@@ -189,8 +189,8 @@ internal readonly ref struct GposVariations
                 // value record, so with sizes 4 and 2 a record spans 8 bytes.
                 int recordStart = pairSet + PairSetRecordsField
                     + j * (SecondGlyphLength + size1 + size2);
-                VaryValue(subtable, recordStart + SecondGlyphLength, format1);
-                VaryValue(subtable, recordStart + SecondGlyphLength + size1, format2);
+                VaryValue(pairSet, recordStart + SecondGlyphLength, format1);
+                VaryValue(pairSet, recordStart + SecondGlyphLength + size1, format2);
             }
         }
     }
