@@ -79,14 +79,13 @@ sealed class HtmlParser
 
     string Name(ReadOnlySpan<char> written)
     {
-        // A hit skips NoteName, so each distinct spelling is noted once only, when it is first
-        // read; "IMG" and "img" both lead to the same note.
+        // A hit returns the cached lowercase form; "IMG" and "img" both lead to the same name.
+        // Tag readers call NoteName themselves, so attribute names are never noted.
         if (_nameLookup.TryGetValue(written, out string? name))
             return name;
         string key = written.ToString();
         name = key.ToLowerInvariant();
         _names[key] = name;
-        NoteName(name);
         return name;
     }
 
@@ -369,6 +368,7 @@ sealed class HtmlParser
             while (i < src.Length && !IsNameEnd(src[i]))
                 i++;
             string name = Name(src.AsSpan(start, i - start));
+            NoteName(name);
             SkipPast('>', i);
             if (name.Length > 0)
                 CloseElement(name);
@@ -379,6 +379,7 @@ sealed class HtmlParser
         while (i < src.Length && !IsNameEnd(src[i]))
             i++;
         string tag = Name(src.AsSpan(nameStart, i - nameStart));
+        NoteName(tag);
         var el = new Element(tag);
         bool selfClosed = ParseAttributes(el, ref i);
         _pos = i;
