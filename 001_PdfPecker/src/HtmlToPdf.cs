@@ -1399,6 +1399,7 @@ public static class HtmlToPdf
 
             PageSetup setup = PageOfOptions(_options);
             string side = right ? ":right" : ":left";
+            if (!_options.IgnoreCssPageRules)
             foreach (PageRule rule in _sheet!.PageRules
                                         .Where(r => (r.Name.Length == 0 || r.Name == name)
                                                     && (r.Selector.Length == 0 || r.Selector == side
