@@ -1113,7 +1113,8 @@ internal sealed class PdfImage
         }
         catch (Exception exception) when (exception is IndexOutOfRangeException
             or ArgumentException or InvalidDataException
-            or EndOfStreamException or OverflowException) { }
+            or EndOfStreamException or OverflowException
+            or FormatException) { }
         return null;
     }
 
