@@ -328,7 +328,7 @@ internal static class WebPDecoder
         {
             // A trailing fragment shorter than a chunk header ends the walk without producing a
             // chunk.
-            if (position + ChunkHeaderLength > end)
+            if ((long)position + ChunkHeaderLength > end)
             {
                 chunk = default;
                 return false;
