@@ -97,7 +97,8 @@ internal static class UblWriter
                 xml.Amount("TaxAmount", bucket.VatAmount);
                 xml.Start("TaxCategory");
                 xml.Text("ID", InvoiceCalculator.Code(bucket.Category));
-                xml.Text("Percent", Rate(bucket.Rate));
+                if (bucket.Category != VatCategory.OutsideScope)
+                    xml.Text("Percent", Rate(bucket.Rate));
                 xml.Optional("TaxExemptionReasonCode", bucket.ExemptionReasonCode);
                 xml.Optional("TaxExemptionReason", bucket.ExemptionReason);
                 WriteTaxScheme(xml);
