@@ -632,9 +632,9 @@ internal static class BoxPainter
         for (int k = 0; k < 4; k++)
         {
             var side = sides[k];
-            if (!side.Shows) continue;
+            if (!side.Shows) { if (side.Width > 0) uniform = false; continue; }
             // The colour of the first side that shows becomes the reference. A side that does not
-            // show never breaks uniformity.
+            // show breaks uniformity only when it has a width, since one ring would cover its band.
             if (count++ == 0) ring = side.Color;
             else if (side.Color != ring) uniform = false;
             if (side.Style is not (BorderStyle.Solid or BorderStyle.Double)) solid = false;
