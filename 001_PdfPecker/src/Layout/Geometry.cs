@@ -292,7 +292,7 @@ internal sealed class FloatShape {
 		// The cast truncates toward zero, so for y above the raster the negative index rounds up
 		// toward 0.
 		int first = (int)((y1 - _y) / Px);
-		int last = (int)((y2 - _y) / Px);
+		int last = (int)MathF.Ceiling((y2 - _y) / Px);
 		left = right = 0;
 		if (last < rows.BoundsTop || first >= rows.BoundsBottom) return false;
 		first = Math.Max(first, rows.BoundsTop);
