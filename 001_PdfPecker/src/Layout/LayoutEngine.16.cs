@@ -329,9 +329,9 @@ internal sealed partial class LayoutEngine
         else if (s.AspectRatio > 0)
         {
             float inner = Math.Max(0, boxW - frameH);
-            // With the ratio on the content box, both the width frame and the height frame come
-            // off the width before dividing, and the height frame is added back after.
-            height = RatioOnBorderBox(s) ? inner / s.AspectRatio : Math.Max(0, inner - frameH) / s.AspectRatio + frameV;
+            // With the ratio on the border box the whole width is divided. On the content box the
+            // width frame comes off the width before dividing, and the height frame is added back.
+            height = RatioOnBorderBox(s) ? boxW / s.AspectRatio : inner / s.AspectRatio + frameV;
         }
         if (height is float hv && HeightOf(s.MaxHeight, cbH) is float max) height = Math.Min(hv, max + extra);
         // A positive min-height applies even when no height was given, so it can create one.
@@ -562,7 +562,7 @@ internal sealed partial class LayoutEngine
                         rowTop = LayoutRow(m, hr, rowTop, colX, widths, hs, vs, collapse, false, pageColumns) + vs;
                     if (Tags != null) Untag(_ops, headOps);
                     // A header taller than half a page is not repeated.
-                    if (rowTop - headTop > _grid.Height(PageOf(headTop)) / 2) { Truncate(start); rowTop = headTop; }
+                    if (rowTop - headTop > _grid.Height(PageOf(headTop)) / 2) { Truncate(headOps); rowTop = headTop; }
                 }
                 if (pending is TableBreak tb) m.Breaks.Add(tb with { Resume = rowTop });
             }
