@@ -68,8 +68,8 @@ internal sealed partial class LayoutEngine
             // Breaks go in before the row is laid because the collapsed borders of its cells are
             // cut at these breaks; too few breaks would leave a fragment unclipped on a later
             // page.
-            for (var later = PageOf(firstBottom - 0.5f) + 1 + estimate; page < later; page++)
-                m.Breaks.Add(SplitBreak(page, head, foot, vs));
+            for (int p = page, later = PageOf(firstBottom - 0.5f) + 1 + estimate; p < later; p++)
+                m.Breaks.Add(SplitBreak(p, head, foot, vs));
         }
         var saved = _splitRow;
         // The split room is restored in the finally block so an exception inside the row cannot
