@@ -100,9 +100,9 @@ internal sealed partial class LayoutEngine
     private readonly record struct WhiteSpaceRules(bool Collapse, bool KeepNewlines, bool Breakable)
     {
         public static WhiteSpaceRules For(WhiteSpace ws) => new(
-            ws is WhiteSpace.Normal or WhiteSpace.Nowrap or WhiteSpace.BreakSpaces or WhiteSpace.PreLine,
-            ws is WhiteSpace.PreLine or WhiteSpace.Pre or WhiteSpace.PreWrap or WhiteSpace.BreakSpaces,
-            ws is WhiteSpace.Normal or WhiteSpace.PreWrap or WhiteSpace.PreLine);
+            ws is WhiteSpace.Normal or WhiteSpace.Nowrap or WhiteSpace.PreLine or WhiteSpace.PreLineNoWrap,
+            ws is WhiteSpace.PreLine or WhiteSpace.PreLineNoWrap or WhiteSpace.Pre or WhiteSpace.PreWrap or WhiteSpace.BreakSpaces,
+            ws is WhiteSpace.Normal or WhiteSpace.PreWrap or WhiteSpace.PreLine or WhiteSpace.BreakSpaces);
     }
 
     // A single item marker. Custom is the author's own content-property glyph.
