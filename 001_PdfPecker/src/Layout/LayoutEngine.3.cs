@@ -176,7 +176,7 @@ internal sealed partial class LayoutEngine
         var justify = s.JustifyContent;
         // Reversing the items lets the rest of the code always place them left to right. Start and
         // end justification therefore swap sides through Mirror.
-        if (reversed) { items.Reverse(); justify = Mirror(justify); }
+        if (reversed) justify = Mirror(justify);
         float cgap = GapOf(s.ColumnGap, w), rgap = GapOf(s.RowGap, w);
 
         // Flex base sizes and hypothetical main sizes of every item.
@@ -242,6 +242,7 @@ internal sealed partial class LayoutEngine
 
         // Flexible lengths resolve per line against the line's own available space (algorithm
         // 9.7).
+        if (reversed) foreach (var line in lines) line.Reverse();
         foreach (var line in lines) ResolveFlexibleLengths(line, w, cgap);
 
         // Capture every item once at its resolved main size: the cross size of a line derives from
