@@ -682,7 +682,7 @@ internal sealed partial class LayoutEngine
             // extra lines, and its top is set so its baseline meets the baseline of line size,
             // where the descent is subtracted from lineH times size.
             place.Shift = lineH * (size - sink);
-            place.Top = lineH * s.InitialLetterSize - baseY - descent;
+            place.Top = lineH * size - baseY - descent;
         }
         return new PendingFloat { Element = e, CbW = cbW, Box = box, Letter = place };
     }
