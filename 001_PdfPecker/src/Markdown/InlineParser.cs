@@ -198,7 +198,8 @@ internal sealed class InlineParser(Dictionary<string, LinkReference> refmap, Dic
 				runLength = text.Length - runStart;
 			// Record even non-matching lengths so later openers of those lengths can use the
 			// cache.
-			_lastBacktickRun[runLength] = runStart;
+			if (!_lastBacktickRun.TryGetValue(runLength, out var lastSeen) || lastSeen < runStart)
+				_lastBacktickRun[runLength] = runStart;
 			if (runLength == length)
 			{
 				closerStart = runStart;
