@@ -252,9 +252,10 @@ internal sealed partial class PdfDocumentWriter
             if ((path = PathTo(section.Ops, target)) is not null) break;
         if (path is null) return null;
         // Start at the innermost ancestor that is a backdrop root; only the page root gets the canvas.
+        // Level i lists the children of the op at path[i - 1], the ancestor that level draws in.
         var top = 0;
         for (var i = 1; i < path.Count; i++)
-            if (path[i].Ops[path[i].Index] is LayerOp l && IsBackdropRoot(l)) top = i;
+            if (path[i - 1].Ops[path[i - 1].Index] is LayerOp l && IsBackdropRoot(l)) top = i;
         var acc = new List<DrawOp>();
         // Only ops painted before the target on each level are backdrop; the target and later
         // siblings are left out.
@@ -263,7 +264,7 @@ internal sealed partial class PdfDocumentWriter
         for (var i = top + 1; i < path.Count; i++)
         {
             var below = path[i].Ops.GetRange(0, path[i].Index);
-            switch (path[i].Ops[path[i].Index])
+            switch (path[i - 1].Ops[path[i - 1].Index])
             {
                 case LayerOp layer when layer.Transform is { } t:
                 {
