@@ -565,8 +565,8 @@ partial class PdfDocumentWriter
                 _fillAlpha = _strokeAlpha = 255;
                 // The tile content is drawn in the pattern's own space, y-up from the tile's bottom.
                 var tileSpace = StartStreamSpace();
-                // innerH - innerY places the inner rect's top in the y-up tile space.
-                WriteSlicedSvg(tileShape, svg, innerX, innerH - innerY, innerW, innerH, bg.Inner.HasValue);
+                // boxH - innerY places the inner rect's top in the y-up tile space.
+                WriteSlicedSvg(tileShape, svg, innerX, boxH - innerY, innerW, innerH, bg.Inner.HasValue);
                 _streamSpace = tileSpace;
                 RestoreState(st);
                 var desc = new ByteBuffer(256);
