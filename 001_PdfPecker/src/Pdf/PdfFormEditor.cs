@@ -892,9 +892,10 @@ internal sealed partial class PdfFormEditor
         var sb = new StringBuilder();
         PdfDict? srcRes = null;
 
-        // Old content that cannot be parsed, or has no appearance stream, is replaced by a fresh
+        // Old content that cannot be parsed, a missing appearance stream, or a list box's old
+        // drawing, whose row highlights would otherwise remain, is replaced by a fresh
         // background and border from /MK. An empty but parseable stream keeps no background.
-        if ((ap != null ? WithoutText(Decode(ap)) : null) is { } content)
+        if ((ap != null && kind != PdfFormFieldType.ListBox ? WithoutText(Decode(ap)) : null) is { } content)
         {
             // Repeated fills must not stack up text drawn by an earlier pass: the old
             // content is kept without its text objects.
