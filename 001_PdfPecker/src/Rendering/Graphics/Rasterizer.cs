@@ -111,7 +111,6 @@ internal sealed class Rasterizer
         }
         // Clipping can collapse the edge to zero height through float rounding.
         if (by <= ay) return;
-        float hi = _w;
         // If the clipped edge straddles the left or right pixel border, split it there so each
         // piece lies entirely on one side of the border.
         if ((ax < 0) != (bx < 0) && ax != bx)
@@ -120,10 +119,19 @@ internal sealed class Rasterizer
             // The clamp keeps rounding from putting the split point outside the clipped vertical
             // range.
             h = Math.Clamp(h, ay, by);
-            Piece(ax, ay, 0, h, dir);
-            Piece(0, h, bx, by, dir);
+            PieceSplitRight(ax, ay, 0, h, dir);
+            PieceSplitRight(0, h, bx, by, dir);
         }
-        else if ((ax > hi) != (bx > hi) && ax != bx)
+        else
+        {
+            PieceSplitRight(ax, ay, bx, by, dir);
+        }
+    }
+
+    private void PieceSplitRight(float ax, float ay, float bx, float by, float dir)
+    {
+        float hi = _w;
+        if ((ax > hi) != (bx > hi) && ax != bx)
         {
             float h = ay + (hi - ax) / (bx - ax) * (by - ay);
             h = Math.Clamp(h, ay, by);
