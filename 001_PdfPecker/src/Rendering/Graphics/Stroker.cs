@@ -228,10 +228,10 @@ internal sealed class Stroker
         // The sign picks the outer side of the turn, which is where the gap between two quads
         // opens up.
         float sign = cross > 0 ? -1 : 1;
-        float inDy1 = -dy1 * hw * sign;
-        float inDx1 = dx1 * hw * sign;
-        float inDy2 = -dy2 * hw * sign;
-        float inDx2 = dx2 * hw * sign;
+        float inDy1 = dx1 * hw * sign;
+        float inDx1 = -dy1 * hw * sign;
+        float inDy2 = dx2 * hw * sign;
+        float inDx2 = -dy2 * hw * sign;
 
         if (join == LineJoin.Round)
         {
