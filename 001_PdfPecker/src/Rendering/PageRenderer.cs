@@ -1841,7 +1841,7 @@ internal sealed class PageRenderer
                 (w1, endXg, endYg) = font.VerticalMetrics(code);
                 // Vertical glyphs are placed relative to their position vector, shifted back by it
                 // in text space.
-                var disp = Matrix.Translation(-endXg * ts * h, -endYg * ts);
+                var disp = Matrix.Translation(-endXg, -endYg);
                 var dm = new Matrix(ts * h, 0, 0, ts, 0, gs.Rise);
                 disp = disp.Multiply(dm);
                 disp = disp.Multiply(_tm);
@@ -1854,7 +1854,7 @@ internal sealed class PageRenderer
             }
             else if (font.Kind == FontKind.Type3)
             {
-                if (_hidden == 0) DrawType3Glyph(font, code, trm, res);
+                if (_hidden == 0 && (fillMode || strokeMode)) DrawType3Glyph(font, code, trm, res);
             }
             else if (font.Source is { } src && (fillMode || strokeMode || clips))
             {
@@ -1881,7 +1881,7 @@ internal sealed class PageRenderer
                                 new Matrix(ts * h, 0, 0, ts, 0, gs.Rise).Multiply(_tm));
                             if (vertical)
                             {
-                                var disp = Matrix.Translation(-endXg * ts * h, -endYg * ts);
+                                var disp = Matrix.Translation(-endXg, -endYg);
                                 var dm = new Matrix(ts * h, 0, 0, ts, 0, gs.Rise);
                                 disp = disp.Multiply(dm);
                                 disp = disp.Multiply(_tm);
