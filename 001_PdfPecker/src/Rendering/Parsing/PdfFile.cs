@@ -494,8 +494,7 @@ internal sealed partial class PdfFile
                 // Loading each object fills the cache and finds object streams and xref streams.
                 // Objects that fail to parse are skipped.
                 try { obj = LoadObject(num); }
-                catch (Exception ex) when (ex is PdfFormatException or IndexOutOfRangeException
-                    or ArgumentException or InvalidOperationException) { continue; }
+                catch (Exception ex) when (IsDamagedObjectError(ex)) { continue; }
                 if (obj is PdfStream s)
                 {
                     // An xref stream carrying a Root serves as the trailer when no trailer
