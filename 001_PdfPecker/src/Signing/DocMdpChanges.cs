@@ -175,6 +175,7 @@ internal sealed class DocMdpChanges
         var stack = new Stack<(PdfRef Node, int Depth)>();
         stack.Push((root, 0));
         var visited = new HashSet<int>();
+        var pageCount = 0;
         while (stack.Count > 0 && visited.Count < MaxWalked)
         {
             var (node, depth) = stack.Pop();
@@ -194,7 +195,7 @@ internal sealed class DocMdpChanges
             _roles[node.Num] = Role.Page;
             // Page numbers start at 1 and follow the order in which leaf pages are reached. An
             // object reached twice keeps its first number.
-            _pageNumbers[node.Num] = _pageNumbers.Count + 1;
+            _pageNumbers[node.Num] = ++pageCount;
             if (dict["Annots"] is PdfRef annotsRef)
             {
                 _roles.TryAdd(annotsRef.Num, Role.PageAnnotations);
