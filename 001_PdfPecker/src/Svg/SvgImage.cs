@@ -1199,7 +1199,7 @@ internal sealed class SvgImage
     }
 
     private void RenderReferenced(Element target, Element use, Matrix m, float opacity, int depth)
-        => Render(target, m, opacity * (use.Style?.Opacity ?? 1), depth);
+        => Render(target, m, opacity, depth);
 
     private void Emit(ComputedStyle s, Matrix ctm, float opacity, PathBuilder? path, bool fillable = true, float pathLength = float.NaN)
     {
@@ -1866,7 +1866,7 @@ internal sealed class SvgImage
         {
             1 => 0.35f * size,   // middle
             2 => 0.8f * size,    // hanging
-            3 => -0.2f * size,   // central (center of descender..ascender, not of the em)
+            3 => -0.2f * size,   // ideographic, text-after-edge (bottom of the descender)
             _ => 0,              // auto/alphabetic
         };
         // user space: em-units glyph bbox (descent negative, descender included)
