@@ -324,6 +324,10 @@ internal static class Bidi
                         break;
                     case BidiClass.B:
                         Levels[i] = (byte)_paragraphLevel;
+                        top = 0;
+                        overflowIsolate = 0;
+                        overflowEmbedding = 0;
+                        validIsolate = 0;
                         break;
                     case BidiClass.BN:
                         Levels[i] = stack[top].Level;
