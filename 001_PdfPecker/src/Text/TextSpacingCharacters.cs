@@ -47,9 +47,8 @@ internal static class TextSpacingCharacters
     public static bool MayBeOpenOrClose(int cp)
     {
         // Classify gives an open or close class only to the quotes from U+2018 up or to
-        // punctuation the category check accepts, and this cut-off is the start of that quote
-        // range.
-        if (cp < 0x2018)
+        // punctuation the category check accepts, and nothing of either kind lies below '('.
+        if (cp < '(')
         {
             return false;
         }
