@@ -67,4 +67,27 @@ public class CssTests
 
         Assert.Equal((colour, size), (FillColours(pdf)["Word"], SizeOf(pdf, "Word")));
     }
+
+    [Fact]
+    public void SignOfNaNLeavesTheRestOfTheStyle()
+    {
+        // infinity - infinity is NaN; sign() of it must not abort the conversion.
+        var pdf = HtmlToPdf.Convert(
+            "<html><head><style>p { color: #f00; width: calc(100pt * sign(infinity - infinity)) }</style></head>"
+            + "<body><p>Word</p></body></html>",
+            new PdfOptions { Compress = false });
+
+        Assert.Equal("1 0 0", FillColours(pdf)["Word"]);
+    }
+
+    [Fact]
+    public void StyleQueryInExtraParenthesesApplies()
+    {
+        var pdf = HtmlToPdf.Convert(
+            "<html><head><style>div { --tone: dark } @container (style(--tone: dark)) { p { color: #f00 } }</style></head>"
+            + "<body><div><p>Word</p></div></body></html>",
+            new PdfOptions { Compress = false });
+
+        Assert.Equal("1 0 0", FillColours(pdf)["Word"]);
+    }
 }
