@@ -118,6 +118,19 @@ public class HtmlToPdfTests
     }
 
     [Fact]
+    public void IgnoreCssPageRulesKeepsTheOptionsPageSizeOnAFirstPageWithItsOwnHeader()
+    {
+        var pdf = HtmlToPdf.Convert(
+            "<style>@page { size: 300pt 300pt }</style><div data-sticky-pdf-first-header>Cover</div>"
+            + "<p>One</p><p style='break-before:page'>Two</p>",
+            new PdfOptions { PageSize = PageSize.A5, IgnoreCssPageRules = true });
+
+        var pages = PdfDocumentProperties.Read(pdf).Pages;
+        Assert.Equal(2, pages.Count);
+        Assert.All(pages, p => Assert.Equal((420.0, 595.0), (Math.Round(p.Width), Math.Round(p.Height))));
+    }
+
+    [Fact]
     public void MaxPagesStopsALongerDocument()
     {
         const string html = "<p>One</p><p style='break-before:page'>Two</p><p style='break-before:page'>Three</p>";
