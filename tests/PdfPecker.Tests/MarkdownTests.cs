@@ -58,6 +58,14 @@ public class MarkdownTests
     }
 
     [Fact]
+    public void Convert_CodeSpansAfterAnUnclosedLongerOpener_AreAllRecognised()
+    {
+        string text = Text(MarkdownToPdf.Convert("```a `b` c `d` e\n"));
+
+        Assert.Contains("```a b c d e", text);
+    }
+
+    [Fact]
     public void ConvertFile_FrontMatterTitleBecomesThePdfTitle()
     {
         string folder = Path.Combine(Path.GetTempPath(), "pdfpecker-md-" + Guid.NewGuid().ToString("N"));
