@@ -69,4 +69,26 @@ public class ImageToPdfTests
         Assert.Throws<ArgumentException>(() => ImageToPdf.Convert(Array.Empty<byte[]>()));
         Assert.Throws<ArgumentException>(() => ImageToPdf.Convert(new[] { Png() }, null, new ImageToPdfOptions { Dpi = 0 }));
     }
+
+    [Fact]
+    public void PngInflatingPastItsSizeIsRefusedAsUnreadable()
+    {
+        // A 1x1 RGBA PNG whose image data inflates to 4096 bytes instead of 5.
+        var idat = new MemoryStream();
+        using (var zlib = new System.IO.Compression.ZLibStream(idat, System.IO.Compression.CompressionLevel.Optimal, leaveOpen: true))
+            zlib.Write(new byte[4096]);
+        static byte[] Chunk(string type, byte[] data)
+        {
+            // Length, type, data and a CRC, which is left zero.
+            var chunk = new byte[12 + data.Length];
+            System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(chunk, data.Length);
+            System.Text.Encoding.ASCII.GetBytes(type).CopyTo(chunk, 4);
+            data.CopyTo(chunk, 8);
+            return chunk;
+        }
+        byte[] png = [0x89, (byte)'P', (byte)'N', (byte)'G', 13, 10, 26, 10,
+            .. Chunk("IHDR", [0, 0, 0, 1, 0, 0, 0, 1, 8, 6, 0, 0, 0]), .. Chunk("IDAT", idat.ToArray()), .. Chunk("IEND", [])];
+
+        Assert.Throws<InvalidDataException>(() => ImageToPdf.Convert(new[] { png }));
+    }
 }
