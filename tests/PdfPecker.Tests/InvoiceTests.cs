@@ -165,6 +165,25 @@ public class InvoiceTests
         Assert.Equal("pdf", error.ParamName);
     }
 
+    [Fact]
+    public void ToUbl_NotSubjectToVat_HasNoRateInTheVatBreakdown()
+    {
+        var invoice = NewInvoice();
+        invoice.Seller.VatId = null;
+        foreach (var line in invoice.Lines)
+            (line.VatCategory, line.VatRate) = (VatCategory.OutsideScope, 0m);
+
+        var xml = new XmlDocument();
+        xml.Load(new MemoryStream(invoice.ToUbl(UblFormat.XRechnung)));
+        var ns = new XmlNamespaceManager(xml.NameTable);
+        ns.AddNamespace("cac", Cac);
+        ns.AddNamespace("cbc", Cbc);
+        var category = xml.SelectSingleNode("/*/cac:TaxTotal/cac:TaxSubtotal/cac:TaxCategory", ns)!;
+        Assert.Equal("O", category.SelectSingleNode("cbc:ID", ns)?.InnerText);
+        // BR-48 asks for a rate in the breakdown except when not subject to VAT.
+        Assert.Null(category.SelectSingleNode("cbc:Percent", ns));
+    }
+
     public static TheoryData<string, string> Refusals => new()
     {
         { "negative price", "BR-27" },
