@@ -235,6 +235,51 @@ public class SignTests
         Assert.All(results, r => Assert.Empty(r.DisallowedChanges));
     }
 
+    [Fact]
+    public void Verify_PageChangedAfterCertification_NamesThatPage()
+    {
+        // Two pages, each listing its annotations in an array object of its own.
+        byte[] pdf = Append("%PDF-1.7\n"u8.ToArray(), null,
+            "<< /Type /Catalog /Pages 2 0 R >>",
+            "<< /Type /Pages /Kids [3 0 R 5 0 R] /Count 2 >>",
+            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 200 200] /Annots 4 0 R >>", "[]",
+            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 200 200] /Annots 6 0 R >>", "[]");
+        byte[] certified = PdfSigner.Sign(pdf, new PdfSignatureOptions(Signer) { Certification = PdfCertificationLevel.FormFilling });
+        // An update after the certification rotates page 2 (object 5).
+        byte[] rotated = Append(certified, 5, "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 200 200] /Annots 6 0 R /Rotate 90 >>");
+
+        var result = Assert.Single(PdfSignatureVerifier.Verify(rotated, Trusting(Root)));
+        Assert.StartsWith("Page 2 (/Rotate)", Assert.Single(result.DisallowedChanges));
+    }
+
+    /// <summary>
+    /// Appends objects numbered from <paramref name="first"/> (from 1 when null) with a classic xref
+    /// section; for an update of <paramref name="pdf"/> the trailer points back to its last one.
+    /// </summary>
+    private static byte[] Append(byte[] pdf, int? first, params string[] objects)
+    {
+        var text = new StringBuilder(Encoding.Latin1.GetString(pdf));
+        string old = text.ToString();
+        int start = first ?? 1, size = start + objects.Length;
+        var offsets = new List<int>();
+        for (int i = 0; i < objects.Length; i++)
+        {
+            offsets.Add(text.Length);
+            text.Append($"{start + i} 0 obj\n{objects[i]}\nendobj\n");
+        }
+        int xref = text.Length;
+        text.Append(first is null ? $"xref\n0 {size}\n0000000000 65535 f \n" : $"xref\n{start} {objects.Length}\n");
+        foreach (var offset in offsets) text.Append($"{offset:D10} 00000 n \n");
+        string prev = "";
+        if (first is not null)
+        {
+            size = Math.Max(size, int.Parse(System.Text.RegularExpressions.Regex.Matches(old, @"/Size (\d+)")[^1].Groups[1].Value));
+            prev = " /Prev " + System.Text.RegularExpressions.Regex.Matches(old, @"startxref\s+(\d+)")[^1].Groups[1].Value;
+        }
+        text.Append($"trailer\n<< /Size {size} /Root 1 0 R{prev} >>\nstartxref\n{xref}\n%%EOF\n");
+        return Encoding.Latin1.GetBytes(text.ToString());
+    }
+
     /// <summary>A successful OCSP response (RFC 6960) saying "good" for <paramref name="certificate"/>, signed by its issuer.</summary>
     private static byte[] OcspResponse(X509Certificate2 certificate, X509Certificate2 issuer, RSA issuerKey)
     {
