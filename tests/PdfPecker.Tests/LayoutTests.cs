@@ -76,6 +76,41 @@ public class LayoutTests
         Assert.Equal(2, PdfToImage.GetPageCount(pdf));
     }
 
+    [Fact]
+    public void ACollapsedTableRowOverAPageGoesOnUnderTheRepeatedHeader()
+    {
+        var pdf = Pdf("<table style='border-collapse:collapse'><thead><tr><th>HeadCell</th></tr></thead><tbody>"
+            + $"<tr><td>Row1</td></tr><tr><td>{Lines("Cell", 30)}</td></tr></tbody></table>", "normal");
+        var page2 = Words(pdf).Where(w => w.Page == 2).ToList();
+
+        Assert.Equal("HeadCell", page2[0].Word.Text);
+        Assert.Equal("Cell30", page2[^1].Word.Text);
+    }
+
+    [Fact]
+    public void TheFooterClosesThePageWhenAHeaderTooTallToRepeatIsLeftOut()
+    {
+        // The 150 pt header is over half a page, so only the footer is repeated at the break before the moved row.
+        var words = Words(Pdf("<table><thead><tr><th style='height:150pt'>HeadCell</th></tr></thead><tfoot><tr><td>FootCell</td></tr></tfoot><tbody>"
+            + string.Concat(Enumerable.Range(1, 5).Select(i => $"<tr><td>Row{i}</td></tr>")) + $"<tr><td>{Lines("Moved", 4)}</td></tr></tbody></table>", "normal"));
+
+        Assert.Equal(2, Find(words, "Moved1").Page);
+        Assert.Equal(new[] { 1, 2 }, words.Where(w => w.Word.Text == "FootCell").Select(w => w.Page));
+    }
+
+    [Theory]
+    // A 200 pt wide table with 10 pt borders and a ratio of 2 is 100 pt tall inside its borders, or
+    // 100 pt tall with them when the ratio sizes the border box.
+    [InlineData("content-box", 120)]
+    [InlineData("border-box", 100)]
+    public void ATableTakesItsHeightFromItsAspectRatio(string sizing, int height)
+    {
+        double AfterY(string box) => Find(Words(Pdf(box + "<div>After</div>")), "After").Word.Y;
+
+        Assert.Equal(AfterY($"<div style='height:{height}pt'></div>"),
+            AfterY($"<table style='box-sizing:{sizing};width:200pt;aspect-ratio:2;border:10pt solid;border-spacing:0'><tr><td>Cell</td></tr></table>"), 1.0);
+    }
+
     [Theory]
     // Widows: twelve lines fit and the thirteenth would stand alone on page 2, so one more goes along.
     [InlineData(0, 13, "", 11)]
@@ -164,5 +199,19 @@ public class LayoutTests
         Assert.Equal(320, At("RA").Right, 0.5);
         Assert.Equal(At("RA").X - 50, At("RB").X, 0.5);
         Assert.True(At("End").Y > At("Tall").Y + 20, "the short item is not at the end of the cross axis");
+    }
+
+    [Fact]
+    public void AWrappingRowReverseFlexFillsItsLinesInDocumentOrder()
+    {
+        // Two of the 120 pt items fit a line: FA and FB share the first, FA at its right end, and FC
+        // starts the second line at the right.
+        var words = Words(Pdf("<div style='display:flex;flex-direction:row-reverse;flex-wrap:wrap;width:300pt'>"
+            + "<div style='width:120pt'>FA</div><div style='width:120pt'>FB</div><div style='width:120pt'>FC</div></div>"));
+        var (a, b, c) = (Find(words, "FA").Word, Find(words, "FB").Word, Find(words, "FC").Word);
+
+        Assert.Equal((200.0, 80.0, 200.0), (Math.Round(a.X), Math.Round(b.X), Math.Round(c.X)));
+        Assert.Equal(a.Y, b.Y, 0.5);
+        Assert.True(c.Y > a.Y, "FC is not on the second line");
     }
 }
