@@ -136,4 +136,27 @@ public class FormTests
             PdfForm.Fill(Form.Value, new Dictionary<string, string> { [name] = value }));
         Assert.Contains(expected, error.Message);
     }
+
+    [Fact]
+    public void Fill_ListBoxHighlightsOnlyTheNewSelection()
+    {
+        // Pixels of the filler's row highlight colour, 0.6 0.75 0.86.
+        static int Highlighted(byte[] pdf)
+        {
+            var (_, _, rgb) = TestPng.Decode(PdfToImage.ConvertPage(pdf, 0, new ImageOptions { Dpi = 72 }), 3);
+            int n = 0;
+            for (int i = 0; i < rgb.Length; i += 3)
+                if (Math.Abs(rgb[i] - 153) < 8 && Math.Abs(rgb[i + 1] - 191) < 8 && Math.Abs(rgb[i + 2] - 219) < 8) n++;
+            return n;
+        }
+
+        var one = new Dictionary<string, string> { ["tags"] = "one" };
+        byte[] once = PdfForm.Fill(Form.Value, one);
+        byte[] twice = PdfForm.Fill(PdfForm.Fill(Form.Value, new Dictionary<string, string> { ["tags"] = "three" }), one);
+
+        Assert.Equal(new[] { "one" }, Fields(twice)["tags"].Values);
+        // The row chosen first is no longer highlighted: both show only the "one" row.
+        Assert.True(Highlighted(once) > 0);
+        Assert.Equal(Highlighted(once), Highlighted(twice));
+    }
 }
