@@ -200,7 +200,7 @@ internal static class JpegEncoder
     }
 
     /// <summary>
-    /// Encodes row-major RGBA8888, unpremultiplied (red in the low byte, little-endian), into a
+    /// Encodes row-major RGBA8888, premultiplied (red in the low byte, little-endian), into a
     /// baseline JPEG (sequential, Huffman, 8-bit, YCbCr 4:2:0 below quality 90 and
     /// 4:4:4 at or above). Transparency is flattened over <paramref name="matte"/>, XRGB in the
     /// same order, because a baked-in background is exactly what a caller choosing JPEG has opted
@@ -254,7 +254,7 @@ internal static class JpegEncoder
     }
 
     /// <summary>
-    /// Encodes row-major unpremultiplied RGBA to a single-component baseline JPEG: the luma plane
+    /// Encodes row-major premultiplied RGBA to a single-component baseline JPEG: the luma plane
     /// only, no chroma at all. Grayscale JPEG carries exactly the luma channel, so alpha is
     /// discarded and transparency flattened over matte white.
     /// </summary>
