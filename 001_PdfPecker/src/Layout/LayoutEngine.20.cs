@@ -128,11 +128,11 @@ internal sealed partial class LayoutEngine
         /// </summary>
         public List<Line> Break(FloatLines fl)
         {
-            List<Line> runner = First != null
+            List<Line> lines = First != null
                 ? _engine.BreakLines(First.Items, _w, _indent, fl, _items, null)
                 : _engine.BreakLines(_items, _w, _indent, fl, null, _block);
-            fl?.Flush(runner);
-            return runner;
+            fl?.Flush(lines);
+            return lines;
         }
     }
     private sealed class Item

@@ -72,7 +72,7 @@ internal sealed partial class LayoutEngine
 
         // A definite height is preferred; otherwise a positive min-height is the only extent
         // against which free space can be distributed.
-        float? lenient = definiteH is { } hPin0 ? hPin0
+        float? extent = definiteH is { } definite ? definite
             : minH > 0 ? minH : null;
         var grown = false;
         var distAny = false;
@@ -86,20 +86,20 @@ internal sealed partial class LayoutEngine
         var kwDist = justify is not (BoxAlign.Normal or BoxAlign.Start or BoxAlign.Stretch);
         var grow = new float?[items.Count];
         var caps = new Captured?[items.Count];
-        float castOff = 0, spcFore = 0;
-        var addFore = new float[items.Count];
-        var addAft = new float[items.Count];
+        float before = 0, between = 0;
+        var extraBefore = new float[items.Count];
+        var extraAfter = new float[items.Count];
         // pre-pass gate: fire only when free space is likely — a definite or minimum extent
         // together with a grow weight, auto margins or a nondefault justify.
         // A box flex-basis fires the pre-pass on its own.
-        if (lenient is { } && (grown || distAny || kwDist) || basisOnly)
+        if (extent is { } && (grown || distAny || kwDist) || basisOnly)
         {
             var hyps = new float[items.Count];
             var sizes = new float[items.Count];
             // gaps starts as the sum of the row gaps and then collects each item's hypothetical
             // outer height, so it becomes the line's total used extent.
             var gaps = gap * (items.Count - 1);
-            var tg0 = 0f;
+            var growSum = 0f;
             for (var i = 0; i < items.Count; i++)
             {
                 var it = items[i];
@@ -129,26 +129,26 @@ internal sealed partial class LayoutEngine
                     hi = Math.Min(hi, Math.Max(hyps[i], ss.MaxHeight.Value));
                 sizes[i] = hi;
                 gaps += hi + it.Mt + it.Mb;
-                if (it.El != null) tg0 += ss.FlexGrow;
+                if (it.El != null) growSum += ss.FlexGrow;
             }
 
-            var free9 = lenient is { } lt ? lt - gaps : 0f;
-            if (free9 > 0.01f && tg0 > 0)
+            var free = extent is { } lt ? lt - gaps : 0f;
+            if (free > 0.01f && growSum > 0)
             {
                 // When the grow factors add up to less than 1, only that fraction of the free
                 // space is shared out. For example, a single item with flex-grow 0.5 and 100 px
                 // free gains 50 px.
-                var dist = tg0 < 1 ? free9 * tg0 : free9;
+                var dist = growSum < 1 ? free * growSum : free;
                 for (var i = 0; i < items.Count; i++)
                 {
                     var it = items[i];
                     if (it.El == null || !(it.Style.FlexGrow > 0)) continue;
-                    var hi = sizes[i] + dist * it.Style.FlexGrow / tg0;
+                    var hi = sizes[i] + dist * it.Style.FlexGrow / growSum;
                     if (!it.Style.MaxHeight.IsAuto && !it.Style.MaxHeight.IsPercent)
                         hi = Math.Min(hi, Math.Max(hyps[i], it.Style.MaxHeight.Value));
-                    // free9 is reduced by what each item actually took, so space withheld by a
+                    // free is reduced by what each item actually took, so space withheld by a
                     // max-height cap stays free for auto margins or justify-content.
-                    free9 -= hi - sizes[i];
+                    free -= hi - sizes[i];
                     sizes[i] = hi;
                 }
             }
@@ -156,7 +156,7 @@ internal sealed partial class LayoutEngine
             for (var i = 0; i < items.Count; i++)
                 if (items[i].El != null && Math.Abs(sizes[i] - hyps[i]) > 0.01f)
                     grow[i] = sizes[i];
-            if (free9 > 0.01f)
+            if (free > 0.01f)
             {
                 var autos = 0;
                 foreach (var it in items)
@@ -168,25 +168,25 @@ internal sealed partial class LayoutEngine
                 // split evenly among every auto top and bottom margin.
                 if (autos > 0)
                 {
-                    var a = free9 / autos;
+                    var a = free / autos;
                     for (var i = 0; i < items.Count; i++)
                     {
-                        if (items[i].AutoMt) addFore[i] = a;
-                        if (items[i].AutoMb) addAft[i] = a;
+                        if (items[i].AutoMt) extraBefore[i] = a;
+                        if (items[i].AutoMb) extraAfter[i] = a;
                     }
                 }
-                else Distribute(justify, free9, items.Count, out castOff, out spcFore);
+                else Distribute(justify, free, items.Count, out before, out between);
             }
-            else if (free9 < -0.01f && justify is BoxAlign.SpaceBetween or BoxAlign.SpaceAround)
-                Distribute(justify, free9, items.Count, out castOff, out spcFore);
+            else if (free < -0.01f && justify is BoxAlign.SpaceBetween or BoxAlign.SpaceAround)
+                Distribute(justify, free, items.Count, out before, out between);
         }
 
-        var cY = y + castOff;
+        var cY = y + before;
         var baseline = float.NaN;
         for (var i = 0; i < items.Count; i++)
         {
             var it = items[i];
-            cY += addFore[i];
+            cY += extraBefore[i];
             var c = caps[i];
             // A capture can be moved into place only if the item was not resized and has no forced
             // page break, since a break depends on the real position on the page.
@@ -242,8 +242,8 @@ internal sealed partial class LayoutEngine
                 cY = h + it.Mb;
                 if (it.Style.PageBreakAfter) cY = NextPage(cY);
             }
-            cY += addAft[i];
-            if (i < items.Count - 1) cY += gap + spcFore;
+            cY += extraAfter[i];
+            if (i < items.Count - 1) cY += gap + between;
         }
 
         // The line's first baseline replaces whatever the items left in _lastBaseline, so the
