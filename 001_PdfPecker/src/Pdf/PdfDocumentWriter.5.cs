@@ -595,20 +595,20 @@ internal sealed partial class PdfDocumentWriter
     {
         // Text on a path is written along the path instead.
         if (shape.TextPath != null) { WriteSvgPathText(b, shape, mode); return; }
-        var hit = shape.TextMatrix;
+        var tm = shape.TextMatrix;
         var leaf = Leaf(shape.Font!);
         // An embedded font is named by its subset for the text's colour.
-        if (leaf is EmbeddedFont wearable)
+        if (leaf is EmbeddedFont embedded)
         {
             // The subset is chosen by the text colour, so the same program can be named
             // differently for each colour.
-            WriteFontName(b.Ascii("BT "), Subset(wearable.Program, SvgTextColor(shape)), 0);
+            WriteFontName(b.Ascii("BT "), Subset(embedded.Program, SvgTextColor(shape)), 0);
         }
         else b.Ascii("BT /F").Int(((StandardFont)shape.Font).Index + 1);
         b.Sp().Num(shape.FontSize).Ascii(" Tf ").Int(mode).Ascii(" Tr 0 Tw ")
             .Num(shape.CharSpacing).Ascii(" Tc ")
-            .Num6(hit.A).Sp().Num6(hit.B).Sp().Num6(hit.C).Sp().Num6(hit.D).Sp().Num(hit.E).Sp().Num(hit.F).Ascii(" Tm ");
-        if (leaf is EmbeddedFont ascii) WriteGlyphHex(b, ascii, Subset(ascii.Program, SvgTextColor(shape)), shape.Text!, shape.FontSize, shape.Rtl, shape.CharSpacing);
+            .Num6(tm.A).Sp().Num6(tm.B).Sp().Num6(tm.C).Sp().Num6(tm.D).Sp().Num(tm.E).Sp().Num(tm.F).Ascii(" Tm ");
+        if (leaf is EmbeddedFont embeddedFont) WriteGlyphHex(b, embeddedFont, Subset(embeddedFont.Program, SvgTextColor(shape)), shape.Text!, shape.FontSize, shape.Rtl, shape.CharSpacing);
         else WriteStandardText(b, shape.Font!, shape.Rtl ? Text.Bidi.VisualText(shape.Text!) : shape.Text!);
         b.Ascii(" ET\n");
     }

@@ -132,9 +132,9 @@ internal sealed partial class PdfDocumentWriter
 
         // The x axis follows the tangent (nx, ny) and the y axis is (ny, -nx), perpendicular to
         // it. The result is then combined with the text element's own matrix.
-        var armed = new Matrix(nx, ny, ny, -nx, px, py).Then(shape.TextMatrix);
-        b.Num6(armed.A).Sp().Num6(armed.B).Sp().Num6(armed.C).Sp().Num6(armed.D)
-         .Sp().Num(armed.E).Sp().Num(armed.F).Ascii(" Tm ");
+        var glyphMatrix = new Matrix(nx, ny, ny, -nx, px, py).Then(shape.TextMatrix);
+        b.Num6(glyphMatrix.A).Sp().Num6(glyphMatrix.B).Sp().Num6(glyphMatrix.C).Sp().Num6(glyphMatrix.D)
+         .Sp().Num(glyphMatrix.E).Sp().Num(glyphMatrix.F).Ascii(" Tm ");
         return true;
     }
 

@@ -20,15 +20,15 @@ internal sealed partial class PdfMergeWriter
         if (formDA == null)
             formDA = da;
         // For a partial selection, a field none of whose widgets is kept is left out.
-        var own = new List<(int Num, PdfDict Edict, string? T)>();
-        var reaching = new HashSet<int>();
+        var own = new List<(int Num, PdfDict Dict, string? T)>();
+        var seen = new HashSet<int>();
         foreach (var f in fields.Items)
         {
             if (own.Count >= 100_000) break;
-            if (f is not PdfRef r || !reaching.Add(r.Num)) continue;
+            if (f is not PdfRef r || !seen.Add(r.Num)) continue;
             // Signature fields are dropped, matching the signature widgets left out of pages.
             if (file.Resolve(f) is not PdfDict e || file.GetName(e, "FT") == "Sig") continue;
-            if (input.Partial && FieldStatus(input, r.Num, e, 0, reaching) < 0)
+            if (input.Partial && FieldStatus(input, r.Num, e, 0, seen) < 0)
             {
                 input.Map[r.Num] = 0;
                 continue;
@@ -36,9 +36,9 @@ internal sealed partial class PdfMergeWriter
             own.Add((r.Num, e, (file.Resolve(e["T"]) as PdfString)?.Text));
         }
         // Names taken by this document, renamed copies included, so that renames never collide.
-        var important = new HashSet<string>(
+        var taken = new HashSet<string>(
             own.Where(o => o.T != null).Select(o => o.T!), StringComparer.Ordinal);
-        foreach (var (num, edict, original) in own)
+        foreach (var (num, dict, original) in own)
         {
             input.Fields.Add(num);
             Dictionary<string, PdfObject>? o = null;
@@ -48,19 +48,19 @@ internal sealed partial class PdfMergeWriter
                 int n = 2;
                 // Example: a second "Name" becomes "Name_2", or "Name_3" if "Name_2" is already
                 // used by an earlier input or by this one.
-                do name = original + "_" + n++; while (usedNames.Contains(name) || important.Contains(name));
-                important.Add(name);
+                do name = original + "_" + n++; while (usedNames.Contains(name) || taken.Contains(name));
+                taken.Add(name);
                 (o ??= new()).Add("T", new PdfString(TextStringBytes(name), false));
             }
             // A field without its own /DA keeps its source's default when the merged form's default differs.
             if (da != null && formDA != null && !da.Bytes.SequenceEqual(formDA.Bytes) &&
-                edict["DA"] == null)
+                dict["DA"] == null)
                 (o ??= new()).Add("DA", da);
             if (o != null)
                 foreach (var (key, value) in o)
                     SetOverride(input, num, key, value);
         }
-        usedNames.UnionWith(important);
+        usedNames.UnionWith(taken);
     }
 
     /// <summary>1 when the field or one of its kids is a kept widget, −1 when it has only dropped
