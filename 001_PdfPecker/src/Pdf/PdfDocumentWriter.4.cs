@@ -438,7 +438,7 @@ internal sealed partial class PdfDocumentWriter
     private void WritePages(WriteState doc)
     {
         // All pages share one content buffer, reset per page.
-        var content = ByteBuffer.Rent(FfRadio);
+        var content = ByteBuffer.Rent(32768);
         doc.PageStreams = new McStream?[doc.PageCount];
         // Parent keys below the page count are page numbers, so annotation keys start after them.
         doc.ParentKey = doc.PageCount;
