@@ -177,7 +177,7 @@ internal sealed partial class LayoutEngine
                         style.NoHyphens ? BreakAfter.None : BreakAfter.SoftHyphen, hyphenate);
                     segment = i + 1;
                     break;
-                case '\u200B':
+                case ZeroWidthSpace:
                     AddWord(st, text, segment, i - segment, style, href, deco, BreakAfter.Break,
                         hyphenate);
                     segment = i + 1;
@@ -190,12 +190,12 @@ internal sealed partial class LayoutEngine
                 case '?' when char.IsLetter(next):
                     segment = EndSegment(st, text, segment, i + 1, style, href, deco, hyphenate);
                     break;
-                case '‐' or '–' when next != 0:
+                case Hyphen or EnDash when next != 0:
                     segment = EndSegment(st, text, segment, i + 1, style, href, deco, hyphenate);
                     break;
                 // An em dash may break on either side: end the text before it, then end a segment
                 // after it when more text follows.
-                case '—':
+                case EmDash:
                     if (i > segment)
                         AddWord(st, text, segment, i - segment, style, href, deco,
                             BreakAfter.Break, hyphenate);
@@ -275,7 +275,7 @@ internal sealed partial class LayoutEngine
     /// <returns>True when the source run must be copied before it becomes PDF text.</returns>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
     private static bool NeedsNewText(ReadOnlySpan<char> span, ComputedStyle style)
-        => span.IndexOf(SoftHyphen) >= 0 || span.IndexOf('\u200B') >= 0
+        => span.IndexOf(SoftHyphen) >= 0 || span.IndexOf(ZeroWidthSpace) >= 0
             || style.TextTransform != TextTransform.None;
 
     private static string TransformedWord(ReadOnlySpan<char> span, ComputedStyle style, bool afterSpace)
@@ -399,9 +399,9 @@ internal sealed partial class LayoutEngine
         // neighbouring full-size runs.
         if (small.DecorationThickness is null)
             small.DecorationThickness = Length.Pt(
-                MathF.Max(style.TextSize * DecorationThicknessRatio, 0.5f));
+                MathF.Max(style.TextSize * DecorationThicknessRatio, MinDecorationThickness));
         if (style.UnderlinePosition == UnderlinePosition.Auto)
-            small.UnderlineOffset ??= Length.Pt(style.TextSize * 0.1f);
+            small.UnderlineOffset ??= Length.Pt(style.TextSize * UnderlineOffsetRatio);
         else
         {
             small.UnderlinePosition = UnderlinePosition.Auto;
@@ -487,7 +487,7 @@ internal sealed partial class LayoutEngine
 
     public int MaxPages { get; init; } = int.MaxValue;
 
-    public long SharedRelayouts { get; init; } = 250_000;
+    public long SharedRelayouts { get; init; } = BaseRelayouts;
 
     // One whole-layout budget, reset at the top of Layout().
     private long _relayoutBudget = long.MaxValue;
@@ -558,7 +558,7 @@ internal sealed partial class LayoutEngine
         // Each layout gets the configured shared relayouts plus 64 per element, so larger
         // documents get proportionally more probes. For example, 250,000 plus 1,000 elements gives
         // 314,000.
-        _relayoutBudget = SharedRelayouts + 64L * CountElements(document);
+        _relayoutBudget = SharedRelayouts + (long)RelayoutsPerElement * CountElements(document);
         var bottom = LayoutFlow(document, 0f, 0f, width);
         _cbHeight = null;
         _pageBox = null;

@@ -195,7 +195,7 @@ internal sealed partial class LayoutEngine
         if (known.TryGetValue(src, out var hit)) return hit;
         // Maps of 16 entries or fewer are scanned directly instead of building a per-element
         // index.
-        if (known.Count <= 16) return FindCaptured(known, src);
+        if (known.Count <= KnownScanLimit) return FindCaptured(known, src);
         if (!_knownByElement.TryGetValue(known, out var index) || index.Count != known.Count)
             _knownByElement[known] = index = new KnownByElement(known);
         return index.Lists.TryGetValue(src.El, out var sames) ? FindCaptured(sames, src) : null;
@@ -318,7 +318,7 @@ internal sealed partial class LayoutEngine
             _depthDependentLayouts++;
             // At a placing depth of 8 or more, the capture is placed as is instead of re-laid,
             // which bounds the recursion.
-            if (_placingOnPages >= 8) { Place(c, dx, dy); return dy + c.Height; }
+            if (_placingOnPages >= MaxPlacedOnPagesInColumns) { Place(c, dx, dy); return dy + c.Height; }
         }
         var e = src.El;
         var sStyle = e.Style;
@@ -393,7 +393,7 @@ internal sealed partial class LayoutEngine
         c.PlacedX = dx;
         c.PlacedY = dy;
         // Deeply nested captures wrap their ops in one group so offsets apply once.
-        if (_captureDepth >= 32 && c.Ops.Count > 1)
+        if (_captureDepth >= LazyOffsetDepth && c.Ops.Count > 1)
         {
             var g = new GroupOp();
             g.Ops.AddRange(c.Ops);
@@ -401,7 +401,7 @@ internal sealed partial class LayoutEngine
         }
         foreach (var op in c.Ops)
         {
-            if (op is GroupOp g && _captureDepth >= 32)
+            if (op is GroupOp g && _captureDepth >= LazyOffsetDepth)
                 g.OffsetLater(mx, my);
             else op.Offset(mx, my);
             _ops.Add(op);

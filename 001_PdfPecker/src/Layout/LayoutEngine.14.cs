@@ -399,7 +399,7 @@ internal sealed partial class LayoutEngine
     private float? FitHeight(Element e, float? definiteH, float maxContentH)
     {
         // Null means no fitting is attempted.
-        if (_measuring || _scaling.Count >= 2 || _scaling.Contains(e)) return null;
+        if (_measuring || _scaling.Count >= MaxScaledNesting || _scaling.Contains(e)) return null;
         if (definiteH != null) return definiteH;
         return float.IsPositiveInfinity(maxContentH) ? null : maxContentH;
     }
@@ -447,7 +447,7 @@ internal sealed partial class LayoutEngine
                              span > w ? w / span : 1), MinFitScale, 1);
                 Captured? ok = null, best = full;
                 // At most seven trial captures.
-                for (int i = 1; i < 8; i++)
+                for (int i = 1; i < MaxFitLayouts; i++)
                 {
                     var c = Capture(s0);
                     if (Fits(c, s0, Reach(c)))

@@ -130,7 +130,7 @@ internal sealed partial class LayoutEngine
             // Rows are only stretched to a specified height when this is not a measuring pass and
             // nesting stays within sixteen tables. Measuring runs layout again, and these limits
             // keep that from recursing without end.
-            if (tableH is float specH && m.Rows.Count > 0 && _measuringRows == 0 && _tableDepth <= 16 && MayLayOutAgain)
+            if (tableH is float specH && m.Rows.Count > 0 && _measuringRows == 0 && _tableDepth <= MaxMeasuredTableNesting && MayLayOutAgain)
                 m.RowExtra = RowExtras(m, specH - framV - framH - vs, colX, widths, hs, vs, collapse);
             // The footer height is measured once, before the rows are walked.
             m.FootReserve = FootReserve(m, rowTop, colX, widths, hs, vs, collapse);
@@ -460,7 +460,7 @@ internal sealed partial class LayoutEngine
                 group = new GroupOp();
                 _ops.Add(group);
                 // Percentage heights in the row: laid once to learn its height, then again against it.
-                bool remeasure = _measuringRows == 0 && _tableDepth <= 16 && MayLayOutAgain && PercentCells(m, row);
+                bool remeasure = _measuringRows == 0 && _tableDepth <= MaxMeasuredTableNesting && MayLayOutAgain && PercentCells(m, row);
                 if (remeasure) { _rowProbe = null; _measuringRows++; }
                 foreach (var cell in row.Cells)
                 {

@@ -143,7 +143,7 @@ internal sealed partial class LayoutEngine
         var s = e.Style;
         var p = e.Parent?.Style;
         if (p is null || e.Name is "html" or "body" || s.Display == Display.Table
-            || _turning.Contains(e) || _turning.Count >= 8) return 0;
+            || _turning.Contains(e) || _turning.Count >= MaxTurnedNesting) return 0;
         // The difference is taken mod 360 by matching. For example, 270 − 0 is a quarter turn
         // anticlockwise (−90), and −270 is one clockwise (90). Any other difference, 0 or 180
         // included, is not orthogonal.

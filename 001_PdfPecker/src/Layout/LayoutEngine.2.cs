@@ -441,7 +441,7 @@ internal sealed partial class LayoutEngine
                         Dx = fn.X, Dy = fn.Y, Color = fn.Color ?? currentColor,
                         Linear = false,
                     });
-                    reachX += Math.Abs(fn.X) + 3 * sigma; reachY += Math.Abs(fn.Y) + 3 * sigma;
+                    reachX += Math.Abs(fn.X) + ShadowReachSigmas * sigma; reachY += Math.Abs(fn.Y) + ShadowReachSigmas * sigma;
                     break;
                 default:
                     filter.Primitives.Add(new SvgFilter.Primitive
@@ -481,7 +481,7 @@ internal sealed partial class LayoutEngine
             AddPrimitive(f, SvgFilter.Kind.Composite, "f", "sh", p => { p.In2 = "b"; p.Operator = "in"; });
             // The new shadow goes under the earlier result, so earlier shadows stay on top.
             AddPrimitive(f, SvgFilter.Kind.Merge, null, "s", p => p.Inputs = ["sh", "s"]);
-            reachX += Math.Abs(fn.X) + 3 * sigma; reachY += Math.Abs(fn.Y) + 3 * sigma;
+            reachX += Math.Abs(fn.X) + ShadowReachSigmas * sigma; reachY += Math.Abs(fn.Y) + ShadowReachSigmas * sigma;
         }
         // The final merge makes "s" the last primitive's result, so it becomes the filter output.
         AddPrimitive(f, SvgFilter.Kind.Merge, null, "s", p => p.Inputs = ["s"]);

@@ -639,10 +639,10 @@ internal sealed partial class LayoutEngine
             width += KernWithin(i, j);                             // Kerns inside the chunk count toward its width
             float needed = Needed(i, j, width) + KernWithLast(_items[i]);
             // A break plan entry other than 0 decides the wrap: 1 wraps, anything else keeps the line
-            bool planned = _plan != null && _plan[i] != 0;
+            bool planned = _plan != null && _plan[i] != PlanGreedy;
             bool edge = splittable && _items[i].IsText && BreaksAtLineEnd(_items[i].Style);
             bool wrap = planned
-                ? _plan[i] == 1
+                ? _plan[i] == PlanBreak
                 : _curW + needed > _avail + 0.01f && !edge;
             // Before wrapping, the chunk is tried again with its closing punctuation's trailing
             // space trimmed. If it then fits, it stays on this line and its last item is replaced

@@ -500,7 +500,7 @@ internal sealed partial class LayoutEngine
         // Wrapping into several columns needs a definite height. The depth limit of 4 stops nested
         // wrapped columns from recursing without bound.
         if (e.Style.FlexWrap != FlexWrap.Nowrap && definiteH is { } trackH
-            && items.Count >= 2 && _wrappedColumnDepth < 4)
+            && items.Count >= 2 && _wrappedColumnDepth < MaxWrappedColumnDepth)
         {
             _wrappedColumnDepth++;
             try

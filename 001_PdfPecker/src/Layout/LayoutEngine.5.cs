@@ -179,7 +179,7 @@ internal sealed partial class LayoutEngine
         var foreignObjects = svg.ForeignObjects;
         // Beyond four nested foreignObject levels, or with an empty box, the svg paints as one
         // opaque drawing. This stops unbounded recursion.
-        if (foreignObjects == null || _foreignObjectDepth >= 4 || w <= 0 || h <= 0)
+        if (foreignObjects == null || _foreignObjectDepth >= MaxForeignObjectDepth || w <= 0 || h <= 0)
         {
             ops.Add(new SvgOp(x, y, w, h, svg) { Tag = tag });
             return;
@@ -286,7 +286,7 @@ internal sealed partial class LayoutEngine
         // A glyph with a form field always draws the checked look, so the field's appearance has
         // the accent graphics even when unchecked.
         if (decoratedGlyph && (control.Checked || control.Field != null))
-            AddCheckedLook(control.Kind, x, y, w, h, control.Disabled ? 0xFFBDBDBD : 0xFF0075FF);
+            AddCheckedLook(control.Kind, x, y, w, h, control.Disabled ? DisabledAccent : Accent);
         // A checkbox or radio with no field is fully drawn by its look, so nothing is clipped or
         // wrapped.
         if (decoratedGlyph && control.Field == null) return;

@@ -440,7 +440,7 @@ internal sealed partial class LayoutEngine
         {
             // Depth 32 bounds recursion through nested subgrids; deeper ones are measured as plain
             // items.
-            if (depth < 32 && IsSubgrid(it, true))
+            if (depth < MaxSubgridDepth && IsSubgrid(it, true))
             {
                 var subMax = new List<(int, int, float, float)>();
                 var subMin = min != null ? new List<(int, int, float, float)>() : null;

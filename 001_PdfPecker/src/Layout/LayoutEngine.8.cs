@@ -325,14 +325,14 @@ internal sealed partial class LayoutEngine
         // An explicit thickness is floored at 0.1 and the derived one at 0.5, so a bar never
         // vanishes.
         var thickness = s.DecorationThickness is { } length
-            ? MathF.Max(length.Resolve(size), 0.1f)
-            : MathF.Max(size * DecorationThicknessRatio, 0.5f);
+            ? MathF.Max(length.Resolve(size), MinSetThickness)
+            : MathF.Max(size * DecorationThicknessRatio, MinDecorationThickness);
         var color = shadow ?? CssColor.Fade(s.DecorationColor ?? s.Color, s.InlineFade);
         var style = s.DecorationStyle;
         // Solid bars and an explicit thickness keep it; the other styles derive theirs from the font size.
         var styled = style == DecorationStyle.Solid || s.DecorationThickness != null
             ? thickness
-            : MathF.Max(size * 0.1f, 0.75f);
+            : MathF.Max(size * StyledThicknessRatio, 0.75f);
         if ((s.TextDecoration & TextDecoration.Underline) != 0)
         {
             var top = UnderlineTop(s, style, baseline, size, styled);
@@ -384,9 +384,9 @@ internal sealed partial class LayoutEngine
         style switch
         {
             DecorationStyle.Wavy => baseline + WavyHeightExtra,
-            DecorationStyle.Double => baseline + size * 0.1f - DoubleLine(styled).ink / 2,
-            DecorationStyle.Solid => baseline + size * 0.1f,
-            _ => baseline + size * 0.1f - styled / 2,
+            DecorationStyle.Double => baseline + size * UnderlineOffsetRatio - DoubleLine(styled).ink / 2,
+            DecorationStyle.Solid => baseline + size * UnderlineOffsetRatio,
+            _ => baseline + size * UnderlineOffsetRatio - styled / 2,
         };
 
     // A count of 0.75 grid steps, at least one.
@@ -404,7 +404,7 @@ internal sealed partial class LayoutEngine
 
     // The wave's height and length for a stroke of thickness t.
     private static (float height, float length) WavyGeometry(float t) =>
-        (t * WavyHeightPerThickness + WavyHeightExtra, t * 4 + WavyLengthExtra);
+        (t * WavyHeightPerThickness + WavyHeightExtra, t * WavyLengthPerThickness + WavyLengthExtra);
 
     // The vertical band a decoration's ink occupies, from start to end.
     private static (float start, float end) DecorationBand(DecorationStyle style, float y, float t, bool below) =>
@@ -483,7 +483,7 @@ internal sealed partial class LayoutEngine
         var on = dotted ? dot : dot * (pixels ? 2 : 3);
         var gap = dotted ? dot : dot * (pixels ? 1 : 2);
         // Past this many repeats the plain line is drawn instead.
-        if (length / (on + gap) > 4000) return;
+        if (length / (on + gap) > MaxDashes) return;
         // With two or more dashes, spread them evenly so the ink starts and ends at the line's ends.
         var cycles = MathF.Floor((length + gap) / (on + gap));
         // For example length 20 with on 3 and gap 2 gives 4 cycles; even spacing is (20 - 12) / 3,
@@ -509,7 +509,7 @@ internal sealed partial class LayoutEngine
         var middle = y + (below ? amplitude : -amplitude) + t / 2;
         // About eight segments per wavelength, clamped to between 1 and 4000 so very long or tiny
         // lines stay bounded.
-        int segments = Math.Clamp((int)MathF.Ceiling(w / wave * 8), 1, 4000);
+        int segments = Math.Clamp((int)MathF.Ceiling(w / wave * SegmentsPerWave), 1, MaxWavySegments);
         // Phase is measured from origin, so waves of split pieces line up as one.
         float Phase(float p) => middle - amplitude * MathF.Sin((p - origin) / wave * 2 * MathF.PI);
         var prevX = x;
@@ -540,7 +540,7 @@ internal sealed partial class LayoutEngine
                 continue;
             }
             // Blurs of 0.375 or less are drawn sharp.
-            if (shadow.Blur > 0.375f)
+            if (shadow.Blur > SharpBlurLimit)
             {
                 (blurred ??= []).Add((shadow, color));
                 continue;
@@ -589,7 +589,7 @@ internal sealed partial class LayoutEngine
         }
         layer.Raster = TextShadowFilter(shadows, out var minSigma);
         // Density is 3 / sigma clamped to 1..2: sigma 1.5 or more gives 1, sigma 1 gives 2.
-        layer.RasterDensity = Math.Clamp(3 / minSigma, 1, 2);
+        layer.RasterDensity = Math.Clamp(3 / minSigma, MinRasterDensity, MaxRasterDensity);
         _ops.Add(layer);
     }
 
@@ -616,8 +616,8 @@ internal sealed partial class LayoutEngine
             filter.Primitives.Add(new() { Kind = SvgFilter.Kind.Composite, In = "f", In2 = "b", Operator = "in", Result = result, Linear = false });
             inputs.Add(result);
             // The region covers three sigmas plus the offset on each axis, centred on the content.
-            bx = Math.Max(bx, Math.Abs(effect.s.X) + 3 * sigma);
-            by = Math.Max(by, Math.Abs(effect.s.Y) + 3 * sigma);
+            bx = Math.Max(bx, Math.Abs(effect.s.X) + ShadowReachSigmas * sigma);
+            by = Math.Max(by, Math.Abs(effect.s.Y) + ShadowReachSigmas * sigma);
         }
         filter.Primitives.Add(new() { Kind = SvgFilter.Kind.Merge, Inputs = inputs, Linear = false });
         filter.X = -bx;
@@ -632,7 +632,7 @@ internal sealed partial class LayoutEngine
     // still fit; past the cut only anchors and absolutely positioned items stay.
     private void Ellipsize(Line line, ComputedStyle block, float room, bool visual = false, bool rtl = false, string mark = null)
     {
-        var text = mark ?? block.TextOverflow ?? "…";
+        var text = mark ?? block.TextOverflow ?? Ellipsis;
         // The marker's width is reserved first; only the rest of the room is filled with line
         // content.
         var textWidth = TextWidth(block.Font, text, 0, text.Length, block.TextSize, block.LetterSpacing);

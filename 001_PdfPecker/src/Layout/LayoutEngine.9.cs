@@ -137,7 +137,7 @@ internal sealed partial class LayoutEngine
     {
         // Only inline styles take part, so the walk stops at the first non-inline ancestor, and
         // after 32 steps at most.
-        for (int up = 0; s != null && s.Display == Display.Inline && up < 32; s = s.ParentStyle, up++)
+        for (int up = 0; s != null && s.Display == Display.Inline && up < MaxAlignedDepth; s = s.ParentStyle, up++)
         {
             if (s.VerticalAlign is VerticalAlign.Top or VerticalAlign.Bottom)
             {
@@ -218,7 +218,7 @@ internal sealed partial class LayoutEngine
         {
             case VerticalAlign.Middle:
                 // Centred a quarter of the block's em above the baseline.
-                ascent = it.Height / 2 + block!.FontSize * 0.25f;
+                ascent = it.Height / 2 + block!.FontSize * MiddleRaiseRatio;
                 descent = it.Height - ascent;
                 break;
             case VerticalAlign.TextTop:
@@ -461,7 +461,7 @@ internal sealed partial class LayoutEngine
         // first line's indent only when it is also the first line.
         lines.RemoveRange(count, lines.Count - count);
         float room = (last.HasRoom ? last.Avail : w) - (count == 1 ? indent : 0);
-        Ellipsize(last, block, room, false, false, block.BlockEllipsis ?? "…");
+        Ellipsize(last, block, room, false, false, block.BlockEllipsis ?? Ellipsis);
         // Marking it forced makes it take text-align-last as a final line would.
         last.Forced = true;
         return count;
@@ -834,14 +834,14 @@ internal sealed partial class LayoutEngine
         string pattern = it.Source;
         float width = s.Font.Measure(pattern, s.TextSize) + s.LetterSpacing * pattern.Length;
         // Written negated so that a NaN width returns too.
-        if (!(width > 0.01f))
+        if (!(width > MinLeaderPattern))
         {
             return;
         }
 
         // Copies sit on a grid from the block's left edge so the leaders of successive lines line up,
         // with a quarter em kept clear either side unless the pattern is blank.
-        float gap = string.IsNullOrWhiteSpace(pattern) ? 0 : s.TextSize * 0.25f;
+        float gap = string.IsNullOrWhiteSpace(pattern) ? 0 : s.TextSize * LeaderGapRatio;
         // The start rounds up to the next multiple of the pattern width from the block's left
         // edge. The 0.001 keeps a start that lands exactly on the grid from moving a whole copy
         // on.
@@ -855,7 +855,7 @@ internal sealed partial class LayoutEngine
         }
         // The copy count is capped both by an absolute limit and by how many copies cover 14400
         // units, so a tiny pattern cannot build a huge string.
-        int count = (int)Math.Min(fits, Math.Min(65536d, Math.Ceiling(14400f / width)));
+        int count = (int)Math.Min(fits, Math.Min(MaxLeaderCopies, Math.Ceiling(MaxLeaderLength / width)));
         StringBuilder run = new StringBuilder(pattern.Length * count);
         for (int i = 0; i < count; i++)
         {

@@ -89,7 +89,7 @@ internal sealed partial class LayoutEngine {
 	private static float Margin(Length l, float cbW) => l.IsAuto ? 0 : l.Resolve(cbW);
 
 	/// <summary><c>shape-margin</c> в пикселях растра, не больше 1024.</summary>
-	private static int MarginPixels(float margin) => (int)Math.Min(1024, Math.Ceiling(margin / 0.75f - 1e-3f));
+	private static int MarginPixels(float margin) => (int)Math.Min(MaxShapeMarginPixels, Math.Ceiling(margin / 0.75f - 1e-3f));
 
 	/// <summary>Растр контура SVG: в каждом ряду объединяются отрезки, которые пересекают рёбра контура.</summary>
 	private static ShapeRows? PathRows(PathBuilder builder, out int width) {

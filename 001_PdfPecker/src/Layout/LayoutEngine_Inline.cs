@@ -614,7 +614,7 @@ internal sealed partial class LayoutEngine
         foreach (Item it in items)
             if (it.IsText) cost += it.Length;
         // Text makes layout cost grow by one unit per 32 characters, on top of one unit per run.
-        _boxLayouts += cost / 32;
+        _boxLayouts += cost / CharactersPerLayout;
         if (!HasRenderable(items))
         {
             PlaceEmptyRun(items, x, y, w);
@@ -664,7 +664,7 @@ internal sealed partial class LayoutEngine
         {
             Dictionary<int, float>? hints = null;
             bool[]? overPlan = null;
-            for (int pass = 0; pass < 8; pass++)
+            for (int pass = 0; pass < MaxRebreaks; pass++)
             {
                 // A line that moved records its height as a hint for the next pass, keyed by line
                 // index.
