@@ -163,7 +163,7 @@ internal sealed partial class LayoutEngine
         // An absolute box paints as its own layer at z-index auto, unless its
         // output already is a single layer.
         if (_ops.Count > opsStart && !(_ops.Count == opsStart + 1 && _ops[opsStart] is LayerOp))
-            WrapLayer(opsStart, 0.5f, false);
+            WrapLayer(opsStart, LayerOp.PositionedOrder, false);
         // A layer without a tree position takes the element's.
         if (_ops.Count > opsStart && _ops[^1] is LayerOp abLayer && abLayer.TreeOrder < 0)
             abLayer.TreeOrder = TreeOrder(e);
@@ -270,7 +270,7 @@ internal sealed partial class LayoutEngine
         }
         // z-index auto and 0 share order 0.5, which sorts between negative and positive integers.
         // The flag records whether the box forms its own stacking context.
-        var layer = WrapLayer(opsStart, s.ZIndex is int z and not 0 ? z : 0.5f,
+        var layer = WrapLayer(opsStart, s.ZIndex is int z and not 0 ? z : LayerOp.PositionedOrder,
             s.ZIndex.HasValue || s.Transform != null || s.Perspective.HasValue
             || s.Opacity < 1 || s.HasEffects);
         layer.TreeOrder = TreeOrder(e);

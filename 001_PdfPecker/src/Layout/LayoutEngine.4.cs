@@ -509,7 +509,7 @@ internal sealed partial class LayoutEngine
             try { bottom = LayoutBlockBox(e, x, topC + mt, width, false) + mb; }
             finally { _widthOverride.Remove(e); }
         }
-        WrapLayer(start, 0.25f, false);
+        WrapLayer(start, LayerOp.FloatOrder, false);
         // bottom is never above topC, so a float never ends up with a negative height.
         bottom = Math.Max(topC, bottom);
         var shape = s.ShapeOutside != null ? FloatShapeOf(e, x, topC, width, bottom - topC, f.CbW) : null;
@@ -523,7 +523,7 @@ internal sealed partial class LayoutEngine
     {
         // Order 0.375 sits above the float layers (0.25), so in-flow inline content paints over
         // floats.
-        var layer = new LayerOp { Order = 0.375f };
+        var layer = new LayerOp { Order = LayerOp.InlineOverFloatsOrder };
         var kept = start;
         for (var i = start; i < _ops.Count; i++)
         {
@@ -700,7 +700,7 @@ internal sealed partial class LayoutEngine
         var x = right ? bandRight - 2 * indent - box.Width : bandLeft + 2 * indent;
         var start = _ops.Count;
         Place(box, x, y + letter.Top);
-        WrapLayer(start, 0.25f, false);
+        WrapLayer(start, LayerOp.FloatOrder, false);
         _floats.Add(new FloatBox
         {
             X0 = x, X1 = x + box.Width, Y0 = y + Math.Min(letter.Top, 0),

@@ -863,7 +863,7 @@ sealed partial class LayoutEngine
                 return -1;
             int result = -1;
             // A layer of order 0.25 skips its first child op when deciding where it draws.
-            int first = op is LayerOp { Order: 0.25f } ? 1 : 0;
+            int first = op is LayerOp { Order: LayerOp.FloatOrder } ? 1 : 0;
             for (int i = first; i < group.Ops.Count; i++)
             {
                 int drawn = DrawnPage(group.Ops[i], page, along);
