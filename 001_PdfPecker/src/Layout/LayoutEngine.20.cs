@@ -321,17 +321,17 @@ internal sealed partial class LayoutEngine
                         // already sits before it.
                         bool opens = !_isAfter && previous != character;
                         _isAfter = false;
-                        return (byte)(opens ? 1 : 0);
+                        return (byte)(opens ? JustifyBefore : 0);
                     }
                     return Both();
                 case TextJustify.InterWord:
                     _isAfter = TreatAsSpace(cp);
-                    return _isAfter ? (byte)2 : (byte)0;
+                    return _isAfter ? JustifyAfter : (byte)0;
                 default:
                     if (TreatAsSpace(cp))
                     {
                         _isAfter = true;
-                        return 2;
+                        return JustifyAfter;
                     }
                     if (!JustificationCharacters.IsCjkIdeographOrSymbol(cp))
                     {
@@ -348,7 +348,7 @@ internal sealed partial class LayoutEngine
         /// </summary>
         private byte Both()
         {
-            byte result = (byte)((_isAfter ? 0 : 1) | 2);
+            byte result = (byte)((_isAfter ? 0 : JustifyBefore) | JustifyAfter);
             _isAfter = true;
             return result;
         }

@@ -71,11 +71,11 @@ internal sealed partial class LayoutEngine
                     continue;
                 }
                 if (piece.Kind == ItemKind.Text) sawKashida = true;
-                added += (code & 1) != 0 ? 1 : 0;
-                added += (code & 2) != 0 ? 1 : 0;
+                added += (code & JustifyBefore) != 0 ? 1 : 0;
+                added += (code & JustifyAfter) != 0 ? 1 : 0;
                 // Bit 4 counts one opportunity per inner gap, so a five-character piece adds four.
-                added += (code & 4) != 0 ? piece.Length - 1 : 0;
-                if ((code & 2) != 0) lastJustified = piece;
+                added += (code & JustifyLetters) != 0 ? piece.Length - 1 : 0;
+                if ((code & JustifyAfter) != 0) lastJustified = piece;
             }
             // JustifyText may have replaced the item with several pieces; skipping them keeps k on
             // the next original item.
@@ -145,19 +145,19 @@ internal sealed partial class LayoutEngine
         }
         // Only the room before the first cluster and after the last survive onto the run's outer
         // edges.
-        var before = (byte)(_clusterJustify[0] & 1);
-        var after = (byte)(_clusterJustify[clusters - 1] & 2);
+        var before = (byte)(_clusterJustify[0] & JustifyBefore);
+        var after = (byte)(_clusterJustify[clusters - 1] & JustifyAfter);
         if (!gapped)
         {
             // No opportunity inside the run: it stays whole, with those at its ends.
-            it.Justify = (byte)(before | after | (n == 1 && after != 0 ? 4 : 0));
+            it.Justify = (byte)(before | after | (n == 1 && after != 0 ? JustifyLetters : 0));
             return 1;
         }
         if (all && clusters == n && DrawsCharactersAsGlyphs(it.Style.Font, source, i, n))
         {
             // Every character is its own cluster with room on both sides and draws as one glyph:
             // keep the run whole and justify between its characters.
-            it.Justify = (byte)(before | after | 4);
+            it.Justify = (byte)(before | after | JustifyLetters);
             return 1;
         }
         var pieces = _justifyPieces;
@@ -178,10 +178,10 @@ internal sealed partial class LayoutEngine
             // Takes the width Slice actually gave the piece, so the running total matches what is
             // stored.
             if (k2 < clusters) width = piece.Width;
-            var justify = start == 0 ? before : (byte)(_clusterJustify[start] & 1);
+            var justify = start == 0 ? before : (byte)(_clusterJustify[start] & JustifyBefore);
             var j2 = _clusterJustify[k2 - 1];
-            var last = (byte)(j2 & 2);
-            piece.Justify = (byte)(justify | last | (length == 1 && last != 0 ? 4 : 0));
+            var last = (byte)(j2 & JustifyAfter);
+            piece.Justify = (byte)(justify | last | (length == 1 && last != 0 ? JustifyLetters : 0));
             if (pieces.Count > 0)
             {
                 // Kerning across a cut is kept in the running total, so the remainder given to the
@@ -203,7 +203,7 @@ internal sealed partial class LayoutEngine
     }
 
     // Whether room can go between cluster c - 1 and cluster c.
-    private bool GapBefore(int c) => (_clusterJustify[c - 1] & 2) != 0 || (_clusterJustify[c] & 1) != 0;
+    private bool GapBefore(int c) => (_clusterJustify[c - 1] & JustifyAfter) != 0 || (_clusterJustify[c] & JustifyBefore) != 0;
 
     // Whether each character of the text draws as a glyph of its own, with no shaping or ligatures.
     private static bool DrawsCharactersAsGlyphs(TextFont font, string s, int start, int length)
@@ -238,7 +238,7 @@ internal sealed partial class LayoutEngine
         var next = items[k + 1];
         // Apart from spaces, a piece with bit 4 must coincide with nonzero letter spacing, else
         // they can't be one run.
-        if (next.Kind != ItemKind.Space && ((next.Justify & 4) != 0) != (letterExtra != 0f)) return false;
+        if (next.Kind != ItemKind.Space && ((next.Justify & JustifyLetters) != 0) != (letterExtra != 0f)) return false;
         var end = prev.Width + _kern[k] + letterExtra * Glyphs(prev) +
                   (prev.Kind == ItemKind.Space ? (spaceExtra - letterExtra) * prev.Length : 0);
         return MathF.Abs(xs[k + 1] - xs[k] - end) < 0.001f;

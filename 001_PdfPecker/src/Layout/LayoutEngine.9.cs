@@ -601,7 +601,7 @@ internal sealed partial class LayoutEngine
                 // Justify flags: 1 = extra room before the item, 2 = after it, 4 = between its letters.
                 Item it = items[i];
                 byte flags = it.Justify;
-                if ((flags & 1) != 0)
+                if ((flags & JustifyBefore) != 0)
                 {
                     pos += charExtra;
                 }
@@ -609,7 +609,7 @@ internal sealed partial class LayoutEngine
                 // Letter room goes between letters, so an item of n characters takes n - 1 gaps,
                 // plus one more when flag 2 asks for room after it. A 5-letter item with flags 4|2
                 // and 0.5 extra widens by 2.5.
-                pos += it.Width + _kern[i] + charExtra * (((flags & 4) != 0 ? it.Length - 1 : 0) + ((flags & 2) != 0 ? 1 : 0));
+                pos += it.Width + _kern[i] + charExtra * (((flags & JustifyLetters) != 0 ? it.Length - 1 : 0) + ((flags & JustifyAfter) != 0 ? 1 : 0));
             }
             else
             {
@@ -768,7 +768,7 @@ internal sealed partial class LayoutEngine
     {
         Item first = items[start];
         ComputedStyle s = first.Style;
-        float letterExtra = charExtra != 0 && (first.Justify & 4) != 0 ? charExtra : 0;
+        float letterExtra = charExtra != 0 && (first.Justify & JustifyLetters) != 0 ? charExtra : 0;
         int end = start;
         for (; end < items.Count; end++)
         {
