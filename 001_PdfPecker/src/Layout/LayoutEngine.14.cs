@@ -550,31 +550,31 @@ internal sealed partial class LayoutEngine
         switch (side)
         {
             case 1: // T
-                if (rowLo > 0) w.Offer(m.Grid[rowLo - 1, k]?.Td.Style, 4, 3, false);
-                w.Offer(own, 1, 3, true);
+                if (rowLo > 0) w.Offer(m.Grid[rowLo - 1, k]?.Td.Style, 4, CellOrigin, false);
+                w.Offer(own, 1, CellOrigin, true);
                 OfferRows(m, ref w, rowLo - 1, rowLo);
-                if (rowLo == 0) w.Offer(table, 1, 0, false);
+                if (rowLo == 0) w.Offer(table, 1, TableOrigin, false);
                 break;
             case 4: // B
-                w.Offer(own, 4, 3, true);
-                if (rowHi < rows - 1) w.Offer(m.Grid[rowHi + 1, k]?.Td.Style, 1, 3, false);
+                w.Offer(own, 4, CellOrigin, true);
+                if (rowHi < rows - 1) w.Offer(m.Grid[rowHi + 1, k]?.Td.Style, 1, CellOrigin, false);
                 OfferRows(m, ref w, rowHi, rowHi + 1);
-                if (rowHi >= rows - 1) w.Offer(table, 4, 0, false);
+                if (rowHi >= rows - 1) w.Offer(table, 4, TableOrigin, false);
                 break;
             case 8: // L in visual order; L runs along the line-left side of each row
                 // In right-to-left tables the visual left neighbour lies past the cell's last
                 // column.
                 int neighbor = m.Rtl ? colHi + 1 : colLo - 1;
                 if (neighbor >= 0 && neighbor < cols)
-                    w.Offer(m.Grid[k, neighbor]?.Td.Style, 2, 3, false);
-                w.Offer(own, 8, 3, true);
+                    w.Offer(m.Grid[k, neighbor]?.Td.Style, 2, CellOrigin, false);
+                w.Offer(own, 8, CellOrigin, true);
                 if (neighbor < 0 || neighbor >= cols) OfferOuter(m, ref w, k, 8);
                 break;
             default: // R: the line-right end of each row
                 int neighborR = m.Rtl ? colLo - 1 : colHi + 1;
-                w.Offer(own, 2, 3, true);
+                w.Offer(own, 2, CellOrigin, true);
                 if (neighborR >= 0 && neighborR < cols)
-                    w.Offer(m.Grid[k, neighborR]?.Td.Style, 8, 3, false);
+                    w.Offer(m.Grid[k, neighborR]?.Td.Style, 8, CellOrigin, false);
                 else OfferOuter(m, ref w, k, 2);
                 break;
         }
@@ -588,23 +588,23 @@ internal sealed partial class LayoutEngine
         int rows = m.Rows.Count;
         var ra = above >= 0 && above < rows ? m.Rows[above] : null;
         var rb = below >= 0 && below < rows ? m.Rows[below] : null;
-        edge.Offer(ra?.Tr.Style, 4, 2, false);
-        edge.Offer(rb?.Tr.Style, 1, 2, false);
+        edge.Offer(ra?.Tr.Style, 4, RowOrigin, false);
+        edge.Offer(rb?.Tr.Style, 1, RowOrigin, false);
         // Group borders only take part where the edge separates two different groups, or a group
         // and the table boundary.
         if (!ReferenceEquals(ra?.Group, rb?.Group))
         {
-            edge.Offer(ra?.Group?.Style, 4, 1, false);
-            edge.Offer(rb?.Group?.Style, 1, 1, false);
+            edge.Offer(ra?.Group?.Style, 4, GroupOrigin, false);
+            edge.Offer(rb?.Group?.Style, 1, GroupOrigin, false);
         }
     }
 
     private static void OfferOuter(TableModel m, ref EdgeWinner edge, int r, int side)
     {
         var row = m.Rows[r];
-        edge.Offer(row.Tr.Style, side, 2, false);
-        edge.Offer(row.Group?.Style, side, 1, false);
-        edge.Offer(m.TableStyle, side, 0, false);
+        edge.Offer(row.Tr.Style, side, RowOrigin, false);
+        edge.Offer(row.Group?.Style, side, GroupOrigin, false);
+        edge.Offer(m.TableStyle, side, TableOrigin, false);
     }
 
     /// <summary>
