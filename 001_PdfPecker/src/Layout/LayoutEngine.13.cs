@@ -487,7 +487,7 @@ internal sealed partial class LayoutEngine
     /// Paints a box's background and borders page by page, each page's piece clipped to
     /// that page and laid with that page's geometry.
     /// </summary>
-    private void PaintOnPages(GroupOp group, ComputedStyle s, PageBox box, float y, float bottom, int sides = 15, bool collapsedCell = false, (float Width, float Radius, float Inset, float Column)? borderGap = null)
+    private void PaintOnPages(GroupOp group, ComputedStyle s, PageBox box, float y, float bottom, int sides = BoxPainter.AllSides, bool collapsedCell = false, (float Width, float Radius, float Inset, float Column)? borderGap = null)
     {
         // Subtracting half a unit keeps a box that ends exactly on a page boundary from reaching
         // into the next page. The Max makes a box always cover at least its own page.

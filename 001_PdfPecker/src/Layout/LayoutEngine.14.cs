@@ -516,13 +516,13 @@ internal sealed partial class LayoutEngine
     /// </summary>
     private static float BorderWidth(ComputedStyle s, int side) => side switch
     {
-        1 => s.BorderTop, 2 => s.BorderRight, 4 => s.BorderBottom, _ => s.BorderLeft
+        BoxPainter.Top => s.BorderTop, BoxPainter.Right => s.BorderRight, BoxPainter.Bottom => s.BorderBottom, _ => s.BorderLeft
     };
 
     private static BorderStyle BorderStyleOf(ComputedStyle s, int side) => side switch
     {
-        1 => s.BorderTopStyle, 2 => s.BorderRightStyle,
-        4 => s.BorderBottomStyle, _ => s.BorderLeftStyle
+        BoxPainter.Top => s.BorderTopStyle, BoxPainter.Right => s.BorderRightStyle,
+        BoxPainter.Bottom => s.BorderBottomStyle, _ => s.BorderLeftStyle
     };
 
     private static int StyleRank(BorderStyle style) => style switch
@@ -549,33 +549,33 @@ internal sealed partial class LayoutEngine
         EdgeWinner w = default;
         switch (side)
         {
-            case 1: // T
-                if (rowLo > 0) w.Offer(m.Grid[rowLo - 1, k]?.Td.Style, 4, CellOrigin, false);
-                w.Offer(own, 1, CellOrigin, true);
+            case BoxPainter.Top: // T
+                if (rowLo > 0) w.Offer(m.Grid[rowLo - 1, k]?.Td.Style, BoxPainter.Bottom, CellOrigin, false);
+                w.Offer(own, BoxPainter.Top, CellOrigin, true);
                 OfferRows(m, ref w, rowLo - 1, rowLo);
-                if (rowLo == 0) w.Offer(table, 1, TableOrigin, false);
+                if (rowLo == 0) w.Offer(table, BoxPainter.Top, TableOrigin, false);
                 break;
-            case 4: // B
-                w.Offer(own, 4, CellOrigin, true);
-                if (rowHi < rows - 1) w.Offer(m.Grid[rowHi + 1, k]?.Td.Style, 1, CellOrigin, false);
+            case BoxPainter.Bottom: // B
+                w.Offer(own, BoxPainter.Bottom, CellOrigin, true);
+                if (rowHi < rows - 1) w.Offer(m.Grid[rowHi + 1, k]?.Td.Style, BoxPainter.Top, CellOrigin, false);
                 OfferRows(m, ref w, rowHi, rowHi + 1);
-                if (rowHi >= rows - 1) w.Offer(table, 4, TableOrigin, false);
+                if (rowHi >= rows - 1) w.Offer(table, BoxPainter.Bottom, TableOrigin, false);
                 break;
-            case 8: // L in visual order; L runs along the line-left side of each row
+            case BoxPainter.Left: // L in visual order; L runs along the line-left side of each row
                 // In right-to-left tables the visual left neighbour lies past the cell's last
                 // column.
                 int neighbor = m.Rtl ? colHi + 1 : colLo - 1;
                 if (neighbor >= 0 && neighbor < cols)
-                    w.Offer(m.Grid[k, neighbor]?.Td.Style, 2, CellOrigin, false);
-                w.Offer(own, 8, CellOrigin, true);
-                if (neighbor < 0 || neighbor >= cols) OfferOuter(m, ref w, k, 8);
+                    w.Offer(m.Grid[k, neighbor]?.Td.Style, BoxPainter.Right, CellOrigin, false);
+                w.Offer(own, BoxPainter.Left, CellOrigin, true);
+                if (neighbor < 0 || neighbor >= cols) OfferOuter(m, ref w, k, BoxPainter.Left);
                 break;
             default: // R: the line-right end of each row
                 int neighborR = m.Rtl ? colLo - 1 : colHi + 1;
-                w.Offer(own, 2, CellOrigin, true);
+                w.Offer(own, BoxPainter.Right, CellOrigin, true);
                 if (neighborR >= 0 && neighborR < cols)
-                    w.Offer(m.Grid[k, neighborR]?.Td.Style, 8, CellOrigin, false);
-                else OfferOuter(m, ref w, k, 2);
+                    w.Offer(m.Grid[k, neighborR]?.Td.Style, BoxPainter.Left, CellOrigin, false);
+                else OfferOuter(m, ref w, k, BoxPainter.Right);
                 break;
         }
         return w;
@@ -588,14 +588,14 @@ internal sealed partial class LayoutEngine
         int rows = m.Rows.Count;
         var ra = above >= 0 && above < rows ? m.Rows[above] : null;
         var rb = below >= 0 && below < rows ? m.Rows[below] : null;
-        edge.Offer(ra?.Tr.Style, 4, RowOrigin, false);
-        edge.Offer(rb?.Tr.Style, 1, RowOrigin, false);
+        edge.Offer(ra?.Tr.Style, BoxPainter.Bottom, RowOrigin, false);
+        edge.Offer(rb?.Tr.Style, BoxPainter.Top, RowOrigin, false);
         // Group borders only take part where the edge separates two different groups, or a group
         // and the table boundary.
         if (!ReferenceEquals(ra?.Group, rb?.Group))
         {
-            edge.Offer(ra?.Group?.Style, 4, GroupOrigin, false);
-            edge.Offer(rb?.Group?.Style, 1, GroupOrigin, false);
+            edge.Offer(ra?.Group?.Style, BoxPainter.Bottom, GroupOrigin, false);
+            edge.Offer(rb?.Group?.Style, BoxPainter.Top, GroupOrigin, false);
         }
     }
 
@@ -623,13 +623,13 @@ internal sealed partial class LayoutEngine
                 cell.SelfSides = cell.ForeignSides = 0;
                 for (int j = cell.Col; j <= c1; j++)
                 {
-                    t = Math.Max(t, Resolved(m, cell, 1, j));
-                    b = Math.Max(b, Resolved(m, cell, 4, j));
+                    t = Math.Max(t, Resolved(m, cell, BoxPainter.Top, j));
+                    b = Math.Max(b, Resolved(m, cell, BoxPainter.Bottom, j));
                 }
                 for (int i = cell.Row; i <= r1; i++)
                 {
-                    l = Math.Max(l, Resolved(m, cell, 8, i));
-                    r = Math.Max(r, Resolved(m, cell, 2, i));
+                    l = Math.Max(l, Resolved(m, cell, BoxPainter.Left, i));
+                    r = Math.Max(r, Resolved(m, cell, BoxPainter.Right, i));
                 }
                 cell.CollapsedT = t;
                 cell.CollapsedB = b;
@@ -646,7 +646,7 @@ internal sealed partial class LayoutEngine
         var winner = ResolveEdge(m, cell, side, k);
         // Provenance is recorded only at the first column or row of the cell's span, so each side
         // is recorded once.
-        bool atEnd = k == (side is 1 or 4 ? cell.Col : cell.Row);
+        bool atEnd = k == (side is BoxPainter.Top or BoxPainter.Bottom ? cell.Col : cell.Row);
         if (atEnd)
         {
             if (winner.Self) cell.SelfSides |= side;
@@ -665,9 +665,9 @@ internal sealed partial class LayoutEngine
     {
         int rows = m.Rows.Count, cols = m.ColCount;
         int sides = 0;
-        foreach (int side in new[] { 1, 4, 8, 2 })
+        foreach (int side in new[] { BoxPainter.Top, BoxPainter.Bottom, BoxPainter.Left, BoxPainter.Right })
         {
-            bool horizontal = side is 1 or 4;
+            bool horizontal = side is BoxPainter.Top or BoxPainter.Bottom;
             int extent = rows == 0 || cols == 0 ? 0 : horizontal ? cols : rows;
             // An empty table produces no table-owned side.
             bool hidden = extent > 0;
@@ -675,9 +675,9 @@ internal sealed partial class LayoutEngine
             {
                 var c = side switch
                 {
-                    1 => m.Grid[0, k],
-                    4 => m.Grid[rows - 1, k],
-                    8 => m.Grid[k, m.Rtl ? cols - 1 : 0],
+                    BoxPainter.Top => m.Grid[0, k],
+                    BoxPainter.Bottom => m.Grid[rows - 1, k],
+                    BoxPainter.Left => m.Grid[k, m.Rtl ? cols - 1 : 0],
                     _ => m.Grid[k, m.Rtl ? 0 : cols - 1]
                 };
                 // Empty grid slots do not disqualify the side.
@@ -697,7 +697,7 @@ internal sealed partial class LayoutEngine
     /// page also paints its top.
     /// </summary>
     private static int CollapsedSides(CellModel cell, bool atPageTop) =>
-        cell.SelfSides | (atPageTop ? 1 : 0);
+        cell.SelfSides | (atPageTop ? BoxPainter.Top : 0);
 
     /// <summary>
     /// Builds the accumulator populated by row <paramref name="r"/> (collapse.md
@@ -709,9 +709,9 @@ internal sealed partial class LayoutEngine
         var table = m.TableStyle;
         int sides = m.WholeTableSides;
         var h = new EarlierBorders(
-            (sides & 8) != 0 ? table.BorderLeft / 2 : 0,
-            (sides & 2) != 0 ? table.BorderRight / 2 : 0,
-            (r == m.Rows.Count - 1 && (sides & 4) != 0) ? table.BorderBottom / 2 : 0);
+            (sides & BoxPainter.Left) != 0 ? table.BorderLeft / 2 : 0,
+            (sides & BoxPainter.Right) != 0 ? table.BorderRight / 2 : 0,
+            (r == m.Rows.Count - 1 && (sides & BoxPainter.Bottom) != 0) ? table.BorderBottom / 2 : 0);
         // A page-top row paints no interior top borders (§4.7 step 6.2.6).
         if (!AtPageTop(rowTop))
             foreach (var cell in m.Rows[r].Cells)
@@ -732,7 +732,7 @@ internal sealed partial class LayoutEngine
     /// </summary>
     private static float TopInset(TableModel m, CellModel cell)
     {
-        if (cell.Row == 0) return (m.WholeTableSides & 1) == 0 ? 0 : m.TableStyle.BorderTop / 2;
+        if (cell.Row == 0) return (m.WholeTableSides & BoxPainter.Top) == 0 ? 0 : m.TableStyle.BorderTop / 2;
         int mask = cell.SelfSides | cell.ForeignSides;
         // A cell contributes half its collapsed top width, since the collapsed border straddles
         // the shared edge. It contributes nothing if a cell or an outer element already paints

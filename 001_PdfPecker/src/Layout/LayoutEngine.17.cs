@@ -376,12 +376,12 @@ internal sealed partial class LayoutEngine
         var cellW = cell.W;
         // All four sides painted; collapsed cells drop sides a neighbour or an earlier fragment
         // paints.
-        var sides = 15; // bitmask: top 1, right 2, bottom 4, left 8
+        var sides = BoxPainter.AllSides; // bitmask: top 1, right 2, bottom 4, left 8
         (float X, float Y, float W, float H)? collapsedBackground = null;
         if (collapse)
         {
             sides = CollapsedSides(cell, AtPageTop(cellTop));
-            if (sides != 15 && (CssColor.IsVisible(bs.BackgroundColor) || bs.BackgroundImages is not null))
+            if (sides != BoxPainter.AllSides && (CssColor.IsVisible(bs.BackgroundColor) || bs.BackgroundImages is not null))
                 collapsedBackground = CollapsedBackground(cell, cellH, sides);
             // Collapsed borders straddle the grid lines.
             cellX -= bs.BorderLeft / 2f;
@@ -498,10 +498,10 @@ internal sealed partial class LayoutEngine
     private static (float X, float Y, float W, float H) CollapsedBackground(CellModel cell, float h, int sides)
     {
         var s = cell.Td.Style;
-        var left = (sides & 8) != 0 ? cell.X - s.BorderLeft / 2f : cell.X + cell.CollapsedL / 2f;
-        var right = (sides & 2) != 0 ? cell.X + cell.W + s.BorderRight / 2f : cell.X + cell.W - cell.CollapsedR / 2f;
-        var top = (sides & 1) != 0 ? cell.Top - s.BorderTop / 2f : cell.Top + cell.CollapsedT / 2f;
-        var bottom = (sides & 4) != 0 ? cell.Top + h + s.BorderBottom / 2f : cell.Top + h - cell.CollapsedB / 2f;
+        var left = (sides & BoxPainter.Left) != 0 ? cell.X - s.BorderLeft / 2f : cell.X + cell.CollapsedL / 2f;
+        var right = (sides & BoxPainter.Right) != 0 ? cell.X + cell.W + s.BorderRight / 2f : cell.X + cell.W - cell.CollapsedR / 2f;
+        var top = (sides & BoxPainter.Top) != 0 ? cell.Top - s.BorderTop / 2f : cell.Top + cell.CollapsedT / 2f;
+        var bottom = (sides & BoxPainter.Bottom) != 0 ? cell.Top + h + s.BorderBottom / 2f : cell.Top + h - cell.CollapsedB / 2f;
         return (left, top, right - left, bottom - top);
     }
 
