@@ -282,7 +282,7 @@ internal sealed partial class PdfDocumentWriter
         // are allocated.
         if (!(sw > 0) || !(sh > 0) || sy + sh <= 1 || sw > 100000 || sh > 1000000) return default;
         // With no density given, the layer is rasterised at 2 pixels per unit.
-        float density = layer.RasterDensity > 0 ? layer.RasterDensity : 2f;
+        float density = layer.RasterDensity > 0 ? layer.RasterDensity : FilterPixelsPerPoint;
         double gw = Math.Ceiling(sw * density), gh = Math.Ceiling(sh * density);
         var (w, h) = FilterPixels(gw, gh);
         if (!WithinRenderBudget(f, layer.Ops, w, h)) return (-1, 0, 0, 0, 0, 0, 0);
@@ -338,8 +338,8 @@ internal sealed partial class PdfDocumentWriter
         {
             // Each group, mask and mask fill counts 2 per pixel. A gradient background counts 4,
             // or 10 with alpha stops, and groups add their children.
-            if (op is LayerOp l) w += ((l.NeedsGroup ? 1 : 0) + (l.Mask?.Length ?? 0) + (l.MaskFill is null ? 0 : 1)) * 2L;
-            if (op is BackgroundOp { Gradient: { } gradient }) w += gradient.Alphas is null ? 4 : 10;
+            if (op is LayerOp l) w += ((l.NeedsGroup ? 1 : 0) + (l.Mask?.Length ?? 0) + (l.MaskFill is null ? 0 : 1)) * CanvasWorkPerPixel;
+            if (op is BackgroundOp { Gradient: { } gradient }) w += gradient.Alphas is null ? GradientWorkPerPixel : 10;
             if (op is GroupOp g) w += RenderWorkPerPixel(g.Ops);
         }
         return w;

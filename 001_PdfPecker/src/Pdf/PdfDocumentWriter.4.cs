@@ -177,7 +177,7 @@ internal sealed partial class PdfDocumentWriter
         var bh = layer.BackdropH + filter.H;
         // Huge areas are refused before any pixel count is computed.
         if (!(bw > 0) || !(bh > 0) || bw > 100000f || bh > 1e6f) return default;
-        var (iw, ih) = FilterPixels(Math.Ceiling(bw * 2f), Math.Ceiling(bh * 2f));
+        var (iw, ih) = FilterPixels(Math.Ceiling(bw * FilterPixelsPerPoint), Math.Ceiling(bh * FilterPixelsPerPoint));
         // The cost counts the image pixels plus those of the nested backdrops already rasterized,
         // which are drawn again into this render.
         if (!WithinRenderBudget(filter, dest, iw, ih, BackdropImagePixels(dest) * ImageWorkPerPixel)) return default;

@@ -168,7 +168,7 @@ internal sealed partial class PdfDocumentWriter
         doc.MarginFont = MarginFont ?? StandardFont.Get(FontFamily.Helvetica, false, false);
         if (doc.HasMargins)
             foreach (var template in new[] { doc.HeaderTemplate, doc.FooterTemplate })
-                if (template != null) CollectFonts(new TextOp(0, 0, 0, doc.MarginFont, 9f, MarginTextColor, template + "0123456789", 0, 0), doc.UsedFonts);
+                if (template != null) CollectFonts(new TextOp(0, 0, 0, doc.MarginFont, MarginTextSize, MarginTextColor, template + "0123456789", 0, 0), doc.UsedFonts);
     }
 
     /// <summary>Registers one placement's resources — conic gradient, text fonts, SVG fonts and raster image.</summary>

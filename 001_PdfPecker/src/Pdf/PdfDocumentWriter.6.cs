@@ -403,7 +403,7 @@ internal sealed partial class PdfDocumentWriter
     {
         string text = template.Replace("{page}", page.ToString(CultureInfo.InvariantCulture))
           .Replace("{pages}", pages.ToString(CultureInfo.InvariantCulture));
-        float w = font.Measure(text, 9);
+        float w = font.Measure(text, MarginTextSize);
         float x = (_page.Width - w) / 2;
         float band = top ? _page.MarginTop : _page.MarginBottom;
         // The margin text is vertically centred in its band. The 3pt drop roughly centres the 9pt
@@ -415,7 +415,7 @@ internal sealed partial class PdfDocumentWriter
         if (_tw != 0) { _tw = 0; b.Ascii("0 Tw\n"); }
         if (_tc != 0) { _tc = 0; b.Ascii("0 Tc\n"); }
         SetFill(b, MarginTextColor);
-        WriteTextLine(b, new TextOp(0, 0, 0, font, 9, MarginTextColor, text, 0, 0), x, y);
+        WriteTextLine(b, new TextOp(0, 0, 0, font, MarginTextSize, MarginTextColor, text, 0, 0), x, y);
         b.Ascii("ET\n");
     }
 

@@ -163,7 +163,7 @@ internal sealed partial class PdfDocumentWriter
                     }
                     // Bit 1 is ReadOnly and bit 2 is Required, which matches the common field
                     // flags.
-                    int ff = (field.ReadOnly ? 1 : 0) | (field.Required ? 1 << 1 : 0);
+                    int ff = (field.ReadOnly ? FfReadOnly : 0) | (field.Required ? FfRequired : 0);
                     switch (op.Kind)
                     {
                         case ControlKind.CheckBox:
@@ -174,7 +174,7 @@ internal sealed partial class PdfDocumentWriter
                             break;
                         case ControlKind.Text:
                             ff |= (field.Multiline ? FfMultiline : 0) |
-                                (field.Password ? 1 << 13 | 1 << 22 : 0);
+                                (field.Password ? FfPassword | FfDoNotSpellCheck : 0);
                             _out.Ascii(" /FT /Tx");
                             if (ff != 0) _out.Ascii(" /Ff ").Int(ff);
                             if (field.MaxLength > 0) _out.Ascii(" /MaxLen ").Int(field.MaxLength);
@@ -267,7 +267,7 @@ internal sealed partial class PdfDocumentWriter
         {
             // Bits 15 and 16 are NoToggleToOff and Radio, so one member of the group always stays
             // on once it is chosen.
-            int flags = 1 << 14 | 1 << 15 | (group.ReadOnly ? 1 : 0) | (group.Required ? 1 << 1 : 0);
+            int flags = FfNoToggleToOff | FfRadio | (group.ReadOnly ? FfReadOnly : 0) | (group.Required ? FfRequired : 0);
             Begin(entry.Id).Ascii("<< /FT /Btn /Ff ").Int(flags).Ascii(" /T ");
             WriteTextString(_out, group.Name);
             // A group with no selected member gets /Off, the off state every widget has.
