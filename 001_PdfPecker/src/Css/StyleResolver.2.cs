@@ -62,7 +62,7 @@ internal sealed partial class StyleResolver
     private readonly List<Element> _containers = [];
     private readonly List<(Element E, float W, float H)> _containersSeen = [];
     private readonly Dictionary<string, List<int>> _counters = new(StringComparer.Ordinal);
-    internal int GeneratedBudget = 4_000_000;
+    internal int GeneratedBudget = GeneratedContent.MaxDocumentLength;
     private bool[] _applied = new bool[64];
 
     // Parallel arrays instead of a per-element dictionary.

@@ -38,7 +38,7 @@ internal sealed partial class StyleResolver
             for (var i = 0; i < _scratch.Count; i++)
             {
                 // The hint's index in _scratch sets its order among this element's hints.
-                Push(1, 0, 0, i, _scratch[i], 0);
+                Push(TierHint, 0, 0, i, _scratch[i], 0);
             }
             return;
         }
@@ -254,7 +254,7 @@ internal sealed partial class StyleResolver
 
         for (var i = 0; i < _scratch.Count; i++)
         {
-            Push(1, 0, 0, i, _scratch[i], 0);
+            Push(TierHint, 0, 0, i, _scratch[i], 0);
         }
     }
 
@@ -537,7 +537,7 @@ internal sealed partial class StyleResolver
         }
         for (var i = 0; i < fallback.Length; i++)
         {
-            Push(0, 0xFFFFF, 0xFFFFF, i, fallback[i], UnlayeredRank);
+            Push(TierUa, 0xFFFFF, 0xFFFFF, i, fallback[i], UnlayeredRank);
         }
         if (button && !e.HasAttribute("disabled"))
         {
@@ -545,7 +545,7 @@ internal sealed partial class StyleResolver
             {
                 // Indices continue after the frame declarations, so each pushed declaration keeps
                 // its own position.
-                Push(0, 0xFFFFF, 0xFFFFF, fallback.Length + i, ButtonFallbackColor[i], UnlayeredRank);
+                Push(TierUa, 0xFFFFF, 0xFFFFF, fallback.Length + i, ButtonFallbackColor[i], UnlayeredRank);
             }
         }
     }
@@ -674,7 +674,7 @@ internal sealed partial class StyleResolver
         // The origin sits in the top four bits of the key. Under revert, only origins 0 and 6 keep
         // their declarations.
         var origin = _keys[i] >> 60;
-        return origin is not (0 or 6);
+        return origin is not (TierUa or TierUaImportant);
     }
 
     private ComputedStyle StartingStyle(ComputedStyle parent, AllKeyword all)

@@ -517,7 +517,7 @@ internal sealed partial class StyleResolver
             if (end < 0) end = rest.Length;
             // At most 256 entries are accepted. A 257th entry, an entry that fails to parse or a
             // negative one abandons the whole declaration and keeps the previous dash array.
-            if (lengths.Count == 256 || !TryParseSvgLength(
+            if (lengths.Count == SvgDashArray.MaxValues || !TryParseSvgLength(
                     rest[..end].ToString(), d.Em, out float value, out bool isPercent) || value < 0)
             {
                 return;

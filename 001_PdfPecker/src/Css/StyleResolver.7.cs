@@ -293,7 +293,7 @@ internal sealed partial class StyleResolver
         // The declaration buffer is shared, so it is reset before collecting.
         _count = 0;
         if (UaIndex.Value.PseudoElements is { } uaPseudo)
-            Collect(uaPseudo, host, 0, 6, which);
+            Collect(uaPseudo, host, TierUa, TierUaImportant, which);
         if (_author.PseudoElements is { } pseudo)
             Collect(pseudo, host, 2, 4, which);
         // Registered entries are pushed only after a rule matched, so a pseudo-element with no
@@ -301,7 +301,7 @@ internal sealed partial class StyleResolver
         if (_count == 0)
             return null;
         for (var k = 0; k < _registeredEach!.Count; k++)
-            Push(0, 0, 0, k, _registeredEach[k]);
+            Push(TierUa, 0, 0, k, _registeredEach[k]);
         SortDeclarations();
         return Compute(name, host.Style);
     }
@@ -327,13 +327,13 @@ internal sealed partial class StyleResolver
     {
         _count = 0;
         if (UaIndex.Value.PseudoElements is { } uaPseudo)
-            Collect(uaPseudo, host, 0, 6, which);
+            Collect(uaPseudo, host, TierUa, TierUaImportant, which);
         if (_author.PseudoElements is { } pseudo)
             Collect(pseudo, host, 2, 4, which);
         if (_count == 0)
             return;
         for (var k = 0; k < _registeredEach!.Count; k++)
-            Push(0, 0, 0, k, _registeredEach[k]);
+            Push(TierUa, 0, 0, k, _registeredEach[k]);
         SortDeclarations();
         var s = Compute(which == PseudoElement.Before ? "::before" : "::after", host.Style);
         // No box is created without content or with display none.
@@ -463,7 +463,7 @@ internal sealed partial class StyleResolver
     {
         _count = 0;
         if (UaIndex.Value.PseudoElements is { } uaPseudo)
-            Collect(uaPseudo, host, 0, 6, PseudoElement.FirstLetter);
+            Collect(uaPseudo, host, TierUa, TierUaImportant, PseudoElement.FirstLetter);
         if (_author.PseudoElements is { } pseudo)
             Collect(pseudo, host, 2, 4, PseudoElement.FirstLetter);
         if (_count == 0)
@@ -553,7 +553,7 @@ internal sealed partial class StyleResolver
         // Tries at most four sizes, each one InitialLetterStep smaller than the last, and never
         // one at or below InitialLetterStep. It stops early once the cap height fits. After four
         // misses the size is one further step down and is kept without another check.
-        for (int i = 0; i < 4 && size > InitialLetterStep; size -= InitialLetterStep, i++)
+        for (int i = 0; i < MaxInitialLetterSteps && size > InitialLetterStep; size -= InitialLetterStep, i++)
         {
             s.FontSize = size;
             s.InvalidateFont();
@@ -697,7 +697,7 @@ internal sealed partial class StyleResolver
     {
         _count = 0;
         if (UaIndex.Value.PseudoElements is { } uaPseudo)
-            Collect(uaPseudo, host, 0, 6, PseudoElement.FirstLine);
+            Collect(uaPseudo, host, TierUa, TierUaImportant, PseudoElement.FirstLine);
         if (_author.PseudoElements is { } pseudo)
             Collect(pseudo, host, 2, 4, PseudoElement.FirstLine);
         if (_count == 0)
@@ -754,7 +754,7 @@ internal sealed partial class StyleResolver
     {
         _count = 0;
         if (UaIndex.Value.PseudoElements is { } uaPseudo)
-            Collect(uaPseudo, e, 0, 6, PseudoElement.Marker);
+            Collect(uaPseudo, e, TierUa, TierUaImportant, PseudoElement.Marker);
         if (_author.PseudoElements is { } pseudo)
             Collect(pseudo, e, 2, 4, PseudoElement.Marker);
         if (_count == 0)

@@ -165,7 +165,7 @@ internal sealed partial class StyleResolver
 		if (d.Lower is "none" or "initial" or "unset") { s.MaskImages = null; s.SvgMask = null; return; }
 		var grad = ParseBackgroundImage(d.Value, s);
 		// More than 16 layers: the declaration is ignored.
-		if (grad is not null && grad.Length > 16)
+		if (grad is not null && grad.Length > MaxMaskLayers)
 		{
 			// An over-long list leaves both MaskImages and SvgMask as they were.
 			return;
