@@ -749,7 +749,7 @@ internal static class BoxPainter
         {
             // Below 1.5 points a groove or ridge falls through to a solid band, and the same
             // happens without a side index.
-            case BorderStyle.Groove or BorderStyle.Ridge when which >= 0 && width >= 1.5f:
+            case BorderStyle.Groove or BorderStyle.Ridge when which >= 0 && width >= MinGrooveWidth:
                 PaintGroove(group, style, which, color, x, y, w, h, horizontal);
                 break;
             case BorderStyle.Inset or BorderStyle.Outset when which >= 0:
@@ -763,7 +763,7 @@ internal static class BoxPainter
                 group.Ops.Add(line);
                 break;
             // Below 2.25 points a double border falls through to a solid band.
-            case BorderStyle.Double when width >= 2.25f:
+            case BorderStyle.Double when width >= MinDoubleWidth:
                 PaintDouble(group, color, x, y, w, h, horizontal);
                 break;
             default:

@@ -672,7 +672,7 @@ internal sealed partial class LayoutEngine
         // Merging happens only for 2 to 128 fragments; one fragment draws its own outline, and the
         // upper bound caps the work.
         if (s.OutlineStyle != default)
-            return p.Count > 1 && p.Count <= 128;
+            return p.Count > 1 && p.Count <= BoxPainter.MaxMergedOutlineFragments;
         return false;
     }
 

@@ -241,7 +241,7 @@ internal sealed partial class LayoutEngine
         if (next.Kind != ItemKind.Space && ((next.Justify & JustifyLetters) != 0) != (letterExtra != 0f)) return false;
         var end = prev.Width + _kern[k] + letterExtra * Glyphs(prev) +
                   (prev.Kind == ItemKind.Space ? (spaceExtra - letterExtra) * prev.Length : 0);
-        return MathF.Abs(xs[k + 1] - xs[k] - end) < 0.001f;
+        return MathF.Abs(xs[k + 1] - xs[k] - end) < JustifyTolerance;
     }
 
     // How many glyphs a piece draws: one per character, a surrogate pair counting once.
