@@ -68,7 +68,7 @@ internal sealed class BlockParser
         MdNodeType.CodeBlock when container.IsFenced => ContinueFencedCode(container),
         MdNodeType.CodeBlock => ContinueIndentedCode(),
         MdNodeType.HtmlBlock => !_cursor.IsBlank
-                                || container.HtmlBlockType is not (>= 6 and <= 7)
+                                || container.HtmlBlockType is not (HtmlBlockKind.BlockTag or HtmlBlockKind.AnyTag)
                                     ? Continuation.Matched : Continuation.NotMatched,
         MdNodeType.Paragraph or MdNodeType.Table => _cursor.IsBlank ? Continuation.NotMatched : Continuation.Matched,
         _ => Continuation.Matched,
@@ -350,7 +350,7 @@ internal sealed class BlockParser
             if (container.Type == MdNodeType.HtmlBlock)
             {
                 int kind = container.HtmlBlockType;
-                if (kind is >= 1 and <= 5
+                if (kind is >= HtmlBlockKind.RawText and <= HtmlBlockKind.CData
                     && HtmlBlockCloses(container.HtmlBlockType,
                         _cursor.Line.AsSpan(System.Math.Min(_cursor.Offset, _cursor.Line.Length))))
                     Finalize(container, _lineNumber);
