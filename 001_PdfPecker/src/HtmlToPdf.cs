@@ -1006,7 +1006,7 @@ public static class HtmlToPdf
         private const float PointsPerPixel = 0.75f;
 
         /// <summary>The re-layouts left for all runs of the document together.</summary>
-        private long _sharedRelayouts = 250_000;
+        private long _sharedRelayouts = LayoutEngine.BaseRelayouts;
         private ComputedStyle? _canvasStyle;
         private List<OutlineHeading>? _headings;
 
