@@ -140,7 +140,7 @@ internal sealed partial class PdfMergeWriter : PdfObjectWriter
         var tree = catalog?["Pages"];
         if (tree != null)
             CollectPages(input, tree, null, null, null, null, new HashSet<PdfDict>(ReferenceEqualityComparer.Instance), 0,
-                ranged ? Math.Max(maxPages, 1_000_000) : maxPages,
+                ranged ? Math.Max(maxPages, MaxSourcePages) : maxPages,
                 ranged ? Label(index) + " has" : "The merged document has");
         SelectPages(input, spec, index, maxPages);
         _pageCount += input.Out.Count;
