@@ -250,8 +250,7 @@ internal sealed partial class LayoutEngine
     /// <returns>The raster image, or null.</returns>
     private PdfImage ImageSize(Element e, float availW, out float w, out float h)
     {
-        var image = ImageSize(e, availW, out w, out h, out _);
-        return image;
+        return ImageSize(e, availW, out w, out h, out _);
     }
 
     private PdfImage ImageSize(Element e, float availW, out float w, out float h, out SvgImage svg,
