@@ -1033,8 +1033,7 @@ public static class HtmlToPdf
             PreparePageSetups();
             LayOut();
             ShrinkToFit();
-            byte[] pdf = Write(BuildSections());
-            return pdf;
+            return Write(BuildSections());
         }
 
         private void Parse()
