@@ -172,8 +172,7 @@ internal sealed partial class StyleResolver
 		}
 		s.MaskImages = grad;
 		// Only the SINGLE url(#id) layer keeps `SvgMask`; every other shape leaves the mask null.
-		var fromUrl = grad is [{ } only] && only.Url is { Length: >= 1 } u && u[0] == '#' ? u : null;
-		s.SvgMask = fromUrl;
+		s.SvgMask = grad is [{ } only] && only.Url is { Length: >= 1 } u && u[0] == '#' ? u : null;
 	}
 
 	/// <summary>Per-layer mask geometry lists (CSS Masking 1), reusing Background's grammar.</summary>
