@@ -405,7 +405,7 @@ internal sealed partial class LayoutEngine
     }
 
     /// <summary>
-    /// §10.4 milestone 2: lays out an overflowing block as one artifact scaled
+    /// Lays out an overflowing block as one artifact scaled
     /// to fit, shrink-only, reporting the uniform-scale fallback to the caller.
     /// <paramref name="w"/> is the layout width, unclamped; the content span must
     /// fit it, not just the clamped <paramref name="fitH"/>.
@@ -608,7 +608,7 @@ internal sealed partial class LayoutEngine
     }
 
     /// <summary>
-    /// §4.7, collapse.md milestone 10: resolves every cell's four collapsed
+    /// §4.7: resolves every cell's four collapsed
     /// widths and records its self/foreign per-side origins.
     /// </summary>
     private static void ResolveCollapsedBorders(TableModel m)
@@ -700,8 +700,8 @@ internal sealed partial class LayoutEngine
         cell.SelfSides | (atPageTop ? BoxPainter.Top : 0);
 
     /// <summary>
-    /// Builds the accumulator populated by row <paramref name="r"/> (collapse.md
-    /// milestone 9): the table's side halves, and for the last row only its
+    /// Builds the accumulator populated by row <paramref name="r"/>: the table's
+    /// side halves, and for the last row only its
     /// bottom half.
     /// </summary>
     private EarlierBorders? BordersUnder(TableModel m, int r, float rowTop)
