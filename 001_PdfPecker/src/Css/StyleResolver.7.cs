@@ -295,7 +295,7 @@ internal sealed partial class StyleResolver
         if (UaIndex.Value.PseudoElements is { } uaPseudo)
             Collect(uaPseudo, host, TierUa, TierUaImportant, which);
         if (_author.PseudoElements is { } pseudo)
-            Collect(pseudo, host, 2, 4, which);
+            Collect(pseudo, host, TierAuthor, TierAuthorImportant, which);
         // Registered entries are pushed only after a rule matched, so a pseudo-element with no
         // rule yields null.
         if (_count == 0)
@@ -329,7 +329,7 @@ internal sealed partial class StyleResolver
         if (UaIndex.Value.PseudoElements is { } uaPseudo)
             Collect(uaPseudo, host, TierUa, TierUaImportant, which);
         if (_author.PseudoElements is { } pseudo)
-            Collect(pseudo, host, 2, 4, which);
+            Collect(pseudo, host, TierAuthor, TierAuthorImportant, which);
         if (_count == 0)
             return;
         for (var k = 0; k < _registeredEach!.Count; k++)
@@ -465,7 +465,7 @@ internal sealed partial class StyleResolver
         if (UaIndex.Value.PseudoElements is { } uaPseudo)
             Collect(uaPseudo, host, TierUa, TierUaImportant, PseudoElement.FirstLetter);
         if (_author.PseudoElements is { } pseudo)
-            Collect(pseudo, host, 2, 4, PseudoElement.FirstLetter);
+            Collect(pseudo, host, TierAuthor, TierAuthorImportant, PseudoElement.FirstLetter);
         if (_count == 0)
             return;
         // No first letter: nothing is sorted or computed.
@@ -699,7 +699,7 @@ internal sealed partial class StyleResolver
         if (UaIndex.Value.PseudoElements is { } uaPseudo)
             Collect(uaPseudo, host, TierUa, TierUaImportant, PseudoElement.FirstLine);
         if (_author.PseudoElements is { } pseudo)
-            Collect(pseudo, host, 2, 4, PseudoElement.FirstLine);
+            Collect(pseudo, host, TierAuthor, TierAuthorImportant, PseudoElement.FirstLine);
         if (_count == 0)
             return;
         SortDeclarations();
@@ -756,7 +756,7 @@ internal sealed partial class StyleResolver
         if (UaIndex.Value.PseudoElements is { } uaPseudo)
             Collect(uaPseudo, e, TierUa, TierUaImportant, PseudoElement.Marker);
         if (_author.PseudoElements is { } pseudo)
-            Collect(pseudo, e, 2, 4, PseudoElement.Marker);
+            Collect(pseudo, e, TierAuthor, TierAuthorImportant, PseudoElement.Marker);
         if (_count == 0)
         {
             e.MarkerStyle = null;

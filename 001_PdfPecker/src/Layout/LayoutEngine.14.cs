@@ -651,7 +651,7 @@ internal sealed partial class LayoutEngine
         {
             if (winner.Self) cell.SelfSides |= side;
             // A foreign side is won by a row, group or table border rather than by any cell.
-            if (winner.Style != null && winner.Origin != 3) cell.ForeignSides |= side;
+            if (winner.Style != null && winner.Origin != CellOrigin) cell.ForeignSides |= side;
         }
         return winner.Width;
     }
@@ -684,7 +684,7 @@ internal sealed partial class LayoutEngine
                 if (c != null)
                 {
                     var w = ResolveEdge(m, c, side, k);
-                    hidden = w.Style != null && w.Origin == 0;
+                    hidden = w.Style != null && w.Origin == TableOrigin;
                 }
             }
             if (hidden) sides |= side;
@@ -737,6 +737,6 @@ internal sealed partial class LayoutEngine
         // A cell contributes half its collapsed top width, since the collapsed border straddles
         // the shared edge. It contributes nothing if a cell or an outer element already paints
         // that side.
-        return (mask & 1) != 0 ? 0 : cell.CollapsedT / 2;
+        return (mask & BoxPainter.Top) != 0 ? 0 : cell.CollapsedT / 2;
     }
 }
