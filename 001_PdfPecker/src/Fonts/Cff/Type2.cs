@@ -28,12 +28,12 @@ internal static class Type2 {
     public static double ReadNumber(ReadOnlySpan<byte> cs, int b, ref int pos) {
         // Byte 28 reads the next two bytes as a signed int16; other bytes up to 246 reduce to
         // b-139, so 32 gives -107.
-        if (b <= 246) return b == 28 ? (short)((cs[pos++] << 8) | cs[pos++]) : b - 139;
-        if (b <= 250) return (b - 247) * 256 + cs[pos++] + 108;
-        if (b <= 254) return -(b - 251) * 256 - cs[pos++] - 108;
+        if (b <= LastSmallIntByte) return b == ShortIntNumber ? (short)((cs[pos++] << 8) | cs[pos++]) : b - SmallIntBias;
+        if (b <= LastPositiveByte) return (b - FirstPositiveByte) * 256 + cs[pos++] + TwoByteBias;
+        if (b <= LastNegativeByte) return -(b - FirstNegativeByte) * 256 - cs[pos++] - TwoByteBias;
         // Byte 255 is followed by a 16.16 fixed-point value, so 0x00018000 reads as 1.5.
         pos += 4;
-        return ((cs[pos - 4] << 24) | (cs[pos - 3] << 16) | (cs[pos - 2] << 8) | cs[pos - 1]) / 65536.0;
+        return ((cs[pos - 4] << 24) | (cs[pos - 3] << 16) | (cs[pos - 2] << 8) | cs[pos - 1]) / FixedPointOne;
     }
 
     /// <summary>The bias added to a subroutine number, set by the number of subroutines in the INDEX.</summary>
