@@ -456,8 +456,8 @@ internal sealed class FontProgram
         /// U+0020..U+00FF wherever the plain range has no glyph of its own.</summary>
         public readonly void MapSymbolsToLatin1()
         {
-            for (int x = 0x20; x <= 0xFF; x++)
-                if (Bmp[x] == 0) Bmp[x] = Bmp[0xF000 + x];
+            for (int x = SymbolFirstCode; x <= SymbolLastCode; x++)
+                if (Bmp[x] == 0) Bmp[x] = Bmp[SymbolCodeBase + x];
         }
     }
 

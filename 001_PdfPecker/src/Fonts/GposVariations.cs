@@ -278,7 +278,7 @@ internal readonly ref struct GposVariations
     {
         // Bits 0x10 to 0x80 flag device offsets for the four position fields in bits 0x01 to 0x08;
         // without any of them nothing varies.
-        if ((format & 0xf0) == 0)
+        if ((format & ValueRecord.DeviceTables) == 0)
         {
             return;
         }

@@ -221,7 +221,7 @@ internal sealed partial class OpenTypeLayout {
     }
 
     private int OpenLayoutTable((int offset, int length)? table) =>
-        table is ({ } at, >= 10) && _reader.U16(at) == SupportedMajorVersion && ValidLists(at) ? at : -1;
+        table is ({ } at, >= LayoutHeaderLength) && _reader.U16(at) == SupportedMajorVersion && ValidLists(at) ? at : -1;
 
     private int CheckedClassDef(int gdef, int field) {
         int offset = _reader.U16(gdef + field);
@@ -276,7 +276,7 @@ internal sealed partial class OpenTypeLayout {
         if ((format & 1) != 0) { g.XOffset += _reader.S16(at); at += 2; }
         if ((format & 2) != 0) { g.YOffset += _reader.S16(at); at += 2; }
         if ((format & 4) != 0) { g.XAdvance += _reader.S16(at); at += 2; }
-        if ((format & 8) != 0) { g.YAdvance += _reader.S16(at); }
+        if ((format & YAdvanceValue) != 0) { g.YAdvance += _reader.S16(at); }
         buf[i] = g;
     }
 
@@ -597,7 +597,7 @@ internal sealed partial class OpenTypeLayout {
         int count = _reader.U16(set);
         // A zero-length sequence deletes the glyph and leaves i on what follows it.
         if (count == 0) { buf.RemoveAt(i); return true; }
-        if (count == 1) { Replace(c, i, _reader.U16(set + 2)); i++; return true; }
+        if (count == 1) { Replace(c, i, _reader.U16(set + ArrayEntriesField)); i++; return true; }
         // Growth is refused when the run would exceed MaxLength; written as a subtraction so the
         // check itself does not overflow.
         if (buf.Count - 1 > c.MaxLength - count) return false;
@@ -745,12 +745,12 @@ internal sealed partial class OpenTypeLayout {
     /// coverage index, matching the context around it.
     private bool ReverseChainSingle(LookupState c, int sub, int i) {
         // Only format 1 exists; other formats are not applied.
-        if (_reader.U16(sub) != 1) return false;
+        if (_reader.U16(sub) != OnlyFormat) return false;
         int coverage = CoverageOf(sub, c.Buf[i].Gid);
         if (coverage < 0) return false;
         // Backtrack and lookahead are coverage offsets relative to the subtable, so the same
         // coverage base serves both.
-        CountedArrays arrays = new(_reader, sub + 4);
+        CountedArrays arrays = new(_reader, sub + BacktrackCountField);
         CountedArray backtrack = arrays.Next();
         if (!MatchBacktrack(c, i, backtrack, SequenceValues.Coverages(sub))) return false;
         CountedArray lookahead = arrays.Next();
@@ -1354,14 +1354,14 @@ internal sealed partial class OpenTypeLayout {
         if (format == CoverageRulesFormat) {
             CountedArray input;
             if (chained) {
-                CountedArrays arrays = new(_reader, sub + 2);
+                CountedArrays arrays = new(_reader, sub + ChainArraysField);
                 CountedArray backtrack = arrays.Next();
                 input = arrays.Next();
                 CountedArray lookahead = arrays.Next();
                 // With zeroContext, any backtrack or lookahead disqualifies the subtable.
                 if (zeroContext && (backtrack.Count != 0 || lookahead.Count != 0)) return false;
             } else
-                input = new CountedArray(_reader.U16(sub + 2), sub + 6);
+                input = new CountedArray(_reader.U16(sub + CoverageInputCountField), sub + CoverageInputField);
             if (input.Count != glyphs.Length) return false;
             for (int k = 0; k < glyphs.Length; k++)
                 if (!ValueMatches(glyphs[k], _reader.U16(input.Start + k * 2), SequenceValues.Coverages(sub))) return false;
