@@ -690,15 +690,15 @@ internal sealed class PdfImage
         // gives 0 and is rejected.
         int colors = png.ColorType switch
         {
-            0 => 1, 2 => 3, 3 => 1, 4 => 2, 6 => 4, _ => 0,
+            Grayscale => 1, Truecolor => 3, Indexed => 1, GrayscaleAlpha => 2, TruecolorAlpha => 4, _ => 0,
         };
         if (colors == 0 || png.BitDepth is not (1 or 2 or 4 or 8 or 16)
-            || (png.ColorType == 3 && png.Palette == null))
+            || (png.ColorType == Indexed && png.Palette == null))
             return null;
         // An alpha channel or a transparency block has to be split off into
         // an SMask, and interlaced rows have to be put in order, so those
         // images are decoded here.
-        bool hasAlpha = png.ColorType is 4 or 6 || png.Transparency != null;
+        bool hasAlpha = png.ColorType is GrayscaleAlpha or TruecolorAlpha || png.Transparency != null;
         // Without alpha or interlacing, the PNG row filters match FlateDecode's Predictor 15, so
         // the IDAT bytes pass through without being decoded.
         if (!hasAlpha && png.Interlace == 0)
@@ -709,8 +709,8 @@ internal sealed class PdfImage
                 Data = idat.ToArray(),
                 DecodeParms = $"<< /Predictor 15 /Colors {colors}"
                     + $" /BitsPerComponent {png.BitDepth} /Columns {png.Width} >>",
-                ColorSpace = png.ColorType == 0 ? DeviceGray
-                    : png.ColorType == 2 ? DeviceRgb
+                ColorSpace = png.ColorType == Grayscale ? DeviceGray
+                    : png.ColorType == Truecolor ? DeviceRgb
                     : IndexedColorSpace(png.Palette),
             };
         return DecodePng(in png, idat.ToArray(), colors, hasAlpha);
@@ -783,7 +783,7 @@ internal sealed class PdfImage
             + 8 * height + 1024);
         // Colour and alpha go to separate 8-bit buffers; the alpha becomes
         // the SMask.
-        int channels = png.ColorType is 0 or 4 ? 1 : 3;
+        int channels = png.ColorType is Grayscale or GrayscaleAlpha ? 1 : 3;
         byte[] color = new byte[width * height * channels];
         byte[] alpha = hasAlpha ? new byte[width * height] : null;
         // Pixels start opaque, so only tRNS matches or alpha samples lower them.
@@ -1003,7 +1003,7 @@ internal sealed class PdfImage
             int destination = y * target.Width + pass.X + index * pass.Dx;
             switch (png.ColorType)
             {
-                case 0: {
+                case Grayscale: {
                     int gray = Sample(index);
                     // Short samples are scaled to the full range. For example, a 4-bit 15 becomes
                     // 15 * 255 / 15 = 255.
@@ -1017,7 +1017,7 @@ internal sealed class PdfImage
                         alpha[destination] = 0;
                     break;
                 }
-                case 2:
+                case Truecolor:
                     color[destination * 3] = (byte)Sample(index * 3);
                     color[destination * 3 + 1] = (byte)Sample(index * 3 + 1);
                     color[destination * 3 + 2] = (byte)Sample(index * 3 + 2);
@@ -1030,7 +1030,7 @@ internal sealed class PdfImage
                         && color[destination * 3 + 2] == transparency[5])
                         alpha[destination] = 0;
                     break;
-                case 3: {
+                case Indexed: {
                     int entry = Sample(index);
                     byte[] palette = png.Palette;
                     // An index past the palette's end leaves the pixel at zero.
@@ -1046,11 +1046,11 @@ internal sealed class PdfImage
                         alpha[destination] = transparency[entry];
                     break;
                 }
-                case 4:
+                case GrayscaleAlpha:
                     color[destination] = (byte)Sample(index * 2);
                     alpha[destination] = (byte)Sample(index * 2 + 1);
                     break;
-                case 6:
+                case TruecolorAlpha:
                     color[destination * 3] = (byte)Sample(index * 4);
                     color[destination * 3 + 1] = (byte)Sample(index * 4 + 1);
                     color[destination * 3 + 2] = (byte)Sample(index * 4 + 2);

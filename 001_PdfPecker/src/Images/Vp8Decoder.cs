@@ -25,10 +25,10 @@ internal sealed partial class Vp8Decoder
     //
     // Without segmentation, entry zero is copied to all segments.
     ////
-    private readonly Quantizer[] _quantizers = new Quantizer[4];
+    private readonly Quantizer[] _quantizers = new Quantizer[NumSegments];
 
     // Token probabilities by block type, band, context and tree node.
-    private readonly byte[] _coeffProbas = new byte[4 * 8 * 3 * 11];
+    private readonly byte[] _coeffProbas = new byte[NumBlockTypes * NumBands * NumContexts * NumProbas];
 
     // Segment tree probabilities reset to 255.
     //
@@ -45,23 +45,23 @@ internal sealed partial class Vp8Decoder
     //
     // These are added to the frame baseline, or used directly when absolute
     // segment values are enabled by the bitstream.
-    private readonly int[] _segmentQuantizers = new int[4];
+    private readonly int[] _segmentQuantizers = new int[NumSegments];
 
     // Segment loop-filter level values.
     //
     // These are added to the frame level unless the frame uses absolute
     // segment values.
-    private readonly int[] _segmentFilterLevels = new int[4];
+    private readonly int[] _segmentFilterLevels = new int[NumSegments];
 
     // Reference frame filter deltas.
     //
     // Only the intra-frame entry is applied.
-    private readonly int[] _referenceFilterDeltas = new int[4];
+    private readonly int[] _referenceFilterDeltas = new int[NumFilterDeltas];
 
     // Macroblock mode filter deltas.
     //
     // Only the first entry is applied, to macroblocks with 4 x 4 prediction.
-    private readonly int[] _modeFilterDeltas = new int[4];
+    private readonly int[] _modeFilterDeltas = new int[NumFilterDeltas];
 
     // Loop-filter limits by segment and whether inner edges are filtered.
     private readonly FilterStrength[,] _filterStrengths = new FilterStrength[4, 2];
@@ -419,16 +419,16 @@ internal sealed partial class Vp8Decoder
         if (br.ReadFlag())
         {
             _absoluteSegmentValues = br.ReadFlag();
-            for (int i = 0; i < 4; ++i)
+            for (int i = 0; i < NumSegments; ++i)
             {
                 // Quantizer values are seven bits plus sign; an absent flag stores zero.
-                _segmentQuantizers[i] = br.ReadFlag() ? br.GetSignedValue(7) : 0;
+                _segmentQuantizers[i] = br.ReadFlag() ? br.GetSignedValue(SegmentQuantizerBits) : 0;
             }
 
-            for (int i = 0; i < 4; ++i)
+            for (int i = 0; i < NumSegments; ++i)
             {
                 // Filter levels are six bits plus sign.
-                _segmentFilterLevels[i] = br.ReadFlag() ? br.GetSignedValue(6) : 0;
+                _segmentFilterLevels[i] = br.ReadFlag() ? br.GetSignedValue(SegmentFilterBits) : 0;
             }
         }
 
@@ -437,7 +437,7 @@ internal sealed partial class Vp8Decoder
             for (int i = 0; i < _segmentProbas.Length; ++i)
             {
                 // Absent probabilities reset to 255 for this frame.
-                _segmentProbas[i] = (byte)(br.ReadFlag() ? br.GetValue(8) : 255);
+                _segmentProbas[i] = (byte)(br.ReadFlag() ? br.GetValue(SegmentProbaBits) : 255);
             }
         }
     }
@@ -446,7 +446,7 @@ internal sealed partial class Vp8Decoder
     {
         bool simple = br.ReadFlag();
         _filterLevel = br.GetValue(FilterLevelBits);
-        _sharpness = br.GetValue(3);
+        _sharpness = br.GetValue(SharpnessBits);
         _useFilterDeltas = br.ReadFlag();
         // The second flag says whether delta values follow; absent entries keep their earlier
         // values.
@@ -506,7 +506,7 @@ internal sealed partial class Vp8Decoder
         int uvAcDelta = ReadQuantizerDelta(br);
 
         // Without segments only entry zero is computed, then copied to the other three.
-        for (int i = 0; i < 4; ++i)
+        for (int i = 0; i < NumSegments; ++i)
         {
             if (!_useSegments && i > 0)
             {
@@ -591,7 +591,7 @@ internal sealed partial class Vp8Decoder
             return;
         }
 
-        for (int segment = 0; segment < 4; ++segment)
+        for (int segment = 0; segment < NumSegments; ++segment)
         {
             // Segment levels follow the same absolute-or-offset rule as the quantizers.
             int level = _useSegments
@@ -1556,13 +1556,13 @@ internal sealed partial class Vp8Decoder
 
         // Type 3 is luma with its own DC. After a second-order block, type 0 starts at position 1
         // because the DC comes from the WHT.
-        int type = 3;
+        int type = LumaWithDcType;
         int first = 0;
         if (!is4x4)
         {
             Span<short> dc16 = stackalloc short[CoefficientsPerBlock];
             dc16.Clear();
-            int nonZero = GetCoeffs(br, 1,
+            int nonZero = GetCoeffs(br, Y2Type,
                 Context(topContext, Y2Context) + Context(leftContext, Y2Context),
                 q.Y2Dc, q.Y2Ac, 0, dc16);
             topContext = WithContext(topContext, Y2Context, nonZero > 0);
@@ -1571,7 +1571,7 @@ internal sealed partial class Vp8Decoder
             // The WHT writes position 0 of each luma block before the luma tokens fill positions
             // from 1 on.
             TransformWht(dc16, coeffs);
-            type = 0;
+            type = LumaAfterY2Type;
             first = 1;
         }
 
@@ -1614,7 +1614,7 @@ internal sealed partial class Vp8Decoder
             {
                 Span<short> block = coeffs.Slice((((y * 2) + x) *
                     CoefficientsPerBlock), CoefficientsPerBlock);
-                int nonZero = GetCoeffs(br, 2,
+                int nonZero = GetCoeffs(br, ChromaType,
                     Context(top, contexts + x) + Context(left, contexts + y),
                     q.UvDc, q.UvAc, 0, block);
                 top = WithContext(top, contexts + x, nonZero > 0);
@@ -1653,7 +1653,7 @@ internal sealed partial class Vp8Decoder
     /// position 16 to 0 so that n + 1 stays in range.
     /// </summary>
     private static int ProbaIndex(int type, int position, int context) =>
-        ((((type * 8) + Bands[position]) * 3) + context) * NumProbas;
+        ((((type * NumBands) + Bands[position]) * NumContexts) + context) * NumProbas;
 
     private const int NumBlockTypes = 4;
     private const int NumBands = 8;
@@ -1704,7 +1704,7 @@ internal sealed partial class Vp8Decoder
             }
 
             // Zero tokens advance the position with context zero.
-            while (br.GetBit(p[offset + 1]) == 0)
+            while (br.GetBit(p[offset + NotZeroNode]) == 0)
             {
                 // A run of zeros reaching position 16 ends the block with no end token.
                 if (++n == CoefficientsPerBlock)
@@ -1717,17 +1717,17 @@ internal sealed partial class Vp8Decoder
             // The next position uses context one after a one, two otherwise.
             int nextOffset = ProbaIndex(type, n + 1, 0);
             int value;
-            if (br.GetBit(p[offset + 2]) == 0)
+            if (br.GetBit(p[offset + NotOneNode]) == 0)
             {
                 value = 1;
                 // Plus 11 selects context 1 at the next position; plus 22 selects context 2 after
                 // larger values.
-                offset = nextOffset + 11;
+                offset = nextOffset + NumProbas;
             }
             else
             {
                 value = GetLargeValue(br, offset);
-                offset = nextOffset + 22;
+                offset = nextOffset + 2 * NumProbas;
             }
 
             if (br.GetBit(SignProba) == 1)
@@ -1748,20 +1748,20 @@ internal sealed partial class Vp8Decoder
     {
         // Values two to four.
         byte[] probas = _coeffProbas;
-        if (br.GetBit(probas[p + 3]) == 0)
+        if (br.GetBit(probas[p + AboveFourNode]) == 0)
         {
-            if (br.GetBit(probas[p + 4]) != 0)
+            if (br.GetBit(probas[p + AboveTwoNode]) != 0)
             {
                 // Gives 3 or 4.
-                return 3 + br.GetBit(probas[p + 5]);
+                return 3 + br.GetBit(probas[p + FourNode]);
             }
             return 2;
         }
 
-        if (br.GetBit(probas[p + 6]) == 0)
+        if (br.GetBit(probas[p + AboveCategory2Node]) == 0)
         {
             // Categories one and two with fixed extra-bit probabilities.
-            if (br.GetBit(probas[p + 7]) == 0)
+            if (br.GetBit(probas[p + Category2Node]) == 0)
             {
                 // Category 1 gives 5 or 6.
                 return 5 + br.GetBit(Category1Proba);
@@ -1771,9 +1771,9 @@ internal sealed partial class Vp8Decoder
             return 7 + 2 * high + br.GetBit(Category2LowProba);
         }
         // VP8 categories 3-6 are selected by two probability bits.
-        int categoryHigh = br.GetBit(probas[p + 8]);
+        int categoryHigh = br.GetBit(probas[p + AboveCategory4Node]);
         // The low category bit uses node 9 under category 3-4 and node 10 under category 5-6.
-        int categoryLow = br.GetBit(probas[p + (categoryHigh == 0 ? 9 : 10)]);
+        int categoryLow = br.GetBit(probas[p + (categoryHigh == 0 ? Category4Node : Category6Node)]);
         int category = (2 * categoryHigh) + categoryLow;
         int value = 0;
         // Extra bits are MSB-first, then the category base is added.
