@@ -132,7 +132,7 @@ internal abstract class ColorSpace
         if (baseCs is null)
             return null;
         // hival is clamped to 0..255 because the palette has at most 256 entries.
-        int hival = Math.Clamp(file.GetIntValue(array[2]), 0, 255);
+        int hival = Math.Clamp(file.GetIntValue(array[2]), 0, IndexedSpace.MaxHiVal);
         byte[] lookup = file.Resolve(array[3]) switch
         {
             PdfString s => s.Bytes,
