@@ -138,8 +138,8 @@ sealed partial class PdfFont
 		var flags = file.GetInt(descriptor, "Flags");
 		var name = BaseFont.ToLowerInvariant();
 
-		var mono = name.Contains("mono") || name.Contains("courier") || (flags & 0x1) != 0;
-		var serif = !mono && ((flags & 0x2) != 0
+		var mono = name.Contains("mono") || name.Contains("courier") || (flags & FixedPitchFlag) != 0;
+		var serif = !mono && ((flags & SerifFlag) != 0
 			|| name.Contains("times") || name.Contains("serif") && !name.Contains("sans")
 			|| name.Contains("mincho") || name.Contains("song"));
 		var bold = name.Contains("bold") || name.Contains("black");

@@ -66,7 +66,7 @@ sealed partial class PdfFont
 		var descriptor = file.GetDict(dict, "FontDescriptor");
 		var flags = file.GetInt(descriptor, "Flags");
 		// Symbolic only when bit 3 is set and bit 6 (nonsymbolic) is clear.
-		var symbolic = (flags & 0x4) != 0 && (flags & 0x20) == 0;
+		var symbolic = (flags & SymbolicFlag) != 0 && (flags & NonsymbolicFlag) == 0;
 
 		var haveWidths = ReadSimpleWidths(file, dict, descriptor);
 
@@ -114,7 +114,7 @@ sealed partial class PdfFont
 		var name = baseFont.AsSpan();
 		// Removes a subset tag of any six characters and a plus, unlike StripSubset, which needs
 		// uppercase letters.
-		if (name.Length > 7 && name[6] == '+')
+		if (name.Length > 7 && name[SubsetTagLength] == '+')
 			name = name[7..];
 		// Drops a style suffix such as ",Bold" before comparing.
 		var comma = name.IndexOf(',');
@@ -452,16 +452,16 @@ sealed partial class PdfFont
 
 		// Mono wins over serif; bold also follows bit 19 (ForceBold) or FontWeight of 600 and
 		// above.
-		var mono = n.Contains("courier") || n.Contains("mono") || n.Contains("consol") || (flags & 0x1) != 0;
+		var mono = n.Contains("courier") || n.Contains("mono") || n.Contains("consol") || (flags & FixedPitchFlag) != 0;
 		var serif = !mono && (n.Contains("times") || n.Contains("serif") && !n.Contains("sans") || n.Contains("roman")
 			|| n.Contains("georgia") || n.Contains("garamond") || n.Contains("cambria")
 			|| n.Contains("book") || n.Contains("palatino") || n.Contains("minion")
-			|| n.Contains("century") || (flags & 0x2) != 0 && !n.Contains("arial")
+			|| n.Contains("century") || (flags & SerifFlag) != 0 && !n.Contains("arial")
 			&& !n.Contains("helvetica") && !n.Contains("sans"));
 		var bold = n.Contains("bold") || n.Contains("black") || n.Contains("heavy")
-			|| n.Contains("semibold") || n.Contains("demi") || (flags & 0x40000) != 0
+			|| n.Contains("semibold") || n.Contains("demi") || (flags & ForceBoldFlag) != 0
 			|| file.GetNumber(descriptor, "FontWeight", 400) >= BoldWeightThreshold;
-		var italic = n.Contains("italic") || n.Contains("oblique") || (flags & 0x40) != 0
+		var italic = n.Contains("italic") || n.Contains("oblique") || (flags & ItalicFlag) != 0
 			|| Math.Abs(file.GetNumber(descriptor, "ItalicAngle")) > ItalicAngleThreshold;
 
 		var standard = n.StartsWith("helvetica", StringComparison.Ordinal) || n.StartsWith("times", StringComparison.Ordinal)

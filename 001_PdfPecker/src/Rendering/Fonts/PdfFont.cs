@@ -124,7 +124,7 @@ internal sealed partial class PdfFont
 	const double GlyphUnitsPerTextUnit = 1000;
 
 	/// <summary>The width of the space code; zero for CID fonts or when the font gives it none.</summary>
-	public double SpaceWidth => Kind == FontKind.Cid || !(_widths[32] > 0) ? 0 : Width(32);
+	public double SpaceWidth => Kind == FontKind.Cid || !(_widths[SpaceCode] > 0) ? 0 : Width(SpaceCode);
 
 	/// <summary>Reads the next character code from a string, noting whether it is a single-byte space.</summary>
 	public int NextCode(ReadOnlySpan<byte> s, ref int pos, out bool isSpace)
@@ -242,9 +242,9 @@ internal sealed partial class PdfFont
 	static string StripSubset(string name)
 	{
 		// Needs at least one character after the plus; "ABCDEF+" alone stays as it is.
-		if (name.Length <= 7 || name[6] != '+')
+		if (name.Length <= 7 || name[SubsetTagLength] != '+')
 			return name;
-		for (var i = 0; i < 6; i++)
+		for (var i = 0; i < SubsetTagLength; i++)
 			if (name[i] is < 'A' or > 'Z')
 				return name;
 		return name[7..];
