@@ -76,9 +76,9 @@ namespace PdfPecker.Rendering.Graphics
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public static uint Over(uint s, uint d)
     {
-      uint a = s >> 24;
+      uint a = s >> AlphaShift;
       // With premultiplied pixels, source-over is s + d(1 - as), so the source is added unscaled.
-      return a == 255 ? s : a == 0 ? d : s + Mul255(d, 255 - a);
+      return a == Opaque ? s : a == 0 ? d : s + Mul255(d, Opaque - a);
     }
   }
 }

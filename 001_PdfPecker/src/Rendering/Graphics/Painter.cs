@@ -35,7 +35,7 @@ internal sealed class Painter : ICoverageSink
     /// <summary>Every pixel becomes the source regardless of existing paint, when <see cref="OverwritesWithSolidColor"/>.</summary>
     private bool OverwritesWithSolidColor =>
         Clip.Mask is null && SoftMask is null && Alpha == 255 && Shader is null &&
-        Blend == BlendMode.Normal && Color >> 24 == 255;
+        Blend == BlendMode.Normal && Color >> AlphaShift == 255;
 
     public void Row(int y, int x0, ReadOnlySpan<byte> cov)
     {
@@ -64,7 +64,7 @@ internal sealed class Painter : ICoverageSink
 
         int n = cx1 - cx0;
         // A full-coverage opaque span with nothing to modulate it collapses to a single fill.
-        if (cov == 255 && OverwritesWithSolidColor)
+        if (cov == FullCoverage && OverwritesWithSolidColor)
         {
             // Skipping Composite here is only valid because OverwritesWithSolidColor has ruled out
             // every mask, alpha, shader and blend that could change the result.
@@ -119,7 +119,7 @@ internal sealed class Painter : ICoverageSink
 
         // Only the end columns can be partial, so when both are full every interior column is full
         // as well.
-        bool fullX = frac[0] == 255 && frac[width - 1] == 255;
+        bool fullX = frac[0] == FullCoverage && frac[width - 1] == FullCoverage;
         for (int y = y0; y < y1; y++)
         {
             // Vertical overlap of this row; a row that is only touched at an edge rounds to 0 and
@@ -130,11 +130,11 @@ internal sealed class Painter : ICoverageSink
                 continue;
             }
 
-            if (vc == 255 && fullX)
+            if (vc == FullCoverage && fullX)
             {
                 // A full row goes through Span so the opaque solid fast path can apply. Span
                 // reuses _coverage, but frac is no longer needed for this row.
-                Span(y, x0, x1, 255);
+                Span(y, x0, x1, FullCoverage);
                 continue;
             }
 
@@ -203,7 +203,7 @@ internal sealed class Painter : ICoverageSink
 
         if (clip.IsEmpty && soft.IsEmpty && Alpha == 255)
         {
-            if (shaded.IsEmpty && Color >> 24 == 255)
+            if (shaded.IsEmpty && Color >> AlphaShift == 255)
             {
                 CompositeOpaqueSolid(dst, coverage);
                 return;
@@ -288,9 +288,9 @@ internal sealed class Painter : ICoverageSink
 
             // A fully covered opaque pixel is just the colour. Partial coverage lerps with weights
             // that sum to 255, so no Over step is needed.
-            pixels[i] = cov == 255
+            pixels[i] = cov == FullCoverage
                 ? color
-                : Canvas.Mul255(color, (uint)cov) + Canvas.Mul255(pixels[i], (uint)(255 - cov));
+                : Canvas.Mul255(color, (uint)cov) + Canvas.Mul255(pixels[i], (uint)(FullCoverage - cov));
         }
     }
 
@@ -309,7 +309,7 @@ internal sealed class Painter : ICoverageSink
             uint src = useShader ? shaded[i] : color;
             // Full coverage leaves the source unscaled, which avoids a multiply and any rounding
             // from it.
-            if (cov != 255)
+            if (cov != FullCoverage)
             {
                 src = Canvas.Scale(src, ToScaleFactor(cov));
             }
@@ -334,7 +334,7 @@ internal sealed class Painter : ICoverageSink
             }
 
             uint src = useShader ? shaded[i] : color;
-            if (cov != 255)
+            if (cov != FullCoverage)
             {
                 src = Canvas.Scale(src, ToScaleFactor(cov));
             }
@@ -346,7 +346,7 @@ internal sealed class Painter : ICoverageSink
     /// <summary>The PDF blend functions, per pixel, on non-premultiplied unit values.</summary>
     private static uint BlendPixel(uint s, uint d, BlendMode mode)
     {
-        float sa = Channel(s, 24);
+        float sa = Channel(s, AlphaShift);
         // A fully transparent source leaves the destination unchanged and avoids dividing by zero
         // when unpremultiplying.
         if (sa <= 0)
@@ -354,9 +354,9 @@ internal sealed class Painter : ICoverageSink
             return d;
         }
 
-        float da = Channel(d, 24);
-        float sr = Channel(s, 0), sg = Channel(s, 8), sb = Channel(s, 16);
-        float dr = Channel(d, 0), dg = Channel(d, 8), db = Channel(d, 16);
+        float da = Channel(d, AlphaShift);
+        float sr = Channel(s, RedShift), sg = Channel(s, GreenShift), sb = Channel(s, BlueShift);
+        float dr = Channel(d, RedShift), dg = Channel(d, GreenShift), db = Channel(d, BlueShift);
 
         // Unpremultiplied colours: the blend functions act on the colour, not on premultiplied values.
         float ur = sr / sa, ug = sg / sa, ub = sb / sa;
@@ -385,7 +385,7 @@ internal sealed class Painter : ICoverageSink
         float outR = sr * (1 - da) + dr * (1 - sa) + sa * da * r;
         float outG = sg * (1 - da) + dg * (1 - sa) + sa * da * g;
         float outB = sb * (1 - da) + db * (1 - sa) + sa * da * b;
-        return (uint)(ToByte(outR) | ToByte(outG) << 8 | ToByte(outB) << 16 | ToByte(outAlpha) << 24);
+        return (uint)(ToByte(outR) | ToByte(outG) << GreenShift | ToByte(outB) << BlueShift | ToByte(outAlpha) << AlphaShift);
     }
 
     private static float Channel(uint pixel, int shift) => ((pixel >> shift) & 0xFF) / 255f;
