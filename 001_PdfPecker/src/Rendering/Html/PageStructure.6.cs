@@ -242,7 +242,7 @@ internal static partial class PageStructure
             tagged += glyphs[i].Text.Length;
             // Taken glyphs are keyed by text and a 2 pt grid cell so untagged replacement glyphs
             // at the same spot can be matched later.
-            read.Add((glyphs[i].Text, (int)Math.Floor(glyphs[i].X / 2), (int)Math.Floor(glyphs[i].Y / 2)));
+            read.Add((glyphs[i].Text, (int)Math.Floor(glyphs[i].X / CopyCell), (int)Math.Floor(glyphs[i].Y / CopyCell)));
         }
         for (var i = 0; i < glyphs.Count; i++)
         {
@@ -274,8 +274,8 @@ internal static partial class PageStructure
         // The same text in this glyph's cell of a 2 pt grid or next to it.
         bool WasRead(in TextGlyph g)
         {
-            var x = (int)Math.Floor(g.X / 2);
-            var y = (int)Math.Floor(g.Y / 2);
+            var x = (int)Math.Floor(g.X / CopyCell);
+            var y = (int)Math.Floor(g.Y / CopyCell);
             for (var dx = -1; dx <= 1; dx++)
                 for (var dy = -1; dy <= 1; dy++)
                     if (read.Contains((g.Text, x + dx, y + dy)))

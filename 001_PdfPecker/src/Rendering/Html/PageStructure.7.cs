@@ -280,7 +280,7 @@ internal static partial class PageStructure
                         area += (long)Math.Min(cellNode.RowSpan, rows.Count - r) * cellNode.ColumnSpan;
                 }
             }
-            if (rows.Count == 0 || area > 100000)
+            if (rows.Count == 0 || area > MaxTaggedCells)
             {
                 Container(node);
                 return;
