@@ -140,7 +140,7 @@ internal sealed partial class Jbig2Decoder
             throw new InvalidDataException("Too many JBIG2 symbols.");
         // Collecting the symbols is charged at 8 per symbol, so many copies of one big dictionary
         // still use up work.
-        Work(total * 8);
+        Work(total * SymbolReferenceSize);
         var input = new List<Bitmap>((int)total);
         var custom = new List<HuffTable>();
         foreach (var r in seg.Refs)

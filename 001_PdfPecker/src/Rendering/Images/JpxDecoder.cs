@@ -191,7 +191,7 @@ internal sealed partial class JpxDecoder
         {
             // The low seven bits hold depth minus one; the top bit (signedness) is dropped, so a
             // byte of 0x87 gives an 8-bit column.
-            depths[column] = (reader.U8() & 0x7F) + 1;
+            depths[column] = (reader.U8() & DepthMask) + 1;
             if (depths[column] > MaxPaletteDepth)
                 return null;
         }
@@ -948,7 +948,7 @@ internal sealed partial class JpxDecoder
                 var samples = Upsample(component, width, height);
                 // Mapping type 1 routes the channel through the palette column; any other type
                 // passes the component samples through directly.
-                channels.Add(type == 1 && column < palette.ColumnBits.Length
+                channels.Add(type == PaletteMapping && column < palette.ColumnBits.Length
                     ? MapThroughPalette(samples, palette, column, _components[component].Precision)
                     : samples);
             }
@@ -999,7 +999,7 @@ internal sealed partial class JpxDecoder
                     continue;
                 // Colour channels are ordered by association; unassociated ones sort after all
                 // associated ones, in channel order.
-                byAssociation[association is 0 or AssociationNone ? UnassociatedColourOrder + channel : association] = channels[channel];
+                byAssociation[association is AssociationImage or AssociationNone ? UnassociatedColourOrder + channel : association] = channels[channel];
             }
             colour.AddRange(byAssociation.Values);
             // When every definition is alpha or unknown, the first channel is used as colour.

@@ -679,7 +679,7 @@ internal sealed partial class JpxDecoder
         private int[] _flags = [];
         private int[] _mag = [];
         private byte[] _lastBp = [];
-        private readonly byte[] _cx = new byte[19];
+        private readonly byte[] _cx = new byte[ContextCount];
         private readonly MqDecoder _mq = new();
         private byte[] _zc = ZcLut[0];
         private int _rawPos;
@@ -781,7 +781,7 @@ internal sealed partial class JpxDecoder
                     : _main.RoiShifts.GetValueOrDefault(c),
             };
             // Four bytes per coefficient for the float tile buffer.
-            Charge(4L * tc.Width * tc.Height);
+            Charge(CoefficientCost * tc.Width * tc.Height);
             BuildResolutions(tc, component, quantization);
             components[c] = tc;
         }
