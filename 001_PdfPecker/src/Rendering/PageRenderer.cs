@@ -1449,13 +1449,13 @@ internal sealed class PageRenderer
     {
         double width = x1 - x0, height = y1 - y0;
         // A bullet is 1.5 to 7 units per side with an aspect ratio of at most 2.
-        if (width >= 1.5 && width <= 7 && height >= 1.5 && height <= 7 && width <= 2 * height && height <= 2 * width)
+        if (width >= 1.5 && width <= TextCollector.MaxBullet && height >= 1.5 && height <= TextCollector.MaxBullet && width <= 2 * height && height <= 2 * width)
             rules.AddBullet(x0, y0, x1, y1);
         // A bar at most 3 thick and more than twice as long as thick becomes a ruling along its
         // long axis.
-        if (width >= height && height <= 3 && width > 2 * height && width >= 2)
+        if (width >= height && height <= TextCollector.MaxRuleThickness && width > 2 * height && width >= 2)
             rules.AddRule(new PageRule(true, (y0 + y1) / 2, x0, x1, false, color, height, false));
-        else if (height > width && width <= 3 && height > 2 * width && height >= 2)
+        else if (height > width && width <= TextCollector.MaxRuleThickness && height > 2 * width && height >= 2)
             rules.AddRule(new PageRule(false, (x0 + x1) / 2, y0, y1, false, color, width, false));
 
         // A larger box serves as two horizontal edges; a plain fill whose
