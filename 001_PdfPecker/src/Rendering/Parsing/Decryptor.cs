@@ -165,21 +165,21 @@ internal sealed class Decryptor : IPdfObjectEncryption
         ReadOnlySpan<byte> input = data;
         // Data under 32 bytes or not a multiple of 16 is cut down to whole blocks after the IV;
         // for example 45 bytes gives 16 + 16 = 32.
-        if (data.Length < 32 || data.Length % 16 != 0)
+        if (data.Length < 32 || data.Length % AesBlockBytes != 0)
         {
-            if (data.Length < 16)
+            if (data.Length < AesBlockBytes)
             {
                 return [];
             }
-            int usable = 16 + (data.Length - 16) / 16 * 16;
+            int usable = AesBlockBytes + (data.Length - AesBlockBytes) / AesBlockBytes * AesBlockBytes;
             // An IV with no cipher blocks after it decrypts to an empty result.
-            if (usable <= 16)
+            if (usable <= AesBlockBytes)
             {
                 return [];
             }
             input = input[..usable];
         }
-        ReadOnlySpan<byte> iv = input[..16], body = input[16..];
+        ReadOnlySpan<byte> iv = input[..AesBlockBytes], body = input[AesBlockBytes..];
         using Aes aes = Aes.Create();
         aes.Key = key;
         try

@@ -288,14 +288,13 @@ internal static class Filters
     {
         if (parms is null || file is null)
             return data;
-        int predictor = file.GetInt(parms, "Predictor", 1);
-        if (predictor <= 1)
+        int predictor = file.GetInt(parms, "Predictor", NoPredictor);
+        if (predictor <= NoPredictor)
             return data;
-        // The Clamp bounds use literals equal to MaxColors and NoPredictor.
-        int colors = Math.Clamp(file.GetInt(parms, "Colors", 1), 1, 32);
-        int bpc = file.GetInt(parms, "BitsPerComponent", 8);
+        int colors = Math.Clamp(file.GetInt(parms, "Colors", 1), 1, MaxColors);
+        int bpc = file.GetInt(parms, "BitsPerComponent", DefaultBitsPerComponent);
         if (bpc is not (1 or 2 or 4 or 8 or 16))
-            bpc = 8;
+            bpc = DefaultBitsPerComponent;
         int columns = Math.Max(1, file.GetInt(parms, "Columns", 1));
         long rowBits = (long)colors * bpc * columns;
         // Rows wider than about 1e9 bits skip prediction and return the data unchanged rather than
