@@ -1701,7 +1701,7 @@ internal sealed class SvgImage
         units = 1;
         PathBuilder? path = ShapePath(target);
         // Paths with more than 20,000 verbs are not measured.
-        if (path == null || path.Verbs.Count > 20_000) return null;
+        if (path == null || path.Verbs.Count > SvgPathMeasure.MaxVerbs) return null;
         if ((_budget.Remaining -= path.Points.Count / 2) < 0) return null;
         if (target.GetAttribute("transform") is { } t)
         {
