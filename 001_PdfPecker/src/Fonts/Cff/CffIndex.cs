@@ -81,7 +81,7 @@ internal readonly struct CffIndex {
         // A count near uint.MaxValue was already refused above, since it cannot fit the data.
         var offsets = new int[count + 1];
         for (int i = 0; i <= count; i++) {
-            long at = dataStart - 1 + (long)ReadOffset(data, pos + i * offSize, offSize);
+            long at = dataStart - 1 + ReadOffset(data, pos + i * offSize, offSize);
             // Offsets must rise and stay inside the data, so Range is sound for CFF2 without
             // CheckedRange.
             if (at > data.Length || (i > 0 && at < offsets[i - 1])) throw new FormatException("Bad CFF2 INDEX offset.");
