@@ -398,7 +398,7 @@ internal sealed class ColorGlyphs
     private float Delta(uint varIndexBase, int field)
     {
         if (_store is null || varIndexBase == NoVariation) return 0;
-        var index = varIndexBase + (long)field;
+        var index = varIndexBase + field;
         // A base near the top of the 32-bit range plus a field index could reach the no-variation
         // marker, so such an index counts as no variation.
         if (index >= NoVariation) return 0;
@@ -579,8 +579,8 @@ internal sealed class ColorGlyphs
         if (offset == 0) return 0;
         // An offset that lands at or past the end of COLR is refused, even when the read there
         // would have been shorter.
-        if (from + (long)offset >= _end) throw new FormatException("COLR offset out of range.");
-        return (int)(from + (long)offset);
+        if (from + offset >= _end) throw new FormatException("COLR offset out of range.");
+        return (int)(from + offset);
     }
 
     /// <summary>A 24-bit offset from a table's start; a null one is refused.</summary>

@@ -414,7 +414,7 @@ internal sealed class FontProgram
             // The budget is checked before any allocation. It covers the running total of every
             // table's original length and also each entry's ratio of original to compressed size.
             // For example, a 1000-byte entry may claim at most 1,101,024 bytes.
-            if (inflatedTotal > MaxWoffSize || originalLength > (long)compressedLength * MaxZlibExpansion + ZlibExpansionSlack)
+            if (inflatedTotal > MaxWoffSize || originalLength > compressedLength * MaxZlibExpansion + ZlibExpansionSlack)
                 throw new FormatException("Damaged WOFF table.");
             // The inflate step runs only when the stored length is smaller than the original
             // length. An entry stored at full size is copied as-is.

@@ -114,14 +114,14 @@ internal sealed class VariationStore
         var r = new TableReader(d);
         int format = d[map];
         byte packed = d[map + MapEntryFormatField];
-        long count = format == 0 ? (long)r.U16(map + MapShortCountField) : r.U32(map + MapLongCountField);
+        long count = format == 0 ? r.U16(map + MapShortCountField) : r.U32(map + MapLongCountField);
         int entriesOffset = map + (format == 0 ? MapShortEntriesField : MapLongEntriesField);
         // Bits 4-5 of the format byte give an entry width of 1-4 bytes, bits 0-3 an inner width of
         // 1-16 bits.
         int entryBytes = (packed >> 4 & 3) + 1, innerBits = (packed & 15) + 1;
         if (count == 0) return (0, index);
         // Indexes past the end reuse the last entry.
-        long entry = Math.Min((long)index, count - 1), o16 = entriesOffset + entry * entryBytes;
+        long entry = Math.Min(index, count - 1), o16 = entriesOffset + entry * entryBytes;
         if (o16 + entryBytes > end) throw new FormatException("Bad DeltaSetIndexMap.");
         uint v = 0;
         for (int i = 0; i < entryBytes; i++) v = v << 8 | d[o16 + i];
