@@ -466,7 +466,7 @@ internal static class TiffDecoder
                 break;
             }
 
-            long destination = (long)(chunkY * layout.Height + row) * layout.PlaneRowBytes + destinationX;
+            long destination = (chunkY * layout.Height + row) * layout.PlaneRowBytes + destinationX;
             Array.Copy(chunk, source, plane, destination, (int)Math.Min(copy, chunk.Length - source));
         }
     }
