@@ -99,7 +99,7 @@ internal abstract class ColorSpace
         double? gray = rgb ? null : file.Num(p?["Gamma"], 1);
         double[]? matrix = rgb ? file.GetNumbers(p, "Matrix") : null;
         return CalSpace.Create(rgb, white, gammas, gray, matrix)
-               ?? (rgb ? (ColorSpace?)RgbSpace : Gray);
+               ?? (rgb ? RgbSpace : Gray);
     }
 
     private static ColorSpace? ParseIccBased(PdfFile file, PdfArray array, PdfDict? resources,
