@@ -141,7 +141,7 @@ namespace PdfPecker.Rendering.Html
       var d = new byte[96];
       var s = d.AsSpan();
       BinaryPrimitives.WriteUInt16BigEndian(s, 4); // version
-      BinaryPrimitives.WriteInt16BigEndian(s[2..], (short)UnitsPerEm); // avgCharWidth
+      BinaryPrimitives.WriteInt16BigEndian(s[2..], UnitsPerEm); // avgCharWidth
       BinaryPrimitives.WriteUInt16BigEndian(s[4..], 400); // usWeightClass
       BinaryPrimitives.WriteUInt16BigEndian(s[6..], 5); // usWidthClass
       "PDPK"u8.CopyTo(s[58..]); // achVendID
