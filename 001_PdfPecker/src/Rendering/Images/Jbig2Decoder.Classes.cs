@@ -55,7 +55,7 @@ internal sealed partial class Jbig2Decoder
                         CombinationOperator.And => (byte)(d & v),
                         CombinationOperator.Xor => (byte)(d ^ v),
                         CombinationOperator.Xnor => (byte)(1 - (d ^ v)),
-                        _ => (byte)v,
+                        _ => v,
                     };
                 }
             }

@@ -35,7 +35,7 @@ internal sealed partial class Jbig2Decoder
             end = FindGenericEnd(data, start);
         }
         else
-            end = (int)Math.Min((long)data.Length, start + dataLength);
+            end = (int)Math.Min(data.Length, start + dataLength);
         position = end;
         segment = new Segment(number, flags.Type, page, refs, data, start, end);
         return true;
