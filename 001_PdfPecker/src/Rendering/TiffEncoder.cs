@@ -295,7 +295,7 @@ internal static class TiffEncoder
 
             // Two shorts packed into the value field: the low one is the zero-based page index,
             // the high one the page total.
-            tags.Add((297, 3, 2, (long)(uint)(p | pages.Count << 16))); // PageNumber n of pages
+            tags.Add((297, 3, 2, (uint)(p | pages.Count << 16))); // PageNumber n of pages
             tags.Add((305, 2, software.Length, software.Length <= 4 ? 0 : At(software)));
             if (page.Predictor) Short(317, 2);          // Predictor horizontal differencing
             if (page.Alpha) Short(338, 2);              // ExtraSamples unassociated alpha

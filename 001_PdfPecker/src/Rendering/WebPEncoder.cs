@@ -331,7 +331,7 @@ internal static partial class WebPEncoder
 
     // Both pixels multiplied by different constants, xored, and the top HashBits kept.
     private static int Hash(uint a, uint b) =>
-        (int)(((uint)a * ColorHashMultiplier ^ (uint)b * SecondPixelHashMultiplier) >> 32 - HashBits);
+        (int)((a * ColorHashMultiplier ^ b * SecondPixelHashMultiplier) >> 32 - HashBits);
 
     /// <summary>
     /// Both spans are max long. The caller keeps to + max within the image, and from is always less
