@@ -37,7 +37,7 @@ internal static class DocMdp
         if ((int)level is < 0 or > 3)
             throw new ArgumentOutOfRangeException(nameof(level), level, "Unknown certification level.");
         PdfDict? cert = Certification(file);
-        if ((int)level != 0)
+        if (level != 0)
         {
             // The DocMDP transform params travel in a signature's Reference, so certifying a file that already has one
             // would leave the document with two contradictory permission dictionaries. /Perms is refused as well:
