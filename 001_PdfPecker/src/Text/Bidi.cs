@@ -658,7 +658,7 @@ internal static class Bidi
                 }
                 else if (type is BidiClass.L or BidiClass.EN or BidiClass.AN) level += 1;
                 // The maximum explicit level 125 plus 2 still fits in a byte.
-                _paragraph.Levels[position] = (byte)level;
+                _paragraph.Levels[position] = level;
             }
         }
     }
