@@ -249,11 +249,11 @@ if(spaced.Length<3||!spaced.Any(char.IsAsciiLetterLower)||spaced.StartsWith("Pdf
 // Names with spaces are quoted, as CSS needs.
 var family=spaced.Contains(' ',StringComparison.Ordinal)?'"'+spaced+'"':spaced;
 // Metric-compatible substitutes under families PDF content assumes.
-var stack=lower switch
+return lower switch
 {"helvetica"or"arial"=>"Arial,Helvetica,sans-serif",
 "times"or"times new roman"=>"\"Times New Roman\",Times,serif",
 "courier"or"courier new"=>"\"Courier New\",Courier,monospace",
 _=>family+','+generic};
-return stack;}
+}
 }
 }
