@@ -55,14 +55,14 @@ internal static class Revocation
                 stored = WrapBasic(data);
             }
             OcspInfo info = new OcspInfo { Encoded = stored };
-            AsnReader tbs = new AsnReader(basic, AsnEncodingRules.BER).ReadSequence();
-            AsnReader data2 = tbs.ReadSequence();
+            AsnReader basicResponse = new AsnReader(basic, AsnEncodingRules.BER).ReadSequence();
+            AsnReader responseData = basicResponse.ReadSequence();
             // The optional [0] version comes before the responder ID and is skipped only when it
             // is present.
-            if (data2.PeekTag().HasSameClassAndValue(new Asn1Tag(TagClass.ContextSpecific, 0))) data2.ReadEncodedValue();
-            data2.ReadEncodedValue();            // responder
-            data2.ReadGeneralizedTime();         // production time
-            AsnReader responses = data2.ReadSequence();
+            if (responseData.PeekTag().HasSameClassAndValue(new Asn1Tag(TagClass.ContextSpecific, 0))) responseData.ReadEncodedValue();
+            responseData.ReadEncodedValue();            // responder
+            responseData.ReadGeneralizedTime();         // production time
+            AsnReader responses = responseData.ReadSequence();
             // At most 1000 single responses are read, which bounds the work on an oversized
             // answer; later entries are ignored for coverage.
             while (responses.HasData && info.Covers.Count < 1000)
@@ -75,12 +75,12 @@ internal static class Revocation
                 single.ReadOctetString();         // key hash
                 info.Covers.Add((nameHash, single.ReadInteger()));
             }
-            tbs.ReadSequence();                   // signature algorithm
-            tbs.ReadBitString(out _);
+            basicResponse.ReadSequence();                   // signature algorithm
+            basicResponse.ReadBitString(out _);
             // The [0] certs field is optional, and at most 16 certificates are taken from it.
-            if (tbs.HasData && tbs.PeekTag().HasSameClassAndValue(new Asn1Tag(TagClass.ContextSpecific, 0)))
+            if (basicResponse.HasData && basicResponse.PeekTag().HasSameClassAndValue(new Asn1Tag(TagClass.ContextSpecific, 0)))
             {
-                AsnReader certs = tbs.ReadSequence(new Asn1Tag(TagClass.ContextSpecific, 0)).ReadSequence();
+                AsnReader certs = basicResponse.ReadSequence(new Asn1Tag(TagClass.ContextSpecific, 0)).ReadSequence();
                 while (certs.HasData && info.Certificates.Count < 16) info.Certificates.Add(certs.ReadEncodedValue().ToArray());
             }
             return info;
