@@ -1868,7 +1868,7 @@ internal static partial class ComplexShaper
         cp switch
         {
             >= 0x590 and <= 0x5FF or >= 0xFB1D and <= 0xFB4F => Script.Hebrew,
-            >= 0x600 and <= 0x6FF or >= 0x750 and <= 0x77F or >= 0x870 and <= 0x8FF or >= 0xFB50 and <= 0xFDFF or >= 0xFE70 and <= 0xFEFF or >= 0x10EC0 and <= 0x10EFF => Script.Arabic,
+            >= 0x600 and <= 0x6FF or >= 0x750 and <= 0x77F or >= 0x870 and <= 0x8FF or >= 0xFB50 and <= 0xFDFF or >= 0xFE70 and <= 0xFEFF or >= ArabicExtendedCFirst and <= ArabicExtendedCLast => Script.Arabic,
             >= 0x700 and <= 0x74F or >= 0x860 and <= 0x86F => Script.Syriac,
             >= 0x7C0 and <= 0x7FF => Script.Nko,
             >= 0x840 and <= 0x85F => Script.Mandaic,

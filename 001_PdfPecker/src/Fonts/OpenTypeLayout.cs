@@ -273,9 +273,9 @@ internal sealed partial class OpenTypeLayout {
         GlyphRun buf = c.Buf;
         GlyphInfo g = buf[i];
         int at = record;
-        if ((format & 1) != 0) { g.XOffset += _reader.S16(at); at += 2; }
-        if ((format & 2) != 0) { g.YOffset += _reader.S16(at); at += 2; }
-        if ((format & 4) != 0) { g.XAdvance += _reader.S16(at); at += 2; }
+        if ((format & ValueRecord.XPlacement) != 0) { g.XOffset += _reader.S16(at); at += 2; }
+        if ((format & ValueRecord.YPlacement) != 0) { g.YOffset += _reader.S16(at); at += 2; }
+        if ((format & ValueRecord.XAdvance) != 0) { g.XAdvance += _reader.S16(at); at += 2; }
         if ((format & YAdvanceValue) != 0) { g.YAdvance += _reader.S16(at); }
         buf[i] = g;
     }
