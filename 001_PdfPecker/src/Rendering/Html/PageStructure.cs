@@ -48,17 +48,17 @@ internal static partial class PageStructure
     private static List<Band>? Columns(List<List<FlowWord>> rows, double body)
     {
         var list = rows.Select(Chunks).ToList();
-        var nt = 0.4 * body;
+        var minGap = 0.4 * body;
         // This is the median cell count per row, taking the upper one when the count is even.
         var mostRows = list.Select(c => c.Count).OrderBy(n => n).ElementAt(list.Count / 2);
         // Only rows cut at least that finely define the columns. When that gives fewer than two,
         // rows with two or more cells are used instead.
-        var columns = Coverage(list.Where(c => c.Count >= mostRows).ToList(), nt);
+        var columns = Coverage(list.Where(c => c.Count >= mostRows).ToList(), minGap);
         if (columns.Count < 2)
         {
             var deep = list.Where(c => c.Count >= 2).ToList();
             if (deep.Count < 2) return null;
-            columns = Coverage(deep, nt);
+            columns = Coverage(deep, minGap);
         }
         // Order matters: splitting happens before lone bands are joined, and word-level channels
         // are searched last on the settled bands.
