@@ -503,7 +503,7 @@ internal static class PdfImageDecoder
         }
     }
 
-    private static uint Rgb(int r, int g, int b) => (uint)(r | g << 8 | b << 16 | unchecked((int)0xFF000000));
+    private static uint Rgb(int r, int g, int b) => (uint)(r | g << 8 | b << 16) | OpaqueAlpha;
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
     private static int Sample(byte[] data, long bitPos, int bpc, int maxValue)
