@@ -545,9 +545,9 @@ internal sealed class PdfLexer
 
         switch (e)
         {
-            case (byte)'n': text.Byte((byte)'\n'); break;
-            case (byte)'r': text.Byte((byte)'\r'); break;
-            case (byte)'t': text.Byte((byte)'\t'); break;
+            case (byte)'n': text.Byte(LineFeed); break;
+            case (byte)'r': text.Byte(CarriageReturn); break;
+            case (byte)'t': text.Byte(Tab); break;
             case (byte)'b': text.Byte(Backspace); break;
             case (byte)'f': text.Byte(FormFeed); break;
 
