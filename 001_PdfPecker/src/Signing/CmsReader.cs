@@ -25,7 +25,7 @@ internal static partial class CmsReader
             // The whole blob is read as BER because signature contents are often BER-encoded; any
             // ASN.1 error below is turned into a CryptographicException at the end of the method.
             var outer = new AsnReader(data, AsnEncodingRules.BER).ReadSequence();   // ContentInfo
-            if (outer.ReadObjectIdentifier() != "1.2.840.113549.1.7.2")
+            if (outer.ReadObjectIdentifier() != Cms.IdSignedData)
             {
                 throw new CryptographicException("The signature is not CMS signed data.");
             }

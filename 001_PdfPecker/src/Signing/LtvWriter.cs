@@ -161,7 +161,7 @@ internal static class LtvWriter
             // A signature timestamp's token carries its own signing certificate; its chain
             // needs revocation data too.
             var token = cms.Signer.UnsignedAttributes
-                .FirstOrDefault(a => a.Item1 == "1.2.840.113549.1.9.16.2.14").Item2;
+                .FirstOrDefault(a => a.Item1 == CmsReader.IdTimestampToken).Item2;
             if (token != null)
             {
                 try
