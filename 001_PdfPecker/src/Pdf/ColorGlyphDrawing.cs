@@ -105,7 +105,7 @@ internal static class ColorGlyphDrawing
         float minX = float.MaxValue, minY = float.MaxValue, maxX = float.MinValue, maxY = float.MinValue;
         foreach (var s in shapes)
         {
-            if (s.Kind is 0 or 7)
+            if (s.Kind is SvgShape.KindPath or SvgShape.KindImage)
             {
                 minX = Math.Min(minX, s.MinX);
                 minY = Math.Min(minY, s.MinY);
@@ -250,34 +250,34 @@ internal static class ColorGlyphDrawing
             var dest = new List<SvgShape>();
             // Only the sides a mode reads are painted: src skips the backdrop and dest skips the
             // source.
-            if (c.Mode != 2) Paint(c.Source, m, clip, source);
-            if (c.Mode != 1) Paint(c.Backdrop, m, clip, dest);
+            if (c.Mode != ColorComposite.Dest) Paint(c.Source, m, clip, source);
+            if (c.Mode != ColorComposite.Src) Paint(c.Backdrop, m, clip, dest);
 
             switch (c.Mode)
             {
-                case 0: // clear
+                case ColorComposite.Clear: // clear
                     return;
-                case 1: into.AddRange(source); return;                    // src
-                case 2: into.AddRange(dest); return;                      // dest
-                case 4: into.AddRange(source); into.AddRange(dest); return; // dest-over
-                case 5: // src-in: the backdrop's alpha masks the source
+                case ColorComposite.Src: into.AddRange(source); return;                    // src
+                case ColorComposite.Dest: into.AddRange(dest); return;                      // dest
+                case ColorComposite.DestOver: into.AddRange(source); into.AddRange(dest); return; // dest-over
+                case ColorComposite.SrcIn: // src-in: the backdrop's alpha masks the source
                     Masked(source, dest, inverted: false, clip, into); return;
-                case 6: // dest-in: the source's alpha masks the backdrop
+                case ColorComposite.DestIn: // dest-in: the source's alpha masks the backdrop
                     Masked(dest, source, inverted: false, clip, into); return;
-                case 7: // src-out: source outside the backdrop
+                case ColorComposite.SrcOut: // src-out: source outside the backdrop
                     Masked(source, dest, inverted: true, clip, into); return;
-                case 8: // dest-out: backdrop outside the source
+                case ColorComposite.DestOut: // dest-out: backdrop outside the source
                     Masked(dest, source, inverted: true, clip, into); return;
-                case 9: // src-atop: backdrop outside the source, source within the backdrop
+                case ColorComposite.SrcAtop: // src-atop: backdrop outside the source, source within the backdrop
                     Masked(dest, source, inverted: true, clip, into);
                     Masked(source, dest, inverted: false, clip, into); return;
-                case 10: // dest-atop: source outside the backdrop, backdrop within the source
+                case ColorComposite.DestAtop: // dest-atop: source outside the backdrop, backdrop within the source
                     Masked(source, dest, inverted: true, clip, into);
                     Masked(dest, source, inverted: false, clip, into); return;
-                case 11: // xor: each stays outside the other
+                case ColorComposite.Xor: // xor: each stays outside the other
                     Masked(source, dest, inverted: true, clip, into);
                     Masked(dest, source, inverted: true, clip, into); return;
-                case 12: // plus, drawn as a screen blend over the backdrop
+                case ColorComposite.Plus: // plus, drawn as a screen blend over the backdrop
                     if (source.Count > 0)
                     {
                         var screen = Group(source);
@@ -335,7 +335,7 @@ internal static class ColorGlyphDrawing
             var bounds = Shape(rect)!;
             // The order is: mask shape (Kind 4), isolated content group, then the Kind 5 marker
             // that closes the mask.
-            bounds.Kind = 4;
+            bounds.Kind = SvgShape.KindMask;
             if (inverted)
             {
                 // Fill the clip, punch the mask's shapes out by making them black: their
@@ -366,7 +366,7 @@ internal static class ColorGlyphDrawing
         {
             foreach (var s in shapes)
             {
-                if (s.Kind == 0)
+                if (s.Kind == SvgShape.KindPath)
                 {
                     // Black, keeping the shape's own alpha.
                     var dup = s.Recolored(c => c & 0xff_000000);
@@ -375,7 +375,7 @@ internal static class ColorGlyphDrawing
                 }
                 // Groups keep their own settings; only their children are replaced by blackened
                 // copies.
-                if (s.Kind == 7 && s.Children != null)
+                if (s.Kind == SvgShape.KindImage && s.Children != null)
                 {
                     var children = new List<SvgShape>();
                     Blacken(s.Children, children);
