@@ -248,7 +248,7 @@ public static partial class PdfSignatureVerifier
         {
             CmsSignedData cms = CmsReader.Parse(token);
             // The OID is the CMS content type for TSTInfo; any other content is not a timestamp.
-            if (cms.ContentType != "1.2.840.113549.1.9.16.1.4" || cms.Content == null)
+            if (cms.ContentType != CmsReader.IdTstInfo || cms.Content == null)
             {
                 problem = "The timestamp token holds no TSTInfo.";
                 return false;
