@@ -145,13 +145,13 @@ internal static class ColorGlyphDrawing
                     Rect(clipPath, b.XMin, b.YMin, b.XMax, b.YMax, m);
                     var clipShape = Shape(clipPath);
                     if (clipShape == null) return;
-                    clipShape.Kind = 2;
+                    clipShape.Kind = SvgShape.KindClip;
                     into.Add(clipShape);
                     // Painting inside the clip is limited to the transformed box's axis-aligned
                     // bounds. For a rotated box this is looser than the box itself, which is still
                     // what clips.
                     Paint(b.Paint, m, clip.Intersect(Bounds(clipShape)), into);
-                    into.Add(new SvgShape { Kind = 3 });
+                    into.Add(new SvgShape { Kind = SvgShape.KindEndClip });
                     return;
                 }
                 case ColorGlyphClip g:
@@ -215,10 +215,10 @@ internal static class ColorGlyphDrawing
             }
             // A clip shape is followed by the painted content and then a Kind 3 marker. The two
             // must stay paired.
-            shape.Kind = 2;
+            shape.Kind = SvgShape.KindClip;
             into.Add(shape);
             Paint(glyph.Paint, m, clip.Intersect(Bounds(shape)), into);
-            into.Add(new SvgShape { Kind = 3 });
+            into.Add(new SvgShape { Kind = SvgShape.KindEndClip });
         }
 
         /// <summary>Sets the shape's fill from a solid or gradient paint; a gradient's geometry
@@ -357,7 +357,7 @@ internal static class ColorGlyphDrawing
             var stack = Group(content);
             stack.Isolated = true;
             into.Add(stack);
-            into.Add(new SvgShape { Kind = 5 });
+            into.Add(new SvgShape { Kind = SvgShape.KindEndMask });
         }
 
         /// <summary>The mask's filled shapes recoloured black with their alpha kept, groups
@@ -587,7 +587,7 @@ internal static class ColorGlyphDrawing
             var box = BoundsOf(children);
             return new SvgShape
             {
-                Kind = 7, ImageMatrix = Matrix.Identity, Children = children,
+                Kind = SvgShape.KindImage, ImageMatrix = Matrix.Identity, Children = children,
                 MinX = box.MinX, MinY = box.MinY, MaxX = box.MaxX, MaxY = box.MaxY
             };
         }
