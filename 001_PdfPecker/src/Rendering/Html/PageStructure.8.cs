@@ -1,5 +1,0 @@
-namespace PdfPecker.Rendering.Html;
-
-internal static partial class PageStructure
-{
-}
