@@ -16,12 +16,12 @@ internal sealed class BackgroundOp : DrawOp
     public SvgImage? Svg; // a repeating SVG image, its page repainted over a cut fragment alongside the raster
     public Gradient? Gradient;
     public CornerRadii? ClipRadii; // a rounded area's corners
-    public (float LX, float BY, float RX, float TY)? Inner; // an outset background's padding edge
+    public (float X, float Y, float W, float H)? Inner; // the whole image within the tile, when the tile shows a slice of it
     public string? BlendMode; // the element's mix-blend-mode, shaded at paint time
     /// <summary>For a tiled background, the tile at a page-local point, or none where nothing is painted there.</summary>
     public Func<float, float, BackgroundTile?>? OnPage;
     /// <summary>
-    /// Only the clip and the tile move; sizes, pitch and the inner edge stay as they were.
+    /// Only the clip and the tile move; sizes, pitch and the tile-relative inner rect stay as they were.
     /// </summary>
     public override void Offset(float dx, float dy)
     {

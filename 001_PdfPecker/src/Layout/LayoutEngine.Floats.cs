@@ -7,7 +7,7 @@ namespace PdfPecker.Layout;
 
 internal sealed partial class LayoutEngine
 {
-    #region Block layout
+    #region Flex items
 
     /// <summary>
     /// Lays out one column flex line of <paramref name="items"/> inside <paramref name="e"/>:
