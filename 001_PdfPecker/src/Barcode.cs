@@ -92,7 +92,8 @@ public static class Barcode
         int n = modules.GetLength(0);
         int quiet = options.QuietZone ? 4 : 0;
         int size = n + 2 * quiet;
-        float module = options.ModuleSize > 0 ? options.ModuleSize : 3f;
+        // The symbol is square, so a set height fixes the module size as well.
+        float module = options.Height > 0 ? options.Height / size : options.ModuleSize > 0 ? options.ModuleSize : 3f;
         StringBuilder sb = new(n * n * 4 + 256);
         Open(sb, size, size, module, options);
         sb.Append("<path fill=\"").Append(Escape(options.Color)).Append("\" d=\"");

@@ -155,6 +155,8 @@ public class BarcodeTests
         var (level, mask) = Format(m);
         Assert.Equal(0b00, level); // Medium, the default
         Assert.Equal("PdfPecker 1.0", DecodeVersion1(m, mask));
+        // 21 modules and the quiet zone of 4 on each side span the height asked for.
+        Assert.Contains("height=\"58\"", Barcode.QrCode("PdfPecker 1.0", new BarcodeOptions { Height = 58 }));
     }
 
     [Theory]

@@ -374,8 +374,8 @@ internal sealed partial class Type1Font : IGlyphSource
         if (lenIV >= 0)
         {
             var lexer = new PdfLexer(text, lenIV + LenIVKeyword.Length);
-            // The value is used as read, and DecryptCharstring treats a negative one as zero
-            // leading bytes.
+            // The value is used as read, and DecryptCharstring takes a negative one as unencrypted
+            // charstrings.
             if (lexer.Next() == TokenKind.Integer) _lenIV = (int)lexer.Integer;
         }
 
@@ -429,7 +429,7 @@ internal sealed partial class Type1Font : IGlyphSource
     }
 
     private byte[] DecryptCharstring(ReadOnlySpan<byte> encrypted)
-        => Decrypt(encrypted, CharstringKey, Math.Max(0, _lenIV));
+        => _lenIV < 0 ? encrypted.ToArray() : Decrypt(encrypted, CharstringKey, _lenIV);
 
     /// <summary>
     /// Byte-level access to the Private dictionary, which is ordinary
